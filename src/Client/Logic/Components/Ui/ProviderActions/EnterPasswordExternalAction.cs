@@ -1,0 +1,15 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Password-renewal prompt for an external provider, identified by Name.
+/// </summary>
+public class EnterPasswordExternalAction : UserAction
+{
+    public RemedyProperties RemedyProperties { get; }
+
+    public string Name { get; }
+
+    public override string Type => "enterPasswordExternal";
+}
