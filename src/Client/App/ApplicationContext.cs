@@ -77,7 +77,7 @@ namespace Shared.Client.App
         {
             // Native log output is hooked up only at Info or more verbose levels, and is written
             // at Debug.
-            if (Log.Level > Log.LogLevel.Info)
+            if (Log.Level > LogLevel.Info)
             {
                 return;
             }

@@ -1,0 +1,42 @@
+using Shared.Debug;
+
+namespace Shared.Extensions
+{
+    public static class EnumerableExtensions
+    {
+        public static string ToArrayString<T>(this IEnumerable<T>? items)
+        {
+            return items == null ? "[]" : "[" + string.Join(", ", items) + "]";
+        }
+
+        public static string ToQuotedArrayString(this IEnumerable<string>? items)
+        {
+            return items == null ? "[]" : "[" + string.Join(", ", items.Select(item => $"\"{item}\"")) + "]";
+        }
+
+        /// <summary>
+        /// True when one of the suffixes equals the trusted one, ignoring case and a trailing dot.
+        /// </summary>
+        public static bool ContainsMatchingDnsSuffix(this IEnumerable<string> suffixes, string? trustedSuffix, bool logWhatYouFind)
+        {
+            if (string.IsNullOrWhiteSpace(trustedSuffix))
+            {
+                return false;
+            }
+            var trusted = trustedSuffix.Trim().TrimEnd('.');
+            foreach (var suffix in suffixes ?? Enumerable.Empty<string>())
+            {
+                var matches = string.Equals(suffix?.Trim().TrimEnd('.'), trusted, StringComparison.OrdinalIgnoreCase);
+                if (logWhatYouFind)
+                {
+                    Log.Debug($"DNS suffix '{suffix}' {(matches ? "matches" : "does not match")} '{trusted}'");
+                }
+                if (matches)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+}

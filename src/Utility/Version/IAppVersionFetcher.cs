@@ -1,0 +1,6 @@
+namespace Shared.Utility.Version;
+
+public interface IAppVersionFetcher
+{
+    ApplicationVersion Version();
+}
