@@ -1,0 +1,45 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+/// <summary>
+/// Answers to a pending user action, named by its id.
+/// </summary>
+public class RespondGenericContract : Contract
+{
+    public string Id { get; set; }
+}
+
+public class UserActionContract : RespondGenericContract
+{
+}
+
+public class MessageOfTheDayContract : RespondGenericContract
+{
+}
+
+public class AppTriggeredContract : RespondGenericContract
+{
+}
+
+public class AppCancelledContract : RespondGenericContract
+{
+}
+
+public class RespondReasonContract : RespondGenericContract
+{
+    public string Reason { get; set; }
+}
+
+public class RespondCredentialsContract : RespondGenericContract
+{
+    public string Password { get; set; }
+}
+
+public class RespondCertificatePinContract : RespondGenericContract
+{
+    public string Pin { get; set; }
+}
+
+public class RespondMfaContract : RespondGenericContract
+{
+    public string Pin { get; set; }
+}
