@@ -961,7 +961,7 @@ public class EmpowerRpcService(
     /// <summary>
     /// Verify if Web Client (`_isWeb` == true) to throw if it is.
     /// </summary>
-    /// <exception cref="RemoteInvocationException"></exception>
+    /// <exception cref="LocalRpcException"></exception>
     private void NotAllowedOnWeb()
     {
         // `_isWeb` comes from the constructor, so the desktop client always returns here and the
@@ -974,6 +974,6 @@ public class EmpowerRpcService(
         // "Not allowed", instead of a result. Every guarded method calls this before it builds its
         // contract logic, so a refused web call changes no state. Keep the guard ahead of any side
         // effect when adding new desktop-only methods.
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
     }
 }

@@ -1,0 +1,47 @@
+using Shared.Client.Logic.Components.Ui;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.View;
+
+/// <summary>
+/// What the UI shows, read from the status provider each time the state is pushed.
+/// </summary>
+public class StateView
+{
+    public string ConnectionStatus { get; init; }
+    public bool Suspended { get; init; }
+    public bool ProfileSelectionOngoing { get; init; }
+    public bool IsProfileGroup { get; init; }
+    public string CurrentCollective { get; init; }
+    public string HelpUrl { get; init; }
+    public bool ShouldAutoLogin { get; init; }
+    public string SelectedProfile { get; init; }
+    public List<ProfileView> Profiles { get; init; }
+    public List<ActionView> Actions { get; init; }
+    public AppSettings Settings { get; init; }
+    public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; init; }
+    public object AppShortcuts { get; init; }
+    public object ClientSettings { get; init; }
+    public object SessionDetails { get; init; }
+
+    public static StateView From(StatusProvider statusProvider, string selectedProfile)
+    {
+        return new StateView
+        {
+            ConnectionStatus = statusProvider.ConnectionStatus.ToString(),
+            Suspended = statusProvider.Suspended,
+            ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
+            IsProfileGroup = statusProvider.IsProfileGroup,
+            CurrentCollective = statusProvider.CurrentCollective,
+            HelpUrl = statusProvider.HelpUrl,
+            ShouldAutoLogin = statusProvider.ShouldAutoLogin,
+            SelectedProfile = selectedProfile,
+            Profiles = statusProvider.SetupLogic.ListProfiles().Select(ProfileView.From).ToList(),
+            Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.From).ToList(),
+            Settings = statusProvider.AppSettings,
+            ProfilesControlledByAdminCollectives = statusProvider.ProfilesControlledByAdminCollectives,
+            AppShortcuts = statusProvider.AppShortcutStore,
+            ClientSettings = statusProvider.ClientSettings,
+            SessionDetails = statusProvider.SessionDetailsHandler.SessionDetails,
+        };
+    }
+}
