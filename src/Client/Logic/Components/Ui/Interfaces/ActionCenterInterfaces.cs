@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.Logic.Components.Ui.Interfaces
@@ -7,8 +9,20 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
     /// Entry points the GUI calls for app launches, link handling, auto-login cancellation and
     /// confirming the message of the day.
     /// </summary>
-    public interface IActionCenter
+    public interface IActionCenter : IActionCenterSession, IActionCenterConsumer
     {
+        AppShortcutStore AppShortcutStore { get; set; }
+
+        List<IAction> GetPendingConsumerActions();
+
+        void RequestNewInput(IAction action);
+
+        void RemoveRequest(IAction action, bool silent = false);
+
+        void SendCurrentState();
+
+        void CleanUp();
+
         /// <summary>
         /// Called by <see cref="IGui"/> if app was triggered.
         /// </summary>

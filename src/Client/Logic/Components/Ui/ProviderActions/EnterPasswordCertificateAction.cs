@@ -10,6 +10,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCertificateAction : UserAction
 {
+    public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        Func<SignedData> createSignedDataFunction) : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     public Func<SignedData> CreateSignedDataFunction { get; }

@@ -6,6 +6,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificatePinAction : UserAction
 {
+    public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties,
+        string groupId, Func<string, SignedData> createSignedDataFunction) : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

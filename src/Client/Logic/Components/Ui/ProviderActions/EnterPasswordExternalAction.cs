@@ -7,6 +7,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordExternalAction : UserAction
 {
+    public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        string name) : base(id, message, null, groupId, false)
+    {
+        RemedyProperties = remedyProperties;
+        Name = name;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     public string Name { get; }
