@@ -8,6 +8,7 @@ namespace Shared.Client.Resources
         public const string ApiIncompatibleError = "This client is not compatible with the controller. Please update the client.";
         public const string CertificateFailed = "Login with the certificate failed.";
         public const string ControllerConnectionError = "Could not connect to the controller. Please check your network connection.";
+        public const string IdleTimeout = "You were logged out because the connection was idle.";
         public const string InternalError = "An internal error occurred.";
         public const string InvalidCertificateError = "The controller's certificate is not valid.";
         public const string InvalidClaimsToken = "The session is no longer valid. Please log in again.";

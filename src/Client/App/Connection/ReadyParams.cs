@@ -1,0 +1,7 @@
+namespace Shared.Client.App.Connection;
+
+public class ReadyParams
+{
+    public bool AutoLogin { get; set; }
+    public string? StoredSettingsBlob { get; set; }
+}
