@@ -27,13 +27,16 @@ public abstract class SubmitLoginContractLogic<TContract, TAction>(TContract con
     protected abstract void Fill(TAction action, StatusProvider statusProvider);
 }
 
+/// <summary>
+/// The password is kept as secure bytes from here on; the process key is not needed for that.
+/// </summary>
 public class LoginCredentialsContractLogic(LoginCredentialsContract contract, string cryptoKey)
     : SubmitLoginContractLogic<LoginCredentialsContract, CredentialsLoginAction>(contract)
 {
     protected override void Fill(CredentialsLoginAction action, StatusProvider statusProvider)
     {
         action.Username = Contract.Username;
-        action.Password = new SecureBytes(Contract.Password, cryptoKey);
+        action.Password = new SecureBytes(Contract.Password);
         action.RememberMe = Contract.RememberMe;
         action.UseStoredCredentials = Contract.UseStoredCredentials;
     }
@@ -69,7 +72,6 @@ public class LoginCertificatePinContractLogic(LoginCertificateContract contract)
             action.SetCancelPin();
             return;
         }
-        action.CancelPinUi = false;
         action.Pin = new NetworkCredential("", Contract.Pin).SecurePassword;
     }
 }
@@ -129,7 +131,7 @@ public class CancelAutoLoginContractLogic(EmptyContract contract) : ContractLogi
 }
 
 /// <summary>
-/// Clears the error that the pending login steps show.
+/// Clears the errors that the pending login steps show.
 /// </summary>
 public class RemoveLoginErrorContractLogic(RespondGenericContract contract) : ContractLogicBase<RespondGenericContract>(contract)
 {
@@ -138,6 +140,7 @@ public class RemoveLoginErrorContractLogic(RespondGenericContract contract) : Co
         foreach (var action in statusProvider.GetPendingConsumerActions().OfType<LoginAction>())
         {
             action.RemoveErrorMessage();
+            action.LogoutErrorMessage = null;
         }
         statusProvider.SendCurrentState();
     }

@@ -91,6 +91,54 @@ public class RespondEnterPasswordCertificatePinContractLogic(RespondCertificateP
 public class RespondEnterPasswordExternalContractLogic(RespondGenericContract contract)
     : ActivateContractLogic<RespondGenericContract, EnterPasswordExternalAction>(contract);
 
+public class RespondReasonContractLogic(RespondReasonContract contract)
+    : ActivateContractLogic<RespondReasonContract, ReasonAction>(contract)
+{
+    protected override void Fill(ReasonAction action) => action.Reason = Contract.Reason;
+}
+
+public class RespondRenewCredentialsContractLogic(RespondCredentialsContract contract)
+    : ActivateContractLogic<RespondCredentialsContract, RenewAction>(contract)
+{
+    protected override void Fill(RenewAction action) => action.Password = Contract.Password;
+}
+
+public class RespondRenewCertificateContractLogic(RespondGenericContract contract)
+    : ActivateContractLogic<RespondGenericContract, RenewAction>(contract);
+
+public class RespondRenewCertificatePinContractLogic(RespondCertificatePinContract contract)
+    : ActivateContractLogic<RespondCertificatePinContract, RenewAction>(contract)
+{
+    protected override void Fill(RenewAction action) => action.Pin = Contract.Pin;
+}
+
+public class RespondRenewExternalContractLogic(RespondGenericContract contract)
+    : ActivateContractLogic<RespondGenericContract, RenewAction>(contract);
+
+public class RespondMfaContractLogic(RespondMfaContract contract)
+    : ActivateContractLogic<RespondMfaContract, OtpAction>(contract)
+{
+    protected override void Fill(OtpAction action) => action.Otp = Contract.Pin;
+}
+
+public class RespondMfaFido2ContractLogic(RespondGenericContract contract)
+    : ActivateContractLogic<RespondGenericContract, OtpAction>(contract)
+{
+    protected override void Fill(OtpAction action) => action.FIDO2 = true;
+}
+
+public class RespondMfaFido2PinContractLogic(RespondMfaContract contract)
+    : ActivateContractLogic<RespondMfaContract, OtpAction>(contract)
+{
+    protected override void Fill(OtpAction action) => action.Fido2Pin = Contract.Pin;
+}
+
+public class RespondMfaPushContractLogic(UserActionContract contract)
+    : ActivateContractLogic<UserActionContract, OtpAction>(contract)
+{
+    protected override void Fill(OtpAction action) => action.WaitingPush = true;
+}
+
 /// <summary>
 /// Confirms the message of the day; the UI hides a confirmed message.
 /// </summary>
