@@ -18,7 +18,8 @@ public static class DistinguishedNameParsing
 	/// <summary>
 	/// Splits on unescaped '=' and ','. For example, "CN=a,O=b" gives (CN,a),(O,b). A backslash
 	/// skips the next character, so "\," does not split, but the backslash stays in the value.
-	/// Empty input gives an empty list.
+	/// Spaces around a key are dropped, so "CN=a, O=b" gives the key "O". Empty input gives an
+	/// empty list.
 	/// </summary>
 	public static List<KeyValuePair<string, string>> ParseDistinguishedName(string input)
 	{
@@ -42,7 +43,7 @@ public static class DistinguishedNameParsing
 				case '=':
 					{
 						var length = current - mark - 1;
-						key = input.Substring(mark, length);
+						key = input.Substring(mark, length).Trim();
 						mark = current;
 						break;
 					}

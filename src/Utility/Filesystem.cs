@@ -18,17 +18,17 @@ public static class Filesystem
         bool result = false;
         try
         {
-            // A missing path throws FileNotFoundException, which is an IOException, so it yields
-            // false. checkParent looks only one level up.
+            // A missing path throws FileNotFoundException, which is an IOException, so the path
+            // itself is no link; its parent is still checked. checkParent looks only one level up.
             result = (File.GetAttributes(path) & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
-            if (!result & checkParent)
-            {
-                result = IsLink(new FileInfo(path).Directory!.FullName);
-            }
         }
         catch (IOException)
         {
             // ignore...
+        }
+        if (!result & checkParent)
+        {
+            result = IsLink(new FileInfo(path).Directory!.FullName);
         }
         return result;
     }
@@ -271,7 +271,7 @@ public static class Filesystem
 
         foreach (var directory in dirInfo.GetDirectories())
         {
-            success = success && RemoveFolder(directory.FullName);
+            success = RemoveFilesInFolder(directory, logFileErrors) && success;
 
             try
             {
