@@ -1,0 +1,27 @@
+namespace Shared.Client.App.Interfaces;
+
+/// <summary>
+/// Secrets kept per controller and user: CA certificates, VPN credentials, on-boarding cookies,
+/// OIDC refresh tokens.
+/// </summary>
+public interface ISecureStorage
+{
+    event Action? OnReload;
+
+    string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem);
+    void StoreCaCertificate(string host, string? caCertificate);
+    string? FetchNextCaCertificate(string host);
+    void StoreNextCaCertificate(string host, string? caCertificate);
+    void MigrateNextCaCertificate(string host, string previousPrefix, string nextPrefix);
+    string? FetchOnBoardingCookie(string key);
+    void StoreOnBoardingCookie(string key, string? cookie);
+    string? FetchClientCertificate(string storageName);
+    void StoreClientCertificate(string storageName, string certificate);
+    void RemoveClientCertificate(string storageName);
+    string? FetchOidcRefreshToken(string providerName);
+    void StoreOidcRefreshToken(string providerName, string? refreshTokenJson);
+    void RemoveOidcRefreshToken(string providerName);
+    void SaveFromBlob(string? blob);
+    string ToBlob();
+    void Wipe();
+}

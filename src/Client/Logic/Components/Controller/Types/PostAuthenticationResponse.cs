@@ -1,0 +1,15 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.Components.Controller.Types;
+
+public class PostAuthenticationResponse
+{
+    public PasswordWarningContract? PasswordWarning { get; set; }
+}
+
+public enum CertificationForceUpdate
+{
+    NoUpdate,
+    VpnCert,
+    NextCaCert
+}

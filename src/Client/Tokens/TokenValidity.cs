@@ -1,0 +1,9 @@
+namespace Shared.Client.Tokens;
+
+public enum TokenValidity
+{
+    ValidityUnknown,
+    NotValidYet,
+    Valid,
+    Expired
+}
