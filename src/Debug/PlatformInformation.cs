@@ -22,5 +22,7 @@ namespace Shared.Debug
             }
             return System.OperatingSystem.IsLinux() ? OperatingSystem.Linux : OperatingSystem.Unknown;
         }
+
+        public static string PrintOs() => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
     }
 }

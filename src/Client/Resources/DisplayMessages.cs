@@ -18,6 +18,10 @@ namespace Shared.Client.Resources
         public const string LoginFailed = "Login failed.";
         public const string NoEntitlementToken = "You have no entitlements. Please contact your administrator.";
         public const string NotAController = "The address does not belong to a controller.";
+        public const string OtpFailed = "The one-time password was not accepted.";
+        public const string OtpCheckFailed = "The one-time password could not be checked.";
+        public const string PushFailed = "The push confirmation was not accepted.";
+        public const string Fido2Failed = "The security key confirmation was not accepted.";
         public const string OnBoardingFailedError = "Setting up the second factor failed.";
         public const string PleaseContactYourAdministrator = "Please contact your administrator.";
         public const string ProcessFailedToStart = "The program could not be started.";

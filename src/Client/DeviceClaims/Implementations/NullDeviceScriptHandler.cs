@@ -26,5 +26,9 @@ namespace Shared.Client.DeviceClaims.Implementations
             // Returns an empty string, while DeviceScriptHandler returns null on failure.
             return Task.FromResult("");
         }
+
+        public void CleanUp()
+        {
+        }
     }
 }

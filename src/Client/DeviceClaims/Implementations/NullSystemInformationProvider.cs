@@ -68,7 +68,7 @@ namespace Shared.Client.DeviceClaims.Implementations
             return Array.Empty<NetworkInterface>();
         }
 
-        public IEnumerable<string> GetDnsSuffixes()
+        public IEnumerable<string> GetFilteredDnsSuffixes()
         {
             return Array.Empty<string>();
         }
@@ -76,6 +76,11 @@ namespace Shared.Client.DeviceClaims.Implementations
         public bool IsFirewallEnabled()
         {
             return false;
+        }
+
+        // Browser facts only exist for the web client.
+        public void SetWebInformation(string locale, string osName, string deviceId, object browser)
+        {
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Shared.Client.DeviceClaims.Implementations
             return Array.Empty<NetworkInterface>();
         }
 
-        public IEnumerable<string> GetDnsSuffixes()
+        public IEnumerable<string> GetFilteredDnsSuffixes()
         {
             return Array.Empty<string>();
         }

@@ -13,6 +13,7 @@ namespace Shared.Client.DeviceClaims.Interfaces
             out Dictionary<string, string> scriptsAlreadyExist);
         Task SaveScriptsAsync(Task<List<DeviceScriptFileContract>> downloadTask);
         Task<string> RunDeviceScriptAsync(Task<string> scriptDownloadTask, string args, int timeoutMs, CancellationToken token);
+        void CleanUp();
     }
 
     public interface IOnDemandClaimProvider

@@ -7,6 +7,7 @@ namespace Shared.Client.DeviceClaims.Interfaces
     public interface ISystemInformationProvider
     {
         DeviceInfo DeviceInfo { get; }
+        Os OsInformation { get; }
         bool IsAdmin();
         string GetClientVersion();
         string GetLocale();

@@ -18,6 +18,7 @@ using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 using Shared.Utility.Json;
 using Shared.Cryptography;
+using OperatingSystem = System.OperatingSystem;
 
 namespace Shared.Client.Logic.Components.Controller;
 
