@@ -1,0 +1,38 @@
+// Stand-in for the controller's administration data: users, identity providers, sites and
+// device scripts, read from a small JSON file.
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
+using Shared.Utility.Json;
+
+namespace Hosts.Controller;
+
+public class ControllerConfig
+{
+    public class User
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        /// <summary>Base32 TOTP secret; with one, a new device must pass an on-boarding OTP.</summary>
+        public string? OtpSecret { get; set; }
+        public string? DistinguishedName { get; set; }
+        public List<string> Sites { get; set; } = new();
+    }
+
+    public class Script
+    {
+        public string Name { get; set; }
+        public string Filename { get; set; }
+        public string Content { get; set; }
+    }
+
+    public List<User> Users { get; set; } = new();
+    public List<ProviderNameObject> IdentityProviders { get; set; } = new();
+    public List<SiteInfo> Sites { get; set; } = new();
+    public List<OnDemandClaimContract> OnDemandClaims { get; set; } = new();
+    public List<Script> DeviceScripts { get; set; } = new();
+    public int TokenLifetimeSeconds { get; set; } = 3600;
+    /// <summary>Whether a next CA exists (served by /certificate-authority/ca/next).</summary>
+    public bool NextCa { get; set; }
+
+    public static ControllerConfig Load(string path) => Serializer.ToObject<ControllerConfig>(File.ReadAllText(path));
+}

@@ -1,0 +1,27 @@
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller.
+// Options: --controller-port N (0 picks a free port), --controller-config PATH.
+using Hosts.Controller;
+
+var options = new Dictionary<string, string>();
+for (var i = 0; i + 1 < args.Length; i += 2)
+{
+    options[args[i].TrimStart('-')] = args[i + 1];
+}
+
+var controllerConfig = options.GetValueOrDefault("controller-config", Path.Combine(AppContext.BaseDirectory, "Controller", "controller.json"));
+await using var controller = new ControllerHost(ControllerConfig.Load(controllerConfig));
+await controller.StartAsync(int.Parse(options.GetValueOrDefault("controller-port", "8443")));
+Console.WriteLine($"Controller: {controller.Url} (CA fingerprint {controller.CaFingerprint})");
+foreach (var provider in ControllerConfig.Load(controllerConfig).IdentityProviders)
+{
+    Console.WriteLine($"Enrollment URL ({provider.Name}): {controller.EnrollmentUrl(provider.Name)}");
+}
+
+var stop = new TaskCompletionSource();
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    stop.TrySetResult();
+};
+AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+await stop.Task;
