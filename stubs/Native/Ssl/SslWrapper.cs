@@ -45,7 +45,9 @@ public static class SslWrapper
 
     /// <summary>
     /// Opens a tunnel and returns its handle, or 0 with the reason in <paramref name="error"/>.
-    /// <paramref name="host"/> is the name the server certificate must carry ("" for an IP literal).
+    /// <paramref name="host"/> is the name the server certificate must carry ("" for an IP literal);
+    /// <paramref name="verifyPeer"/> false accepts any server certificate; a non-null
+    /// <paramref name="sourceIp"/> is the local address the connection leaves from.
     /// </summary>
     public static uint shim_connect(string siteName, string host, string ip, int port, int timeoutSeconds,
         bool verifyPeer, bool dtls, bool quic, string p12, string ca, string spaMode, string spaName,
