@@ -1,6 +1,7 @@
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -45,6 +46,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// during that time.
         /// </summary>
         private bool _blockRetry;
+
+        public ConnectOidcLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings, ISecureStorage secureStorage,
+            ProviderHandlerFactory providerHandlerFactory)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.SamlFailed)
+        {
+            _secureStorage = secureStorage;
+            _providerHandlerFactory = providerHandlerFactory;
+            _provider = (OidcProvider)loginData.IdentityProvider;
+        }
 
         /// <summary>
         /// Acts only while a browser flow is open and before its close callback has fired. After

@@ -1,6 +1,7 @@
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -31,6 +32,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private ProviderHandler _providerHandler;
 
         private bool _tryProviderLogin;
+
+        public ConnectSamlLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings, ProviderHandlerFactory providerHandlerFactory)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.SamlFailed)
+        {
+            _providerHandlerFactory = providerHandlerFactory;
+            _provider = (SamlProvider)loginData.IdentityProvider;
+        }
 
         protected override void HandleCancel(ExternalLoginAction action)
         {

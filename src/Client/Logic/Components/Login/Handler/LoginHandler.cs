@@ -1,5 +1,4 @@
 using Shared.Extensions;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;

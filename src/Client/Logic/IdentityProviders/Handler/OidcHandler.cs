@@ -1,0 +1,140 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Resources;
+using Shared.Client.Structs;
+using Shared.Debug;
+using Shared.Utility.Json;
+
+namespace Shared.Client.Logic.IdentityProviders.Handler;
+
+/// <summary>
+/// OpenID Connect sign-in with the authorization code flow and PKCE, the code coming back to the
+/// loopback address. A kept refresh token renews the tokens without the browser.
+/// </summary>
+public class OidcHandler : ProviderHandler
+{
+    private static readonly HttpClient TokenClient = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    private readonly OidcProvider _provider;
+    private readonly ISecureStorage _secureStorage;
+    private string _codeVerifier;
+    private string _state;
+
+    public OidcHandler(IActionCenter actionCenter, OidcProvider provider, ISecureStorage secureStorage)
+        : base(actionCenter)
+    {
+        _provider = provider;
+        _secureStorage = secureStorage;
+    }
+
+    public override bool RenewToken(Guid? thread, bool switchUser = false, bool useThreadMessageLoop = false,
+        Action onBrowserClose = null)
+    {
+        if (string.IsNullOrEmpty(_provider.AuthorizationUrl) || string.IsNullOrEmpty(_provider.TokenUrl))
+        {
+            throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+        }
+
+        if (!switchUser && !string.IsNullOrEmpty(_provider.RefreshToken) &&
+            RedeemAsync(new() { ["grant_type"] = "refresh_token", ["refresh_token"] = _provider.RefreshToken })
+                .GetAwaiter().GetResult())
+        {
+            return true;
+        }
+
+        _codeVerifier = Base64Url(RandomNumberGenerator.GetBytes(32));
+        _state = Base64Url(RandomNumberGenerator.GetBytes(16));
+        StartBrowserSignIn(() => CreateLink(switchUser), thread, async result =>
+        {
+            if (result["state"] != _state || string.IsNullOrEmpty(result["code"]))
+            {
+                throw new ErrorMessageException(DisplayMessages.SamlFailed);
+            }
+
+            await RedeemAsync(new()
+            {
+                ["grant_type"] = "authorization_code", ["code"] = result["code"], ["redirect_uri"] = RedirectUri,
+                ["code_verifier"] = _codeVerifier, ["client_id"] = _provider.ClientId
+            });
+        }, onBrowserClose);
+        return false;
+    }
+
+    public void Retry(bool switchUser, Guid? liveAppInstance)
+    {
+        SendLink(CreateLink(switchUser), liveAppInstance);
+    }
+
+    private string CreateLink(bool switchUser)
+    {
+        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(_codeVerifier)));
+        var query = new Dictionary<string, string>
+        {
+            ["response_type"] = "code", ["client_id"] = _provider.ClientId, ["redirect_uri"] = RedirectUri,
+            ["scope"] = _provider.Scope ?? "openid", ["state"] = _state, ["code_challenge"] = challenge,
+            ["code_challenge_method"] = "S256"
+        };
+        if (switchUser)
+        {
+            query["prompt"] = "login";
+        }
+
+        var separator = _provider.AuthorizationUrl.Contains('?') ? '&' : '?';
+        return _provider.AuthorizationUrl + separator +
+               string.Join("&", query.Select(p => $"{p.Key}={Uri.EscapeDataString(p.Value ?? "")}"));
+    }
+
+    /// <summary>
+    /// Redeems a grant at the token endpoint. A refused grant drops the refresh token and gives
+    /// false; an unreachable provider throws IOErrorMessageException.
+    /// </summary>
+    private async Task<bool> RedeemAsync(Dictionary<string, string> grant)
+    {
+        HttpResponseMessage response;
+        try
+        {
+            response = await TokenClient.PostAsync(_provider.TokenUrl, new FormUrlEncodedContent(grant));
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            throw new IOErrorMessageException(e.Message);
+        }
+
+        using var tokens = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        if (!response.IsSuccessStatusCode || !tokens.RootElement.TryGetProperty("id_token", out var idToken))
+        {
+            Log.Warn($"Identity provider refused the {grant["grant_type"]} grant (HTTP {(int)response.StatusCode}).");
+            _provider.RefreshToken = null;
+            _secureStorage.RemoveOidcRefreshToken(_provider.Name);
+            return false;
+        }
+
+        _provider.IdToken = idToken.GetString();
+        _provider.RefreshToken = tokens.RootElement.TryGetProperty("refresh_token", out var refresh)
+            ? refresh.GetString()
+            : _provider.RefreshToken;
+        _provider.Username = ReadUsername(_provider.IdToken) ?? _provider.Username;
+        _secureStorage.StoreOidcRefreshToken(_provider.Name, Serializer.ToJson(new OidcRefreshToken
+        {
+            Username = _provider.Username, RefreshToken = _provider.RefreshToken
+        }));
+        return true;
+    }
+
+    private static string ReadUsername(string idToken)
+    {
+        var payload = idToken.Split('.').ElementAtOrDefault(1) ?? "";
+        payload = payload.Replace('-', '+').Replace('_', '/');
+        payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+        using var claims = JsonDocument.Parse(Convert.FromBase64String(payload));
+        return claims.RootElement.TryGetProperty("preferred_username", out var name) ? name.GetString() : null;
+    }
+
+    private static string Base64Url(byte[] data) =>
+        Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+}
