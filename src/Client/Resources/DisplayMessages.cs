@@ -24,5 +24,6 @@ namespace Shared.Client.Resources
         public const string ProcessFailedToStart = "The program could not be started.";
         public const string ProfilesControlledByAdmin = "Profiles are managed by your administrator.";
         public const string SamlFailed = "Sign-in with the identity provider failed.";
+        public const string Fido2Failed = "The security key could not answer. Check its PIN and try again.";
     }
 }
