@@ -15,6 +15,19 @@ namespace Shared.Extensions
         }
 
         /// <summary>
+        /// A new list with the item added unless it is there already (ignoring case).
+        /// </summary>
+        public static IReadOnlyList<string> AddIfNotPresent(this IReadOnlyList<string>? items, string item)
+        {
+            return (items ?? []).Contains(item, StringComparer.OrdinalIgnoreCase) ? items : [..items ?? [], item];
+        }
+
+        public static IReadOnlyList<string> RemoveIfPresent(this IReadOnlyList<string>? items, string item)
+        {
+            return (items ?? []).Where(i => !string.Equals(i, item, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
+        /// <summary>
         /// True when one of the suffixes equals the trusted one, ignoring case and a trailing dot.
         /// </summary>
         public static bool ContainsMatchingDnsSuffix(this IEnumerable<string> suffixes, string? trustedSuffix, bool logWhatYouFind)

@@ -25,7 +25,7 @@ public class SessionCollectionLogic : IDisposable
     private readonly IClientIdleLogic _clientIdleLogic;
     // Will be reset after every profile switch
     private CancellationTokenSource _profileSelectionCts;
-    public event Action OnSendCurrentState;
+    public event System.Action OnSendCurrentState;
     public event FinishProfileSwitchDelegate OnFinishProfileSwitch;
     public event Action<string> OnProfileSelected;
     private SessionCollection _sessionCollection;

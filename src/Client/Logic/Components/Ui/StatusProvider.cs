@@ -55,7 +55,7 @@ public class StatusProvider : IActionCenterConsumer
     public event SamlLinkDelegate OnSendSamlLink;
     public event WeblinkActivatedDelegate OnSendWeblink;
     public event LogoutDelegate OnLogout;
-    public event Action OnWebStatusUpdated;
+    public event System.Action OnWebStatusUpdated;
 
     public SetupLogic SetupLogic { get; }
 
@@ -102,14 +102,14 @@ public class StatusProvider : IActionCenterConsumer
 
     public AppShortcutStore AppShortcutStore => ActionCenter?.AppShortcutStore ?? _defaultShortcutStore;
 
-    private readonly ControllerDefinedClientSettings _clientSettingsDefault = new ControllerDefinedClientSettings();
+    private readonly ClientSettingsContract _clientSettingsDefault = new ClientSettingsContract();
 
-    public ControllerDefinedClientSettings ClientSettings => CurrentSessionLogic?.ClientSettings ?? _clientSettingsDefault;
+    public ClientSettingsContract ClientSettings => CurrentSessionLogic?.ClientSettings ?? _clientSettingsDefault;
 
     public string HelpUrl => CurrentSessionLogic?.HelpUrl;
 
     public bool ShouldAutoLogin { get; set; } = false;
-    public bool IsProfileGroup => CurrentSessionLogic.Profile.Grouping != null;
+    public bool IsProfileGroup => CurrentSessionLogic?.Profile.Grouping != null;
 
     private readonly SessionDetailsHandler _sessionDetailsHandlerDefault = new SessionDetailsHandler();
 
@@ -207,7 +207,7 @@ public class StatusProvider : IActionCenterConsumer
 
         if (SessionDetailsHandler != null)
         {
-            SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+            SessionDetailsHandler.OnWebStatusUpdated -= RaiseWebStatusUpdated;
         }
 
         // With no new session, nothing is reattached and events stay silent.
@@ -217,7 +217,7 @@ public class StatusProvider : IActionCenterConsumer
             return;
         }
 
-        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+        sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += RaiseWebStatusUpdated;
 
         // Raised at once so the UI shows the new session's web status without waiting for its next
         // update.
@@ -229,6 +229,8 @@ public class StatusProvider : IActionCenterConsumer
         sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
         sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;;
     }
+
+    private void RaiseWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
 
     public void SendCurrentState()
     {
@@ -247,7 +249,7 @@ public class StatusProvider : IActionCenterConsumer
     public void Logout(bool clearCredentials)
     {
         Log.Debug("Logging out");
-        _sessionCollectionLogic.Logout(clearCredentials);
+        _sessionCollectionLogic.Logout(clearCredentials, null);
 
         if (_profilesNeedReload)
         {

@@ -1,0 +1,36 @@
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Session;
+
+/// <summary>
+/// The live session of one profile: its login, controller, gateways and VPN device.
+/// </summary>
+public interface ISessionLogic : IDisposable
+{
+    Profile Profile { get; }
+    DateTimeOffset UnavailableAt { get; set; }
+    ConnectionStatus ConnectionStatus { get; }
+    bool IsSuspended { get; }
+    IActionCenter ActionCenter { get; }
+    ClientSettingsContract ClientSettings { get; }
+    string HelpUrl { get; }
+    SessionDetailsHandler SessionDetailsHandler { get; }
+    uint NetworkIdleSeconds { get; }
+
+    Task ProcessAsync(Time currentTime);
+    Task SuspendAsync(bool resumeWhenConnectionAvailable);
+    void Resume();
+    void Logout(bool removeCredentials, ErrorMessage errorMessage);
+    bool IsLicenseExpiredErrorMessage();
+    void ClearLoginErrorMessage();
+    void ResetAllSitesDownTimeStamp();
+    void PortalBannerShown();
+    Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration);
+    void AbortPendingUserActions(Type actionType);
+    void LogExtraInfo(string systemTempDir);
+}
