@@ -200,7 +200,7 @@ public sealed class ControllerHost : IAsyncDisposable
         {
             ClaimsToken = _ca.CreateJwt(new Dictionary<string, object?>
             {
-                ["jti"] = tokenId, ["username"] = user.Username, ["distinguishedName"] = user.DistinguishedName,
+                ["jti"] = tokenId, ["username"] = user.Username, ["distinguishedName"] = user.DistinguishedName ?? $"CN={user.Username}",
                 ["nbf"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds(), ["exp"] = Expiry(),
             }),
             OnDemandClaims = _config.OnDemandClaims,

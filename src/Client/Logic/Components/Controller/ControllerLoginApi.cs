@@ -321,6 +321,10 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         try
         {
             var postAuthenticationResponse = await controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false);
+            if (postAuthenticationResponse == null)
+            {
+                return;
+            }
             AddPasswordWarningUserActionIfNeeded(loginData, postAuthenticationResponse?.PasswordWarning);
 
             RetrieveEntitlementToken(loginData);
