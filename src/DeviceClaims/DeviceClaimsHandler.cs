@@ -92,14 +92,16 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler
             try
             {
                 await _deviceScriptHandler.SaveScriptsAsync(Task.Run(() => download(toDownload.Keys), cancellationToken));
-                foreach (var (name, path) in toDownload)
-                {
-                    paths[name] = path;
-                }
+                toDownload = _deviceScriptHandler.CheckScripts(checksums, out paths);
             }
             catch (Exception e)
             {
                 Log.Warn($"Device scripts could not be fetched: {e.Message}");
+            }
+
+            foreach (var name in toDownload.Keys.Where(name => !paths.ContainsKey(name)))
+            {
+                Log.Warn($"Device script '{name}' does not match its checksum and is not run.");
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Hosts.Controller;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
@@ -34,7 +35,11 @@ public sealed class ControllerFixture : IAsyncLifetime
             new OnDemandClaimContract { Command = "fileExists", Name = "fixtureFile", Args = { typeof(ControllerFixture).Assembly.Location } },
             new OnDemandClaimContract { Command = "runScript", Name = "scriptResult", Args = { "check" } },
         },
-        DeviceScripts = { new ControllerConfig.Script { Name = "check", Filename = "check.sh", Content = "echo ok" } },
+        DeviceScripts =
+        {
+            new ControllerConfig.Script { Name = "check", Filename = "check.sh", Content = "echo ok" },
+            new ControllerConfig.Script { Name = "forged", Filename = "forged.sh", Content = "echo forged" },
+        },
     });
 
     public ControllerUrl Url => new(Host.Url, null);
@@ -57,7 +62,7 @@ public sealed class ClientStack : IDisposable
         CertificateProvider = new CertificateProvider(Storage, Tokens);
         Api = new ControllerApi(Storage, new NullSystemInformationProvider(), CertificateProvider, Tokens, null,
             new DeviceClaimsHandler(new NullSystemInformationProvider(), new DefaultOnDemandClaimProvider(),
-                new DeviceScriptHandler(new JsonSettingsManager(_folder, false, false))),
+                new DeviceScriptHandler(new JsonSettingsManager(_folder, false, false), new() { new ShellScript() })),
             new OverrideSrcIpProvider(), 5);
         LoginApi = new ControllerLoginApi(Api, CertificateProvider, Storage, Tokens, false);
     }
@@ -69,6 +74,11 @@ public sealed class ClientStack : IDisposable
     public ControllerLoginApi LoginApi { get; }
 
     public string Folder => _folder;
+
+    private class ShellScript() : ScriptExtensionHandler(".sh")
+    {
+        public override ProcessStartInfo CreateProcessInfo(string filePath, string args) => new("/bin/sh", $"{filePath} {args}");
+    }
 
     public void Dispose()
     {

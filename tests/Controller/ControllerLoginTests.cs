@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Hosts.Controller;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -8,6 +9,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
 using Xunit;
 
@@ -73,6 +75,32 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
         // The stand-in cannot sign the verified DNS names with the published keys.
         Assert.False(claims.TryGetProperty("scriptResult", out _));
         Assert.DoesNotContain(_fixture.Host.Requests, request => request.Contains("/device-scripts/download"));
+    }
+
+    [Fact]
+    public async Task DeviceScriptsAreFetchedCheckedRunAndTheirResultSent()
+    {
+        using var client = _fixture.CreateClient();
+        await LoginAsync(client, "alice", "alice-pw");
+        string Sha256(string text) => Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+        var checksums = new List<DeviceScriptChecksumContract>
+        {
+            new() { Name = "check", Filename = "check.sh", ChecksumSha256 = Sha256("echo ok") },
+            new() { Name = "forged", Filename = "forged.sh", ChecksumSha256 = Sha256("echo expected") },
+        };
+        var claims = new List<OnDemandClaimContract>
+        {
+            new() { Command = "runScript", Name = "checkResult", Args = { "check" } },
+            new() { Command = "runScript", Name = "forgedResult", Args = { "forged" } },
+        };
+        using var fetcher = new ControllerFetcher(RestFetcherFactory.Create(_fixture.Host.Url, _fixture.Host.CaPem, null, 5), _fixture.Host.Url.Host);
+
+        await client.Api.RunDeviceClaimsUpdateAsync(claims, checksums, names => fetcher.DownloadScripts(client.Tokens.ClaimsToken!, names));
+        client.Api.UpdateEntitlementTokens();
+
+        var sent = _fixture.Host.DeviceClaims["alice"];
+        Assert.Equal("ok", sent.GetProperty("checkResult").GetString()!.Trim());
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, sent.GetProperty("forgedResult").ValueKind);
     }
 
     [Theory]
