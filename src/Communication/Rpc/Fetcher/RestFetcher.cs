@@ -24,17 +24,17 @@ public class RestFetcher : IRestFetcher
 {
     private readonly Uri _baseUri;
     private readonly X509Certificate2? _caCertificate;
-    private readonly string? _sourceIp;
+    private readonly Func<string?> _sourceIp;
     private readonly int _timeoutSeconds;
     private readonly int? _apiVersion;
     private HttpClient? _client;
     private bool _lastRefusalWasCa;
 
-    public RestFetcher(Uri baseUri, string? caCertificatePem, string? sourceIp, int timeoutSeconds, int? apiVersion)
+    public RestFetcher(Uri baseUri, string? caCertificatePem, Func<string?> sourceIp, int timeoutSeconds, int? apiVersion)
     {
         _baseUri = baseUri;
         _caCertificate = string.IsNullOrEmpty(caCertificatePem) ? null : X509Certificate2.CreateFromPem(caCertificatePem);
-        _sourceIp = string.IsNullOrEmpty(sourceIp) ? null : sourceIp;
+        _sourceIp = sourceIp;
         _timeoutSeconds = timeoutSeconds;
         _apiVersion = apiVersion;
     }
@@ -167,16 +167,16 @@ public class RestFetcher : IRestFetcher
     }
 
     /// <summary>
-    /// Connects from the overriding source address when one is set.
+    /// Connects from the overriding source address when one is set at that moment.
     /// </summary>
     private async ValueTask<Stream> OpenSocketAsync(DnsEndPoint endPoint, CancellationToken token)
     {
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
         try
         {
-            if (_sourceIp != null)
+            if (_sourceIp() is { Length: > 0 } sourceIp)
             {
-                socket.Bind(new IPEndPoint(IPAddress.Parse(_sourceIp), 0));
+                socket.Bind(new IPEndPoint(IPAddress.Parse(sourceIp), 0));
             }
 
             await socket.ConnectAsync(endPoint, token);

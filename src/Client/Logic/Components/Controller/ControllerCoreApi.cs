@@ -14,6 +14,7 @@ namespace Shared.Client.Logic.Components.Controller;
 
 /// <summary>
 /// Owns the connection to one controller: a fetcher pinned to its CA, through which every call goes.
+/// The connection timeout is in seconds; a new source-address override resets the connection.
 /// </summary>
 public class ControllerCoreApi
 {
@@ -47,7 +48,7 @@ public class ControllerCoreApi
         }
 
         var fetcher = new ControllerFetcher(RestFetcherFactory.Create(controllerUrl.Url, caCertificate,
-            _overrideSrcIpProvider.OverrideSrcIp, _connectionTimeout, apiVersion), controllerUrl.Url.Host);
+            () => _overrideSrcIpProvider.OverrideSrcIp, _connectionTimeout, apiVersion), controllerUrl.Url.Host);
         try
         {
             fetcher.Connect();
@@ -75,7 +76,7 @@ public class ControllerCoreApi
     public string GetCaCertificate(ControllerUrl controllerUrl)
     {
         using var fetcher = new ControllerFetcher(RestFetcherFactory.Create(controllerUrl.Url, null,
-            _overrideSrcIpProvider.OverrideSrcIp, _connectionTimeout), controllerUrl.Url.Host);
+            () => _overrideSrcIpProvider.OverrideSrcIp, _connectionTimeout), controllerUrl.Url.Host);
         return fetcher.GetCaCertificate();
     }
 

@@ -4,10 +4,10 @@ public static class RestFetcherFactory
 {
     /// <summary>
     /// A fetcher for the server at baseUri; caCertificate null or empty takes any server
-    /// certificate (only to fetch the CA itself).
+    /// certificate (only to fetch the CA itself). sourceIp gives the local address to connect from, if any.
     /// </summary>
-    public static IRestFetcher Create(Uri baseUri, string? caCertificate, string? sourceIp, int timeoutSeconds, int? apiVersion = null)
+    public static IRestFetcher Create(Uri baseUri, string? caCertificate, Func<string?>? sourceIp, int timeoutSeconds, int? apiVersion = null)
     {
-        return new RestFetcher(baseUri, caCertificate, sourceIp, timeoutSeconds, apiVersion);
+        return new RestFetcher(baseUri, caCertificate, sourceIp ?? (() => null), timeoutSeconds, apiVersion);
     }
 }
