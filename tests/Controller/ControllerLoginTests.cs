@@ -136,7 +136,7 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
     }
 
     [Fact]
-    public async Task OnBoardingOtpIsAskedForAndOnlyTheRightCodeLogsIn()
+    public async Task OnBoardingOtpIsAskedForAndOnlyTheRightUncancelledCodeLogsIn()
     {
         using var client = _fixture.CreateClient();
         var provider = FirstContact(client);
@@ -153,6 +153,9 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
         var wrongCode = ((int.Parse(code) + 500_000) % 1_000_000).ToString("D6");
         var refused = await Assert.ThrowsAsync<ErrorMessageException>(() => client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, wrongCode, () => false));
         Assert.Equal(DisplayMessages.OtpFailed, refused.Message);
+        Assert.Null(client.Tokens.ClaimsToken);
+
+        await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => true);
         Assert.Null(client.Tokens.ClaimsToken);
 
         await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => false);
