@@ -19,11 +19,14 @@ namespace Shared.Client.Resources
         public const string LoginFailed = "Login failed.";
         public const string NoEntitlementToken = "You have no entitlements. Please contact your administrator.";
         public const string NotAController = "The address does not belong to a controller.";
+        public const string OtpFailed = "The one-time password was not accepted.";
+        public const string OtpCheckFailed = "The one-time password could not be checked.";
+        public const string PushFailed = "The push confirmation was not accepted.";
+        public const string Fido2Failed = "The security key confirmation was not accepted.";
         public const string OnBoardingFailedError = "Setting up the second factor failed.";
         public const string PleaseContactYourAdministrator = "Please contact your administrator.";
         public const string ProcessFailedToStart = "The program could not be started.";
         public const string ProfilesControlledByAdmin = "Profiles are managed by your administrator.";
         public const string SamlFailed = "Sign-in with the identity provider failed.";
-        public const string Fido2Failed = "The security key could not answer. Check its PIN and try again.";
     }
 }

@@ -4,15 +4,14 @@ using Shared.Utility.Json;
 namespace Shared.Client.Structs;
 
 /// <summary>
-/// The OIDC refresh token kept in secure storage per provider, with the user it belongs to.
+/// The OIDC refresh token kept in secure storage, with the user it belongs to.
 /// </summary>
 public class OidcRefreshToken
 {
-    public string Username { get; set; }
-    public string RefreshToken { get; set; }
+    public string? Username { get; set; }
+    public string? RefreshToken { get; set; }
 
-    /// <summary>Null for no stored value; FormatException for a malformed one.</summary>
-    public static OidcRefreshToken CreateFromJson(string json)
+    public static OidcRefreshToken? CreateFromJson(string? json)
     {
         if (string.IsNullOrEmpty(json))
         {
@@ -28,4 +27,6 @@ public class OidcRefreshToken
             throw new FormatException(e.Message, e);
         }
     }
+
+    public string ToJson() => Serializer.ToJson(this);
 }
