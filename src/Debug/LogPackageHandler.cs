@@ -15,9 +15,23 @@ namespace Shared.Debug
 
         public event SaveLogsDelegate OnSaveLogs;
 
+        /// <summary>
+        /// Sends a saved package on (id, hostname, zip path), as a gateway asks for it.
+        /// </summary>
+        public event Action<string, string, string>? OnSendLogs;
+
         public LogPackageHandler(string dataFolder)
         {
             _dataFolder = dataFolder;
+        }
+
+        /// <summary>
+        /// Throws NotImplementedException when nothing sends logs on.
+        /// </summary>
+        public void SendLogs(string id, string hostname)
+        {
+            var send = OnSendLogs ?? throw new NotImplementedException("Logs cannot be sent.");
+            send(id, hostname, SaveLogs());
         }
 
         /// <returns>the path of the zip</returns>

@@ -1,6 +1,8 @@
-// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller.
-// Options: --controller-port N (0 picks a free port), --controller-config PATH.
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the VPN driver.
+// Options: --controller-port N (0 picks a free port), --controller-config PATH, --driver-port N,
+// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs).
 using Hosts.Controller;
+using Hosts.Driver;
 
 var options = new Dictionary<string, string>();
 for (var i = 0; i + 1 < args.Length; i += 2)
@@ -16,6 +18,18 @@ foreach (var provider in ControllerConfig.Load(controllerConfig).IdentityProvide
 {
     Console.WriteLine($"Enrollment URL ({provider.Name}): {controller.EnrollmentUrl(provider.Name)}");
 }
+
+using var driver = new VpnDriverStandIn(new VpnDriverOptions
+{
+    Port = int.Parse(options.GetValueOrDefault("driver-port", "9200")),
+    Gateway = new GatewayOptions
+    {
+        ReadToken = IssuedTokens.Reader(controller.CaPem),
+        PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
+    }
+});
+driver.Start();
+Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) =>

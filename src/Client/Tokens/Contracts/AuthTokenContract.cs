@@ -1,9 +1,15 @@
 using System.Text.Json.Serialization;
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
 
 namespace Shared.Client.Tokens.Contracts;
 
-public class AuthTokenContract
+public class AuthTokenContract : IGatewayContract
 {
+    /// <summary>The API version of the site, sent to gateways only.</summary>
+    [JsonPropertyName("version")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public int Version { get; set; }
+
     [JsonPropertyName("claimsToken")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ClaimsToken { get; set; }

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.DeviceNetwork;
 
-using Base.Types;
+using Shared.Base.Types;
 
 using Client.Logic.Provider;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Shared.Base.Types;
-using Shared.Client.Logic.Components.Credentials.Types;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
@@ -137,7 +136,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             var result = SendRequest<int>("setloglevel", stringLogLevel);
             if (result != 0)
             {
-                throw new Base.Exceptions.OperationFailedException("Couldn't set loglevel");
+                throw new Shared.Base.Exceptions.OperationFailedException("Couldn't set loglevel");
             }
         }
 

@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Sites.Enum;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Debug;

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.Gateway.Factory;
 
-using Base.Types;
+using Shared.Base.Types;
 
 using Client.Tokens;
 using Shared.Base.Stream.Interfaces;

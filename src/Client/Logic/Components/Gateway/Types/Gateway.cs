@@ -7,6 +7,7 @@ namespace Shared.Client.Logic.Components.Gateway.Types
     /// </summary>
     public readonly struct Gateway
     {
+        [JsonConstructor]
         public Gateway(string id, string address, string protocol, int weight)
         {
             Id = id;
