@@ -92,6 +92,27 @@ public class GatewayLogicTests
     }
 
     [Fact]
+    public void ALogRequestIsRefusedAsUnsupportedWhereLogsCannotBeSent()
+    {
+        using var bed = new GatewayTestBed { SendsLogs = false };
+        var gateway = bed.CreateGateway();
+        bed.Pump(() => gateway.IsConnected);
+        bed.Driver.Session!.PushAsync(GatewayTestBed.SiteName, "send-logs").Wait();
+        bed.Pump(() => bed.Channel!.Answers.Count == 1);
+        Assert.Equal(-33000, (int)bed.Channel!.Answers[0]["error"]!["code"]!);
+    }
+
+    [Fact]
+    public void ALoginWithoutAnEntitlementTokenIsRefusedNotThrown()
+    {
+        using var bed = new GatewayTestBed();
+        var gateway = bed.CreateGateway();
+        bed.Tokens.GetEntitlementToken(GatewayTestBed.SiteName).Returns((EntitlementToken?)null);
+        bed.Pump(() => bed.Channel?.Methods.Count > 1);
+        Assert.False(gateway.IsConnected);
+    }
+
+    [Fact]
     public void ALostDriverLinkEndsTheSessionAndItComesBack()
     {
         using var bed = new GatewayTestBed();

@@ -42,6 +42,7 @@ public sealed class GatewayTestBed : IDisposable
     public readonly string DataFolder = Directory.CreateTempSubdirectory().FullName;
     public readonly EntitlementToken Entitlement;
     public readonly List<string> SentLogs = new();
+    public bool SendsLogs = true;
     private readonly List<IGatewayLogic> _gateways = new();
 
     public GatewayTestBed(int deployErrorCode = 0, params string[] pushAfterLogin)
@@ -74,7 +75,8 @@ public sealed class GatewayTestBed : IDisposable
     public IGatewayLogic CreateGateway(string name = "gw-1")
     {
         var logs = new LogPackageHandler(DataFolder);
-        logs.OnSendLogs += (_, hostname, _) => SentLogs.Add(hostname);
+        if (SendsLogs)
+            logs.OnSendLogs += (_, hostname, _) => SentLogs.Add(hostname);
         var factory = new GatewayLogicFactory(new VpnDriverControlChannelFactory(DriverConnection), Tokens, DeviceClaims, Sites, Remedies, logs);
         var gateway = factory.CreateGatewayLogic(SiteName, name, name, new ClientAppSource())!;
         _gateways.Add(gateway);

@@ -61,17 +61,26 @@ public class GatewayControlChannel
 
     public List<string> UnreachableSites { get; private set; } = new();
 
+    /// <summary>
+    /// The client's answers to what this gateway asked.
+    /// </summary>
+    public List<JsonNode> Answers { get; } = new();
+
     public List<JsonNode> Handle(JsonNode message)
     {
         var method = message["method"]?.GetValue<string>();
         var id = message["id"]?.DeepClone();
         var output = new List<JsonNode>();
-        if (method == null || method.StartsWith("$/"))
-        {
-            return output;
-        }
         lock (this)
         {
+            if (method == null || method.StartsWith("$/"))
+            {
+                if (method == null && id != null)
+                {
+                    Answers.Add(message.DeepClone());
+                }
+                return output;
+            }
             Methods.Add(method);
             var parameters = message["params"] as JsonObject ?? new JsonObject();
             var (error, text) = method switch

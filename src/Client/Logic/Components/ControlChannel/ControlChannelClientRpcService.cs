@@ -145,12 +145,12 @@ namespace Shared.Client.Logic.Components.ControlChannel {
             }
             catch (NotImplementedException)
             {
-                throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
+                throw new LocalRpcException("Log collection is not supported on this Client.") { ErrorCode = -33000 };
             }
             catch (Exception e)
             {
                 Log.Error("Failed to collect logs. " + e);
-                throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, null);
+                throw new LocalRpcException("Failed to collect logs. " + e.Message) { ErrorCode = -32000 };
             }
         }
         
@@ -170,7 +170,7 @@ namespace Shared.Client.Logic.Components.ControlChannel {
             if (contract != null)
                 return contract;
             Log.Warn("Failed to convert control channel contract.");
-            throw new RemoteInvocationException("Invalid request", -32600, null);
+            throw new LocalRpcException("Invalid request") { ErrorCode = -32600 };
         }
     }
 }

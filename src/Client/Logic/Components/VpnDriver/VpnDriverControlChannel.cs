@@ -85,7 +85,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 ValueTask<string> readValueTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
                 // Blocks the calling thread until a message arrives or the channel is cancelled or
                 // completed.
-                return readValueTask.Result;
+                return readValueTask.AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
