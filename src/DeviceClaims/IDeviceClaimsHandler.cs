@@ -1,5 +1,5 @@
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Tokens;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Shared.DeviceClaims;
 
@@ -7,11 +7,8 @@ namespace Shared.DeviceClaims;
 /// Collects the device claims (system information, on-demand claims, device script results)
 /// into the device claims token that goes with each authorization.
 /// </summary>
-public interface IDeviceClaimsHandler
+public interface IDeviceClaimsHandler : IDeviceClaimsTokenConsumer
 {
-    DeviceClaimsToken? DeviceClaimsToken { get; }
-    event Action<DeviceClaimsToken>? DeviceClaimsUpdated;
-
     Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract>? onDemandClaims,
         List<DeviceScriptChecksumContract>? deviceScriptChecksums,
         Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction);
