@@ -118,6 +118,8 @@ public class GatewayControlChannel
             "send-logs" => new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["hostname"] = _siteName },
             _ => throw new ArgumentException($"Unknown push '{method}'")
         };
+        // A removed session is gone: tokens are only taken again after a new login.
+        LoggedIn &= method != "session-removed";
         var push = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters };
         if (method is "display-message" or "send-logs")
         {
