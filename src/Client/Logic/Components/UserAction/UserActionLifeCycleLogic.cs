@@ -1,0 +1,284 @@
+using System.IO;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Exceptions;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
+using Shared.Debug;
+using Shared.Http.Exceptions;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>
+/// Turns what the controller and the gateways ask of the user (consumables and remedies) into
+/// user actions, and answers each one when the UI activates it. An answer that fails leaves its
+/// error on the action, which stays pending for another try.
+/// </summary>
+public partial class UserActionLifeCycleLogic
+{
+    private readonly IActionCenter _actionCenter;
+    private readonly ProviderHandlerFactory _providerHandlerFactory;
+    private readonly IControllerApi _controllerApi;
+    private readonly IRemedyActionHandler _remedyActionHandler;
+    private readonly IdentityProvider _identityProvider;
+    private readonly ControllerUrl _controllerUrl;
+    private ProviderHandler _providerHandler;
+
+    public UserActionLifeCycleLogic(IActionCenter actionCenter, ProviderHandlerFactory providerHandlerFactory,
+        IControllerApi controllerApi, IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider,
+        ControllerUrl controllerUrl)
+    {
+        _actionCenter = actionCenter;
+        _providerHandlerFactory = providerHandlerFactory;
+        _controllerApi = controllerApi;
+        _remedyActionHandler = remedyActionHandler;
+        _identityProvider = identityProvider;
+        _controllerUrl = controllerUrl;
+    }
+
+    /// <summary>
+    /// The browser handler used by renewals and external remedies; an existing one is kept unless
+    /// replaceExisting is set. Null for providers without a browser sign-in.
+    /// </summary>
+    public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool replaceExisting)
+    {
+        if (replaceExisting || _providerHandler == null)
+        {
+            _providerHandler?.CleanUp();
+            _providerHandler = identityProvider == null ? null : _providerHandlerFactory.CreateProviderHandler(identityProvider);
+        }
+
+        return _providerHandler;
+    }
+
+    /// <summary>
+    /// Ends a pending renewal prompt: removed when the renewal succeeded (null), otherwise shown
+    /// again with the error.
+    /// </summary>
+    public void TokenRenewalResult(ErrorMessage errorMessage)
+    {
+        foreach (var action in Pending<RenewAction>())
+        {
+            if (errorMessage == null)
+            {
+                _actionCenter.RemoveRequest(action);
+            }
+            else
+            {
+                ShowError(action, errorMessage);
+            }
+        }
+    }
+
+    public Task ConsumeAsync(Consumable consumable)
+    {
+        switch (consumable)
+        {
+            case PasswordWarningConsumable warning:
+                var expiration = new PasswordExpirationAction(warning.Message, warning.Expires);
+                Request(expiration, () => Task.CompletedTask);
+                break;
+            case MotdConsumable motd:
+                // Answered through ConfirmMessageOfTheDay, which removes it.
+                _actionCenter.RequestNewInput(new MessageOfTheDayAction(motd.ControllerHost, motd.Message));
+                break;
+            case TokenRenewalConsumable renewal:
+                RequestRenewal(renewal);
+                break;
+            case RenewalMfaConsumable mfa:
+                RequestRenewalMfa(mfa);
+                break;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public void RemoveRequests(Type actionType)
+    {
+        foreach (var action in _actionCenter.GetPendingConsumerActions().Where(actionType.IsInstanceOfType))
+        {
+            _actionCenter.RemoveRequest(action);
+        }
+    }
+
+    private void RequestRenewal(TokenRenewalConsumable renewal)
+    {
+        var type = _identityProvider switch
+        {
+            CredentialProvider => "renewCredentials",
+            IdentityProviders.CertificateProvider => "renewCertificate",
+            _ => "renewExternal"
+        };
+        var action = new RenewAction(type, DisplayMessages.InvalidClaimsToken, _identityProvider?.Name);
+        // Stays pending until TokenRenewalResult tells how the renewal ended.
+        Request(action, () =>
+        {
+            if (_identityProvider is CredentialProvider credentialProvider)
+            {
+                credentialProvider.Credentials.Password = action.Password;
+                renewal.OnRenewed();
+            }
+            else if (CreateProviderHandler(_identityProvider, false) is { } handler)
+            {
+                if (handler.RenewToken(null, onBrowserClose: renewal.OnRenewed))
+                {
+                    renewal.OnRenewed();
+                }
+            }
+            else
+            {
+                renewal.OnRenewed();
+            }
+            return Task.CompletedTask;
+        }, false);
+    }
+
+    private void RequestRenewalMfa(RenewalMfaConsumable mfa)
+    {
+        var action = new OtpAction("renewal-mfa", mfa.OtpMessage, null, null);
+        var seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
+        Fill(action, seed);
+        Request(action, async () =>
+        {
+            try
+            {
+                var otp = OtpOf(action, seed);
+                if (otp == null)
+                {
+                    return;
+                }
+
+                var response = await action.StartTask(isCanceled =>
+                    _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, seed, otp, isCanceled));
+                if (response != null)
+                {
+                    _actionCenter.RemoveRequest(action);
+                    mfa.OnNewClaimsToken(response);
+                }
+            }
+            catch (OnBoardingLoginException)
+            {
+                _actionCenter.RemoveRequest(action);
+                mfa.OnMfaExpired();
+            }
+            catch (RadiusReinitializeException e)
+            {
+                seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
+                Fill(action, seed);
+                throw new ErrorMessageException(e.ResponseMessage ?? DisplayMessages.OtpFailed);
+            }
+            catch (IOException)
+            {
+                _actionCenter.RemoveRequest(action);
+                mfa.OnCollectiveFailover();
+            }
+            catch (HttpException)
+            {
+                _actionCenter.RemoveRequest(action);
+                mfa.OnLogout();
+            }
+        });
+    }
+
+    /// <summary>
+    /// The OTP to send for the seed: the typed code, "push", or the security key's answer. Null
+    /// when the security key asks for a PIN first; the action then asks for it.
+    /// </summary>
+    private string OtpOf(OtpAction action, IOtpSeed seed)
+    {
+        switch (seed)
+        {
+            case PushOtp:
+                action.WaitingPush = true;
+                return "push";
+            case FIDO2Otp fido2Otp:
+                var answer = Fido2Authenticator.Respond(fido2Otp, _controllerUrl.Url.Host, action.Fido2Pin, out var pinRequired);
+                if (pinRequired)
+                {
+                    action.FIDO2PinRequired = true;
+                    _actionCenter.RequestNewInput(action);
+                }
+                return answer;
+            default:
+                return action.Otp;
+        }
+    }
+
+    private static void Fill(OtpAction action, IOtpSeed seed)
+    {
+        action.InputType = seed?.InputType;
+        action.Push = seed is PushOtp;
+        action.FIDO2 = seed is FIDO2Otp;
+        if (seed is SecretOtp secret)
+        {
+            action.Secret = secret.Secret;
+            action.Barcode = secret.Barcode;
+            action.OtpAuthUrl = secret.OtpAuthUrl;
+        }
+    }
+
+    /// <summary>
+    /// Shows the action; each activation runs answer, and the action is removed once answer ends
+    /// without error (unless removeWhenAnswered is false). A deactivation stops a running wait.
+    /// </summary>
+    private void Request(Ui.UserAction action, Func<Task> answer, bool removeWhenAnswered = true)
+    {
+        action.OnStateChange += state =>
+        {
+            if (state == ActionState.Activated)
+            {
+                _ = AnswerAsync(action, answer, removeWhenAnswered);
+            }
+            else if (state == ActionState.Deactivated && action is OtpAction otpAction)
+            {
+                otpAction.StopTask();
+            }
+        };
+        _actionCenter.RequestNewInput(action);
+    }
+
+    private async Task AnswerAsync(Ui.UserAction action, Func<Task> answer, bool removeWhenAnswered)
+    {
+        try
+        {
+            action.RemoveErrorMessage();
+            await answer();
+            if (removeWhenAnswered && action.ErrorMessage == null)
+            {
+                _actionCenter.RemoveRequest(action);
+            }
+        }
+        catch (ErrorMessageException e)
+        {
+            ShowError(action, e.ErrorMessage);
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"Answer to '{action.Type}' failed: '{e.Message}'");
+            ShowError(action, new ErrorMessage(DisplayMessages.InternalError));
+        }
+        finally
+        {
+            if (action is OtpAction otpAction)
+            {
+                otpAction.WaitingPush = false;
+            }
+        }
+    }
+
+    private void ShowError(Ui.UserAction action, ErrorMessage errorMessage)
+    {
+        action.ErrorMessage = errorMessage;
+        _actionCenter.RequestNewInput(action);
+    }
+
+    private IEnumerable<T> Pending<T>() => _actionCenter.GetPendingConsumerActions().OfType<T>();
+}
