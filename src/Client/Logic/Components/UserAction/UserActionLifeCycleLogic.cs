@@ -145,14 +145,15 @@ public partial class UserActionLifeCycleLogic
     {
         var action = new OtpAction("renewal-mfa", mfa.OtpMessage, null, null);
         var seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
-        Fill(action, seed);
+        action.Fill(seed);
         Request(action, async () =>
         {
             try
             {
-                var otp = OtpOf(action, seed);
+                var otp = action.Answer(seed, _controllerUrl.Url.Host);
                 if (otp == null)
                 {
+                    _actionCenter.RequestNewInput(action);
                     return;
                 }
 
@@ -172,7 +173,7 @@ public partial class UserActionLifeCycleLogic
             catch (RadiusReinitializeException e)
             {
                 seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
-                Fill(action, seed);
+                action.Fill(seed);
                 throw new ErrorMessageException(e.ResponseMessage ?? DisplayMessages.OtpFailed);
             }
             catch (IOException)
@@ -186,43 +187,6 @@ public partial class UserActionLifeCycleLogic
                 mfa.OnLogout();
             }
         });
-    }
-
-    /// <summary>
-    /// The OTP to send for the seed: the typed code, "push", or the security key's answer. Null
-    /// when the security key asks for a PIN first; the action then asks for it.
-    /// </summary>
-    private string OtpOf(OtpAction action, IOtpSeed seed)
-    {
-        switch (seed)
-        {
-            case PushOtp:
-                action.WaitingPush = true;
-                return "push";
-            case FIDO2Otp fido2Otp:
-                var answer = Fido2Authenticator.Respond(fido2Otp, _controllerUrl.Url.Host, action.Fido2Pin, out var pinRequired);
-                if (pinRequired)
-                {
-                    action.FIDO2PinRequired = true;
-                    _actionCenter.RequestNewInput(action);
-                }
-                return answer;
-            default:
-                return action.Otp;
-        }
-    }
-
-    private static void Fill(OtpAction action, IOtpSeed seed)
-    {
-        action.InputType = seed?.InputType;
-        action.Push = seed is PushOtp;
-        action.FIDO2 = seed is FIDO2Otp;
-        if (seed is SecretOtp secret)
-        {
-            action.Secret = secret.Secret;
-            action.Barcode = secret.Barcode;
-            action.OtpAuthUrl = secret.OtpAuthUrl;
-        }
     }
 
     /// <summary>

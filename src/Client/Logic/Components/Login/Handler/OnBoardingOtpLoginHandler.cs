@@ -31,15 +31,7 @@ public class OnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction
     {
         var seed = LoginData.OnBoardingOtpSeed;
         action.Message = (seed as RadiusChallenge)?.Message ?? LoginData.OnBoardingOtpMessage;
-        action.InputType = seed?.InputType;
-        action.Push = seed is PushOtp;
-        action.FIDO2 = seed is FIDO2Otp;
-        if (seed is SecretOtp secret)
-        {
-            action.Secret = secret.Secret;
-            action.Barcode = secret.Barcode;
-            action.OtpAuthUrl = secret.OtpAuthUrl;
-        }
+        action.Fill(seed);
     }
 
     protected override async Task HandleInputAsync(OnBoardingOtpAction action)
@@ -47,22 +39,11 @@ public class OnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction
         _canceled = false;
         try
         {
-            var otp = action.Otp;
-            if (LoginData.OnBoardingOtpSeed is PushOtp)
+            var otp = action.Answer(LoginData.OnBoardingOtpSeed, LoginData.ControllerUrl.Url.Host);
+            if (otp == null)
             {
-                action.WaitingPush = true;
-                otp = "push";
-            }
-            else if (LoginData.OnBoardingOtpSeed is FIDO2Otp fido2Otp)
-            {
-                otp = Fido2Authenticator.Respond(fido2Otp, LoginData.ControllerUrl.Url.Host, action.Fido2Pin,
-                    out var pinRequired);
-                if (pinRequired)
-                {
-                    action.FIDO2PinRequired = true;
-                    RequestNewInput(action);
-                    return;
-                }
+                RequestNewInput(action);
+                return;
             }
 
             await LoginWithOnBoardingOtpAsync(otp, () => _canceled);
