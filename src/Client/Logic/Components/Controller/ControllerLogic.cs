@@ -57,7 +57,7 @@ public partial class ControllerLogic
 {
     public event LogoutDelegate? OnLogout;
     public event RefreshSelectedProfileDelegate? OnRefreshSelectedProfile;
-    public event Action? OnCollectiveFailoverTriggered;
+    public event System.Action? OnCollectiveFailoverTriggered;
 
     private enum TokenUpdateStatus
     {
