@@ -1,6 +1,9 @@
-// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller.
-// Options: --controller-port N (0 picks a free port), --controller-config PATH.
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller and the
+// identity provider behind its SAML and OIDC sign-in.
+// Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
+// --idp-user NAME (the user the identity provider signs in).
 using Hosts.Controller;
+using Hosts.IdentityProvider;
 
 var options = new Dictionary<string, string>();
 for (var i = 0; i + 1 < args.Length; i += 2)
@@ -9,7 +12,10 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 }
 
 var controllerConfig = options.GetValueOrDefault("controller-config", Path.Combine(AppContext.BaseDirectory, "Controller", "controller.json"));
-await using var controller = new ControllerHost(ControllerConfig.Load(controllerConfig));
+using var identityProvider = new IdentityProviderHost(options.GetValueOrDefault("idp-user", "alice"), int.Parse(options.GetValueOrDefault("idp-port", "8444")));
+identityProvider.Start();
+Console.WriteLine($"Identity provider: {identityProvider.Url}");
+await using var controller = new ControllerHost(ControllerConfig.Load(controllerConfig)) { IdentityProvider = identityProvider };
 await controller.StartAsync(int.Parse(options.GetValueOrDefault("controller-port", "8443")));
 Console.WriteLine($"Controller: {controller.Url} (CA fingerprint {controller.CaFingerprint})");
 foreach (var provider in ControllerConfig.Load(controllerConfig).IdentityProviders)

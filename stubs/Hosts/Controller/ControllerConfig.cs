@@ -14,6 +14,8 @@ public class ControllerConfig
         public string Password { get; set; }
         /// <summary>Base32 TOTP secret; with one, a new device must pass an on-boarding OTP.</summary>
         public string? OtpSecret { get; set; }
+        /// <summary>"push" or "fido2": the second factor a new device must pass instead of a code.</summary>
+        public string? SecondFactor { get; set; }
         public string? DistinguishedName { get; set; }
         public List<string> Sites { get; set; } = new();
     }

@@ -21,7 +21,7 @@ using Shared.Utility.Json;
 
 namespace Hosts.Controller;
 
-public sealed class ControllerHost : IAsyncDisposable
+public sealed partial class ControllerHost : IAsyncDisposable
 {
     private readonly ControllerConfig _config;
     private readonly CertificateAuthority _ca = new("Controller CA");
@@ -99,7 +99,7 @@ public sealed class ControllerHost : IAsyncDisposable
         app.MapPost("/authentication/otp/", async (HttpRequest request) =>
         {
             var otp = await Read<OtpContract>(request);
-            return WithUser(request, user => IsOtp(user, otp.Otp) ? Json(Authenticated(user)) : Error(422, "The code is wrong."));
+            return WithUser(request, user => IsSecondFactor(user, otp.Otp) ? Json(Authenticated(user)) : Error(422, "The code is wrong."));
         });
         app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
@@ -147,11 +147,12 @@ public sealed class ControllerHost : IAsyncDisposable
         await JsonSerializer.DeserializeAsync<T>(request.Body, Serializer.Options) ?? throw new BadHttpRequestException("No body.");
 
     private IResult Provider(Predicate<ProviderNameObject> match) =>
-        _config.IdentityProviders.Find(match) is { } provider ? Json(provider) : Error(404, "No such identity provider.");
+        _config.IdentityProviders.Find(match) is { } provider ? Json(WithSignInUrls(provider)) : Error(404, "No such identity provider.");
 
     private ControllerConfig.User? FindUser(LoginContract login) =>
-        _config.IdentityProviders.Exists(p => string.Equals(p.Name, login.ProviderName, StringComparison.OrdinalIgnoreCase))
-            ? _config.Users.Find(user => user.Username == login.Username && user.Password == login.Password)
+        _config.IdentityProviders.Find(p => string.Equals(p.Name, login.ProviderName, StringComparison.OrdinalIgnoreCase)) is { } provider &&
+        SignedInUsername(provider, login) is { } username
+            ? _config.Users.Find(user => user.Username == username)
             : null;
 
     /// <summary>
@@ -162,12 +163,16 @@ public sealed class ControllerHost : IAsyncDisposable
         var user = FindUser(login);
         if (user == null)
         {
-            return Error(401, "Invalid username or password.");
+            // A SAML login without a response is sent to the identity provider first.
+            return login.SamlResponse == null && _config.IdentityProviders.Exists(p =>
+                string.Equals(p.Name, login.ProviderName, StringComparison.OrdinalIgnoreCase) && string.Equals(p.Type, "saml", StringComparison.OrdinalIgnoreCase))
+                ? Error(303, "Sign in at the identity provider.")
+                : Error(401, "Invalid username or password.");
         }
 
         string? cookie = null;
         var known = login.OnBoardingCookie != null && _onBoardingCookies.TryGetValue(login.OnBoardingCookie, out var owner) && owner == user.Username;
-        if (user.OtpSecret != null && !known)
+        if (HasSecondFactor(user) && !known)
         {
             if (!withOtp)
             {
@@ -177,7 +182,7 @@ public sealed class ControllerHost : IAsyncDisposable
                 }, 412);
             }
 
-            if (!IsOtp(user, login.Otp?.Otp))
+            if (!IsSecondFactor(user, login.Otp?.Otp))
             {
                 return Error(422, "The code is wrong.");
             }
@@ -236,13 +241,13 @@ public sealed class ControllerHost : IAsyncDisposable
 
     private long Expiry() => DateTimeOffset.UtcNow.AddSeconds(_config.TokenLifetimeSeconds).ToUnixTimeSeconds();
 
-    private OtpInitializationResponseContract Seed(ControllerConfig.User user) => user.OtpSecret == null
+    private OtpInitializationResponseContract Seed(ControllerConfig.User user) => SecondFactorSeed(user) ?? (user.OtpSecret == null
         ? new OtpInitializationResponseContract { Type = "None", InputType = "text" }
         : new OtpInitializationResponseContract
         {
             Type = "Secret", Secret = user.OtpSecret, InputType = "numeric",
             OtpAuthUrl = $"otpauth://totp/{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}",
-        };
+        });
 
     private static AuthTokenContract? BearerOf(HttpRequest request)
     {
