@@ -1,5 +1,6 @@
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
@@ -9,6 +10,9 @@ namespace Shared.Client.Logic.IdentityProviders;
 public class CertificateProvider : IdentityProvider
 {
     public SignedData? SignedData { get; set; }
+
+    /// <summary>The certificate last used to sign in; its cached PIN is dropped when pin caching is turned off.</summary>
+    public SecureCertificate? SecureCertificate { get; set; }
 
     public CertificateProvider(Guid id, string name) : base(id, name)
     {

@@ -5,12 +5,9 @@ using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Commands;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Http;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Google;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
@@ -56,6 +53,11 @@ public class StatusProvider : IActionCenterConsumer
     public event WeblinkActivatedDelegate OnSendWeblink;
     public event LogoutDelegate OnLogout;
     public event System.Action OnWebStatusUpdated;
+    public event AppShortcutLaunchedDelegate OnAppShortcutLaunched;
+    public event AppTriggeredDelegate OnAppTriggered;
+    public event AppCancelledDelegate OnAppCancelled;
+    public event AutoLoginCancelledDelegate OnAutoLoginCancelled;
+    public event MessageOfTheDayConfirmedDelegate OnMessageOfTheDayConfirmed;
 
     public SetupLogic SetupLogic { get; }
 
@@ -203,6 +205,11 @@ public class StatusProvider : IActionCenterConsumer
             ActionCenter.OnSendWeblink -= NotifyOnSendWeblink;
             ActionCenter.OnSendSamlLink -= NotifyOnSendSamlLink;
             ActionCenter.OnSendCurrentState -= SendCurrentState;
+            ActionCenter.OnAppShortcutLaunched -= NotifyOnAppShortcutLaunched;
+            ActionCenter.OnAppTriggered -= NotifyOnAppTriggered;
+            ActionCenter.OnAppCancelled -= NotifyOnAppCancelled;
+            ActionCenter.OnAutoLoginCancelled -= NotifyOnAutoLoginCancelled;
+            ActionCenter.OnMessageOfTheDayConfirmed -= NotifyOnMessageOfTheDayConfirmed;
         }
 
         if (SessionDetailsHandler != null)
@@ -228,6 +235,11 @@ public class StatusProvider : IActionCenterConsumer
         sessionLogic.ActionCenter.OnSendWeblink += NotifyOnSendWeblink;
         sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
         sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;;
+        sessionLogic.ActionCenter.OnAppShortcutLaunched += NotifyOnAppShortcutLaunched;
+        sessionLogic.ActionCenter.OnAppTriggered += NotifyOnAppTriggered;
+        sessionLogic.ActionCenter.OnAppCancelled += NotifyOnAppCancelled;
+        sessionLogic.ActionCenter.OnAutoLoginCancelled += NotifyOnAutoLoginCancelled;
+        sessionLogic.ActionCenter.OnMessageOfTheDayConfirmed += NotifyOnMessageOfTheDayConfirmed;
     }
 
     private void RaiseWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
@@ -447,7 +459,7 @@ public class StatusProvider : IActionCenterConsumer
         if (!settings.PinCaching &&
             _sessionCollection.SelectedProfile?.IdentityProvider is CertificateProvider certificateProvider)
         {
-            certificateProvider.SecureCertificate.RemoveCertificatePin();
+            certificateProvider.SecureCertificate?.RemoveCertificatePin();
         }
 
         SendCurrentState();
@@ -525,6 +537,16 @@ public class StatusProvider : IActionCenterConsumer
             OnSendSamlLink?.GetInvocationList().FirstOrDefault()?.DynamicInvoke(url, instance);
         }
     }
+
+    private void NotifyOnAppShortcutLaunched(string uri, string source, bool validShortcut) => OnAppShortcutLaunched?.Invoke(uri, source, validShortcut);
+
+    private void NotifyOnAppTriggered(string id) => OnAppTriggered?.Invoke(id);
+
+    private void NotifyOnAppCancelled(string id) => OnAppCancelled?.Invoke(id);
+
+    private void NotifyOnAutoLoginCancelled() => OnAutoLoginCancelled?.Invoke();
+
+    private void NotifyOnMessageOfTheDayConfirmed(string collective, string message) => OnMessageOfTheDayConfirmed?.Invoke(collective, message);
 
     private void NotifyOnSendWeblink(string url)
     {

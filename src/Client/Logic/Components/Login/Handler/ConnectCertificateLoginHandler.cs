@@ -61,6 +61,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         var pin = action.Pin ?? certificate.CachedPin;
         try
         {
+            _provider.SecureCertificate = certificate;
             _provider.SignedData = Sign(certificate, pin == null ? null : new NetworkCredential("", pin).Password);
         }
         catch (CryptographicException)

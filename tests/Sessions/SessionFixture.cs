@@ -1,0 +1,117 @@
+using Xunit;
+using Hosts.Controller;
+using Shared.Base.Types;
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Tokens;
+using Shared.Cryptography;
+using Shared.Debug;
+
+namespace Shared.Tests.Sessions;
+
+/// <summary>
+/// The controller stand-in on a free port and the client's setup, sessions and status provider
+/// joined as the program joins them, over a data folder of its own.
+/// </summary>
+public sealed class SessionFixture : IAsyncDisposable
+{
+    public ControllerHost Controller { get; } = new(new ControllerConfig
+    {
+        Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
+        IdentityProviders =
+        {
+            new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" },
+            new ProviderNameObject { Id = Guid.NewGuid(), Name = "other", Type = "Credentials" },
+        },
+        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
+    });
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("sessions-test").FullName;
+    public JsonSettingsManager Settings { get; private set; }
+    public SessionCollection Sessions { get; } = new();
+    public Setup Setup { get; private set; }
+    public SetupLogic SetupLogic { get; private set; }
+    public SessionCollectionLogic SessionCollectionLogic { get; private set; }
+    public StatusProvider StatusProvider { get; private set; }
+    public LogPackageHandler LogPackageHandler { get; private set; }
+
+    public static async Task<SessionFixture> StartAsync()
+    {
+        var fixture = new SessionFixture();
+        await fixture.Controller.StartAsync();
+        fixture.Start();
+        return fixture;
+    }
+
+    /// <summary>Builds the client over the data folder, as a restart would.</summary>
+    public void Start()
+    {
+        Settings = new JsonSettingsManager(Folder, false, false);
+        var storage = new JsonSecureStorage(Path.Combine(Folder, "secure.json"));
+        var systemInformation = new NullSystemInformationProvider();
+        var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };
+        Setup = new Setup(Folder, Settings, storage, Sessions);
+        LogPackageHandler = new LogPackageHandler(Folder);
+        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder);
+        SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
+        SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
+        StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)
+        {
+            SessionCollectionLogic = SessionCollectionLogic
+        };
+        factory.OnProfileSettingsReceived += StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync;
+    }
+
+    public async Task TickAsync()
+    {
+        var now = Time.GetTimeInSecondsSinceStart();
+        SetupLogic.Process(now);
+        await SessionCollectionLogic.ProcessAsync(now);
+    }
+
+    /// <summary>Runs the logic loop until the condition holds, at most ten seconds.</summary>
+    public async Task UntilAsync(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The condition was not reached in time.");
+            await TickAsync();
+            await Task.Delay(20);
+        }
+    }
+
+    public async Task<Profile> AddProfileAsync(string url)
+    {
+        var awaiter = SetupLogic.CreateNewProfileAsync(url);
+        await UntilAsync(() => awaiter.IsCompleted);
+        return awaiter.GetResult();
+    }
+
+    public T PendingAction<T>() => StatusProvider.GetPendingConsumerActions().OfType<T>().FirstOrDefault();
+
+    public async Task LoginAsync(string password = "alice-pw")
+    {
+        await UntilAsync(() => PendingAction<CredentialsLoginAction>() != null);
+        var action = PendingAction<CredentialsLoginAction>();
+        action.Username = "alice";
+        action.Password = new SecureBytes(password);
+        action.SubmitWithLinks();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        SessionCollectionLogic.Dispose();
+        await Controller.DisposeAsync();
+        Directory.Delete(Folder, true);
+    }
+}
