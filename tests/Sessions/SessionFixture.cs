@@ -69,6 +69,7 @@ public sealed class SessionFixture : IAsyncDisposable
             SessionCollectionLogic = SessionCollectionLogic
         };
         factory.OnProfileSettingsReceived += StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync;
+        factory.OnRefreshSelectedProfile += SetupLogic.RefreshSelectedProfileAsync;
     }
 
     public async Task TickAsync()

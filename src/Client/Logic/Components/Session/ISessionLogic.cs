@@ -12,7 +12,8 @@ namespace Shared.Client.Logic.Components.Session;
 /// </summary>
 public interface ISessionLogic : IDisposable
 {
-    Profile Profile { get; }
+    /// <summary>Replaced when the stored profile is updated.</summary>
+    Profile Profile { get; set; }
     DateTimeOffset UnavailableAt { get; set; }
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }

@@ -53,13 +53,18 @@ public class SessionCollection
     public Profile SelectedProfile { get; set; }
 
     /// <summary>
-    /// Takes the stored profiles: a session is queued for each new one and each session whose
-    /// profile is gone is queued for removal.
+    /// Takes the stored profiles: a session is queued for each new one, each session whose profile
+    /// is gone is queued for removal, and the others take their updated profile.
     /// </summary>
     public void UpdateProfiles(List<Profile> profiles)
     {
         lock (_lock)
         {
+            foreach (ISessionLogic session in SessionLogics)
+            {
+                session.Profile = profiles.Find(p => p.ExtractedId == session.Profile.ExtractedId) ?? session.Profile;
+            }
+
             foreach (Profile profile in profiles.Where(p => _profiles.All(known => known.ExtractedId != p.ExtractedId)))
             {
                 _sessionAdditions.Enqueue(profile);

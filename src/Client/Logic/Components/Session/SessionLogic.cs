@@ -38,6 +38,7 @@ public class SessionLogic : ISessionLogic
     private readonly AppSettings _appSettings;
     private readonly string _certificateFolder;
     private readonly ProfileSettingsReceivedDelegate _onProfileSettingsReceived;
+    private readonly RefreshSelectedProfileDelegate _onRefreshSelectedProfile;
     private readonly RetryTimer _controllerRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
 
     private IdentityProvider _identityProvider;
@@ -51,7 +52,7 @@ public class SessionLogic : ISessionLogic
 
     public SessionLogic(Profile profile, IControllerLoginApi controllerLoginApi, ControllerApi controllerApi, TokenProvider tokenProvider,
         ICertificateProvider certificateProvider, ActionCenter actionCenter, ISecureStorage secureStorage, AppSettings appSettings,
-        string certificateFolder, ProfileSettingsReceivedDelegate onProfileSettingsReceived)
+        string certificateFolder, ProfileSettingsReceivedDelegate onProfileSettingsReceived, RefreshSelectedProfileDelegate onRefreshSelectedProfile)
     {
         Profile = profile;
         _controllerLoginApi = controllerLoginApi;
@@ -63,6 +64,7 @@ public class SessionLogic : ISessionLogic
         _appSettings = appSettings;
         _certificateFolder = certificateFolder;
         _onProfileSettingsReceived = onProfileSettingsReceived;
+        _onRefreshSelectedProfile = onRefreshSelectedProfile;
         _identityProvider = profile.IdentityProvider;
         _controllerApi.OnForceProfileSettings += HandleForcedProfileSettings;
         if (appSettings.NoIntroMessage)
@@ -71,7 +73,7 @@ public class SessionLogic : ISessionLogic
         }
     }
 
-    public Profile Profile { get; }
+    public Profile Profile { get; set; }
     public DateTimeOffset UnavailableAt { get; set; } = DateTimeOffset.MinValue;
     public bool IsSuspended { get; private set; }
     public IActionCenter ActionCenter => _actionCenter;
@@ -134,6 +136,12 @@ public class SessionLogic : ISessionLogic
             Log.Warn($"The controller of {Profile.ToLogString()} is not available: {e.Message}");
             UnavailableAt = DateTimeOffset.Now;
             _loginErrorMessage = e.ErrorMessage;
+            // Another session of the group may be available.
+            if (Profile.Grouping != null)
+            {
+                _onRefreshSelectedProfile();
+            }
+
             return false;
         }
     }

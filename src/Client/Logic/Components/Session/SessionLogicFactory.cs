@@ -39,6 +39,11 @@ public class SessionLogicFactory
     /// </summary>
     public event ProfileSettingsReceivedDelegate OnProfileSettingsReceived;
 
+    /// <summary>
+    /// Raised when a session of a group asks for the group's choice to be made anew.
+    /// </summary>
+    public event RefreshSelectedProfileDelegate OnRefreshSelectedProfile;
+
     public SessionLogicFactory(Setup.Setup setup, ISettingsManager settingsManager, ISecureStorage secureStorage,
         ISystemInformationProvider systemInformationProvider, AppSettings appSettings, LogPackageHandler logPackageHandler,
         string certificateFolder)
@@ -57,7 +62,8 @@ public class SessionLogicFactory
         ISessionLogic session = new SessionLogic(profile, CreateControllerLoginApi(out ControllerApi controllerApi, out TokenProvider tokenProvider,
                 out CertificateProvider certificateProvider), controllerApi, tokenProvider, certificateProvider,
             new ActionCenter(new ShortcutHandler()), _secureStorage, _appSettings, _certificateFolder,
-            (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask);
+            (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask,
+            () => OnRefreshSelectedProfile?.Invoke());
         return Task.FromResult(session);
     }
 

@@ -64,14 +64,17 @@ public class Setup
     }
 
     /// <summary>
-    /// Selecting the selected profile again only reselects its group while the fallback is in use.
+    /// Selecting the selected profile again only chooses anew in its group, and only while the
+    /// group's fallback or an unavailable session is in use.
     /// </summary>
     public void SetProfile(Profile profile)
     {
         bool same = SelectedProfile?.ExtractedId == profile.ExtractedId;
         SelectedProfile = profile;
         _sessionCollection.SelectedProfile = profile;
-        if (!same || _sessionCollection.CurrentSessionLogic?.Profile.Grouping?.Weight == 0)
+        ISessionLogic current = _sessionCollection.CurrentSessionLogic;
+        if (!same || (profile.Grouping != null && current != null &&
+                      (current.Profile.Grouping?.Weight == 0 || current.UnavailableAt != DateTimeOffset.MinValue)))
         {
             _sessionCollection.QueueSessionSelection(profile);
         }
