@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Debug;
@@ -153,6 +154,8 @@ namespace Shared.Client.Service
                 _client = client;
                 var formatter = new SystemTextJsonFormatter();
                 formatter.JsonSerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
+                formatter.JsonSerializerOptions.DictionaryKeyPolicy = JsonNamingPolicy.CamelCase;
+                formatter.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
                 formatter.JsonSerializerOptions.PropertyNameCaseInsensitive = true;
                 Stream stream = client.GetStream();
                 _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, formatter));

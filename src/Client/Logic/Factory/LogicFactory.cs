@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
@@ -35,8 +36,9 @@ namespace Shared.Client.Logic.Factory
             _driverPort = driverPort;
             _clientType = clientType;
             _proxyMode = proxyMode;
-            _settingsManager = new JsonSettingsManager(dataFolder, isWeb: clientType == ClientType.Web);
-            _secureStorage = new JsonSecureStorage(dataFolder);
+            _settingsManager = new JsonSettingsManager(dataFolder, isService: false, isWeb: clientType == ClientType.Web);
+            // The web client keeps the secure storage in its blob, so nothing is written here.
+            _secureStorage = new JsonSecureStorage(clientType == ClientType.Web ? null : Path.Combine(dataFolder, "secure.json"));
             _systemInformationProvider = clientType == ClientType.Web
                 ? new WebSystemInformationProvider(Log.LogFolder ?? dataFolder)
                 : new NullSystemInformationProvider();
@@ -63,17 +65,41 @@ namespace Shared.Client.Logic.Factory
             };
             _sessionCollection = new SessionCollection();
             var setup = new Setup(_dataFolder, _settingsManager, _secureStorage, _sessionCollection);
-            var setupLogic = new SetupLogic(setup, _settingsManager, () => throw new NotImplementedException());
             var logPackageHandler = new LogPackageHandler(_dataFolder);
-            var sessionLogicFactory = new SessionLogicFactory();
-            var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic());
+            var sessionLogicFactory = new SessionLogicFactory(setup, _settingsManager, _secureStorage, _systemInformationProvider,
+                appSettings, logPackageHandler, _dataFolder);
+            var setupLogic = new SetupLogic(setup, _settingsManager, sessionLogicFactory.CreateControllerLoginApi);
+            var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic(0));
             StatusProvider = new StatusProvider(setupLogic, logPackageHandler, _settingsManager, _secureStorage,
                 _systemInformationProvider, appSettings, _sessionCollection)
             {
                 SessionCollectionLogic = sessionCollectionLogic
             };
+            sessionLogicFactory.OnProfileSettingsReceived += StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync;
+            sessionLogicFactory.OnRefreshSelectedProfile += setupLogic.RefreshSelectedProfileAsync;
+            if (_clientType == ClientType.Web)
+            {
+                SendStoredSettingsOnChange((JsonSecureStorage) _secureStorage);
+            }
             IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider);
             return new BusinessLogic(setupLogic, sessionCollectionLogic, waitForReady, TimeSpan.FromMilliseconds(100));
+        }
+
+        /// <summary>
+        /// The web client keeps the secure storage: whenever the state is pushed and the storage
+        /// has changed, the new blob goes to the UI as well.
+        /// </summary>
+        private void SendStoredSettingsOnChange(JsonSecureStorage secureStorage)
+        {
+            var sent = secureStorage.ToBlob();
+            StatusProvider.OnSendCurrentState += () =>
+            {
+                var blob = secureStorage.ToBlob();
+                if (Interlocked.Exchange(ref sent, blob) != blob)
+                {
+                    StatusProvider.SendStoredSettings(blob);
+                }
+            };
         }
     }
 }

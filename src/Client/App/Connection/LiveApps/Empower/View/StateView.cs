@@ -17,7 +17,7 @@ public class StateView
     public string SelectedProfile { get; init; }
     public List<ProfileView> Profiles { get; init; }
     public List<ActionView> Actions { get; init; }
-    public AppSettings Settings { get; init; }
+    public SettingsView Settings { get; init; }
     public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; init; }
     public object AppShortcuts { get; init; }
     public object ClientSettings { get; init; }
@@ -37,7 +37,7 @@ public class StateView
             SelectedProfile = selectedProfile,
             Profiles = statusProvider.SetupLogic.ListProfiles().Select(ProfileView.From).ToList(),
             Actions = statusProvider.GetPendingConsumerActions().Select(ActionView.From).ToList(),
-            Settings = statusProvider.AppSettings,
+            Settings = SettingsView.From(statusProvider.AppSettings),
             ProfilesControlledByAdminCollectives = statusProvider.ProfilesControlledByAdminCollectives,
             AppShortcuts = statusProvider.AppShortcutStore,
             ClientSettings = statusProvider.ClientSettings,
