@@ -87,11 +87,12 @@ namespace Shared.Client.Logic.Factory
 
         /// <summary>
         /// The web client keeps the secure storage: whenever the state is pushed and the storage
-        /// has changed, the new blob goes to the UI as well.
+        /// has changed since the UI last handed it over or received it, the new blob goes to the UI.
         /// </summary>
         private void SendStoredSettingsOnChange(JsonSecureStorage secureStorage)
         {
             var sent = secureStorage.ToBlob();
+            secureStorage.OnReload += () => sent = secureStorage.ToBlob();
             StatusProvider.OnSendCurrentState += () =>
             {
                 var blob = secureStorage.ToBlob();

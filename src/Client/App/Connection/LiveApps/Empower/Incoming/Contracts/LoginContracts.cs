@@ -1,8 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
 public class LoginCredentialsContract : Contract
 {
     public string Username { get; set; }
+    [JsonIgnore]
     public string Password { get; set; }
     public bool RememberMe { get; set; }
     public bool UseStoredCredentials { get; set; }
@@ -17,6 +20,7 @@ public class LoginSamlContract : Contract
 public class LoginCertificateContract : Contract
 {
     public string Thumbprint { get; set; }
+    [JsonIgnore]
     public string Pin { get; set; }
     public bool CancelPin { get; set; }
     public bool Refresh { get; set; }
@@ -24,5 +28,6 @@ public class LoginCertificateContract : Contract
 
 public class LoginMfaCodeContract : Contract
 {
+    [JsonIgnore]
     public string Pin { get; set; }
 }

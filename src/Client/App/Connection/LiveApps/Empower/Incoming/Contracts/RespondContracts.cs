@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 
 /// <summary>
@@ -31,15 +33,18 @@ public class RespondReasonContract : RespondGenericContract
 
 public class RespondCredentialsContract : RespondGenericContract
 {
+    [JsonIgnore]
     public string Password { get; set; }
 }
 
 public class RespondCertificatePinContract : RespondGenericContract
 {
+    [JsonIgnore]
     public string Pin { get; set; }
 }
 
 public class RespondMfaContract : RespondGenericContract
 {
+    [JsonIgnore]
     public string Pin { get; set; }
 }
