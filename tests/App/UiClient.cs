@@ -14,7 +14,7 @@ public sealed class UiClient : IDisposable
 
     public JsonRpc Rpc { get; }
 
-    private UiClient(TcpClient tcp)
+    private UiClient(TcpClient tcp, bool answerPings)
     {
         _tcp = tcp;
         var formatter = new SystemTextJsonFormatter();
@@ -28,11 +28,14 @@ public sealed class UiClient : IDisposable
             Rpc.AddLocalRpcMethod(name, new Action<JsonElement, JsonElement>((a, b) => Record(name, [a, b])));
         }
         Rpc.AddLocalRpcMethod("shutdown", new Action(() => Record("shutdown", [])));
-        Rpc.AddLocalRpcMethod("ping", new Func<bool>(() => true));
+        if (answerPings)
+        {
+            Rpc.AddLocalRpcMethod("ping", new Func<bool>(() => true));
+        }
         Rpc.StartListening();
     }
 
-    public static async Task<UiClient> ConnectAsync(int port)
+    public static async Task<UiClient> ConnectAsync(int port, bool answerPings = true)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (true)
@@ -41,7 +44,7 @@ public sealed class UiClient : IDisposable
             try
             {
                 await tcp.ConnectAsync("127.0.0.1", port);
-                return new UiClient(tcp);
+                return new UiClient(tcp, answerPings);
             }
             catch (SocketException) when (DateTime.UtcNow < deadline)
             {
@@ -63,19 +66,20 @@ public sealed class UiClient : IDisposable
 
     /// <summary>
     /// The first argument of the first notification of that name that matches, waiting for it up
-    /// to the timeout.
+    /// to the timeout; with several conditions, each one after the notification of the one before.
     /// </summary>
-    public async Task<JsonElement> WaitForAsync(string name, Func<JsonElement, bool> match, int timeoutSeconds = 20)
+    public async Task<JsonElement> WaitForAsync(string name, params Func<JsonElement, bool>[] matches)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        var deadline = DateTime.UtcNow.AddSeconds(20);
         while (DateTime.UtcNow < deadline)
         {
             lock (_received)
             {
+                var next = 0;
                 foreach (var (received, args) in _received)
                 {
                     var first = args.Length > 0 ? args[0] : default;
-                    if (received == name && match(first))
+                    if (received == name && matches[next](first) && ++next == matches.Length)
                     {
                         return first;
                     }
@@ -83,14 +87,17 @@ public sealed class UiClient : IDisposable
             }
             await Task.Delay(25);
         }
-        throw new TimeoutException($"No matching '{name}' within {timeoutSeconds} s");
+        lock (_received)
+        {
+            var last = _received.LastOrDefault(r => r.Name == name).Args;
+            throw new TimeoutException($"No matching '{name}' in time; last: {(last == null ? "none" : string.Join(", ", last))}");
+        }
     }
 
     /// <summary>
-    /// Waits for a pushed state that matches.
+    /// Waits for pushed states that match, in this order.
     /// </summary>
-    public Task<JsonElement> WaitForStateAsync(Func<JsonElement, bool> match, int timeoutSeconds = 20) =>
-        WaitForAsync("sendCurrentState", match, timeoutSeconds);
+    public Task<JsonElement> WaitForStateAsync(params Func<JsonElement, bool>[] matches) => WaitForAsync("sendCurrentState", matches);
 
     public void Dispose()
     {

@@ -7,7 +7,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View;
 /// </summary>
 public class StateView
 {
-    public string ConnectionStatus { get; init; }
+    public ConnectionStatus ConnectionStatus { get; init; }
     public bool Suspended { get; init; }
     public bool ProfileSelectionOngoing { get; init; }
     public bool IsProfileGroup { get; init; }
@@ -27,7 +27,7 @@ public class StateView
     {
         return new StateView
         {
-            ConnectionStatus = statusProvider.ConnectionStatus.ToString(),
+            ConnectionStatus = statusProvider.ConnectionStatus,
             Suspended = statusProvider.Suspended,
             ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
             IsProfileGroup = statusProvider.IsProfileGroup,

@@ -1,0 +1,73 @@
+using System.Net;
+using System.Net.Sockets;
+using Hosts.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Service;
+using Xunit;
+
+namespace Shared.Tests.App;
+
+/// <summary>
+/// The controller stand-in and the program, both on free 127.0.0.1 ports over a data folder of
+/// their own; the program is joined as Program.Main joins it.
+/// </summary>
+public sealed class AppRun : IAsyncDisposable
+{
+    public ControllerHost Controller { get; } = new(new ControllerConfig
+    {
+        Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
+        IdentityProviders = { new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" } },
+        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
+    });
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("app-test").FullName;
+    public int UiPort { get; } = FreePort();
+    public LogicFactory Logic { get; private set; }
+    public Client.App.App App { get; private set; }
+    private Task _run;
+
+    public string EnrollmentUrl => Controller.EnrollmentUrl("local");
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Starts the controller; settings written before the program starts are its stored ones.</summary>
+    public static async Task<AppRun> StartAsync(ClientType clientType = ClientType.Desktop, Action<AppRun> beforeStart = null)
+    {
+        var run = new AppRun();
+        await run.Controller.StartAsync();
+        beforeStart?.Invoke(run);
+        run.Logic = new LogicFactory(run.Folder, FreePort(), clientType, proxyMode: false);
+        run.App = new Client.App.App(run.Logic, new ServiceListenerFactory(run.Logic, run.UiPort));
+        run._run = Task.Run(run.App.RunUntilExit);
+        return run;
+    }
+
+    public async Task<UiClient> ReadyAsync(string blob = null, bool answerPings = true)
+    {
+        var ui = await UiClient.ConnectAsync(UiPort, answerPings);
+        await ui.CallAsync("ready", true, blob);
+        return ui;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!_run.IsCompleted)
+        {
+            Logic.StatusProvider.Shutdown();
+        }
+        await _run.WaitAsync(TimeSpan.FromSeconds(20));
+        App.Dispose();
+        await Controller.DisposeAsync();
+        Directory.Delete(Folder, true);
+    }
+}

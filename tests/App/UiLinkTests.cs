@@ -1,0 +1,161 @@
+using System.Text.Json;
+using Shared.Client.DeviceClaims;
+using StreamJsonRpc;
+using Xunit;
+
+namespace Shared.Tests.App;
+
+/// <summary>
+/// The jobs as a UI does them over the UI link, against the program and the controller stand-in.
+/// </summary>
+[Collection("App")]
+public class UiLinkTests
+{
+    private static string Error(JsonElement contract) => contract.GetProperty("error").GetString();
+
+    private static bool HasProfile(JsonElement state, string id) =>
+        state.GetProperty("selectedProfile").GetString() == id &&
+        state.GetProperty("profiles").EnumerateArray().Any(p => p.GetProperty("id").GetString() == id);
+
+    [Fact]
+    public async Task StartReadyAndAddProfileFromEnrollmentUrl()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+        await ui.WaitForStateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle");
+
+        Assert.NotNull(Error(await ui.CallAsync("validateUrl", "https://example.invalid/not-enrollment")));
+        Assert.Null(Error(await ui.CallAsync("validateUrl", run.EnrollmentUrl)));
+        var added = await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+
+        Assert.Null(Error(added));
+        var id = added.GetProperty("profile").GetString();
+        var state = await ui.WaitForStateAsync(s => HasProfile(s, id) && s.GetProperty("actions").GetArrayLength() == 1);
+        var login = state.GetProperty("actions")[0];
+        Assert.Equal("credentialsLoginAction", login.GetProperty("type").GetString());
+    }
+
+    [Theory]
+    [InlineData("setProfile", "no-such-profile")]
+    [InlineData("removeProfile", "no-such-profile")]
+    [InlineData("activateUserAction", "no-such-action")]
+    [InlineData("respondEnterPassword", "no-such-action", "secret")]
+    [InlineData("respondMotd", "no-such-action")]
+    [InlineData("loginMfaCode", "123456")]
+    [InlineData("cancelAutoLogin")]
+    public async Task CallWithNothingToActOnAnswersWithError(string method, params string[] args)
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+
+        var answer = await ui.CallAsync(method, args);
+
+        Assert.False(string.IsNullOrEmpty(Error(answer)));
+        Assert.False(answer.TryGetProperty("password", out _));
+    }
+
+    [Fact]
+    public async Task WrongPasswordIsShownAndClearedThenLoginProceeds()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
+
+        var answer = await ui.CallAsync("loginCredentials", "alice", "wrong");
+        Assert.False(answer.TryGetProperty("password", out _));
+        static bool ShowsError(JsonElement s) => s.GetProperty("actions").GetArrayLength() == 1 &&
+            s.GetProperty("actions")[0].GetProperty("fields").GetProperty("errorMessage").ValueKind == JsonValueKind.Object;
+        await ui.WaitForStateAsync(ShowsError);
+        await ui.CallAsync("removeLoginError");
+        await ui.WaitForStateAsync(ShowsError, s => s.GetProperty("actions").GetArrayLength() == 1 && !ShowsError(s));
+
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw");
+        await ui.WaitForStateAsync(s => s.GetProperty("connectionStatus").GetString() != "idle");
+    }
+
+    [Fact]
+    public async Task SettingsArePushedAndStored()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+
+        await ui.CallAsync("setAutoSaml", true);
+        await ui.CallAsync("setKeepCredentials", true);
+        await ui.CallAsync("setNoIntroMessage");
+
+        await ui.WaitForStateAsync(s => s.GetProperty("settings").GetProperty("autoSaml").GetBoolean() &&
+                                        s.GetProperty("settings").GetProperty("keepCredentials").GetBoolean() &&
+                                        s.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
+        var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Folder, "settings.json"))).RootElement;
+        Assert.True(stored.GetProperty("AutoSaml").GetBoolean());
+        Assert.True(stored.GetProperty("KeepCredentials").GetBoolean());
+    }
+
+    [Fact]
+    public async Task QuitFromTheUiEndsTheProgram()
+    {
+        var folder = Directory.CreateTempSubdirectory("app-quit").FullName;
+        var port = AppRun.FreePort();
+        var main = Task.Run(() => Client.App.Program.Main(["--data", folder, "--ui-port", port.ToString(), "--driver-port", AppRun.FreePort().ToString()]));
+        using (var ui = await UiClient.ConnectAsync(port))
+        {
+            await ui.CallAsync("quit");
+            await ui.WaitForAsync("shutdown", _ => true);
+        }
+
+        Assert.Equal(0, await main.WaitAsync(TimeSpan.FromSeconds(20)));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task UnansweredPingsRestartTheListener()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var silent = await run.ReadyAsync(answerPings: false);
+
+        await run.App.RestartServiceListenerIfNeededAsync();
+
+        await silent.Rpc.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+        using var ui = await run.ReadyAsync();
+        await ui.WaitForStateAsync(_ => true);
+    }
+
+    [Theory]
+    [InlineData("removeProfile", "x")]
+    [InlineData("setAutoStart", true)]
+    [InlineData("setPinCaching", true)]
+    [InlineData("validateUrl", "x")]
+    [InlineData("setProvidedUrl", "x")]
+    [InlineData("setMimeUrl", "x", true)]
+    [InlineData("suspendAsync")]
+    [InlineData("resume")]
+    [InlineData("quit")]
+    public async Task WebClientIsRefusedDesktopOnlyCalls(string method, params object[] args)
+    {
+        await using var run = await AppRun.StartAsync(ClientType.Web);
+        using var ui = await run.ReadyAsync();
+
+        var refused = await Assert.ThrowsAsync<RemoteInvocationException>(() => ui.CallAsync(method, args));
+
+        Assert.Equal(-10, refused.ErrorCode);
+        Assert.Equal("Not allowed", refused.Message);
+    }
+
+    [Fact]
+    public async Task WebClientKeepsTheSecureStorageBlob()
+    {
+        await using var run = await AppRun.StartAsync(ClientType.Web, r => File.WriteAllText(Path.Combine(r.Folder, "settings.json"),
+            JsonSerializer.Serialize(new { DefaultProfiles = new[] { r.EnrollmentUrl } })));
+        using var ui = await run.ReadyAsync("""{"cookie/kept":"value"}""");
+        // The handed-over storage reloads the profiles: the login waits for the reloaded one.
+        static string Switch(JsonElement s) => s.GetProperty("settings").GetProperty("lastProfileSwitch").GetProperty("switchingStatus").GetString();
+        await ui.WaitForStateAsync(s => Switch(s) == "switching", s => Switch(s) == "done" && s.GetProperty("actions").GetArrayLength() == 1);
+
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw");
+
+        var blob = await ui.WaitForAsync("sendStoredSettings", b => b.GetString().Contains("client-certificate/"));
+        Assert.Contains("cookie/kept", blob.GetString());
+        Assert.False(File.Exists(Path.Combine(run.Folder, "secure.json")));
+    }
+}
