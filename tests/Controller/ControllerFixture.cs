@@ -58,11 +58,11 @@ public sealed class ClientStack : IDisposable
 
     public ClientStack()
     {
-        Storage = new JsonSecureStorage(Path.Combine(_folder, "secure.json"));
+        Storage = new JsonSecureStorage(_folder);
         CertificateProvider = new CertificateProvider(Storage, Tokens);
         Api = new ControllerApi(Storage, new NullSystemInformationProvider(), CertificateProvider, Tokens, null,
             new DeviceClaimsHandler(new NullSystemInformationProvider(), new DefaultOnDemandClaimProvider(),
-                new DeviceScriptHandler(new JsonSettingsManager(_folder, false, false), new() { new ShellScript() })),
+                new DeviceScriptHandler(new JsonSettingsManager(_folder), new() { new ShellScript() })),
             new OverrideSrcIpProvider(), 5);
         LoginApi = new ControllerLoginApi(Api, CertificateProvider, Storage, Tokens, false);
     }

@@ -3,8 +3,8 @@ using Shared.Utility.Json;
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// Secure storage as one JSON file of named secrets; without a file (web mode) it lives in the
-/// blob that the UI keeps and hands back.
+/// Secure storage as one JSON file of named secrets in the data folder; without a folder (web
+/// mode) it lives in the blob that the UI keeps and hands back.
 /// </summary>
 public class JsonSecureStorage : ISecureStorage
 {
@@ -15,9 +15,9 @@ public class JsonSecureStorage : ISecureStorage
 
     public event Action? OnReload;
 
-    public JsonSecureStorage(string? filePath)
+    public JsonSecureStorage(string? dataFolder)
     {
-        _filePath = filePath;
+        _filePath = dataFolder == null ? null : Path.Combine(dataFolder, "secure-storage.json");
         if (_filePath != null && File.Exists(_filePath))
         {
             _entries = Serializer.ToObject<Dictionary<string, string>>(File.ReadAllText(_filePath)) ?? new();

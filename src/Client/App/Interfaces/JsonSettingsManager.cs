@@ -23,7 +23,7 @@ public class JsonSettingsManager : ISettingsManager
     private readonly string _filePath;
     private Values _values = new();
 
-    public JsonSettingsManager(string dataFolder, bool isService, bool isWeb)
+    public JsonSettingsManager(string dataFolder, bool isService = false, bool isWeb = false)
     {
         _filePath = Path.Combine(dataFolder, "settings.json");
         ScriptsPath = Path.Combine(dataFolder, "scripts");
