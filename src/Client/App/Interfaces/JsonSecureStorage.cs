@@ -15,6 +15,9 @@ public class JsonSecureStorage : ISecureStorage
 
     public event Action? OnReload;
 
+    /// <summary>Web mode: the new blob after each change, for the UI to keep.</summary>
+    public event Action<string>? OnBlobChanged;
+
     public JsonSecureStorage(string? dataFolder)
     {
         _filePath = dataFolder == null ? null : Path.Combine(dataFolder, "secure-storage.json");
@@ -51,11 +54,14 @@ public class JsonSecureStorage : ISecureStorage
 
     private void Save()
     {
-        if (_filePath != null)
+        if (_filePath == null)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_filePath))!);
-            File.WriteAllText(_filePath, ToBlob());
+            OnBlobChanged?.Invoke(ToBlob());
+            return;
         }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+        File.WriteAllText(_filePath, ToBlob());
     }
 
     public string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem) => Fetch(Ca + host);
@@ -100,7 +106,10 @@ public class JsonSecureStorage : ISecureStorage
         lock (_lock)
         {
             _entries = string.IsNullOrEmpty(blob) ? new() : Serializer.ToObject<Dictionary<string, string>>(blob) ?? new();
-            Save();
+            if (_filePath != null)
+            {
+                Save();
+            }
         }
 
         OnReload?.Invoke();
@@ -122,6 +131,10 @@ public class JsonSecureStorage : ISecureStorage
             if (_filePath != null)
             {
                 File.Delete(_filePath);
+            }
+            else
+            {
+                OnBlobChanged?.Invoke(ToBlob());
             }
         }
     }
