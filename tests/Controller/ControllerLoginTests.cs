@@ -4,6 +4,7 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -161,6 +162,25 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
         await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => false);
         Assert.Equal("bob", client.Tokens.ClaimsToken!.Info.Username);
         Assert.NotNull(client.CertificateProvider.VpnCertificate);
+    }
+
+    [Theory]
+    [InlineData("alice-pw", null)]
+    [InlineData("wrong", DisplayMessages.InvalidPassword)]
+    public async Task EnterPasswordRemedyRenewsTheClaimsTokenOnlyForTheRightPassword(string password, string? message)
+    {
+        using var client = _fixture.CreateClient();
+        await LoginAsync(client, "alice", "alice-pw");
+        var before = client.Tokens.ClaimsToken!.Info.TokenId;
+
+        var accepted = client.Api.ValidateEnterPassword(new EnterPasswordInfo
+        {
+            RemedyProperties = new RemedyProperties("password", Guid.Empty, "local"), Password = password
+        }, out var error);
+
+        Assert.Equal(message == null, accepted);
+        Assert.Equal(message, error?.Message);
+        Assert.Equal(message != null, before == client.Tokens.ClaimsToken!.Info.TokenId);
     }
 
     [Fact]
