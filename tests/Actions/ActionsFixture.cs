@@ -104,6 +104,8 @@ public sealed class LoginSession : IDisposable
     public async Task<LoginState> SubmitAndWaitAsync(ILoginAction action) =>
         (await (await SubmitAsync(action)).WaitAsync(TimeSpan.FromSeconds(10))).LoginState;
 
+    public Task<LoginHandlerResult> Round => _round.WaitAsync(TimeSpan.FromSeconds(10));
+
     /// <summary>The round that input from elsewhere (the browser) asked for.</summary>
     public Task<LoginHandlerResult> ProcessAsync() => (_round = _handler.ProcessAsync()).WaitAsync(TimeSpan.FromSeconds(10));
 

@@ -77,4 +77,102 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
             Assert.Null(link);
         }
     }
+
+    [Fact]
+    public async Task CertificateLoginAsksForThePinAndRefreshesTheList()
+    {
+        using var session = new LoginSession(_fixture, "certificate");
+        var folder = Path.Combine(session.Client.Folder, "certificates");
+        Directory.CreateDirectory(folder);
+        WriteUserCertificate(Path.Combine(folder, "alice.p12"), "1234");
+        var action = session.Start<CertificateLoginAction>(new ConnectCertificateLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings, folder));
+        action.SetCertificateThumbprint("alice");
+
+        Assert.False((await session.SubmitAsync(action)).IsCompleted);
+        Assert.True(action.ShowPinUi);
+        action.Pin = Secure("0000");
+        await session.SubmitAsync(action);
+        Assert.Equal(DisplayMessages.CertificateFailed, action.ErrorMessage?.Message);
+
+        action.SetCancelPin();
+        await session.SubmitAsync(action);
+        Assert.False(action.ShowPinUi);
+
+        WriteUserCertificate(Path.Combine(folder, "second.p12"), "1234");
+        action.Refresh = true;
+        await session.SubmitAsync(action);
+        Assert.Equal(new[] { "alice", "second" }, action.Certificates.Select(c => c.Id).Order());
+
+        action.Pin = Secure("1234");
+        Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+        Assert.Equal("alice", session.Username);
+    }
+
+    [Theory]
+    [InlineData("bob")]
+    [InlineData("carol")]
+    [InlineData("dave")]
+    public async Task SecondFactorAtLogin(string username)
+    {
+        using var session = new LoginSession(_fixture, "local");
+        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        login.Username = username;
+        login.Password = new SecureBytes($"{username}-pw");
+        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
+
+        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        if (username == "bob")
+        {
+            action.Otp = "000000";
+            await session.SubmitAsync(action);
+            Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage?.Message);
+            action.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
+        }
+        else if (username == "dave")
+        {
+            Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
+            Assert.True(action.FIDO2);
+            await session.SubmitAsync(action);
+            Assert.True(action.FIDO2PinRequired);
+            action.Fido2Pin = "4321";
+        }
+        else
+        {
+            Assert.True(action.Push);
+        }
+
+        Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+        Assert.Equal(username, session.Username);
+    }
+
+    [Fact]
+    public async Task CancelledSecondFactorGoesBackToLogin()
+    {
+        using var session = new LoginSession(_fixture, "local");
+        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        login.Username = "bob";
+        login.Password = new SecureBytes("bob-pw");
+        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
+
+        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        action.Cancel();
+        Assert.Equal(LoginState.Login, (await session.Round).LoginState);
+        Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
+    }
+
+    private static SecureString Secure(string text) => new NetworkCredential("", text).SecurePassword;
+
+    private void WriteUserCertificate(string path, string pin)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=alice", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = X509Certificate2.CreateFromPem(_fixture.Host.IssueUserCertificate(request.CreateSigningRequestPem(), "alice"));
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        File.WriteAllBytes(path, withKey.Export(X509ContentType.Pkcs12, pin));
+    }
 }
