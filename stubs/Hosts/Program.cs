@@ -1,8 +1,10 @@
-// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller and the
-// identity provider behind its SAML and OIDC sign-in.
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the identity
+// provider behind its SAML and OIDC sign-in, the VPN driver.
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
-// --idp-user NAME (the user the identity provider signs in).
+// --idp-user NAME (the user the identity provider signs in), --driver-port N,
+// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs).
 using Hosts.Controller;
+using Hosts.Driver;
 using Hosts.IdentityProvider;
 
 var options = new Dictionary<string, string>();
@@ -22,6 +24,18 @@ foreach (var provider in ControllerConfig.Load(controllerConfig).IdentityProvide
 {
     Console.WriteLine($"Enrollment URL ({provider.Name}): {controller.EnrollmentUrl(provider.Name)}");
 }
+
+using var driver = new VpnDriverStandIn(new VpnDriverOptions
+{
+    Port = int.Parse(options.GetValueOrDefault("driver-port", "9200")),
+    Gateway = new GatewayOptions
+    {
+        ReadToken = IssuedTokens.Reader(controller.CaPem),
+        PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
+    }
+});
+driver.Start();
+Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) =>
