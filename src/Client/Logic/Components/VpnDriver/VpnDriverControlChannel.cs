@@ -153,6 +153,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public void Dispose()
         {
+            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             try
             {
                 // Cancelling first makes waiting readers report a lost connection instead of a
