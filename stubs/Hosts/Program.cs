@@ -1,5 +1,5 @@
-// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the
-// identity provider behind its SAML and OIDC sign-in, and the VPN driver.
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the identity
+// provider behind its SAML and OIDC sign-in, the VPN driver.
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
 // --idp-user NAME (the user the identity provider signs in), --driver-port N,
 // --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs).
