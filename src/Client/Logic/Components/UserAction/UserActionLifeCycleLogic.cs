@@ -83,8 +83,7 @@ public partial class UserActionLifeCycleLogic
         switch (consumable)
         {
             case PasswordWarningConsumable warning:
-                var expiration = new PasswordExpirationAction(warning.Message, warning.Expires);
-                Request(expiration, () => Task.CompletedTask);
+                Request(new PasswordExpirationAction(warning.Message, warning.Expires), () => Task.FromResult(true));
                 break;
             case MotdConsumable motd:
                 // Answered through ConfirmMessageOfTheDay, which removes it.
@@ -126,19 +125,14 @@ public partial class UserActionLifeCycleLogic
                 credentialProvider.Credentials.Password = action.Password;
                 renewal.OnRenewed();
             }
-            else if (CreateProviderHandler(_identityProvider, false) is { } handler)
-            {
-                if (handler.RenewToken(null, onBrowserClose: renewal.OnRenewed))
-                {
-                    renewal.OnRenewed();
-                }
-            }
-            else
+            else if (CreateProviderHandler(_identityProvider, false) is not { } handler ||
+                     handler.RenewToken(null, onBrowserClose: renewal.OnRenewed))
             {
                 renewal.OnRenewed();
             }
-            return Task.CompletedTask;
-        }, false);
+
+            return Task.FromResult(false);
+        });
     }
 
     private void RequestRenewalMfa(RenewalMfaConsumable mfa)
@@ -154,20 +148,19 @@ public partial class UserActionLifeCycleLogic
                 if (otp == null)
                 {
                     _actionCenter.RequestNewInput(action);
-                    return;
+                    return false;
                 }
 
                 var response = await action.StartTask(isCanceled =>
                     _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, seed, otp, isCanceled));
                 if (response != null)
                 {
-                    _actionCenter.RemoveRequest(action);
                     mfa.OnNewClaimsToken(response);
                 }
+                return response != null;
             }
             catch (OnBoardingLoginException)
             {
-                _actionCenter.RemoveRequest(action);
                 mfa.OnMfaExpired();
             }
             catch (RadiusReinitializeException e)
@@ -178,28 +171,28 @@ public partial class UserActionLifeCycleLogic
             }
             catch (IOException)
             {
-                _actionCenter.RemoveRequest(action);
                 mfa.OnCollectiveFailover();
             }
             catch (HttpException)
             {
-                _actionCenter.RemoveRequest(action);
                 mfa.OnLogout();
             }
+
+            return true;
         });
     }
 
     /// <summary>
-    /// Shows the action; each activation runs answer, and the action is removed once answer ends
-    /// without error (unless removeWhenAnswered is false). A deactivation stops a running wait.
+    /// Shows the action; each activation runs answer, and the action is removed when answer says
+    /// it is done. A deactivation stops a running wait.
     /// </summary>
-    private void Request(Ui.UserAction action, Func<Task> answer, bool removeWhenAnswered = true)
+    private void Request(Ui.UserAction action, Func<Task<bool>> answer)
     {
         action.OnStateChange += state =>
         {
             if (state == ActionState.Activated)
             {
-                _ = AnswerAsync(action, answer, removeWhenAnswered);
+                _ = AnswerAsync(action, answer);
             }
             else if (state == ActionState.Deactivated && action is OtpAction otpAction)
             {
@@ -209,13 +202,12 @@ public partial class UserActionLifeCycleLogic
         _actionCenter.RequestNewInput(action);
     }
 
-    private async Task AnswerAsync(Ui.UserAction action, Func<Task> answer, bool removeWhenAnswered)
+    private async Task AnswerAsync(Ui.UserAction action, Func<Task<bool>> answer)
     {
         try
         {
             action.RemoveErrorMessage();
-            await answer();
-            if (removeWhenAnswered && action.ErrorMessage == null)
+            if (await answer())
             {
                 _actionCenter.RemoveRequest(action);
             }

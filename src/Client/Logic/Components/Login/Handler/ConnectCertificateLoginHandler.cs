@@ -26,6 +26,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
     private readonly CertificateProvider _provider;
     private readonly string _certificateFolder;
     private readonly Dictionary<string, string> _files = new();
+    private SecureCertificate _signedIn;
 
     public ConnectCertificateLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
         LoginData loginData, AppSettings appSettings, string certificateFolder)
@@ -85,6 +86,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         try
         {
             await LoginAsync();
+            _signedIn = certificate;
             Finish(LoginState.LoggingIn);
         }
         catch (OnBoardingOtpException otpException)
@@ -109,6 +111,16 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
     protected override void RemoveErrorMessages(CertificateLoginAction action)
     {
+    }
+
+    /// <summary>
+    /// A new signature with the certificate of the login, with the given PIN or the cached one;
+    /// CryptographicException when the PIN is needed.
+    /// </summary>
+    public SignedData SignWithCertificate(string pin)
+    {
+        return Sign(_signedIn ?? throw new CryptographicException("No certificate login."),
+            pin ?? (_signedIn.CachedPin == null ? null : new NetworkCredential("", _signedIn.CachedPin).Password));
     }
 
     private List<SecureCertificate> LoadCertificates(List<SecureCertificate> known)
