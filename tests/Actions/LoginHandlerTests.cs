@@ -6,6 +6,7 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
 using Xunit;
@@ -163,6 +164,31 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         action.Cancel();
         Assert.Equal(LoginState.Login, (await session.Round).LoginState);
         Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task AutoLoginWithARefusedStoredPasswordFallsBackToThePromptAndCanBeCancelled()
+    {
+        using var session = new LoginSession(_fixture, "local");
+        var provider = (CredentialProvider)session.LoginData.IdentityProvider;
+        provider.Credentials.Username = "alice";
+        provider.Credentials.Password = "changed";
+        session.AppSettings.KeepCredentials = true;
+        var handler = new ConnectCredentialsLoginHandler(session.ActionCenter, session.Client.LoginApi, session.LoginData, session.AppSettings);
+
+        var (success, result) = await handler.AutoLoginAsync(true);
+        Assert.False(success);
+        Assert.Equal((LoginState.Login, DisplayMessages.InvalidPassword), (result.LoginState, result.ErrorMessage?.Message));
+
+        var action = session.Pending<CredentialsLoginAction>();
+        action.AutoLoginOngoing = true;
+        action.Processing = true;
+        var cancelled = false;
+        session.ActionCenter.OnAutoLoginCancelled += () => cancelled = true;
+        session.ActionCenter.CancelAutoLogin();
+        Assert.True(cancelled);
+        Assert.False(action.AutoLoginOngoing || action.Processing);
+        handler.Dispose();
     }
 
     private static SecureString Secure(string text) => new NetworkCredential("", text).SecurePassword;
