@@ -62,6 +62,21 @@ public class UserActionTests : IClassFixture<ActionsFixture>
     }
 
     [Fact]
+    public async Task PushRemedyIsAcceptedAfterTheClientsCall()
+    {
+        using var session = await LoggedInAsync("carol");
+        var tokenId = session.Client.Tokens.ClaimsToken!.Info.TokenId;
+        await Lifecycle(session).ConsumeOtpAsync(new RemedyOtp("Approve on your phone.",
+            new RemedyProperties("mfa", Guid.NewGuid(), "push"), "remedy-2", "group-1"));
+        var action = Assert.IsType<OtpAction>(session.ActionCenter.GetUserActionFromId("remedy-2"));
+        Assert.True(action.Push);
+
+        session.ActionCenter.ActivateAction("remedy-2");
+        await Until(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
+        Assert.NotEqual(tokenId, session.Client.Tokens.ClaimsToken!.Info.TokenId);
+    }
+
+    [Fact]
     public async Task ControllerLogicRefreshesClaimsAndEntitlementsRenewsTheVpnCertificateAndChecksTheNextCa()
     {
         using var session = await LoggedInAsync("alice");

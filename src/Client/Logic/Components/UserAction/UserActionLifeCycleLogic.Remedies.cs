@@ -132,6 +132,18 @@ public partial class UserActionLifeCycleLogic : IRemedyConsumer
         }
     }
 
+    private SignedData SignWithCertificate(string pin)
+    {
+        try
+        {
+            return (CertificateSigner ?? throw new CryptographicException("No certificate login."))(pin);
+        }
+        catch (CryptographicException)
+        {
+            throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        }
+    }
+
     /// <summary>
     /// The user signs in at the identity provider again (in the browser); the new token is the
     /// proof for the claim.

@@ -100,6 +100,19 @@ public partial class UserActionLifeCycleLogic
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Asks the user to apply the profile configuration the admin pushed; activating applies it.
+    /// </summary>
+    public void RequestProfileConfigurationUpdate(Func<Task> applyProfileConfiguration)
+    {
+        Request(new ProfileConfigurationUpdateAction(DisplayMessages.ProfileConfigurationUpdate, applyProfileConfiguration),
+            async () =>
+            {
+                await applyProfileConfiguration();
+                return true;
+            });
+    }
+
     public void RemoveRequests(Type actionType)
     {
         foreach (var action in _actionCenter.GetPendingConsumerActions().Where(actionType.IsInstanceOfType))
@@ -123,6 +136,11 @@ public partial class UserActionLifeCycleLogic
             if (_identityProvider is CredentialProvider credentialProvider)
             {
                 credentialProvider.Credentials.Password = action.Password;
+                renewal.OnRenewed();
+            }
+            else if (_identityProvider is IdentityProviders.CertificateProvider certificateProvider)
+            {
+                certificateProvider.SignedData = SignWithCertificate(action.Pin);
                 renewal.OnRenewed();
             }
             else if (CreateProviderHandler(_identityProvider, false) is not { } handler ||
