@@ -109,6 +109,16 @@ public sealed class LoginSession : IDisposable
     /// <summary>The round that input from elsewhere (the browser) asked for.</summary>
     public Task<LoginHandlerResult> ProcessAsync() => (_round = _handler.ProcessAsync()).WaitAsync(TimeSpan.FromSeconds(10));
 
+    public static async Task Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
+            await Task.Delay(20);
+        }
+    }
+
     public void Dispose()
     {
         _handler?.Dispose();

@@ -32,8 +32,9 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         action.Password = new SecureBytes("wrong");
 
         var round = await session.SubmitAsync(action);
+        await LoginSession.Until(() => action.ErrorMessage != null);
         Assert.False(round.IsCompleted);
-        Assert.Equal(DisplayMessages.InvalidPassword, action.ErrorMessage?.Message);
+        Assert.Equal(DisplayMessages.InvalidPassword, action.ErrorMessage.Message);
         action.RemoveErrorMessage();
         Assert.Null(action.ErrorMessage);
 
@@ -57,6 +58,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         var action = session.Start<ExternalLoginAction>(Handler());
 
         var round = await session.SubmitAsync(action);
+        await LoginSession.Until(() => link != null);
         Assert.True(action.LoginInProgress);
         Assert.StartsWith(_fixture.IdentityProvider.Url, link);
 
@@ -129,7 +131,8 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         {
             action.Otp = "000000";
             await session.SubmitAsync(action);
-            Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage?.Message);
+            await LoginSession.Until(() => action.ErrorMessage != null);
+            Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage.Message);
             action.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
         }
         else if (username == "dave")

@@ -35,7 +35,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         session.ActionCenter.DeactivateAction(warning.Id);
         Assert.Same(warning, session.ActionCenter.GetUserActionFromId(warning.Id));
         session.ActionCenter.ActivateAction(warning.Id);
-        await Until(() => session.ActionCenter.GetUserActionFromId(warning.Id) == null);
+        await LoginSession.Until(() => session.ActionCenter.GetUserActionFromId(warning.Id) == null);
     }
 
     [Fact]
@@ -50,14 +50,14 @@ public class UserActionTests : IClassFixture<ActionsFixture>
 
         action.Password = "wrong";
         session.ActionCenter.ActivateAction("remedy-1");
-        await Until(() => action.ErrorMessage != null);
+        await LoginSession.Until(() => action.ErrorMessage != null);
         Assert.Equal(DisplayMessages.InvalidPassword, action.ErrorMessage.Message);
         action.RemoveErrorMessage();
         Assert.Null(action.ErrorMessage);
 
         action.Password = "alice-pw";
         session.ActionCenter.ActivateAction("remedy-1");
-        await Until(() => session.ActionCenter.GetUserActionFromId("remedy-1") == null);
+        await LoginSession.Until(() => session.ActionCenter.GetUserActionFromId("remedy-1") == null);
         Assert.NotEqual(tokenId, session.Client.Tokens.ClaimsToken!.Info.TokenId);
     }
 
@@ -72,7 +72,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         Assert.True(action.Push);
 
         session.ActionCenter.ActivateAction("remedy-2");
-        await Until(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
+        await LoginSession.Until(() => session.ActionCenter.GetPendingConsumerActions().Count == 0);
         Assert.NotEqual(tokenId, session.Client.Tokens.ClaimsToken!.Info.TokenId);
     }
 
@@ -117,7 +117,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         Assert.Null(session.ActionCenter.GetUserActionFromId("token-renewal"));
         mfa.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
         session.ActionCenter.ActivateAction(mfa.Id);
-        await Until(() => session.ActionCenter.GetUserActionFromId(mfa.Id) == null);
+        await LoginSession.Until(() => session.ActionCenter.GetUserActionFromId(mfa.Id) == null);
         Assert.NotEqual(claimsId, tokens.ClaimsToken!.Info.TokenId);
     }
 
@@ -145,14 +145,4 @@ public class UserActionTests : IClassFixture<ActionsFixture>
     private ControllerLogic Logic(LoginSession session, UserActionLifeCycleLogic lifecycle) => new(_fixture.Url,
         session.LoginData.IdentityProvider, session.Client.Api, lifecycle, session.Client.Tokens,
         session.Client.CertificateProvider, new SiteStatusProvider(), 3600);
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
-            await Task.Delay(20);
-        }
-    }
 }
