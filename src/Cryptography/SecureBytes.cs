@@ -20,7 +20,10 @@ public sealed class SecureBytes : IDisposable
 
     public SecureBytes Clone() => new(_bytes);
 
-    public override string ToString() => Encoding.UTF8.GetString(_bytes);
+    /// <summary>The secret as text, for the one call that sends it.</summary>
+    public string ToUnsecureString() => Encoding.UTF8.GetString(_bytes);
+
+    public override string ToString() => "***";
 
     public void Dispose()
     {

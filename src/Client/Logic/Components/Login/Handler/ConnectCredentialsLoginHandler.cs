@@ -40,7 +40,7 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         if (!action.UseStoredCredentials)
         {
             _provider.Credentials.Username = action.Username;
-            _provider.Credentials.Password = action.Password?.ToString();
+            _provider.Credentials.Password = action.Password?.ToUnsecureString();
         }
 
         try
