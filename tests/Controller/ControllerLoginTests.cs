@@ -4,6 +4,7 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -136,7 +137,7 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
     }
 
     [Fact]
-    public async Task OnBoardingOtpIsAskedForAndOnlyTheRightCodeLogsIn()
+    public async Task OnBoardingOtpIsAskedForAndOnlyTheRightUncancelledCodeLogsIn()
     {
         using var client = _fixture.CreateClient();
         var provider = FirstContact(client);
@@ -155,9 +156,31 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
         Assert.Equal(DisplayMessages.OtpFailed, refused.Message);
         Assert.Null(client.Tokens.ClaimsToken);
 
+        await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => true);
+        Assert.Null(client.Tokens.ClaimsToken);
+
         await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => false);
         Assert.Equal("bob", client.Tokens.ClaimsToken!.Info.Username);
         Assert.NotNull(client.CertificateProvider.VpnCertificate);
+    }
+
+    [Theory]
+    [InlineData("alice-pw", null)]
+    [InlineData("wrong", DisplayMessages.InvalidPassword)]
+    public async Task EnterPasswordRemedyRenewsTheClaimsTokenOnlyForTheRightPassword(string password, string? message)
+    {
+        using var client = _fixture.CreateClient();
+        await LoginAsync(client, "alice", "alice-pw");
+        var before = client.Tokens.ClaimsToken!.Info.TokenId;
+
+        var accepted = client.Api.ValidateEnterPassword(new EnterPasswordInfo
+        {
+            RemedyProperties = new RemedyProperties("password", Guid.Empty, "local"), Password = password
+        }, out var error);
+
+        Assert.Equal(message == null, accepted);
+        Assert.Equal(message, error?.Message);
+        Assert.Equal(message != null, before == client.Tokens.ClaimsToken!.Info.TokenId);
     }
 
     [Fact]
