@@ -27,7 +27,6 @@ namespace Shared.Client.Resources
         public const string PleaseContactYourAdministrator = "Please contact your administrator.";
         public const string ProfileConfigurationUpdate = "Your administrator changed your profiles. Apply the changes now?";
         public const string ProcessFailedToStart = "The program could not be started.";
-        public const string ProfileConfigurationUpdate = "Your administrator changed your profiles. Apply the changes now?";
         public const string ProfilesControlledByAdmin = "Profiles are managed by your administrator.";
         public const string SamlFailed = "Sign-in with the identity provider failed.";
     }
