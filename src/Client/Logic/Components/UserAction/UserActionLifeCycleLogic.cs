@@ -100,19 +100,6 @@ public partial class UserActionLifeCycleLogic
         return Task.CompletedTask;
     }
 
-    /// <summary>
-    /// Asks the user to apply the profile configuration the admin pushed; activating applies it.
-    /// </summary>
-    public void RequestProfileConfigurationUpdate(Func<Task> applyProfileConfiguration)
-    {
-        Request(new ProfileConfigurationUpdateAction(DisplayMessages.ProfileConfigurationUpdate, applyProfileConfiguration),
-            async () =>
-            {
-                await applyProfileConfiguration();
-                return true;
-            });
-    }
-
     public void RemoveRequests(Type actionType)
     {
         foreach (var action in _actionCenter.GetPendingConsumerActions().Where(actionType.IsInstanceOfType))
