@@ -116,6 +116,7 @@ public partial class UserActionLifeCycleLogic
             IdentityProviders.CertificateProvider => "renewCertificate",
             _ => "renewExternal"
         };
+        RemoveRequests(typeof(RenewAction));
         var action = new RenewAction(type, DisplayMessages.InvalidClaimsToken, _identityProvider?.Name);
         // Stays pending until TokenRenewalResult tells how the renewal ended.
         Request(action, () =>
@@ -142,8 +143,20 @@ public partial class UserActionLifeCycleLogic
 
     private void RequestRenewalMfa(RenewalMfaConsumable mfa)
     {
+        IOtpSeed seed;
+        try
+        {
+            seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
+        }
+        catch (Exception e) when (e is ErrorMessageException or IOException or HttpException)
+        {
+            // Without a seed there is nothing to ask: the claims token update is tried again.
+            Log.Warn($"Second factor for the renewal could not start: '{e.Message}'");
+            mfa.OnMfaExpired();
+            return;
+        }
+
         var action = new OtpAction("renewal-mfa", mfa.OtpMessage, null, null);
-        var seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
         action.Fill(seed);
         Request(action, async () =>
         {

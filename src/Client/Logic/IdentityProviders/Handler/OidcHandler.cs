@@ -8,7 +8,6 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Client.Structs;
 using Shared.Debug;
-using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler;
 
@@ -105,8 +104,8 @@ public class OidcHandler : ProviderHandler
             throw new IOErrorMessageException(e.Message);
         }
 
-        using var tokens = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-        if (!response.IsSuccessStatusCode || !tokens.RootElement.TryGetProperty("id_token", out var idToken))
+        var (idToken, refreshToken) = ReadTokens(response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null);
+        if (idToken == null)
         {
             Log.Warn($"Identity provider refused the {grant["grant_type"]} grant (HTTP {(int)response.StatusCode}).");
             _provider.RefreshToken = null;
@@ -114,25 +113,44 @@ public class OidcHandler : ProviderHandler
             return false;
         }
 
-        _provider.IdToken = idToken.GetString();
-        _provider.RefreshToken = tokens.RootElement.TryGetProperty("refresh_token", out var refresh)
-            ? refresh.GetString()
-            : _provider.RefreshToken;
+        _provider.IdToken = idToken;
+        _provider.RefreshToken = refreshToken ?? _provider.RefreshToken;
         _provider.Username = ReadUsername(_provider.IdToken) ?? _provider.Username;
-        _secureStorage.StoreOidcRefreshToken(_provider.Name, Serializer.ToJson(new OidcRefreshToken
-        {
-            Username = _provider.Username, RefreshToken = _provider.RefreshToken
-        }));
+        _secureStorage.StoreOidcRefreshToken(_provider.Name,
+            new OidcRefreshToken { Username = _provider.Username, RefreshToken = _provider.RefreshToken }.ToJson());
         return true;
+    }
+
+    /// <summary>The ID and refresh tokens of a token response; nulls for a body that is not one.</summary>
+    private static (string IdToken, string RefreshToken) ReadTokens(string body)
+    {
+        try
+        {
+            using var tokens = JsonDocument.Parse(body ?? "");
+            var root = tokens.RootElement;
+            return (root.TryGetProperty("id_token", out var id) ? id.GetString() : null,
+                root.TryGetProperty("refresh_token", out var refresh) ? refresh.GetString() : null);
+        }
+        catch (JsonException)
+        {
+            return (null, null);
+        }
     }
 
     private static string ReadUsername(string idToken)
     {
-        var payload = idToken.Split('.').ElementAtOrDefault(1) ?? "";
-        payload = payload.Replace('-', '+').Replace('_', '/');
-        payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-        using var claims = JsonDocument.Parse(Convert.FromBase64String(payload));
-        return claims.RootElement.TryGetProperty("preferred_username", out var name) ? name.GetString() : null;
+        try
+        {
+            var payload = idToken.Split('.').ElementAtOrDefault(1) ?? "";
+            payload = payload.Replace('-', '+').Replace('_', '/');
+            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            using var claims = JsonDocument.Parse(Convert.FromBase64String(payload));
+            return claims.RootElement.TryGetProperty("preferred_username", out var name) ? name.GetString() : null;
+        }
+        catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     private static string Base64Url(byte[] data) =>
