@@ -6,6 +6,7 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
@@ -115,18 +116,10 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     [Theory]
     [InlineData("bob")]
     [InlineData("carol")]
-    [InlineData("dave")]
     public async Task SecondFactorAtLogin(string username)
     {
         using var session = new LoginSession(_fixture, "local");
-        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
-        login.Username = username;
-        login.Password = new SecureBytes($"{username}-pw");
-        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
-
-        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        var action = await SecondFactorPromptAsync(session, username);
         if (username == "bob")
         {
             action.Otp = "000000";
@@ -134,14 +127,6 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
             await LoginSession.Until(() => action.ErrorMessage != null);
             Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage.Message);
             action.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
-        }
-        else if (username == "dave")
-        {
-            Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
-            Assert.True(action.FIDO2);
-            await session.SubmitAsync(action);
-            Assert.True(action.FIDO2PinRequired);
-            action.Fido2Pin = "4321";
         }
         else
         {
@@ -153,17 +138,28 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     }
 
     [Fact]
+    public async Task Fido2KeyRegistersOnTheFirstDeviceAndSignsTheChallengeOnTheNext()
+    {
+        Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
+        foreach (var registration in new[] { true, false })
+        {
+            using var session = new LoginSession(_fixture, "local");
+            var action = await SecondFactorPromptAsync(session, "dave");
+            Assert.True(action.FIDO2);
+            Assert.Equal(registration, Assert.IsType<FIDO2Otp>(session.LoginData.OnBoardingOtpSeed).IsRegistrationFlow);
+            await session.SubmitAsync(action);
+            Assert.True(action.FIDO2PinRequired);
+            action.Fido2Pin = "4321";
+            Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+            Assert.Equal("dave", session.Username);
+        }
+    }
+
+    [Fact]
     public async Task CancelledSecondFactorGoesBackToLogin()
     {
         using var session = new LoginSession(_fixture, "local");
-        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
-        login.Username = "bob";
-        login.Password = new SecureBytes("bob-pw");
-        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
-
-        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        var action = await SecondFactorPromptAsync(session, "bob");
         action.Cancel();
         Assert.Equal(LoginState.Login, (await session.Round).LoginState);
         Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
@@ -192,6 +188,17 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         Assert.True(cancelled);
         Assert.False(action.AutoLoginOngoing || action.Processing);
         handler.Dispose();
+    }
+
+    private static async Task<OnBoardingOtpAction> SecondFactorPromptAsync(LoginSession session, string username)
+    {
+        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        login.Username = username;
+        login.Password = new SecureBytes($"{username}-pw");
+        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
+        return session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
     }
 
     private static SecureString Secure(string text) => new NetworkCredential("", text).SecurePassword;
