@@ -6,6 +6,8 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
 using Xunit;
@@ -31,8 +33,9 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         action.Password = new SecureBytes("wrong");
 
         var round = await session.SubmitAsync(action);
+        await LoginSession.Until(() => action.ErrorMessage != null);
         Assert.False(round.IsCompleted);
-        Assert.Equal(DisplayMessages.InvalidPassword, action.ErrorMessage?.Message);
+        Assert.Equal(DisplayMessages.InvalidPassword, action.ErrorMessage.Message);
         action.RemoveErrorMessage();
         Assert.Null(action.ErrorMessage);
 
@@ -56,6 +59,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         var action = session.Start<ExternalLoginAction>(Handler());
 
         var round = await session.SubmitAsync(action);
+        await LoginSession.Until(() => link != null);
         Assert.True(action.LoginInProgress);
         Assert.StartsWith(_fixture.IdentityProvider.Url, link);
 
@@ -112,32 +116,17 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     [Theory]
     [InlineData("bob")]
     [InlineData("carol")]
-    [InlineData("dave")]
     public async Task SecondFactorAtLogin(string username)
     {
         using var session = new LoginSession(_fixture, "local");
-        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
-        login.Username = username;
-        login.Password = new SecureBytes($"{username}-pw");
-        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
-
-        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        var action = await SecondFactorPromptAsync(session, username);
         if (username == "bob")
         {
             action.Otp = "000000";
             await session.SubmitAsync(action);
-            Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage?.Message);
+            await LoginSession.Until(() => action.ErrorMessage != null);
+            Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage.Message);
             action.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
-        }
-        else if (username == "dave")
-        {
-            Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
-            Assert.True(action.FIDO2);
-            await session.SubmitAsync(action);
-            Assert.True(action.FIDO2PinRequired);
-            action.Fido2Pin = "4321";
         }
         else
         {
@@ -149,20 +138,67 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     }
 
     [Fact]
+    public async Task Fido2KeyRegistersOnTheFirstDeviceAndSignsTheChallengeOnTheNext()
+    {
+        Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
+        foreach (var registration in new[] { true, false })
+        {
+            using var session = new LoginSession(_fixture, "local");
+            var action = await SecondFactorPromptAsync(session, "dave");
+            Assert.True(action.FIDO2);
+            Assert.Equal(registration, Assert.IsType<FIDO2Otp>(session.LoginData.OnBoardingOtpSeed).IsRegistrationFlow);
+            await session.SubmitAsync(action);
+            Assert.True(action.FIDO2PinRequired);
+            action.Fido2Pin = "4321";
+            Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+            Assert.Equal("dave", session.Username);
+        }
+    }
+
+    [Fact]
     public async Task CancelledSecondFactorGoesBackToLogin()
     {
         using var session = new LoginSession(_fixture, "local");
-        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
-        login.Username = "bob";
-        login.Password = new SecureBytes("bob-pw");
-        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
-
-        var action = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        var action = await SecondFactorPromptAsync(session, "bob");
         action.Cancel();
         Assert.Equal(LoginState.Login, (await session.Round).LoginState);
         Assert.Empty(session.ActionCenter.GetPendingConsumerActions());
+    }
+
+    [Fact]
+    public async Task AutoLoginWithARefusedStoredPasswordFallsBackToThePromptAndCanBeCancelled()
+    {
+        using var session = new LoginSession(_fixture, "local");
+        var provider = (CredentialProvider)session.LoginData.IdentityProvider;
+        provider.Credentials.Username = "alice";
+        provider.Credentials.Password = "changed";
+        session.AppSettings.KeepCredentials = true;
+        var handler = new ConnectCredentialsLoginHandler(session.ActionCenter, session.Client.LoginApi, session.LoginData, session.AppSettings);
+
+        var (success, result) = await handler.AutoLoginAsync(true);
+        Assert.False(success);
+        Assert.Equal((LoginState.Login, DisplayMessages.InvalidPassword), (result.LoginState, result.ErrorMessage?.Message));
+
+        var action = session.Pending<CredentialsLoginAction>();
+        action.AutoLoginOngoing = true;
+        action.Processing = true;
+        var cancelled = false;
+        session.ActionCenter.OnAutoLoginCancelled += () => cancelled = true;
+        session.ActionCenter.CancelAutoLogin();
+        Assert.True(cancelled);
+        Assert.False(action.AutoLoginOngoing || action.Processing);
+        handler.Dispose();
+    }
+
+    private static async Task<OnBoardingOtpAction> SecondFactorPromptAsync(LoginSession session, string username)
+    {
+        var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
+        login.Username = username;
+        login.Password = new SecureBytes($"{username}-pw");
+        Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));
+        return session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings));
     }
 
     private static SecureString Secure(string text) => new NetworkCredential("", text).SecurePassword;
