@@ -44,18 +44,18 @@ public sealed class SessionFixture : IAsyncDisposable
     public StatusProvider StatusProvider { get; private set; }
     public LogPackageHandler LogPackageHandler { get; private set; }
 
-    public static async Task<SessionFixture> StartAsync()
+    public static async Task<SessionFixture> StartAsync(bool isService = false)
     {
         var fixture = new SessionFixture();
         await fixture.Controller.StartAsync();
-        fixture.Start();
+        fixture.Start(isService);
         return fixture;
     }
 
     /// <summary>Builds the client over the data folder, as a restart would.</summary>
-    public void Start()
+    public void Start(bool isService = false)
     {
-        Settings = new JsonSettingsManager(Folder, false, false);
+        Settings = new JsonSettingsManager(Folder, isService, false);
         var storage = new JsonSecureStorage(Path.Combine(Folder, "secure.json"));
         var systemInformation = new NullSystemInformationProvider();
         var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };

@@ -48,14 +48,16 @@ public static class ProfileSelectionExtensions
         string.Equals(stored.ConfiguringCollective, caFingerprint, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Configured profiles that are not stored yet. A profile the user added for the same
-    /// controller is left to <see cref="SelectProfilesAddedByUser"/>.
+    /// Configured profiles that are not stored yet. The first configured profile for the
+    /// controller of a profile the user added is left to <see cref="SelectProfilesAddedByUser"/>.
     /// </summary>
     public static IEnumerable<ProfileConfiguration> SelectNewProfiles(this IEnumerable<ProfileConfiguration> configured, IEnumerable<Profile> stored)
     {
         List<Profile> storedProfiles = stored.ToList();
-        return configured.Where(c => !storedProfiles.Any(s =>
-            Matches(c, s) || (string.IsNullOrEmpty(s.ConfiguringCollective) && c.IsSameProfileAs(s))));
+        List<ProfileConfiguration> configurations = configured.ToList();
+        List<ProfileConfiguration> takenOver = storedProfiles.Where(s => string.IsNullOrEmpty(s.ConfiguringCollective))
+            .Select(s => configurations.FirstOrDefault(c => c.IsSameProfileAs(s))).ToList();
+        return configurations.Where(c => !takenOver.Contains(c) && !storedProfiles.Any(s => Matches(c, s)));
     }
 
     /// <summary>
