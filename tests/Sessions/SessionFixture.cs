@@ -1,5 +1,6 @@
 using Xunit;
 using Hosts.Controller;
+using Hosts.Driver;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -35,6 +36,7 @@ public sealed class SessionFixture : IAsyncDisposable
         Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
     });
 
+    public VpnDriverStandIn Driver { get; private set; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("sessions-test").FullName;
     public JsonSettingsManager Settings { get; private set; }
     public SessionCollection Sessions { get; } = new();
@@ -48,6 +50,8 @@ public sealed class SessionFixture : IAsyncDisposable
     {
         var fixture = new SessionFixture();
         await fixture.Controller.StartAsync();
+        fixture.Driver = new VpnDriverStandIn(new VpnDriverOptions { Gateway = new GatewayOptions { ReadToken = IssuedTokens.Reader(fixture.Controller.CaPem) } });
+        fixture.Driver.Start();
         fixture.Start(isService);
         return fixture;
     }
@@ -61,7 +65,7 @@ public sealed class SessionFixture : IAsyncDisposable
         var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };
         Setup = new Setup(Folder, Settings, storage, Sessions);
         LogPackageHandler = new LogPackageHandler(Folder);
-        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder);
+        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder, Driver.Port);
         SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
         SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)
@@ -113,6 +117,7 @@ public sealed class SessionFixture : IAsyncDisposable
     {
         SessionCollectionLogic.Dispose();
         await Controller.DisposeAsync();
+        Driver.Dispose();
         Directory.Delete(Folder, true);
     }
 }

@@ -19,6 +19,9 @@ public class SetupTests
         Assert.Equal(profile.ExtractedId, Assert.Single(fixture.SetupLogic.ListProfiles()).ExtractedId);
         await fixture.LoginAsync();
         await fixture.UntilAsync(() => fixture.StatusProvider.ConnectionStatus.IsConnected());
+        // The site is deployed to the driver and its gateway holds a control session.
+        Assert.Contains("deploy", fixture.Driver.Session.Calls);
+        Assert.True(fixture.Driver.Session.Channel("site-a").LoggedIn);
         Assert.Equal(profile.ExtractedId, fixture.Settings.Profile);
         Assert.Empty(fixture.StatusProvider.GetPendingConsumerActions());
     }

@@ -1,23 +1,32 @@
+using System.Text.Json;
 using Shared.Base.Types;
-using Shared.Client.App;
-using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
+using Shared.Client.Spa;
 using Shared.Client.Tokens;
+using Shared.Communication;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -25,49 +34,69 @@ namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
 /// The session of one profile: it reaches the controller, runs the login handler of the profile's
-/// identity provider until the user is signed in, and then keeps the connection.
+/// identity provider until the user is signed in, and then keeps the tokens current, deploys the
+/// entitled sites to the VPN driver and keeps a control session with each of their gateways.
 /// </summary>
 public class SessionLogic : ISessionLogic
 {
-    private readonly IControllerLoginApi _controllerLoginApi;
-    private readonly ControllerApi _controllerApi;
-    private readonly TokenProvider _tokenProvider;
-    private readonly ICertificateProvider _certificateProvider;
-    private readonly ActionCenter _actionCenter;
-    private readonly ISecureStorage _secureStorage;
-    private readonly AppSettings _appSettings;
-    private readonly string _certificateFolder;
-    private readonly ProfileSettingsReceivedDelegate _onProfileSettingsReceived;
-    private readonly RefreshSelectedProfileDelegate _onRefreshSelectedProfile;
+    private const int UpdateDeviceClaimsFrequencySeconds = 300;
+
+    /// <summary>
+    /// A site that stays down this long is reported to the gateways as unreachable.
+    /// </summary>
+    private static readonly TimeSpan SiteUnreachableAfter = TimeSpan.FromSeconds(30);
+
+    private readonly ControllerLink _controller;
+    private readonly SessionEnvironment _environment;
+    private readonly ActionCenter _actionCenter = new(new ShortcutHandler());
+    private readonly ProviderHandlerFactory _providerHandlerFactory;
+    private readonly SiteStatusProvider _sites = new();
+    private readonly ClientAppSource _clientAppSource = new();
+    private readonly VpnDriverConnection _driverConnection;
+    private readonly VpnDriverLogic _vpnDriverLogic;
+    private readonly DeviceNetworkLogic _deviceNetworkLogic;
+    private readonly Dictionary<string, IGatewayLogic> _gateways = new();
+    private readonly Dictionary<string, DateTimeOffset> _sitesDownSince = new();
     private readonly RetryTimer _controllerRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
 
     private IdentityProvider _identityProvider;
+    private UserActionLifeCycleLogic _userActionLifeCycleLogic;
+    private ControllerLogic _controllerLogic;
+    private GatewayLogicFactory _gatewayLogicFactory;
     private ILoginHandler _loginHandler;
     private LoginData _loginData;
     private Task<LoginHandlerResult> _loginTask;
     private bool _allowAutoLogin = true;
     private bool _loggedIn;
+    private bool _resumeWhenConnectionAvailable;
     private ErrorMessage _loginErrorMessage;
     private ErrorMessage _logoutErrorMessage;
+    private List<string> _unreachableSites = new();
 
-    public SessionLogic(Profile profile, IControllerLoginApi controllerLoginApi, ControllerApi controllerApi, TokenProvider tokenProvider,
-        ICertificateProvider certificateProvider, ActionCenter actionCenter, ISecureStorage secureStorage, AppSettings appSettings,
-        string certificateFolder, ProfileSettingsReceivedDelegate onProfileSettingsReceived, RefreshSelectedProfileDelegate onRefreshSelectedProfile)
+    public SessionLogic(Profile profile, ControllerLink controller, SessionEnvironment environment)
     {
         Profile = profile;
-        _controllerLoginApi = controllerLoginApi;
-        _controllerApi = controllerApi;
-        _tokenProvider = tokenProvider;
-        _certificateProvider = certificateProvider;
-        _actionCenter = actionCenter;
-        _secureStorage = secureStorage;
-        _appSettings = appSettings;
-        _certificateFolder = certificateFolder;
-        _onProfileSettingsReceived = onProfileSettingsReceived;
-        _onRefreshSelectedProfile = onRefreshSelectedProfile;
+        _controller = controller;
+        _environment = environment;
         _identityProvider = profile.IdentityProvider;
-        _controllerApi.OnForceProfileSettings += HandleForcedProfileSettings;
-        if (appSettings.NoIntroMessage)
+        _providerHandlerFactory = new ProviderHandlerFactory(_actionCenter, environment.SecureStorage);
+        _driverConnection = new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(environment.DriverPort));
+        _vpnDriverLogic = new VpnDriverLogic(_driverConnection, new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive), _sites, controller.Certificates);
+        _vpnDriverLogic.OnNetworkIdleStatus += seconds => NetworkIdleSeconds = seconds;
+        _deviceNetworkLogic = new DeviceNetworkLogic(controller.Tokens, _sites, environment.SystemInformation);
+        _deviceNetworkLogic.OnSuspend += () => SuspendAsync(true);
+        _deviceNetworkLogic.OnResume += () =>
+        {
+            if (IsSuspended && _resumeWhenConnectionAvailable)
+            {
+                Resume();
+            }
+        };
+        _deviceNetworkLogic.OnIpAddressChange += HandleIpAddressChange;
+        _clientAppSource.OnAppsUpdated += HandleAppsUpdated;
+        controller.Api.OnForceProfileSettings += HandleForcedProfileSettings;
+        controller.Tokens.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
+        if (environment.AppSettings.NoIntroMessage)
         {
             SessionDetailsHandler.SessionDetails.PortalBannerShown = true;
         }
@@ -77,11 +106,14 @@ public class SessionLogic : ISessionLogic
     public DateTimeOffset UnavailableAt { get; set; } = DateTimeOffset.MinValue;
     public bool IsSuspended { get; private set; }
     public IActionCenter ActionCenter => _actionCenter;
-    public ClientSettingsContract ClientSettings => _tokenProvider.AuthorizationData?.ClientSettings;
-    public string HelpUrl => _tokenProvider.AuthorizationData?.HelpUrl;
+    public ClientSettingsContract ClientSettings => _controller.Tokens.AuthorizationData?.ClientSettings;
+    public string HelpUrl => _controller.Tokens.AuthorizationData?.HelpUrl;
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
     public uint NetworkIdleSeconds { get; private set; }
 
+    /// <summary>
+    /// Connected once every gateway of the entitled sites holds its control session.
+    /// </summary>
     public ConnectionStatus ConnectionStatus
     {
         get
@@ -93,26 +125,56 @@ public class SessionLogic : ISessionLogic
                     : ConnectionStatus.Idle;
             }
 
-            return IsSuspended ? ConnectionStatus.Disconnected : ConnectionStatus.Connected;
+            if (IsSuspended)
+            {
+                return ConnectionStatus.Disconnected;
+            }
+
+            return _gateways.Values.All(g => g.IsConnected) ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
         }
     }
 
     public async Task ProcessAsync(Time currentTime)
     {
-        if (IsSuspended || !EnsureControllerInitialized(currentTime))
+        if (!EnsureControllerInitialized(currentTime))
         {
             return;
         }
 
+        _deviceNetworkLogic.Process(currentTime);
         if (!_loggedIn)
         {
-            await ProcessLoginAsync();
+            if (!IsSuspended)
+            {
+                await ProcessLoginAsync();
+            }
+
+            return;
+        }
+
+        ConnectionStatus before = ConnectionStatus;
+        await _controllerLogic.ProcessAsync(currentTime);
+        _vpnDriverLogic.Process(currentTime);
+        if (!IsSuspended)
+        {
+            foreach (IGatewayLogic gateway in _gateways.Values)
+            {
+                gateway.Process(currentTime);
+            }
+
+            UpdateUnreachableSites();
+        }
+
+        if (before != ConnectionStatus)
+        {
+            Log.Info($"{Profile.ToLogString()} is {ConnectionStatus}.");
+            _actionCenter.SendCurrentState();
         }
     }
 
     private bool EnsureControllerInitialized(Time currentTime)
     {
-        if (_controllerLoginApi.IsControllerInitialized())
+        if (_controller.LoginApi.IsControllerInitialized())
         {
             return true;
         }
@@ -125,24 +187,31 @@ public class SessionLogic : ISessionLogic
         try
         {
             _controllerRetryTimer.RestartTimer(currentTime);
-            _controllerLoginApi.InitializeController(Profile.ControllerUrl, Profile.CaFingerprint, Profile.IdentityProvider.Name, null,
+            _controller.LoginApi.InitializeController(Profile.ControllerUrl, Profile.CaFingerprint, Profile.IdentityProvider.Name, null,
                 out IdentityProvider identityProvider, out _, out _);
             _identityProvider = identityProvider;
             _controllerRetryTimer.Reset();
+            _deviceNetworkLogic.Initialize();
             return true;
         }
         catch (ErrorMessageException e)
         {
             Log.Warn($"The controller of {Profile.ToLogString()} is not available: {e.Message}");
-            UnavailableAt = DateTimeOffset.Now;
+            MarkUnavailable();
             _loginErrorMessage = e.ErrorMessage;
-            // Another session of the group may be available.
-            if (Profile.Grouping != null)
-            {
-                _onRefreshSelectedProfile();
-            }
-
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Another session of the group may be available.
+    /// </summary>
+    private void MarkUnavailable()
+    {
+        UnavailableAt = DateTimeOffset.Now;
+        if (Profile.Grouping != null)
+        {
+            _environment.OnRefreshSelectedProfile();
         }
     }
 
@@ -174,19 +243,13 @@ public class SessionLogic : ISessionLogic
                 break;
             case LoginState.OnBoardingOtp:
                 _loginHandler.Dispose();
-                _loginHandler = new OnBoardingOtpLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings);
+                _loginHandler = new OnBoardingOtpLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings);
                 _loginTask = _loginHandler.StartAsync();
                 break;
             case LoginState.LoggingIn:
                 _loginHandler.Dispose();
                 _loginHandler = null;
-                _loggedIn = true;
-                _loginErrorMessage = null;
-                _logoutErrorMessage = null;
-                UnavailableAt = DateTimeOffset.MinValue;
-                Log.Info($"Logged in to {Profile.ToLogString()}.");
-                await HandleProfileSettingsAsync(_tokenProvider.AuthorizationData?.ProfileSettings, false);
-                _actionCenter.SendCurrentState();
+                await StartSessionAsync();
                 break;
             default:
                 _loginHandler.Dispose();
@@ -197,14 +260,140 @@ public class SessionLogic : ISessionLogic
 
     private ILoginHandler CreateLoginHandler()
     {
-        ProviderHandlerFactory providerHandlerFactory = new(_actionCenter, _secureStorage);
         return _identityProvider switch
         {
-            SamlProvider => new ConnectSamlLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, providerHandlerFactory),
-            OidcProvider => new ConnectOidcLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, _secureStorage, providerHandlerFactory),
-            IdentityProviders.CertificateProvider => new ConnectCertificateLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings, _certificateFolder),
-            _ => new ConnectCredentialsLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _appSettings),
+            SamlProvider => new ConnectSamlLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings, _providerHandlerFactory),
+            OidcProvider => new ConnectOidcLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings,
+                _environment.SecureStorage, _providerHandlerFactory),
+            IdentityProviders.CertificateProvider => new ConnectCertificateLoginHandler(_actionCenter, _controller.LoginApi, _loginData,
+                _environment.AppSettings, _environment.CertificateFolder),
+            _ => new ConnectCredentialsLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings),
         };
+    }
+
+    /// <summary>
+    /// Signed in: the controller logic takes over the tokens, the prompts that came with the login
+    /// are shown and the entitled sites are deployed.
+    /// </summary>
+    private async Task StartSessionAsync()
+    {
+        _loggedIn = true;
+        _loginErrorMessage = null;
+        _logoutErrorMessage = null;
+        UnavailableAt = DateTimeOffset.MinValue;
+        Log.Info($"Logged in to {Profile.ToLogString()}.");
+        _userActionLifeCycleLogic = new UserActionLifeCycleLogic(_actionCenter, _providerHandlerFactory, _controller.Api, _controller.Api,
+            _identityProvider, Profile.ControllerUrl);
+        _gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory(_driverConnection), _controller.Tokens,
+            _controller.DeviceClaims, _sites, _userActionLifeCycleLogic, _environment.LogPackageHandler);
+        _controllerLogic = new ControllerLogic(Profile.ControllerUrl, _identityProvider, _controller.Api, _userActionLifeCycleLogic,
+            _controller.Tokens, _controller.Certificates, _sites, UpdateDeviceClaimsFrequencySeconds);
+        _controllerLogic.OnLogout += Logout;
+        _controllerLogic.OnRefreshSelectedProfile += _environment.OnRefreshSelectedProfile;
+        _controllerLogic.OnCollectiveFailoverTriggered += MarkUnavailable;
+        _environment.LogPackageHandler.OnSendLogs += UploadLogs;
+        foreach (Consumable consumable in _loginData.Consumables)
+        {
+            await _userActionLifeCycleLogic.ConsumeAsync(consumable);
+        }
+
+        if (_controller.Tokens.AuthorizationData != null)
+        {
+            await HandleEntitlementTokensUpdated(_controller.Tokens.AuthorizationData);
+        }
+
+        _actionCenter.SendCurrentState();
+    }
+
+    /// <summary>
+    /// Deploys the sites of the entitlement tokens and keeps one gateway logic per gateway of
+    /// them; the profile configuration that came with them is handed on.
+    /// </summary>
+    private async Task HandleEntitlementTokensUpdated(AuthorizationData authorizationData)
+    {
+        List<EntitlementToken> tokens = authorizationData.Tokens;
+        _sites.UpdateSiteConfig(new SiteConfig(tokens.Select(token =>
+        {
+            SpaConfig spa = _controller.Certificates.GetSpa(token);
+            return SiteParser.CreateSite(token, new SpaConfigWithMode(spa, spa.Key == null ? "off" : "tcp"));
+        }).ToList()));
+
+        HashSet<string> wanted = new();
+        foreach (EntitlementToken token in tokens)
+        {
+            foreach (GatewayInfo gateway in token.SiteInfo.Gateways)
+            {
+                string key = $"{token.SiteInfo.Name}/{gateway.Name}";
+                wanted.Add(key);
+                if (!_gateways.ContainsKey(key) &&
+                    _gatewayLogicFactory.CreateGatewayLogic(token.SiteInfo.Name, gateway.Name, key, _clientAppSource) is { } logic)
+                {
+                    _gateways[key] = logic;
+                }
+            }
+        }
+
+        foreach (string key in _gateways.Keys.Where(key => !wanted.Contains(key)).ToList())
+        {
+            _gateways[key].Dispose();
+            _gateways.Remove(key);
+        }
+
+        await HandleProfileSettingsAsync(authorizationData.ProfileSettings, false);
+    }
+
+    private void UpdateUnreachableSites()
+    {
+        DateTimeOffset now = DateTimeOffset.Now;
+        foreach (Site site in _sites.SiteConfig?.Sites ?? new List<Site>())
+        {
+            if (_sites.Sites.Statuses.GetValueOrDefault(site.Name)?.Status == SiteStatus.Up)
+            {
+                _sitesDownSince.Remove(site.Name);
+            }
+            else
+            {
+                _sitesDownSince.TryAdd(site.Name, now);
+            }
+        }
+
+        List<string> unreachable = _sitesDownSince.Where(s => now - s.Value > SiteUnreachableAfter).Select(s => s.Key).Order().ToList();
+        if (!unreachable.SequenceEqual(_unreachableSites))
+        {
+            _unreachableSites = unreachable;
+            _gateways.Values.ToList().ForEach(g => g.NotifySitesUnreachableUpdated(unreachable));
+        }
+    }
+
+    public void ResetAllSitesDownTimeStamp()
+    {
+        _sitesDownSince.Clear();
+    }
+
+    private void HandleIpAddressChange()
+    {
+        Log.Info("The device's addresses changed; reconnecting the gateways.");
+        _gateways.Values.ToList().ForEach(g => g.ForceReconnect());
+        _controllerLogic?.ResetRetryTimer();
+    }
+
+    private void HandleAppsUpdated()
+    {
+        AppShortcutStore store = new();
+        foreach ((string id, AppContract app) in _clientAppSource.Apps)
+        {
+            store.Shortcuts[id] = app.Fields.TryGetValue("url", out JsonElement url) ? url.ToString() : null;
+        }
+
+        _actionCenter.AppShortcutStore = store;
+    }
+
+    private void UploadLogs(string id, string hostname, string zipPath)
+    {
+        if (_loggedIn && !IsSuspended)
+        {
+            _controller.Api.UploadLogs(id, hostname, zipPath);
+        }
     }
 
     private void HandleForcedProfileSettings(ProfileSettingsContract profileSettings)
@@ -216,13 +405,19 @@ public class SessionLogic : ISessionLogic
     {
         return profileSettings == null
             ? Task.CompletedTask
-            : _onProfileSettingsReceived(profileSettings, new ConfiguringCollectiveIdentifier(Profile.CaFingerprint), applyDirectly);
+            : _environment.OnProfileSettingsReceived(profileSettings, new ConfiguringCollectiveIdentifier(Profile.CaFingerprint), applyDirectly);
     }
 
+    /// <summary>
+    /// The login stays; the sites are taken off the driver until Resume, or, when asked for, until
+    /// the device network allows it again.
+    /// </summary>
     public Task SuspendAsync(bool resumeWhenConnectionAvailable)
     {
         Log.Info($"Suspending {Profile.ToLogString()}.");
         IsSuspended = true;
+        _resumeWhenConnectionAvailable = resumeWhenConnectionAvailable;
+        _sites.Suspended = true;
         _actionCenter.SendCurrentState();
         return Task.CompletedTask;
     }
@@ -231,6 +426,7 @@ public class SessionLogic : ISessionLogic
     {
         Log.Info($"Resuming {Profile.ToLogString()}.");
         IsSuspended = false;
+        _sites.Suspended = false;
         _actionCenter.SendCurrentState();
     }
 
@@ -243,31 +439,42 @@ public class SessionLogic : ISessionLogic
         Log.Info($"Logging out of {Profile.ToLogString()}.");
         if (_loggedIn)
         {
-            try
-            {
-                _controllerApi.Logout();
-            }
-            catch (Exception e)
-            {
-                Log.Info($"Logout at the controller failed: {e.Message}");
-            }
+            StopSession();
         }
 
-        _loggedIn = false;
         _loginHandler?.Dispose();
         _loginHandler = null;
-        _tokenProvider.ClaimsToken = null;
-        _tokenProvider.AuthorizationData = null;
-        _certificateProvider.CleanLoginTokens();
+        _controller.Tokens.ClaimsToken = null;
+        _controller.Tokens.AuthorizationData = null;
+        _controller.Certificates.CleanLoginTokens();
         _identityProvider.DiscardToken();
         if (removeCredentials)
         {
             (_identityProvider as CredentialProvider)?.Credentials.Password = null;
-            _secureStorage.RemoveOidcRefreshToken(_identityProvider.Name);
+            _environment.SecureStorage.RemoveOidcRefreshToken(_identityProvider.Name);
         }
 
         _logoutErrorMessage = errorMessage;
         _actionCenter.CleanUp();
+    }
+
+    /// <summary>
+    /// Logs out at the controller and takes the sites off the driver.
+    /// </summary>
+    private void StopSession()
+    {
+        _loggedIn = false;
+        _environment.LogPackageHandler.OnSendLogs -= UploadLogs;
+        _controllerLogic.OnLogout -= Logout;
+        _controllerLogic.OnRefreshSelectedProfile -= _environment.OnRefreshSelectedProfile;
+        _controllerLogic.OnCollectiveFailoverTriggered -= MarkUnavailable;
+        _controllerLogic.Dispose();
+        _controllerLogic = null;
+        _gateways.Values.ToList().ForEach(g => g.Dispose());
+        _gateways.Clear();
+        _sitesDownSince.Clear();
+        _sites.UpdateSiteConfig(null);
+        _vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart());
     }
 
     public bool IsLicenseExpiredErrorMessage() => CurrentLoginErrors().Any(e => e?.Message == DisplayMessages.LicenseError);
@@ -285,10 +492,6 @@ public class SessionLogic : ISessionLogic
 
     private IEnumerable<ErrorMessage> CurrentLoginErrors() => _actionCenter.GetPendingConsumerActions().OfType<ILoginAction>()
         .SelectMany(a => new[] { a.ErrorMessage, a.LogoutErrorMessage }).Append(_loginErrorMessage);
-
-    public void ResetAllSitesDownTimeStamp()
-    {
-    }
 
     public void PortalBannerShown()
     {
@@ -326,22 +529,33 @@ public class SessionLogic : ISessionLogic
         }
     }
 
+    /// <summary>
+    /// Writes the session's state beside the log files and asks the VPN driver to log its own.
+    /// </summary>
     public void LogExtraInfo(string systemTempDir)
     {
         File.WriteAllText(Path.Combine(systemTempDir, $"session-{Profile.ExtractedId}.txt"),
             $"{Profile.ToLogString()}{Environment.NewLine}Status: {ConnectionStatus}, suspended: {IsSuspended}{Environment.NewLine}" +
-            $"Claims token valid: {_tokenProvider.ClaimsTokenValidity}, entitlements: {_tokenProvider.AuthorizationData?.Tokens.Count ?? 0}{Environment.NewLine}");
+            $"Claims token valid: {_controller.Tokens.ClaimsTokenValidity}, entitlements: {_controller.Tokens.AuthorizationData?.Tokens.Count ?? 0}{Environment.NewLine}" +
+            string.Join(Environment.NewLine, _sites.Sites.Statuses.Select(s => $"Site {s.Key}: {s.Value}")) + Environment.NewLine);
+        if (_driverConnection.Connected)
+        {
+            _vpnDriverLogic.LogExtraInfo();
+        }
     }
 
     public void Dispose()
     {
-        _controllerApi.OnForceProfileSettings -= HandleForcedProfileSettings;
+        _controller.Api.OnForceProfileSettings -= HandleForcedProfileSettings;
+        _controller.Tokens.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
         if (_loggedIn)
         {
             Logout(false, null);
         }
 
         _loginHandler?.Dispose();
-        _controllerLoginApi.Dispose();
+        _deviceNetworkLogic.Dispose();
+        _vpnDriverLogic.Dispose();
+        _controller.LoginApi.Dispose();
     }
 }

@@ -2,14 +2,12 @@ using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Provider;
-using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.DeviceClaims;
 
@@ -19,8 +17,21 @@ public delegate Task ProfileSettingsReceivedDelegate(ProfileSettingsContract pro
     ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly);
 
 /// <summary>
-/// Builds the session of a profile with its own controller link and tokens, over the storage,
-/// settings and system information that all sessions share.
+/// What all sessions share: storage, system information, settings, the log package, the folder of
+/// the user's certificates, the VPN driver's port and the hooks back to the setup.
+/// </summary>
+public record SessionEnvironment(ISecureStorage SecureStorage, ISystemInformationProvider SystemInformation, AppSettings AppSettings,
+    LogPackageHandler LogPackageHandler, string CertificateFolder, int DriverPort,
+    ProfileSettingsReceivedDelegate OnProfileSettingsReceived, RefreshSelectedProfileDelegate OnRefreshSelectedProfile);
+
+/// <summary>
+/// One session's link to its controller, with the tokens and certificates it holds.
+/// </summary>
+public record ControllerLink(IControllerLoginApi LoginApi, ControllerApi Api, TokenProvider Tokens, CertificateProvider Certificates,
+    IDeviceClaimsHandler DeviceClaims);
+
+/// <summary>
+/// Builds the session of a profile with its own controller link and tokens.
 /// </summary>
 public class SessionLogicFactory
 {
@@ -28,11 +39,7 @@ public class SessionLogicFactory
 
     private readonly Setup.Setup _setup;
     private readonly ISettingsManager _settingsManager;
-    private readonly ISecureStorage _secureStorage;
-    private readonly ISystemInformationProvider _systemInformationProvider;
-    private readonly AppSettings _appSettings;
-    private readonly LogPackageHandler _logPackageHandler;
-    private readonly string _certificateFolder;
+    private readonly SessionEnvironment _environment;
 
     /// <summary>
     /// Raised with the profile configuration that a collective sends at authorization.
@@ -46,43 +53,36 @@ public class SessionLogicFactory
 
     public SessionLogicFactory(Setup.Setup setup, ISettingsManager settingsManager, ISecureStorage secureStorage,
         ISystemInformationProvider systemInformationProvider, AppSettings appSettings, LogPackageHandler logPackageHandler,
-        string certificateFolder)
+        string certificateFolder, int driverPort)
     {
         _setup = setup;
         _settingsManager = settingsManager;
-        _secureStorage = secureStorage;
-        _systemInformationProvider = systemInformationProvider;
-        _appSettings = appSettings;
-        _logPackageHandler = logPackageHandler;
-        _certificateFolder = certificateFolder;
+        _environment = new SessionEnvironment(secureStorage, systemInformationProvider, appSettings, logPackageHandler, certificateFolder,
+            driverPort, (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask,
+            () => OnRefreshSelectedProfile?.Invoke());
     }
 
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
-        ISessionLogic session = new SessionLogic(profile, CreateControllerLoginApi(out ControllerApi controllerApi, out TokenProvider tokenProvider,
-                out CertificateProvider certificateProvider), controllerApi, tokenProvider, certificateProvider,
-            new ActionCenter(new ShortcutHandler()), _secureStorage, _appSettings, _certificateFolder,
-            (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask,
-            () => OnRefreshSelectedProfile?.Invoke());
-        return Task.FromResult(session);
+        return Task.FromResult<ISessionLogic>(new SessionLogic(profile, CreateControllerLink(), _environment));
     }
 
     /// <summary>
     /// A controller link of its own, so that using it leaves the sessions' tokens alone.
     /// </summary>
-    public IControllerLoginApi CreateControllerLoginApi() => CreateControllerLoginApi(out _, out _, out _);
+    public IControllerLoginApi CreateControllerLoginApi() => CreateControllerLink().LoginApi;
 
-    private IControllerLoginApi CreateControllerLoginApi(out ControllerApi controllerApi, out TokenProvider tokenProvider,
-        out CertificateProvider certificateProvider)
+    private ControllerLink CreateControllerLink()
     {
-        tokenProvider = new TokenProvider();
-        certificateProvider = new CertificateProvider(_secureStorage, tokenProvider);
+        TokenProvider tokenProvider = new();
+        CertificateProvider certificateProvider = new(_environment.SecureStorage, tokenProvider);
         IDeviceScriptHandler scriptHandler = string.IsNullOrEmpty(_settingsManager.ScriptsPath)
             ? new NullDeviceScriptHandler()
             : new DeviceScriptHandler(_settingsManager);
-        controllerApi = new ControllerApi(_secureStorage, _systemInformationProvider, certificateProvider, tokenProvider, _setup,
-            new DeviceClaimsHandler(_systemInformationProvider, new DefaultOnDemandClaimProvider(), scriptHandler),
-            new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds);
-        return new ControllerLoginApi(controllerApi, certificateProvider, _secureStorage, tokenProvider, false);
+        DeviceClaimsHandler deviceClaims = new(_environment.SystemInformation, new DefaultOnDemandClaimProvider(), scriptHandler);
+        ControllerApi controllerApi = new(_environment.SecureStorage, _environment.SystemInformation, certificateProvider, tokenProvider, _setup,
+            deviceClaims, new OverrideSrcIpProvider(), ControllerConnectionTimeoutSeconds);
+        return new ControllerLink(new ControllerLoginApi(controllerApi, certificateProvider, _environment.SecureStorage, tokenProvider, false),
+            controllerApi, tokenProvider, certificateProvider, deviceClaims);
     }
 }
