@@ -22,6 +22,7 @@ public class ProfileSelectionTests
         fixture.StatusProvider.SwitchProfile(first.ExtractedId);
         await fixture.UntilAsync(() => fixture.Sessions.CurrentSessionLogic?.Profile.ExtractedId == first.ExtractedId);
         Assert.Equal(first.ExtractedId, fixture.Settings.Profile);
+        Assert.Equal(ProfileSwitching.Done, fixture.StatusProvider.AppSettings.LastProfileSwitch.SwitchingStatus);
         Assert.Equal(2, fixture.Sessions.SessionLogics.Count);
 
         fixture.SetupLogic.RemoveProfileAsync(first);

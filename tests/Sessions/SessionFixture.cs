@@ -13,7 +13,9 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Tokens;
+using Shared.Communication;
 using Shared.Cryptography;
 using Shared.Debug;
 
@@ -65,7 +67,8 @@ public sealed class SessionFixture : IAsyncDisposable
         var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };
         Setup = new Setup(Folder, Settings, storage, Sessions);
         LogPackageHandler = new LogPackageHandler(Folder);
-        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder, Driver.Port);
+        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder,
+            () => new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port)));
         SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
         SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)

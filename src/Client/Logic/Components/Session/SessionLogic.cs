@@ -19,6 +19,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -26,7 +27,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
-using Shared.Communication;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -52,7 +52,7 @@ public class SessionLogic : ISessionLogic
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly SiteStatusProvider _sites = new();
     private readonly ClientAppSource _clientAppSource = new();
-    private readonly VpnDriverConnection _driverConnection;
+    private readonly IVpnDriver _vpnDriver;
     private readonly VpnDriverLogic _vpnDriverLogic;
     private readonly DeviceNetworkLogic _deviceNetworkLogic;
     private readonly Dictionary<string, IGatewayLogic> _gateways = new();
@@ -80,8 +80,8 @@ public class SessionLogic : ISessionLogic
         _environment = environment;
         _identityProvider = profile.IdentityProvider;
         _providerHandlerFactory = new ProviderHandlerFactory(_actionCenter, environment.SecureStorage);
-        _driverConnection = new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(environment.DriverPort));
-        _vpnDriverLogic = new VpnDriverLogic(_driverConnection, new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive), _sites, controller.Certificates);
+        _vpnDriver = environment.CreateVpnDriver();
+        _vpnDriverLogic = new VpnDriverLogic(_vpnDriver, new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive), _sites, controller.Certificates);
         _vpnDriverLogic.OnNetworkIdleStatus += seconds => NetworkIdleSeconds = seconds;
         _deviceNetworkLogic = new DeviceNetworkLogic(controller.Tokens, _sites, environment.SystemInformation);
         _deviceNetworkLogic.OnSuspend += () => SuspendAsync(true);
@@ -284,7 +284,7 @@ public class SessionLogic : ISessionLogic
         Log.Info($"Logged in to {Profile.ToLogString()}.");
         _userActionLifeCycleLogic = new UserActionLifeCycleLogic(_actionCenter, _providerHandlerFactory, _controller.Api, _controller.Api,
             _identityProvider, Profile.ControllerUrl);
-        _gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory(_driverConnection), _controller.Tokens,
+        _gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory((IVpnDriverControlChannelCommunication)_vpnDriver), _controller.Tokens,
             _controller.DeviceClaims, _sites, _userActionLifeCycleLogic, _environment.LogPackageHandler);
         _controllerLogic = new ControllerLogic(Profile.ControllerUrl, _identityProvider, _controller.Api, _userActionLifeCycleLogic,
             _controller.Tokens, _controller.Certificates, _sites, UpdateDeviceClaimsFrequencySeconds);
@@ -538,7 +538,7 @@ public class SessionLogic : ISessionLogic
             $"{Profile.ToLogString()}{Environment.NewLine}Status: {ConnectionStatus}, suspended: {IsSuspended}{Environment.NewLine}" +
             $"Claims token valid: {_controller.Tokens.ClaimsTokenValidity}, entitlements: {_controller.Tokens.AuthorizationData?.Tokens.Count ?? 0}{Environment.NewLine}" +
             string.Join(Environment.NewLine, _sites.Sites.Statuses.Select(s => $"Site {s.Key}: {s.Value}")) + Environment.NewLine);
-        if (_driverConnection.Connected)
+        if (_vpnDriver.Connected)
         {
             _vpnDriverLogic.LogExtraInfo();
         }

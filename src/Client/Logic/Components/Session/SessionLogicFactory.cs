@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
 using Shared.DeviceClaims;
@@ -18,10 +19,11 @@ public delegate Task ProfileSettingsReceivedDelegate(ProfileSettingsContract pro
 
 /// <summary>
 /// What all sessions share: storage, system information, settings, the log package, the folder of
-/// the user's certificates, the VPN driver's port and the hooks back to the setup.
+/// the user's certificates, how a session reaches its VPN device (an IVpnDriver that also carries
+/// the gateways' control channel) and the hooks back to the setup.
 /// </summary>
 public record SessionEnvironment(ISecureStorage SecureStorage, ISystemInformationProvider SystemInformation, AppSettings AppSettings,
-    LogPackageHandler LogPackageHandler, string CertificateFolder, int DriverPort,
+    LogPackageHandler LogPackageHandler, string CertificateFolder, Func<IVpnDriver> CreateVpnDriver,
     ProfileSettingsReceivedDelegate OnProfileSettingsReceived, RefreshSelectedProfileDelegate OnRefreshSelectedProfile);
 
 /// <summary>
@@ -53,12 +55,12 @@ public class SessionLogicFactory
 
     public SessionLogicFactory(Setup.Setup setup, ISettingsManager settingsManager, ISecureStorage secureStorage,
         ISystemInformationProvider systemInformationProvider, AppSettings appSettings, LogPackageHandler logPackageHandler,
-        string certificateFolder, int driverPort)
+        string certificateFolder, Func<IVpnDriver> createVpnDriver)
     {
         _setup = setup;
         _settingsManager = settingsManager;
         _environment = new SessionEnvironment(secureStorage, systemInformationProvider, appSettings, logPackageHandler, certificateFolder,
-            driverPort, (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask,
+            createVpnDriver, (settings, collective, applyDirectly) => OnProfileSettingsReceived?.Invoke(settings, collective, applyDirectly) ?? Task.CompletedTask,
             () => OnRefreshSelectedProfile?.Invoke());
     }
 
