@@ -153,8 +153,18 @@ public class SessionLogic : ISessionLogic
         }
 
         ConnectionStatus before = ConnectionStatus;
-        await _controllerLogic.ProcessAsync(currentTime);
-        _vpnDriverLogic.Process(currentTime);
+        try
+        {
+            await _controllerLogic.ProcessAsync(currentTime);
+            _vpnDriverLogic.Process(currentTime);
+        }
+        catch (ApiVersionIncompatibleException e)
+        {
+            Log.Error($"{Profile.ToLogString()} is not compatible: {e.Message}");
+            Logout(false, new ErrorMessage(DisplayMessages.ApiIncompatibleError));
+            return;
+        }
+
         if (!IsSuspended)
         {
             foreach (IGatewayLogic gateway in _gateways.Values)
@@ -221,13 +231,32 @@ public class SessionLogic : ISessionLogic
         {
             _loginData = new LoginData(_identityProvider, Profile.ControllerUrl);
             _loginHandler = CreateLoginHandler();
-            (bool success, LoginHandlerResult result) = await _loginHandler.AutoLoginAsync(_allowAutoLogin);
+            Task<(bool success, LoginHandlerResult result)> autoLogin = _loginHandler.AutoLoginAsync(_allowAutoLogin);
             _allowAutoLogin = false;
-            _loginTask = success ? Task.FromResult(result) : _loginHandler.StartAsync(result?.ErrorMessage ?? _loginErrorMessage, _logoutErrorMessage);
+            try
+            {
+                (bool success, LoginHandlerResult result) = await autoLogin;
+                _loginTask = success ? Task.FromResult(result) : _loginHandler.StartAsync(result?.ErrorMessage ?? _loginErrorMessage, _logoutErrorMessage);
+            }
+            catch (ErrorMessageException e)
+            {
+                _loginTask = _loginHandler.StartAsync(e.ErrorMessage, _logoutErrorMessage);
+            }
         }
 
         if (!_loginTask.IsCompleted)
         {
+            return;
+        }
+
+        if (_loginTask.IsFaulted)
+        {
+            // The handler cannot go on; the next processing starts a new one with the error.
+            Exception error = _loginTask.Exception!.GetBaseException();
+            Log.Error($"Login to {Profile.ToLogString()} failed: {error.Message}");
+            _loginErrorMessage = (error as ErrorMessageException)?.ErrorMessage ?? new ErrorMessage(DisplayMessages.LoginFailed);
+            _loginHandler.Dispose();
+            _loginHandler = null;
             return;
         }
 
