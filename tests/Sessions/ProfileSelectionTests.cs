@@ -3,6 +3,7 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Xunit;
@@ -36,6 +37,13 @@ public class ProfileSelectionTests
         fixture.Start();
         await fixture.UntilAsync(() => fixture.Sessions.CurrentSessionLogic?.Profile.ExtractedId == second.ExtractedId);
         Assert.Equal(second.Name, fixture.StatusProvider.SetupLogic.ListProfiles().Single().Name);
+
+        // Removing the last profile leaves no session, and nothing to select.
+        fixture.StatusProvider.ClearProfiles();
+        await fixture.UntilAsync(() => fixture.Sessions.CurrentSessionLogic == null);
+        await fixture.TickAsync();
+        Assert.Empty(fixture.SetupLogic.ListProfiles());
+        Assert.Equal(ConnectionStatus.Idle, fixture.StatusProvider.ConnectionStatus);
     }
 
     [Fact]

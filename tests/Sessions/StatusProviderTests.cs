@@ -84,6 +84,12 @@ public class StatusProviderTests
         Assert.Contains(profiles, p => p.ExtractedId == own.ExtractedId);
         Assert.Null(fixture.PendingAction<ProfileConfigurationUpdateAction>());
         await fixture.UntilAsync(() => fixture.Sessions.SessionLogics.Count == 2);
+
+        // When the collective gives up control, its profiles become the user's own.
+        await fixture.StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync(new ProfileSettingsContract(),
+            new ConfiguringCollectiveIdentifier(fixture.Controller.CaFingerprint), false);
+        Assert.Empty(fixture.Settings.ProfilesControlledByAdminCollectives);
+        Assert.All(fixture.SetupLogic.ListProfiles(), p => Assert.Null(p.ConfiguringCollective));
     }
 
     [Fact]
