@@ -15,7 +15,7 @@ namespace Shared.Client.Url;
 /// </summary>
 public static class UrlFormatter
 {
-    public const string EnrollmentScheme = "evsatix";
+    private const string EnrollmentScheme = "evsatix";
 
     private static readonly Regex Fingerprint = new("^[0-9a-fA-F]{64}$");
 

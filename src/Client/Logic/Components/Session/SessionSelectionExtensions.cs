@@ -5,7 +5,7 @@ public static class SessionSelectionExtensions
     /// <summary>
     /// A session that became unavailable is passed over for this long.
     /// </summary>
-    public static readonly TimeSpan UnavailableHoldOff = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan UnavailableHoldOff = TimeSpan.FromMinutes(5);
 
     /// <summary>
     /// Picks, by weight, one of the sessions of a group that is not the fallback (weight 0) and was

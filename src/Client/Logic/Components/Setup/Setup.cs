@@ -38,7 +38,6 @@ public class Setup
     public string ErrorMessage { get; set; }
     public bool Loading { get; set; } = true;
     public bool Created => Profiles.Count > 0 && SelectedProfile != null;
-    public bool UserApproved => Read<StoredSetup>(ProfilesFileName)?.UserApproved ?? false;
 
     public void Preload()
     {
