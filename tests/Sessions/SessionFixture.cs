@@ -1,5 +1,6 @@
 using Xunit;
 using Hosts.Controller;
+using Hosts.Driver;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -12,7 +13,9 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Tokens;
+using Shared.Communication;
 using Shared.Cryptography;
 using Shared.Debug;
 
@@ -35,6 +38,7 @@ public sealed class SessionFixture : IAsyncDisposable
         Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
     });
 
+    public VpnDriverStandIn Driver { get; private set; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("sessions-test").FullName;
     public JsonSettingsManager Settings { get; private set; }
     public SessionCollection Sessions { get; } = new();
@@ -44,24 +48,27 @@ public sealed class SessionFixture : IAsyncDisposable
     public StatusProvider StatusProvider { get; private set; }
     public LogPackageHandler LogPackageHandler { get; private set; }
 
-    public static async Task<SessionFixture> StartAsync()
+    public static async Task<SessionFixture> StartAsync(bool isService = false)
     {
         var fixture = new SessionFixture();
         await fixture.Controller.StartAsync();
-        fixture.Start();
+        fixture.Driver = new VpnDriverStandIn(new VpnDriverOptions { Gateway = new GatewayOptions { ReadToken = IssuedTokens.Reader(fixture.Controller.CaPem) } });
+        fixture.Driver.Start();
+        fixture.Start(isService);
         return fixture;
     }
 
     /// <summary>Builds the client over the data folder, as a restart would.</summary>
-    public void Start()
+    public void Start(bool isService = false)
     {
-        Settings = new JsonSettingsManager(Folder, false, false);
+        Settings = new JsonSettingsManager(Folder, isService, false);
         var storage = new JsonSecureStorage(Path.Combine(Folder, "secure.json"));
         var systemInformation = new NullSystemInformationProvider();
         var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };
         Setup = new Setup(Folder, Settings, storage, Sessions);
         LogPackageHandler = new LogPackageHandler(Folder);
-        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder);
+        var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder,
+            () => new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port)));
         SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
         SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)
@@ -113,6 +120,7 @@ public sealed class SessionFixture : IAsyncDisposable
     {
         SessionCollectionLogic.Dispose();
         await Controller.DisposeAsync();
+        Driver.Dispose();
         Directory.Delete(Folder, true);
     }
 }
