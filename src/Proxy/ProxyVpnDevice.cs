@@ -322,7 +322,7 @@ public class ProxyVpnDevice : IVpnDevice
 
         var deployJsonObj =
             Serializer.ToObject<VpnDeployment>(deploymentJson);
-        if (deployJsonObj.Equals(_vpnDeployment))
+        if (deployJsonObj.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
         {
             return;
         }
@@ -365,11 +365,15 @@ public class ProxyVpnDevice : IVpnDevice
         var success = false;
         // Same lock object Logout takes, so a send does not overlap a site being torn down.
         // _vpnProxySites is keyed by site name, so SiteId must be a registered site name.
-        lock (_vpnDeployment.Sites)
+        // A site that is not connected yet, or no deployment at all, counts as a failed send.
+        var deployment = _vpnDeployment;
+        lock ((object)deployment?.Sites ?? _vpnProxySites)
         {
-            var site = _vpnProxySites[contract.SiteId];
-            Log.Debug("SendToServer / " + site.Name + " : " + jsonedMsg);
-            success = site.SendTo(Serializer.ToJson(contract.Message));
+            if (deployment != null && _vpnProxySites.TryGetValue(contract.SiteId, out var site))
+            {
+                Log.Debug("SendToServer / " + site.Name + " : " + jsonedMsg);
+                success = site.SendTo(Serializer.ToJson(contract.Message));
+            }
         }
 
         // A failed send is reported to subscribers by site id and is not retried.
@@ -537,10 +541,15 @@ public class ProxyVpnDevice : IVpnDevice
         string used6 = null;
         _keepConnecting = true;
         // Earlier registrations are wiped in the proxy and locally so stale gateway ids do not
-        // remain mapped.
+        // remain mapped, and their tunnels are closed.
         if (_vpnProxySites.Count > 0)
         {
             SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+            foreach (var oldSite in _vpnProxySites.Values)
+            {
+                oldSite.CloseTunnel(false);
+            }
+
             _vpnProxySites.Clear();
         }
 
@@ -571,16 +580,22 @@ public class ProxyVpnDevice : IVpnDevice
         _proxyPacUpdateDisabled = true;
         var waitSites = true;
         // Polls every 500 ms until at least one site has connected and registered itself in
-        // ConnectSite.
+        // ConnectSite, or no site is trying any more (errors that end the attempts, or Logout).
         do
         {
             lock (_vpnProxySites)
             {
-                waitSites = _vpnProxySites.Count == 0;
+                waitSites = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
 
             Thread.Sleep(500);
         } while (waitSites);
+
+        if (_vpnDeployment == null)
+        {
+            _proxyPacUpdateDisabled = false;
+            return;
+        }
 
         var haveSpecialDnsDomains = false;
         var dnsServers = new List<string>();
@@ -717,6 +732,7 @@ public class ProxyVpnDevice : IVpnDevice
     /// loop check it.
     /// </summary>
     private bool _keepConnecting = true;
+    private int _connectingSites;
 
     public void ReconnectSite(VpnProxySite site)
     {
@@ -736,7 +752,18 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info("Reconnecting to Site: '" + site.Name + "'");
         }
 
-        var retry = new Thread(() => { ConnectSite(site); })
+        Interlocked.Increment(ref _connectingSites);
+        var retry = new Thread(() =>
+                    {
+                        try
+                        {
+                            ConnectSite(site);
+                        }
+                        finally
+                        {
+                            Interlocked.Decrement(ref _connectingSites);
+                        }
+                    })
                     {
                         IsBackground = true
                     };

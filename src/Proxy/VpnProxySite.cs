@@ -682,8 +682,8 @@ public class VpnProxySite
 
             case VpnSubTypeFragment:
                 {
-                    // If we have 11 bytes or less we cannot proceed
-                    if (packetLen <= CTRL_FRAGMENT_HDR_SIZE + 5)
+                    // Without data after the fragment header we cannot proceed
+                    if (packetLen <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                         fragmentPacketPos = 0;
@@ -692,7 +692,7 @@ public class VpnProxySite
                     }
 
                     var curFragLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                    var curDataLength = (uint)packetLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
+                    var curDataLength = (uint)packetLen - CTRL_FRAGMENT_HDR_SIZE;
 
                     // First fragment, extract lengths
                     if (fragmentPacketPos == 0)
@@ -906,7 +906,7 @@ public class VpnProxySite
                 data[3] = (byte)((fragSize + CTRL_FRAGMENT_HDR_SIZE) % 256);
 
                 data[4] = VpnSubTypeJsonRpc;
-                data[5] = ZlibCompression;
+                data[5] = payload[4];
 
                 var remaining = len - pos - fragSize;
                 data[6] = (byte)((remaining >> 24) & 0xff);

@@ -1,8 +1,10 @@
-// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the VPN driver.
+// Runs the stand-in hosts that the client talks to, each on 127.0.0.1: the controller, the VPN driver,
+// the gateways of the proxy mode (at the addresses of controller.json).
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --driver-port N,
 // --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs).
 using Hosts.Controller;
 using Hosts.Driver;
+using Hosts.Gateway;
 
 var options = new Dictionary<string, string>();
 for (var i = 0; i + 1 < args.Length; i += 2)
@@ -30,6 +32,7 @@ using var driver = new VpnDriverStandIn(new VpnDriverOptions
 });
 driver.Start();
 Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
+ProxyGateway.StartForSites(ControllerConfig.Load(controllerConfig).Sites, controller.Ca, new GatewayOptions { ReadToken = IssuedTokens.Reader(controller.CaPem) });
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) =>

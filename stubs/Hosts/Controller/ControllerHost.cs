@@ -39,6 +39,7 @@ public sealed class ControllerHost : IAsyncDisposable
     public Uri Url { get; private set; }
     public string CaPem => _ca.Pem;
     public string CaFingerprint => _ca.Fingerprint;
+    public CertificateAuthority Ca => _ca;
 
     public ControllerHost(ControllerConfig config)
     {
