@@ -1,0 +1,94 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Hosts.Controller;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Vpn;
+using Xunit;
+
+namespace Shared.Tests.Proxy;
+
+/// <summary>
+/// The proxy device keeps static state (the OS proxy settings it took over), so these run one at a time.
+/// </summary>
+public class ProxyVpnDeviceTests
+{
+    [Fact]
+    public void DeploysASiteLogsInThroughItsTunnelAndRestoresTheProxySettingsAtLogout()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up);
+        Assert.Equal("127.0.0.1", bed.Status!.Ip);
+        Assert.Contains("/sdp_proxy_pac_", bed.ProxySettings.GetOsProxyConfig().AutoConfigUrl);
+
+        var gateway = bed.CreateGatewayLogic();
+        bed.Pump(() => gateway.IsConnected && bed.Session!.Channel.LoggedIn);
+        bed.Pump(() => bed.Session!.Pongs > 0);
+
+        bed.Sites.UpdateSiteConfig(null);
+        bed.Pump(() => !bed.Driver.Connected);
+        Assert.Same(bed.UserProxySettings, bed.ProxySettings.GetOsProxyConfig());
+        Assert.Equal(SiteStatus.Disconnected, bed.Status!.Status);
+    }
+
+    /// <summary>
+    /// Messages above one packet go in fragments both ways; the gateway sends them compressed or plain.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ALargeControlMessageArrivesWhole(bool compress)
+    {
+        using var bed = new ProxyTestBed(compress);
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var text = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(150_000));
+
+        bed.Session!.Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "display-message", ["params"] = new JsonObject { ["message"] = text } });
+        bed.Pump(() => bed.Received.Count == 1);
+        Assert.Equal(ProxyTestBed.SiteName, bed.Received[0].Site);
+        Assert.Equal(text, JsonNode.Parse(bed.Received[0].Message)!["params"]!["message"]!.GetValue<string>());
+
+        bed.Driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract
+        {
+            SiteId = ProxyTestBed.SiteName,
+            Message = JsonDocument.Parse($"{{\"jsonrpc\":\"2.0\",\"method\":\"unreachable-sites\",\"params\":{{\"sites\":[\"{text}\"]}}}}")
+        });
+        bed.Pump(() => bed.Session.Received.Count == 1);
+        Assert.Equal(text, bed.Session.Received[0]["params"]!["sites"]![0]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void AGatewayClosingTheTunnelMakesTheSiteReconnect()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var first = bed.Session!;
+        var statuses = new List<string>();
+        bed.Driver.OnSiteStatusChanged += (sites, _, _) => statuses.Add(sites.Statuses[ProxyTestBed.SiteName].Status);
+
+        first.Close();
+        bed.Pump(() => bed.Session != null && bed.Session != first && statuses.LastOrDefault() == SiteStatus.Up);
+        Assert.Contains(SiteStatus.Disconnected, statuses);
+    }
+
+    /// <summary>
+    /// A gateway certificate that does not chain to the controller's CA ends the attempts: the site
+    /// stays down with the error, the deployment completes, and control messages for it fail.
+    /// </summary>
+    [Fact]
+    public void ABadServerCertificateStopsTheRetries()
+    {
+        using var otherCa = new CertificateAuthority("Other CA");
+        using var bed = new ProxyTestBed(serverCa: otherCa);
+        var errors = new List<VpnErrorCode>();
+        bed.Driver.OnError += (code, _) => errors.Add(code);
+        bed.Pump(() => errors.Count > 0 && !bed.Driver.OutOfSync);
+        Assert.Equal(VpnErrorCode.BadServerCertificate, bed.Status!.VpnErrorCode);
+        Assert.Equal(SiteStatus.Disconnected, bed.Status.Status);
+
+        Thread.Sleep(2500);
+        Assert.Single(errors);
+        bed.Driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = ProxyTestBed.SiteName, Message = JsonDocument.Parse("{}") });
+        Assert.Equal([ProxyTestBed.SiteName], bed.SendErrors);
+    }
+}
