@@ -51,7 +51,7 @@ public static class SiteConfigToDeploy
             Status = status switch
             {
                 VpnSiteStatus.Up => SiteStatus.Up,
-                VpnSiteStatus.Connected => "connected",
+                VpnSiteStatus.Connected => "connecting",
                 _ => SiteStatus.Disconnected
             },
             Host = string.IsNullOrEmpty(gatewayHost) ? gatewayIp : gatewayHost,
