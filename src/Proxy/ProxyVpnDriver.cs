@@ -122,9 +122,14 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     }
 
     /// <summary>
-    /// The device connects every site again, each to a gateway still in its list.
+    /// A gateway is dropped together with a change of its site's gateway list. Deploying that
+    /// configuration closes every tunnel and connects each site to a gateway of its new list.
     /// </summary>
-    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways) => _device.Restart();
+    public void GatewayDisconnected(List<DisconnectedGateway> disconnectedGateways)
+    {
+        Log.Info($"{DriverName}: dropping {string.Join(", ", disconnectedGateways.Select(gateway => $"'{gateway.SiteId}/{gateway.GatewayId}'"))} " +
+                 "with the next deployment.");
+    }
 
     public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) => _device.SendToServer(contract);
 

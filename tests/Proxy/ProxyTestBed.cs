@@ -45,13 +45,7 @@ public sealed class ProxyTestBed : IDisposable
 
     public ProxyTestBed(bool compress = true, CertificateAuthority? serverCa = null)
     {
-        Gateway = new ProxyGateway(new ProxyGatewayOptions
-        {
-            SiteName = SiteName, ServerCertificate = (serverCa ?? Ca).IssueServerCertificate(), ClientCa = Ca.Certificate, Compress = compress,
-            PingInterval = TimeSpan.FromMilliseconds(200),
-            Gateway = new GatewayOptions { ReadToken = raw => raw.EndsWith("-raw") ? new IssuedToken(raw[..^4], TokenState.Valid) : null }
-        });
-        Gateway.Start();
+        Gateway = StartGateway(serverCa, compress);
         var keys = new SslProvider().GenerateKeyPair();
         Certificates.VpnCertificate.Returns(new SslProvider().CreateCertificate(keys, Ca.SignRequest(keys.PublicKey, "CN=alice")));
         Certificates.CaCertificate.Returns(Ca.Pem);
@@ -76,6 +70,18 @@ public sealed class ProxyTestBed : IDisposable
     public SiteStatus? Status => Sites.Sites.Statuses.GetValueOrDefault(SiteName);
 
     public ProxyGateway.Session? Session => Gateway.Sessions.LastOrDefault();
+
+    public ProxyGateway StartGateway(CertificateAuthority? serverCa = null, bool compress = true)
+    {
+        var gateway = new ProxyGateway(new ProxyGatewayOptions
+        {
+            SiteName = SiteName, ServerCertificate = (serverCa ?? Ca).IssueServerCertificate(), ClientCa = Ca.Certificate, Compress = compress,
+            PingInterval = TimeSpan.FromMilliseconds(200),
+            Gateway = new GatewayOptions { ReadToken = raw => raw.EndsWith("-raw") ? new IssuedToken(raw[..^4], TokenState.Valid) : null }
+        });
+        gateway.Start();
+        return gateway;
+    }
 
     public IGatewayLogic CreateGatewayLogic()
     {

@@ -71,6 +71,19 @@ public class ProxyVpnDeviceTests
         Assert.Contains(SiteStatus.Disconnected, statuses);
     }
 
+    [Fact]
+    public void ADroppedGatewayIsLeftForOneOfTheNewList()
+    {
+        using var bed = new ProxyTestBed();
+        using var second = bed.StartGateway();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var first = bed.Session!;
+
+        bed.Sites.UpdateGateways(ProxyTestBed.SiteName, [new("gw-2", $"127.0.0.1:{second.Port}", "tls", 1)]);
+        bed.Pump(() => second.Sessions.Count == 1 && bed.Status?.Status == SiteStatus.Up && first.Closed);
+        Assert.Empty(bed.Gateway.Sessions);
+    }
+
     /// <summary>
     /// A gateway certificate that does not chain to the controller's CA ends the attempts: the site
     /// stays down with the error, the deployment completes, and control messages for it fail.
