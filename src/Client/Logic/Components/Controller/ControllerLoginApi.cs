@@ -18,6 +18,7 @@ using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 using Shared.Utility.Json;
 using Shared.Cryptography;
+using OperatingSystem = System.OperatingSystem;
 
 namespace Shared.Client.Logic.Components.Controller;
 
@@ -320,6 +321,10 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         try
         {
             var postAuthenticationResponse = await controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false);
+            if (postAuthenticationResponse == null)
+            {
+                return;
+            }
             AddPasswordWarningUserActionIfNeeded(loginData, postAuthenticationResponse?.PasswordWarning);
 
             RetrieveEntitlementToken(loginData);
