@@ -3,8 +3,8 @@ using Shared.Utility.Json;
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
-/// Secure storage as one JSON file of named secrets; without a file (web mode) it lives in the
-/// blob that the UI keeps and hands back.
+/// Secure storage as one JSON file of named secrets in the data folder; without a folder (web
+/// mode) it lives in the blob that the UI keeps and hands back.
 /// </summary>
 public class JsonSecureStorage : ISecureStorage
 {
@@ -15,9 +15,12 @@ public class JsonSecureStorage : ISecureStorage
 
     public event Action? OnReload;
 
-    public JsonSecureStorage(string? filePath)
+    /// <summary>Web mode: the new blob after each change, for the UI to keep.</summary>
+    public event Action<string>? OnBlobChanged;
+
+    public JsonSecureStorage(string? dataFolder)
     {
-        _filePath = filePath;
+        _filePath = dataFolder == null ? null : Path.Combine(dataFolder, "secure-storage.json");
         if (_filePath != null && File.Exists(_filePath))
         {
             _entries = Serializer.ToObject<Dictionary<string, string>>(File.ReadAllText(_filePath)) ?? new();
@@ -51,11 +54,14 @@ public class JsonSecureStorage : ISecureStorage
 
     private void Save()
     {
-        if (_filePath != null)
+        if (_filePath == null)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_filePath))!);
-            File.WriteAllText(_filePath, ToBlob());
+            OnBlobChanged?.Invoke(ToBlob());
+            return;
         }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+        File.WriteAllText(_filePath, ToBlob());
     }
 
     public string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem) => Fetch(Ca + host);
@@ -100,7 +106,10 @@ public class JsonSecureStorage : ISecureStorage
         lock (_lock)
         {
             _entries = string.IsNullOrEmpty(blob) ? new() : Serializer.ToObject<Dictionary<string, string>>(blob) ?? new();
-            Save();
+            if (_filePath != null)
+            {
+                Save();
+            }
         }
 
         OnReload?.Invoke();
@@ -122,6 +131,10 @@ public class JsonSecureStorage : ISecureStorage
             if (_filePath != null)
             {
                 File.Delete(_filePath);
+            }
+            else
+            {
+                OnBlobChanged?.Invoke(ToBlob());
             }
         }
     }
