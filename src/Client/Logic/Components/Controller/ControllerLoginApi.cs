@@ -321,6 +321,10 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         try
         {
             var postAuthenticationResponse = await controllerApi.ValidateOnBoardingOtpAsync(_identityProvider, loginData.OnBoardingOtpSeed, otp, isCanceled).ConfigureAwait(false);
+            if (postAuthenticationResponse == null)
+            {
+                return;
+            }
             AddPasswordWarningUserActionIfNeeded(loginData, postAuthenticationResponse?.PasswordWarning);
 
             RetrieveEntitlementToken(loginData);
@@ -450,7 +454,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             // errors.
             throw;
         }
-        catch (HttpNotAcceptableException e)
+        catch (Exceptions.ControllerApiVersionIncompatibleException e)
         {
             // A 406 is treated as an API version mismatch. LoginAsync maps it to
             // ApiIncompatibleError after clearing tokens.
