@@ -19,7 +19,7 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
 {
     private readonly IVpnDevice _device;
     private readonly ICertificateProvider _certificateProvider;
-    private (SiteConfig SiteConfig, string P12, string Ca)? _deployed;
+    private (SiteConfig SiteConfig, string VpnCertificate, string CaCertificate)? _deployed;
     private Task _deploying = Task.CompletedTask;
 
     public ProxyVpnDriver(ICertificateProvider certificateProvider, IVpnDevice device = null)
