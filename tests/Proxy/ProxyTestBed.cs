@@ -46,8 +46,7 @@ public sealed class ProxyTestBed : IDisposable
     public ProxyTestBed(bool compress = true, CertificateAuthority? serverCa = null)
     {
         Gateway = StartGateway(serverCa, compress);
-        var keys = new SslProvider().GenerateKeyPair();
-        Certificates.VpnCertificate.Returns(new SslProvider().CreateCertificate(keys, Ca.SignRequest(keys.PublicKey, "CN=alice")));
+        Certificates.VpnCertificate.Returns(NewVpnCertificate());
         Certificates.CaCertificate.Returns(Ca.Pem);
         ProxySettings.SetOsProxyConfig(UserProxySettings);
         Driver = new ProxyVpnDriver(Certificates, new ProxyVpnDevice(ProxySettings, "localhost", FreePort(), FreePort(), 1));
@@ -81,6 +80,12 @@ public sealed class ProxyTestBed : IDisposable
         });
         gateway.Start();
         return gateway;
+    }
+
+    public static string NewVpnCertificate()
+    {
+        var keys = new SslProvider().GenerateKeyPair();
+        return new SslProvider().CreateCertificate(keys, Ca.SignRequest(keys.PublicKey, "CN=alice"));
     }
 
     public IGatewayLogic CreateGatewayLogic()

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Hosts.Controller;
+using NSubstitute;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Vpn;
@@ -69,6 +70,17 @@ public class ProxyVpnDeviceTests
         first.Close();
         bed.Pump(() => bed.Session != null && bed.Session != first && statuses.LastOrDefault() == SiteStatus.Up);
         Assert.Contains(SiteStatus.Disconnected, statuses);
+    }
+
+    [Fact]
+    public void ARenewedVpnCertificateOpensNewTunnels()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var first = bed.Session!;
+
+        bed.Certificates.VpnCertificate.Returns(ProxyTestBed.NewVpnCertificate());
+        bed.Pump(() => first.Closed && bed.Session != null && bed.Status?.Status == SiteStatus.Up);
     }
 
     [Fact]
