@@ -46,7 +46,7 @@ public sealed class AppRun : IAsyncDisposable
         var run = new AppRun();
         await run.Controller.StartAsync();
         beforeStart?.Invoke(run);
-        run.Logic = new LogicFactory(run.Folder, FreePort(), clientType, proxyMode: false);
+        run.Logic = new LogicFactory(new LogicOptions(run.Folder, clientType, false, FreePort(), 0, 0));
         run.App = new Client.App.App(run.Logic, new ServiceListenerFactory(run.Logic, run.UiPort));
         run._run = Task.Run(run.App.RunUntilExit);
         return run;

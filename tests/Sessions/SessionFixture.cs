@@ -68,7 +68,7 @@ public sealed class SessionFixture : IAsyncDisposable
         Setup = new Setup(Folder, Settings, storage, Sessions);
         LogPackageHandler = new LogPackageHandler(Folder);
         var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder,
-            () => new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port)));
+            _ => new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port)));
         SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
         SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)

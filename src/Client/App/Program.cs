@@ -11,7 +11,8 @@ namespace Shared.Client.App
 {
     /// <summary>
     /// Starts the service: --data &lt;folder&gt; --ui-port &lt;port&gt; --driver-port &lt;port&gt;
-    /// --client-type Desktop|Web --vpn-mode driver|proxy --check-interval &lt;seconds&gt;.
+    /// --client-type Desktop|Web --vpn-mode driver|proxy --proxy-port &lt;port&gt; --pac-port &lt;port&gt;
+    /// --check-interval &lt;seconds&gt;.
     /// </summary>
     public static class Program
     {
@@ -29,10 +30,12 @@ namespace Shared.Client.App
             Log.SetLogFolder(Path.Combine(dataFolder, "logs"));
             App.RegisterAppExceptionHandler();
 
-            var logicFactory = new LogicFactory(dataFolder,
-                int.Parse(Option("driver-port", "47001")),
+            var logicFactory = new LogicFactory(new LogicOptions(dataFolder,
                 Enum.Parse<ClientType>(Option("client-type", nameof(ClientType.Desktop)), ignoreCase: true),
-                Option("vpn-mode", "driver").Equals("proxy", StringComparison.OrdinalIgnoreCase));
+                Option("vpn-mode", "driver").Equals("proxy", StringComparison.OrdinalIgnoreCase),
+                int.Parse(Option("driver-port", "47001")),
+                ushort.Parse(Option("proxy-port", "3128")),
+                ushort.Parse(Option("pac-port", "3198"))));
             using var app = new App(logicFactory, new ServiceListenerFactory(logicFactory, int.Parse(Option("ui-port", "47000"))));
 
             var checkInterval = TimeSpan.FromSeconds(double.Parse(Option("check-interval", "30")));

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
@@ -11,6 +10,11 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Communication;
+using Shared.Proxy;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Factory
@@ -21,26 +25,21 @@ namespace Shared.Client.Logic.Factory
     /// </summary>
     public class LogicFactory
     {
-        private readonly string _dataFolder;
-        private readonly int _driverPort;
-        private readonly ClientType _clientType;
-        private readonly bool _proxyMode;
+        private readonly LogicOptions _options;
         private readonly ISettingsManager _settingsManager;
-        private readonly ISecureStorage _secureStorage;
+        private readonly JsonSecureStorage _secureStorage;
         private readonly ISystemInformationProvider _systemInformationProvider;
         private SessionCollection _sessionCollection;
 
-        public LogicFactory(string dataFolder, int driverPort, ClientType clientType, bool proxyMode)
+        public LogicFactory(LogicOptions options)
         {
-            _dataFolder = dataFolder;
-            _driverPort = driverPort;
-            _clientType = clientType;
-            _proxyMode = proxyMode;
-            _settingsManager = new JsonSettingsManager(dataFolder, isService: false, isWeb: clientType == ClientType.Web);
+            _options = options;
+            var isWeb = options.ClientType == ClientType.Web;
+            _settingsManager = new JsonSettingsManager(options.DataFolder, isService: false, isWeb: isWeb);
             // The web client keeps the secure storage in its blob, so nothing is written here.
-            _secureStorage = new JsonSecureStorage(clientType == ClientType.Web ? null : Path.Combine(dataFolder, "secure.json"));
-            _systemInformationProvider = clientType == ClientType.Web
-                ? new WebSystemInformationProvider(Log.LogFolder ?? dataFolder)
+            _secureStorage = new JsonSecureStorage(isWeb ? null : options.DataFolder);
+            _systemInformationProvider = isWeb
+                ? new WebSystemInformationProvider(Log.LogFolder ?? options.DataFolder)
                 : new NullSystemInformationProvider();
         }
 
@@ -56,7 +55,7 @@ namespace Shared.Client.Logic.Factory
         {
             var appSettings = new AppSettings
             {
-                ClientType = _clientType,
+                ClientType = _options.ClientType,
                 AutoStart = _settingsManager.AutoStart,
                 AutoSaml = _settingsManager.AutoSaml,
                 KeepCredentials = _settingsManager.KeepCredentials,
@@ -64,10 +63,10 @@ namespace Shared.Client.Logic.Factory
                 NoIntroMessage = _settingsManager.NoIntroMessage,
             };
             _sessionCollection = new SessionCollection();
-            var setup = new Setup(_dataFolder, _settingsManager, _secureStorage, _sessionCollection);
-            var logPackageHandler = new LogPackageHandler(_dataFolder);
+            var setup = new Setup(_options.DataFolder, _settingsManager, _secureStorage, _sessionCollection);
+            var logPackageHandler = new LogPackageHandler(_options.DataFolder);
             var sessionLogicFactory = new SessionLogicFactory(setup, _settingsManager, _secureStorage, _systemInformationProvider,
-                appSettings, logPackageHandler, _dataFolder);
+                appSettings, logPackageHandler, _options.DataFolder, CreateVpnDriver);
             var setupLogic = new SetupLogic(setup, _settingsManager, sessionLogicFactory.CreateControllerLoginApi);
             var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic(0));
             StatusProvider = new StatusProvider(setupLogic, logPackageHandler, _settingsManager, _secureStorage,
@@ -77,30 +76,20 @@ namespace Shared.Client.Logic.Factory
             };
             sessionLogicFactory.OnProfileSettingsReceived += StatusProvider.NotifyOnProfileConfigurationsUpdatedAsync;
             sessionLogicFactory.OnRefreshSelectedProfile += setupLogic.RefreshSelectedProfileAsync;
-            if (_clientType == ClientType.Web)
-            {
-                SendStoredSettingsOnChange((JsonSecureStorage) _secureStorage);
-            }
+            _secureStorage.OnBlobChanged += StatusProvider.SendStoredSettings;
             IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider);
             return new BusinessLogic(setupLogic, sessionCollectionLogic, waitForReady, TimeSpan.FromMilliseconds(100));
         }
 
         /// <summary>
-        /// The web client keeps the secure storage: whenever the state is pushed and the storage
-        /// has changed since the UI last handed it over or received it, the new blob goes to the UI.
+        /// The VPN device of the chosen mode: the external driver at the driver port, or the proxy
+        /// device in this process.
         /// </summary>
-        private void SendStoredSettingsOnChange(JsonSecureStorage secureStorage)
+        private IVpnDriver CreateVpnDriver(ICertificateProvider certificateProvider)
         {
-            var sent = secureStorage.ToBlob();
-            secureStorage.OnReload += () => sent = secureStorage.ToBlob();
-            StatusProvider.OnSendCurrentState += () =>
-            {
-                var blob = secureStorage.ToBlob();
-                if (Interlocked.Exchange(ref sent, blob) != blob)
-                {
-                    StatusProvider.SendStoredSettings(blob);
-                }
-            };
+            return _options.ProxyMode
+                ? new ProxyVpnDriver(certificateProvider, new ProxyVpnDevice(null, "127.0.0.1", _options.ProxyPort, _options.PacPort))
+                : new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(_options.DriverPort));
         }
     }
 }

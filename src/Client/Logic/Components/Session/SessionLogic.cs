@@ -80,7 +80,7 @@ public class SessionLogic : ISessionLogic
         _environment = environment;
         _identityProvider = profile.IdentityProvider;
         _providerHandlerFactory = new ProviderHandlerFactory(_actionCenter, environment.SecureStorage);
-        _vpnDriver = environment.CreateVpnDriver();
+        _vpnDriver = environment.CreateVpnDriver(controller.Certificates);
         _vpnDriverLogic = new VpnDriverLogic(_vpnDriver, new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive), _sites, controller.Certificates);
         _vpnDriverLogic.OnNetworkIdleStatus += seconds => NetworkIdleSeconds = seconds;
         _deviceNetworkLogic = new DeviceNetworkLogic(controller.Tokens, _sites, environment.SystemInformation);

@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
 using Shared.DeviceClaims;
 
@@ -19,11 +20,11 @@ public delegate Task ProfileSettingsReceivedDelegate(ProfileSettingsContract pro
 
 /// <summary>
 /// What all sessions share: storage, system information, settings, the log package, the folder of
-/// the user's certificates, how a session reaches its VPN device (an IVpnDriver that also carries
+/// the user's certificates, how a session reaches its VPN device with its certificates (an IVpnDriver that also carries
 /// the gateways' control channel) and the hooks back to the setup.
 /// </summary>
 public record SessionEnvironment(ISecureStorage SecureStorage, ISystemInformationProvider SystemInformation, AppSettings AppSettings,
-    LogPackageHandler LogPackageHandler, string CertificateFolder, Func<IVpnDriver> CreateVpnDriver,
+    LogPackageHandler LogPackageHandler, string CertificateFolder, Func<ICertificateProvider, IVpnDriver> CreateVpnDriver,
     ProfileSettingsReceivedDelegate OnProfileSettingsReceived, RefreshSelectedProfileDelegate OnRefreshSelectedProfile);
 
 /// <summary>
@@ -55,7 +56,7 @@ public class SessionLogicFactory
 
     public SessionLogicFactory(Setup.Setup setup, ISettingsManager settingsManager, ISecureStorage secureStorage,
         ISystemInformationProvider systemInformationProvider, AppSettings appSettings, LogPackageHandler logPackageHandler,
-        string certificateFolder, Func<IVpnDriver> createVpnDriver)
+        string certificateFolder, Func<ICertificateProvider, IVpnDriver> createVpnDriver)
     {
         _setup = setup;
         _settingsManager = settingsManager;
