@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Hosts.Controller;
+using Hosts.Driver;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 using Shared.Client.DeviceClaims;
@@ -11,7 +12,7 @@ using Xunit;
 namespace Shared.Tests.App;
 
 /// <summary>
-/// The controller stand-in and the program, both on free 127.0.0.1 ports over a data folder of
+/// The controller and VPN driver stand-ins and the program, all on free 127.0.0.1 ports over a data folder of
 /// their own; the program is joined as Program.Main joins it.
 /// </summary>
 public sealed class AppRun : IAsyncDisposable
@@ -25,6 +26,7 @@ public sealed class AppRun : IAsyncDisposable
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("app-test").FullName;
     public int UiPort { get; } = FreePort();
+    public VpnDriverStandIn Driver { get; private set; }
     public LogicFactory Logic { get; private set; }
     public Client.App.App App { get; private set; }
     private Task _run;
@@ -40,13 +42,22 @@ public sealed class AppRun : IAsyncDisposable
         return port;
     }
 
-    /// <summary>Starts the controller; settings written before the program starts are its stored ones.</summary>
-    public static async Task<AppRun> StartAsync(ClientType clientType = ClientType.Desktop, Action<AppRun> beforeStart = null)
+    /// <summary>
+    /// Starts the controller and the VPN driver with the gateways' pushes after login; settings
+    /// written before the program starts are its stored ones.
+    /// </summary>
+    public static async Task<AppRun> StartAsync(ClientType clientType = ClientType.Desktop, Action<AppRun> beforeStart = null,
+        params string[] gatewayPushes)
     {
         var run = new AppRun();
         await run.Controller.StartAsync();
+        run.Driver = new VpnDriverStandIn(new VpnDriverOptions
+        {
+            Gateway = new GatewayOptions { ReadToken = IssuedTokens.Reader(run.Controller.CaPem), PushAfterLogin = gatewayPushes.ToList() }
+        });
+        run.Driver.Start();
         beforeStart?.Invoke(run);
-        run.Logic = new LogicFactory(new LogicOptions(run.Folder, clientType, false, FreePort(), 0, 0));
+        run.Logic = new LogicFactory(new LogicOptions(run.Folder, clientType, false, run.Driver.Port, 0, 0));
         run.App = new Client.App.App(run.Logic, new ServiceListenerFactory(run.Logic, run.UiPort));
         run._run = Task.Run(run.App.RunUntilExit);
         return run;
@@ -67,6 +78,7 @@ public sealed class AppRun : IAsyncDisposable
         }
         await _run.WaitAsync(TimeSpan.FromSeconds(20));
         App.Dispose();
+        Driver.Dispose();
         await Controller.DisposeAsync();
         Directory.Delete(Folder, true);
     }

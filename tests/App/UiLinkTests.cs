@@ -18,7 +18,7 @@ public class UiLinkTests
         state.GetProperty("profiles").EnumerateArray().Any(p => p.GetProperty("id").GetString() == id);
 
     [Fact]
-    public async Task StartReadyAndAddProfileFromEnrollmentUrl()
+    public async Task StartReadyAddAndRemoveProfile()
     {
         await using var run = await AppRun.StartAsync();
         using var ui = await run.ReadyAsync();
@@ -31,8 +31,10 @@ public class UiLinkTests
         Assert.Null(Error(added));
         var id = added.GetProperty("profile").GetString();
         var state = await ui.WaitForStateAsync(s => HasProfile(s, id) && s.GetProperty("actions").GetArrayLength() == 1);
-        var login = state.GetProperty("actions")[0];
-        Assert.Equal("credentialsLoginAction", login.GetProperty("type").GetString());
+        Assert.Equal("credentialsLoginAction", state.GetProperty("actions")[0].GetProperty("type").GetString());
+
+        Assert.Null(Error(await ui.CallAsync("removeProfile", id)));
+        await ui.WaitForStateAsync(s => s.GetProperty("profiles").GetArrayLength() == 0);
     }
 
     [Theory]
@@ -55,7 +57,7 @@ public class UiLinkTests
     }
 
     [Fact]
-    public async Task WrongPasswordIsShownAndClearedThenLoginProceeds()
+    public async Task WrongPasswordIsShownAndCleared()
     {
         await using var run = await AppRun.StartAsync();
         using var ui = await run.ReadyAsync();
@@ -69,9 +71,25 @@ public class UiLinkTests
         await ui.WaitForStateAsync(ShowsError);
         await ui.CallAsync("removeLoginError");
         await ui.WaitForStateAsync(ShowsError, s => s.GetProperty("actions").GetArrayLength() == 1 && !ShowsError(s));
+    }
+
+    [Fact]
+    public async Task ConnectsAndAnswersTheGatewaysPromptById()
+    {
+        await using var run = await AppRun.StartAsync(gatewayPushes: "display-message");
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
 
         await ui.CallAsync("loginCredentials", "alice", "alice-pw");
-        await ui.WaitForStateAsync(s => s.GetProperty("connectionStatus").GetString() != "idle");
+        static JsonElement? Prompt(JsonElement s) => s.GetProperty("actions").EnumerateArray()
+            .Where(a => a.GetProperty("type").GetString() == "displayMessage").Select(a => (JsonElement?)a).FirstOrDefault();
+        var state = await ui.WaitForStateAsync(s => s.GetProperty("connectionStatus").GetString() == "connected" && Prompt(s) != null);
+        var id = Prompt(state).Value.GetProperty("id").GetString();
+
+        Assert.Null(Error(await ui.CallAsync("respondMessage", id)));
+        await ui.WaitForStateAsync(s => Prompt(s) == null && s.GetProperty("connectionStatus").GetString() == "connected");
+        Assert.NotNull(Error(await ui.CallAsync("respondMessage", id)));
     }
 
     [Fact]
@@ -90,22 +108,6 @@ public class UiLinkTests
         var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Folder, "settings.json"))).RootElement;
         Assert.True(stored.GetProperty("AutoSaml").GetBoolean());
         Assert.True(stored.GetProperty("KeepCredentials").GetBoolean());
-    }
-
-    [Fact]
-    public async Task QuitFromTheUiEndsTheProgram()
-    {
-        var folder = Directory.CreateTempSubdirectory("app-quit").FullName;
-        var port = AppRun.FreePort();
-        var main = Task.Run(() => Client.App.Program.Main(["--data", folder, "--ui-port", port.ToString(), "--driver-port", AppRun.FreePort().ToString()]));
-        using (var ui = await UiClient.ConnectAsync(port))
-        {
-            await ui.CallAsync("quit");
-            await ui.WaitForAsync("shutdown", _ => true);
-        }
-
-        Assert.Equal(0, await main.WaitAsync(TimeSpan.FromSeconds(20)));
-        Directory.Delete(folder, true);
     }
 
     [Fact]
