@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Hosts.Controller;
 using Hosts.Driver;
+using Hosts.IdentityProvider;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 using Shared.Client.DeviceClaims;
@@ -12,7 +13,7 @@ using Xunit;
 namespace Shared.Tests.App;
 
 /// <summary>
-/// The controller and VPN driver stand-ins and the program, all on free 127.0.0.1 ports over a data folder of
+/// The controller, identity provider and VPN driver stand-ins and the program, all on free 127.0.0.1 ports over a data folder of
 /// their own; the program is joined as Program.Main joins it.
 /// </summary>
 public sealed class AppRun : IAsyncDisposable
@@ -20,18 +21,24 @@ public sealed class AppRun : IAsyncDisposable
     public ControllerHost Controller { get; } = new(new ControllerConfig
     {
         Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
-        IdentityProviders = { new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" } },
+        IdentityProviders =
+        {
+            new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" },
+            new ProviderNameObject { Id = Guid.NewGuid(), Name = "saml", Type = "Saml" },
+        },
         Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
     });
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("app-test").FullName;
     public int UiPort { get; } = FreePort();
+    public IdentityProviderHost IdentityProvider { get; } = new("alice", 0);
     public VpnDriverStandIn Driver { get; private set; }
     public LogicFactory Logic { get; private set; }
     public Client.App.App App { get; private set; }
     private Task _run;
 
     public string EnrollmentUrl => Controller.EnrollmentUrl("local");
+    public string SamlEnrollmentUrl => Controller.EnrollmentUrl("saml");
 
     public static int FreePort()
     {
@@ -50,6 +57,8 @@ public sealed class AppRun : IAsyncDisposable
         params string[] gatewayPushes)
     {
         var run = new AppRun();
+        run.IdentityProvider.Start();
+        run.Controller.IdentityProvider = run.IdentityProvider;
         await run.Controller.StartAsync();
         run.Driver = new VpnDriverStandIn(new VpnDriverOptions
         {
@@ -79,6 +88,7 @@ public sealed class AppRun : IAsyncDisposable
         await _run.WaitAsync(TimeSpan.FromSeconds(20));
         App.Dispose();
         Driver.Dispose();
+        IdentityProvider.Dispose();
         await Controller.DisposeAsync();
         Directory.Delete(Folder, true);
     }

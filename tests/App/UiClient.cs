@@ -94,6 +94,14 @@ public sealed class UiClient : IDisposable
         }
     }
 
+    public int Count(string name)
+    {
+        lock (_received)
+        {
+            return _received.Count(r => r.Name == name);
+        }
+    }
+
     /// <summary>
     /// Waits for pushed states that match, in this order.
     /// </summary>

@@ -93,6 +93,22 @@ public class UiLinkTests
     }
 
     [Fact]
+    public async Task SignInLinkGoesOnlyToTheUiThatAskedForIt()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var other = await run.ReadyAsync();
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.SamlEnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
+
+        await ui.CallAsync("loginSaml");
+
+        await ui.WaitForAsync("sendSamlLink", url => url.GetString().StartsWith(run.IdentityProvider.Url));
+        await Task.Delay(200);
+        Assert.Equal(0, other.Count("sendSamlLink"));
+    }
+
+    [Fact]
     public async Task SettingsArePushedAndStored()
     {
         await using var run = await AppRun.StartAsync();

@@ -1,6 +1,8 @@
 using System.Reflection;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.View;
 
@@ -26,14 +28,25 @@ public class ActionView
             Type = userAction?.Type ?? char.ToLowerInvariant(typeName[0]) + typeName.Substring(1),
             Fields = action.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => !Secrets.Contains(p.Name) && p.GetIndexParameters().Length == 0 && IsPlain(p.PropertyType))
-                .ToDictionary(p => p.Name, p => p.GetValue(action)),
+                .ToDictionary(p => p.Name, p => Shown(p.GetValue(action))),
         };
     }
 
     private static bool IsPlain(Type type)
     {
         type = Nullable.GetUnderlyingType(type) ?? type;
-        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid)
-               || type == typeof(DateTimeOffset) || type == typeof(ErrorMessage) || type == typeof(List<string>);
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime)
+               || type == typeof(DateTimeOffset) || type == typeof(ErrorMessage) || type == typeof(List<string>)
+               || type == typeof(RemedyProperties) || type == typeof(SecureCertificate) || type == typeof(List<SecureCertificate>);
     }
+
+    /// <summary>
+    /// A certificate is shown by its id and subject, never with its cached pin.
+    /// </summary>
+    private static object Shown(object value) => value switch
+    {
+        SecureCertificate certificate => new { certificate.Id, certificate.Subject },
+        List<SecureCertificate> certificates => certificates.Select(Shown).ToList(),
+        _ => value
+    };
 }
