@@ -50,7 +50,10 @@ public class StatusProviderTests
         Assert.False(fixture.StatusProvider.Suspended);
         await fixture.UntilAsync(() => fixture.StatusProvider.ConnectionStatus.IsConnected());
 
+        bool? clearedCredentials = null;
+        fixture.StatusProvider.OnLogout += (clear, _) => clearedCredentials = clear;
         fixture.StatusProvider.Logout(true);
+        Assert.True(clearedCredentials);
         await fixture.UntilAsync(() => fixture.PendingAction<CredentialsLoginAction>() != null);
         Assert.Equal(ConnectionStatus.Idle, fixture.StatusProvider.ConnectionStatus);
         Assert.Contains(fixture.Controller.Requests, r => r.StartsWith("POST /authentication/logout"));

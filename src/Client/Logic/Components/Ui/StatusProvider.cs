@@ -262,6 +262,7 @@ public class StatusProvider : IActionCenterConsumer
     {
         Log.Debug("Logging out");
         _sessionCollectionLogic.Logout(clearCredentials, null);
+        OnLogout?.Invoke(clearCredentials, null);
 
         if (_profilesNeedReload)
         {
