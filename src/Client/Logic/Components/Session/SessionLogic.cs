@@ -130,7 +130,7 @@ public class SessionLogic : ISessionLogic
                 return ConnectionStatus.Disconnected;
             }
 
-            return _gateways.Values.All(g => g.IsConnected) ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
+            return Gateways.All(g => g.IsConnected) ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
         }
     }
 
@@ -167,7 +167,7 @@ public class SessionLogic : ISessionLogic
 
         if (!IsSuspended)
         {
-            foreach (IGatewayLogic gateway in _gateways.Values)
+            foreach (IGatewayLogic gateway in Gateways)
             {
                 gateway.Process(currentTime);
             }
@@ -347,6 +347,30 @@ public class SessionLogic : ISessionLogic
             return SiteParser.CreateSite(token, new SpaConfigWithMode(spa, spa.Key == null ? "off" : "tcp"));
         }).ToList()));
 
+        lock (_gateways)
+        {
+            UpdateGateways(tokens);
+        }
+
+        await HandleProfileSettingsAsync(authorizationData.ProfileSettings, false);
+    }
+
+    /// <summary>
+    /// Read from the UI's threads as well, so the gateways are only touched under their lock.
+    /// </summary>
+    private List<IGatewayLogic> Gateways
+    {
+        get
+        {
+            lock (_gateways)
+            {
+                return _gateways.Values.ToList();
+            }
+        }
+    }
+
+    private void UpdateGateways(List<EntitlementToken> tokens)
+    {
         HashSet<string> wanted = new();
         foreach (EntitlementToken token in tokens)
         {
@@ -367,8 +391,6 @@ public class SessionLogic : ISessionLogic
             _gateways[key].Dispose();
             _gateways.Remove(key);
         }
-
-        await HandleProfileSettingsAsync(authorizationData.ProfileSettings, false);
     }
 
     private void UpdateUnreachableSites()
@@ -390,7 +412,7 @@ public class SessionLogic : ISessionLogic
         if (!unreachable.SequenceEqual(_unreachableSites))
         {
             _unreachableSites = unreachable;
-            _gateways.Values.ToList().ForEach(g => g.NotifySitesUnreachableUpdated(unreachable));
+            Gateways.ForEach(g => g.NotifySitesUnreachableUpdated(unreachable));
         }
     }
 
@@ -402,7 +424,7 @@ public class SessionLogic : ISessionLogic
     private void HandleIpAddressChange()
     {
         Log.Info("The device's addresses changed; reconnecting the gateways.");
-        _gateways.Values.ToList().ForEach(g => g.ForceReconnect());
+        Gateways.ForEach(g => g.ForceReconnect());
         _controllerLogic?.ResetRetryTimer();
     }
 
@@ -499,8 +521,12 @@ public class SessionLogic : ISessionLogic
         _controllerLogic.OnCollectiveFailoverTriggered -= MarkUnavailable;
         _controllerLogic.Dispose();
         _controllerLogic = null;
-        _gateways.Values.ToList().ForEach(g => g.Dispose());
-        _gateways.Clear();
+        Gateways.ForEach(g => g.Dispose());
+        lock (_gateways)
+        {
+            _gateways.Clear();
+        }
+
         _sitesDownSince.Clear();
         _sites.UpdateSiteConfig(null);
         _vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart());
