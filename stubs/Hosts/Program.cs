@@ -8,6 +8,7 @@ using Hosts.Controller;
 using Hosts.Driver;
 using Hosts.Gateway;
 using Hosts.IdentityProvider;
+using System.Runtime.InteropServices;
 
 var options = new Dictionary<string, string>();
 for (var i = 0; i + 1 < args.Length; i += 2)
@@ -41,10 +42,12 @@ Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
 ProxyGateway.StartForSites(ControllerConfig.Load(controllerConfig).Sites, controller.Ca, new GatewayOptions { ReadToken = IssuedTokens.Reader(controller.CaPem) });
 
 var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) =>
-{
-    e.Cancel = true;
-    stop.TrySetResult();
-};
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+using var onInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+using var onTerminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
 await stop.Task;
+
+void Stop(PosixSignalContext context)
+{
+    context.Cancel = true;
+    stop.TrySetResult();
+}
