@@ -277,8 +277,9 @@ public class SessionLogic : ISessionLogic
                 break;
             case LoginState.LoggingIn:
                 _loginHandler.Dispose();
+                var certificateLogin = _loginHandler as ConnectCertificateLoginHandler;
                 _loginHandler = null;
-                await StartSessionAsync();
+                await StartSessionAsync(certificateLogin);
                 break;
             default:
                 _loginHandler.Dispose();
@@ -304,7 +305,7 @@ public class SessionLogic : ISessionLogic
     /// Signed in: the controller logic takes over the tokens, the prompts that came with the login
     /// are shown and the entitled sites are deployed.
     /// </summary>
-    private async Task StartSessionAsync()
+    private async Task StartSessionAsync(ConnectCertificateLoginHandler? certificateLogin)
     {
         _loggedIn = true;
         _loginErrorMessage = null;
@@ -313,6 +314,7 @@ public class SessionLogic : ISessionLogic
         Log.Info($"Logged in to {Profile.ToLogString()}.");
         _userActionLifeCycleLogic = new UserActionLifeCycleLogic(_actionCenter, _providerHandlerFactory, _controller.Api, _controller.Api,
             _identityProvider, Profile.ControllerUrl);
+        _userActionLifeCycleLogic.CertificateSigner = certificateLogin == null ? null : certificateLogin.SignWithCertificate;
         _gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory((IVpnDriverControlChannelCommunication)_vpnDriver), _controller.Tokens,
             _controller.DeviceClaims, _sites, _userActionLifeCycleLogic, _environment.LogPackageHandler);
         _controllerLogic = new ControllerLogic(Profile.ControllerUrl, _identityProvider, _controller.Api, _userActionLifeCycleLogic,
