@@ -12,18 +12,15 @@ public class BusinessLogic : IDisposable
 {
     private readonly SetupLogic _setupLogic;
     private readonly SessionCollectionLogic _sessionCollectionLogic;
-    private readonly IDisposable[] _ownedParts;
     private readonly TimeSpan _tick;
     private readonly CancellationTokenSource _shutdown = new();
     private readonly Lazy<Task> _ready;
 
-    public BusinessLogic(SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic, bool waitForReady,
-        TimeSpan tick, params IDisposable[] ownedParts)
+    public BusinessLogic(SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic, bool waitForReady, TimeSpan tick)
     {
         _setupLogic = setupLogic;
         _sessionCollectionLogic = sessionCollectionLogic;
         _tick = tick;
-        _ownedParts = ownedParts;
         _ready = new Lazy<Task>(() => waitForReady
             ? Task.Run(() => _setupLogic.Process(Time.GetTimeInSecondsSinceStart()))
             : Task.CompletedTask);
@@ -72,9 +69,5 @@ public class BusinessLogic : IDisposable
     public void Dispose()
     {
         _sessionCollectionLogic.Dispose();
-        foreach (var part in _ownedParts)
-        {
-            part.Dispose();
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Interfaces;
@@ -14,8 +13,8 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Communication;
-using Shared.Proxy;
 using Shared.Debug;
+using Shared.Proxy;
 
 namespace Shared.Client.Logic.Factory
 {
