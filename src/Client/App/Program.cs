@@ -33,7 +33,7 @@ namespace Shared.Client.App
             var logicFactory = new LogicFactory(new LogicOptions(dataFolder,
                 Enum.Parse<ClientType>(Option("client-type", nameof(ClientType.Desktop)), ignoreCase: true),
                 Option("vpn-mode", "driver").Equals("proxy", StringComparison.OrdinalIgnoreCase),
-                int.Parse(Option("driver-port", "47001")),
+                int.Parse(Option("driver-port", "9200")),
                 ushort.Parse(Option("proxy-port", "3128")),
                 ushort.Parse(Option("pac-port", "3198"))));
             using var app = new App(logicFactory, new ServiceListenerFactory(logicFactory, int.Parse(Option("ui-port", "47000"))));
