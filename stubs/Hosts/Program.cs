@@ -3,7 +3,8 @@
 // addresses of controller.json).
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
 // --idp-user NAME (the user the identity provider signs in), --driver-port N,
-// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs).
+// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs,app-update),
+// --gateway-apps LIST (the apps that app-update publishes, e.g. wiki=https://127.0.0.1:8080/wiki).
 using Hosts.Controller;
 using Hosts.Driver;
 using Hosts.Gateway;
@@ -34,7 +35,8 @@ using var driver = new VpnDriverStandIn(new VpnDriverOptions
     Gateway = new GatewayOptions
     {
         ReadToken = IssuedTokens.Reader(controller.CaPem),
-        PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
+        PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList(),
+        Apps = options.GetValueOrDefault("gateway-apps", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(app => app.Split('=', 2)).ToDictionary(app => app[0], app => app[1])
     }
 });
 driver.Start();

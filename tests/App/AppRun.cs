@@ -62,7 +62,8 @@ public sealed class AppRun : IAsyncDisposable
         await run.Controller.StartAsync();
         run.Driver = new VpnDriverStandIn(new VpnDriverOptions
         {
-            Gateway = new GatewayOptions { ReadToken = IssuedTokens.Reader(run.Controller.CaPem), PushAfterLogin = gatewayPushes.ToList() }
+            Gateway = new GatewayOptions { ReadToken = IssuedTokens.Reader(run.Controller.CaPem), PushAfterLogin = gatewayPushes.ToList(),
+                Apps = { ["intranet"] = "https://127.0.0.1:1/intranet" } }
         });
         run.Driver.Start();
         beforeStart?.Invoke(run);

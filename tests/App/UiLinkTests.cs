@@ -17,6 +17,9 @@ public class UiLinkTests
         state.GetProperty("selectedProfile").GetString() == id &&
         state.GetProperty("profiles").EnumerateArray().Any(p => p.GetProperty("id").GetString() == id);
 
+    private static JsonElement? Prompt(JsonElement state) => state.GetProperty("actions").EnumerateArray()
+        .Where(a => a.GetProperty("type").GetString() == "displayMessage").Select(a => (JsonElement?)a).FirstOrDefault();
+
     [Fact]
     public async Task StartReadyAddAndRemoveProfile()
     {
@@ -43,6 +46,7 @@ public class UiLinkTests
     [InlineData("activateUserAction", "no-such-action")]
     [InlineData("respondEnterPassword", "no-such-action", "secret")]
     [InlineData("respondMotd", "no-such-action")]
+    [InlineData("respondClientUpdate", "new-client-update")]
     [InlineData("loginMfaCode", "123456")]
     [InlineData("cancelAutoLogin")]
     public async Task CallWithNothingToActOnAnswersWithError(string method, params string[] args)
@@ -82,14 +86,49 @@ public class UiLinkTests
         await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
 
         await ui.CallAsync("loginCredentials", "alice", "alice-pw");
-        static JsonElement? Prompt(JsonElement s) => s.GetProperty("actions").EnumerateArray()
-            .Where(a => a.GetProperty("type").GetString() == "displayMessage").Select(a => (JsonElement?)a).FirstOrDefault();
         var state = await ui.WaitForStateAsync(s => s.GetProperty("connectionStatus").GetString() == "connected" && Prompt(s) != null);
         var id = Prompt(state).Value.GetProperty("id").GetString();
 
         Assert.Null(Error(await ui.CallAsync("respondMessage", id)));
         await ui.WaitForStateAsync(s => Prompt(s) == null && s.GetProperty("connectionStatus").GetString() == "connected");
         Assert.NotNull(Error(await ui.CallAsync("respondMessage", id)));
+    }
+
+    [Fact]
+    public async Task GatewayAppsReachTheUiAsShortcuts()
+    {
+        await using var run = await AppRun.StartAsync(gatewayPushes: ["display-message", "app-update"]);
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
+
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw");
+        static string App(JsonElement s) => s.GetProperty("appShortcuts").GetProperty("shortcuts").TryGetProperty("intranet", out var url) ? url.GetString() : null;
+        var state = await ui.WaitForStateAsync(s => App(s) != null && Prompt(s) != null);
+        Assert.Equal("https://127.0.0.1:1/intranet", App(state));
+        var pushed = ui.Count("sendCurrentState");
+        Assert.Null(Error(await ui.CallAsync("getEntitlements")));
+        await ui.WaitForStateAsync(s => ui.Count("sendCurrentState") > pushed && App(s) != null);
+
+        Assert.Null(Error(await ui.CallAsync("appTriggered", "intranet")));
+        Assert.Null(Error(await ui.CallAsync("appCancelled", "intranet")));
+        await ui.WaitForAsync("appTriggered", id => id.GetString() == "intranet");
+        await ui.WaitForAsync("appCancelled", id => id.GetString() == "intranet");
+        Assert.NotNull(Error(await ui.CallAsync("respondUnsupportedShortcut", "intranet")));
+        Assert.Null(Error(await ui.CallAsync("triggerUserActionBack", Prompt(state).Value.GetProperty("id").GetString())));
+        await ui.WaitForStateAsync(s => App(s) != null && Prompt(s) != null, s => App(s) != null && Prompt(s) == null);
+    }
+
+    [Fact]
+    public async Task UserApprovalIsKept()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+
+        Assert.Null(Error(await ui.CallAsync("verifyUserApproval")));
+
+        var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Folder, "profiles.json"))).RootElement;
+        Assert.True(stored.GetProperty("UserApproved").GetBoolean());
     }
 
     [Fact]

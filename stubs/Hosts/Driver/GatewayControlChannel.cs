@@ -1,5 +1,5 @@
 // Stand-in for a gateway's control channel: the JSON-RPC session that a gateway keeps with each
-// client (login, update-tokens, unreachable-sites, and the prompts and notices a gateway pushes).
+// client (login, update-tokens, unreachable-sites, and the prompts, notices and apps a gateway pushes).
 // The VPN driver stand-in carries it; the proxy-mode gateway endpoint can carry it too.
 using System.Text.Json.Nodes;
 
@@ -27,9 +27,14 @@ public class GatewayOptions
 
     /// <summary>
     /// What the gateway pushes after the first login of a session: "display-message",
-    /// "token-renewal-notification", "session-removed", "send-logs".
+    /// "token-renewal-notification", "session-removed", "send-logs", "app-update".
     /// </summary>
     public List<string> PushAfterLogin { get; set; } = new();
+
+    /// <summary>
+    /// The apps that "app-update" publishes: id and launch URL.
+    /// </summary>
+    public Dictionary<string, string> Apps { get; set; } = new();
 }
 
 /// <summary>
@@ -116,6 +121,7 @@ public class GatewayControlChannel
             "token-renewal-notification" => new JsonObject { ["id"] = _claimsTokenId, ["timeLeft"] = 0 },
             "session-removed" => new JsonObject { ["reason"] = "Session removed by the gateway" },
             "send-logs" => new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["hostname"] = _siteName },
+            "app-update" => new JsonObject { ["apps"] = new JsonObject(_options.Apps.Select(app => KeyValuePair.Create(app.Key, (JsonNode?)new JsonObject { ["url"] = app.Value }))) },
             _ => throw new ArgumentException($"Unknown push '{method}'")
         };
         // A removed session is gone: tokens are only taken again after a new login.
