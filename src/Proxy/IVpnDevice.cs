@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
-using Shared.Vpn;
 
 namespace Shared.Proxy;
 
@@ -19,8 +18,6 @@ public interface IVpnDevice
 
     void Connect();
 
-    bool WritePacket(byte[] pkt, int len);
-
     /// <summary>
     /// Deploys a VpnDeployment (JSON) with the client credential (p12) and the CA that the
     /// gateways' certificates must chain to.
@@ -28,16 +25,6 @@ public interface IVpnDevice
     void Deploy(string deploymentJson, string p12, string ca);
 
     void SendToServer(VpnDriverControlChannelMessageContract contract);
-
-    /// <summary>
-    /// Hands a control-channel message that arrived from a site's gateway to the subscribers.
-    /// </summary>
-    void SendTo(string site, string msg);
-
-    void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status,
-        VpnErrorCode vpnErrorCode);
-
-    void Restart();
 
     void Logout(bool undeploy = true);
 }

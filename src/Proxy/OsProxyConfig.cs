@@ -14,8 +14,8 @@ public class OsProxyServer
 }
 
 /// <summary>
-/// The user's proxy settings: a proxy auto-config URL, manual proxies and the hosts that bypass
-/// them (';'-separated, "&lt;local&gt;" for names without a dot). Unset parts are off.
+/// The user's proxy settings: a proxy auto-config URL, a manual HTTP proxy and the hosts that bypass
+/// it (';'-separated, "&lt;local&gt;" for names without a dot). Unset parts are off.
 /// </summary>
 public class OsProxyConfig
 {
@@ -24,12 +24,9 @@ public class OsProxyConfig
     public string AutoConfigUrl { get; set; } = "";
     public bool IsAutoConfigUrlEnabled { get; set; }
     public OsProxyServer HttpProxy { get; set; } = new OsProxyServer();
-    public OsProxyServer HttpsProxy { get; set; } = new OsProxyServer();
-    public OsProxyServer FtpProxy { get; set; } = new OsProxyServer();
-    public OsProxyServer SocksProxy { get; set; } = new OsProxyServer();
     public string ProxyOverride { get; set; } = "";
 
-    public int TotalProxies => new[] { HttpProxy, HttpsProxy, FtpProxy, SocksProxy }.Count(proxy => proxy.IsEnabled);
+    public int TotalProxies => HttpProxy.IsEnabled ? 1 : 0;
 
     /// <summary>
     /// The script behind the auto-config URL when it is in use, otherwise "". A script that cannot

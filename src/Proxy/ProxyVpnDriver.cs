@@ -22,10 +22,10 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
     private (SiteConfig SiteConfig, string VpnCertificate, string CaCertificate)? _deployed;
     private Task _deploying = Task.CompletedTask;
 
-    public ProxyVpnDriver(ICertificateProvider certificateProvider, IVpnDevice device = null)
+    public ProxyVpnDriver(ICertificateProvider certificateProvider, IVpnDevice device)
     {
         _certificateProvider = certificateProvider;
-        _device = device ?? new ProxyVpnDevice();
+        _device = device;
         _device.OnSiteStatusChanged += HandleSiteStatusChanged;
         _device.OnControlChannelMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
         _device.OnControlChannelErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);

@@ -5,11 +5,7 @@ namespace Shared.Base.Stream.Interfaces
     /// </summary>
     public interface ITextMessageCommunication : IDisposable
     {
-        string ReadMessage();
-
         Task<string> ReadMessageAsync();
-
-        void SendMessage(string message);
 
         Task SendMessageAsync(string message);
     }

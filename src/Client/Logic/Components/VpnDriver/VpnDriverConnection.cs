@@ -56,15 +56,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
             remove => _communication.OnSendToErrorReceived -= value;
         }
 
-        /// <summary>
-        /// The driver asks to pause (true) or resume (false) the session.
-        /// </summary>
-        public event VpnDriverCommunication.PauseOrResumeDelegate OnPauseOrResumeReceived
-        {
-            add => _communication.OnPauseOrResumeReceived += value;
-            remove => _communication.OnPauseOrResumeReceived -= value;
-        }
-
         public event ConnectionChangedDelegate? OnConnectionChanged;
         public event NetworkIdleStatusDelegate? OnNetworkIdleStatus;
 
