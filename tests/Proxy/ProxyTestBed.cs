@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Hosts.Controller;
 using Hosts.Driver;
 using Hosts.Gateway;
@@ -17,6 +15,7 @@ using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Proxy;
+using Shared.Tests.App;
 using Xunit;
 
 namespace Shared.Tests.Proxy;
@@ -49,7 +48,7 @@ public sealed class ProxyTestBed : IDisposable
         Certificates.VpnCertificate.Returns(NewVpnCertificate());
         Certificates.CaCertificate.Returns(Ca.Pem);
         ProxySettings.SetOsProxyConfig(UserProxySettings);
-        Driver = new ProxyVpnDriver(Certificates, new ProxyVpnDevice(ProxySettings, "localhost", FreePort(), FreePort(), 1));
+        Driver = new ProxyVpnDriver(Certificates, new ProxyVpnDevice(ProxySettings, "localhost", (ushort)AppRun.FreePort(), (ushort)AppRun.FreePort(), 1));
         Driver.OnControlChannelMessageReceived += (site, message) => Received.Add((site, message!.ToString()!));
         Driver.OnControlChannelErrorReceived += SendErrors.Add;
 
@@ -117,12 +116,5 @@ public sealed class ProxyTestBed : IDisposable
         DriverLogic.Dispose();
         Gateway.Dispose();
         Directory.Delete(DataFolder, true);
-    }
-
-    private static ushort FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
