@@ -40,7 +40,6 @@ public sealed class GatewayTestBed : IDisposable
     public readonly IRemedyConsumer Remedies = Substitute.For<IRemedyConsumer>();
     public readonly IDeviceClaimsTokenConsumer DeviceClaims = Substitute.For<IDeviceClaimsTokenConsumer>();
     public readonly string DataFolder = Directory.CreateTempSubdirectory().FullName;
-    public readonly EntitlementToken Entitlement;
     public readonly List<string> SentLogs = new();
     public bool SendsLogs = true;
     private readonly List<IGatewayLogic> _gateways = new();
@@ -53,7 +52,7 @@ public sealed class GatewayTestBed : IDisposable
             Gateway = new GatewayOptions { ReadToken = raw => Issued.GetValueOrDefault(raw), PushAfterLogin = pushAfterLogin.ToList() }
         });
         Driver.Start();
-        Entitlement = new EntitlementToken("ent-raw",
+        var entitlement = new EntitlementToken("ent-raw",
             new EntitlementTokenInfo { TokenId = "ent-id", AllocatedIpv4 = "10.8.0.2", AllocatedIpv6 = "fd08::2", ExpirationTime = DateTime.Now.AddHours(1) },
             new SiteInfo
             {
@@ -61,11 +60,11 @@ public sealed class GatewayTestBed : IDisposable
                 Gateways = new[] { "gw-1", "gw-2" }.Select(name => new GatewayInfo { Name = name, Host = name + ".test", VpnProtocol = VpnProtocol.Tls, Weight = 1 }).ToList()
             });
         Tokens.ClaimsToken.Returns(new ClaimsToken("claims-raw", new ClaimsTokenInfo { TokenId = "claims-id" }));
-        Tokens.AuthorizationData.Returns(new AuthorizationData { Tokens = { Entitlement } });
-        Tokens.GetEntitlementToken(SiteName).Returns(Entitlement);
+        Tokens.AuthorizationData.Returns(new AuthorizationData { Tokens = { entitlement } });
+        Tokens.GetEntitlementToken(SiteName).Returns(entitlement);
         Tokens.RefreshClaimsToken(default).ReturnsForAnyArgs(true);
         Tokens.UpdateTokenId(default, default).ReturnsForAnyArgs(true);
-        Sites.UpdateSiteConfig(new SiteConfig(new List<Site> { SiteParser.CreateSite(Entitlement, new SpaConfigWithMode(new SpaConfig(), "off")) }));
+        Sites.UpdateSiteConfig(new SiteConfig(new List<Site> { SiteParser.CreateSite(entitlement, new SpaConfigWithMode(new SpaConfig(), "off")) }));
         DriverConnection = new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port));
         DriverLogic = new VpnDriverLogic(DriverConnection, new RetryTimer(1, RetryTimer.Behavior.Inactive), Sites, Certificates);
     }

@@ -114,8 +114,6 @@ public class DriverSession : IDisposable
 
     public List<JsonNode> DisconnectedGateways { get; } = new();
 
-    public Task Completion => _rpc.Completion;
-
     [JsonRpcIgnore]
     public GatewayControlChannel? Channel(string siteName)
     {

@@ -10,8 +10,6 @@ public delegate void CaCertificateInfoUpdated();
 
 public interface ICertificateProvider
 {
-    event VpnCertificateInfoUpdated OnVpnCertificateUpdated;
-    event CaCertificateInfoUpdated OnCaCertificateUpdated;
     string CaCertificate { get; set; }
     string VpnCertificate { get; }
     CertificationForceUpdate CertificationForceUpdate { get; set; }
