@@ -44,12 +44,12 @@ public sealed class GatewayTestBed : IDisposable
     public bool SendsLogs = true;
     private readonly List<IGatewayLogic> _gateways = new();
 
-    public GatewayTestBed(int deployErrorCode = 0, params string[] pushAfterLogin)
+    public GatewayTestBed(int deployErrorCode = 0)
     {
         Driver = new VpnDriverStandIn(new VpnDriverOptions
         {
             DeployErrorCode = deployErrorCode,
-            Gateway = new GatewayOptions { ReadToken = raw => Issued.GetValueOrDefault(raw), PushAfterLogin = pushAfterLogin.ToList() }
+            Gateway = new GatewayOptions { ReadToken = raw => Issued.GetValueOrDefault(raw) }
         });
         Driver.Start();
         var entitlement = new EntitlementToken("ent-raw",
