@@ -62,7 +62,7 @@ public sealed class SessionFixture : IAsyncDisposable
     public void Start(bool isService = false)
     {
         Settings = new JsonSettingsManager(Folder, isService, false);
-        var storage = new JsonSecureStorage(Path.Combine(Folder, "secure.json"));
+        var storage = new JsonSecureStorage(Folder);
         var systemInformation = new NullSystemInformationProvider();
         var appSettings = new AppSettings { KeepCredentials = Settings.KeepCredentials };
         Setup = new Setup(Folder, Settings, storage, Sessions);

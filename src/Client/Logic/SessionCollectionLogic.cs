@@ -2,6 +2,7 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Factory;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Base.Types;

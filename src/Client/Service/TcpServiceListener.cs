@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
 using StreamJsonRpc;
 
@@ -17,36 +18,31 @@ namespace Shared.Client.Service
 {
     /// <summary>
     /// Serves the UI over TCP: one JSON-RPC 2.0 message per line, each connection with its own
-    /// target. Every public event of the event source reaches each connection as a notification
+    /// target. Every public event of the status provider reaches each connection as a notification
     /// named after the event without "On", in lower camel case; a payload function given for that
     /// name replaces the event's own arguments. A link for one UI instance (a Guid argument) goes
     /// only to the connection of that instance.
     /// </summary>
     public class TcpServiceListener : IServiceListener
     {
-        private const string ShutdownEvent = "OnShutdown";
-
         private readonly TcpListener _listener;
-        private readonly object _eventSource;
+        private readonly StatusProvider _eventSource;
         private readonly Func<Guid, object> _createTarget;
         private readonly IReadOnlyDictionary<string, Func<object>> _payloads;
         private readonly List<Connection> _connections = new();
         private readonly CancellationTokenSource _stop = new();
-        private readonly Delegate _shutdownHandler;
         private Task _acceptTask;
 
-        public event Action OnShutdown;
+        public event System.Action OnShutdown;
 
-        public TcpServiceListener(IPEndPoint endPoint, object eventSource, Func<Guid, object> createTarget,
+        public TcpServiceListener(IPEndPoint endPoint, StatusProvider eventSource, Func<Guid, object> createTarget,
             IReadOnlyDictionary<string, Func<object>> payloads)
         {
             _listener = new TcpListener(endPoint);
             _eventSource = eventSource;
             _createTarget = createTarget;
             _payloads = payloads;
-            var shutdownEvent = eventSource.GetType().GetEvent(ShutdownEvent);
-            _shutdownHandler = Delegate.CreateDelegate(shutdownEvent.EventHandlerType, this, nameof(RaiseShutdown));
-            shutdownEvent.AddEventHandler(eventSource, _shutdownHandler);
+            eventSource.OnShutdown += RaiseShutdown;
         }
 
         public void Start()
@@ -121,7 +117,7 @@ namespace Shared.Client.Service
 
         public void Dispose()
         {
-            _eventSource.GetType().GetEvent(ShutdownEvent).RemoveEventHandler(_eventSource, _shutdownHandler);
+            _eventSource.OnShutdown -= RaiseShutdown;
             _stop.Cancel();
             _listener.Stop();
             foreach (var connection in Snapshot())
