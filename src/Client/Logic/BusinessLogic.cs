@@ -57,13 +57,7 @@ public class BusinessLogic : IDisposable
 
     public void Shutdown()
     {
-        lock (_shutdown)
-        {
-            if (!_shutdown.IsCancellationRequested)
-            {
-                _shutdown.Cancel();
-            }
-        }
+        _shutdown.Cancel();
     }
 
     public void Dispose()
