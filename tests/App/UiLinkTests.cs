@@ -213,6 +213,6 @@ public class UiLinkTests
 
         var blob = await ui.WaitForAsync("sendStoredSettings", b => b.GetString().Contains("client-certificate/"));
         Assert.Contains("cookie/kept", blob.GetString());
-        Assert.False(File.Exists(Path.Combine(run.Folder, "secure.json")));
+        Assert.False(File.Exists(Path.Combine(run.Folder, "secure-storage.json")));
     }
 }

@@ -30,7 +30,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
     private WebApplication? _app;
 
-    /// <summary>Each request as "METHOD /path user".</summary>
+    /// <summary>Each request as "METHOD /path".</summary>
     public ConcurrentQueue<string> Requests { get; } = new();
     /// <summary>The payload of the last device claims token each user sent.</summary>
     public ConcurrentDictionary<string, JsonElement> DeviceClaims { get; } = new();
