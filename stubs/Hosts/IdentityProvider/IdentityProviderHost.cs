@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Shared.Client.Tokens;
 
 namespace Hosts.IdentityProvider;
 
@@ -69,9 +70,9 @@ public sealed class IdentityProviderHost : IDisposable
         try
         {
             var signed = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
-            if (!_key.VerifyData(signed, Base64UrlDecode(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+            if (!_key.VerifyData(signed, TokenParser.Base64UrlDecode(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 return null;
-            var claims = JsonNode.Parse(Base64UrlDecode(parts[1]))!;
+            var claims = JsonNode.Parse(TokenParser.Base64UrlDecode(parts[1]))!;
             if ((string)claims["aud"] != audience || (long)claims["exp"] < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 return null;
             return (string)claims["sub"];
@@ -119,7 +120,7 @@ public sealed class IdentityProviderHost : IDisposable
         string user = null;
         if (form["grant_type"] == "authorization_code" && _codes.TryRemove(form["code"] ?? "", out var grant) &&
             grant.RedirectUri == form["redirect_uri"] && grant.Challenge ==
-            Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"] ?? ""))))
+            TokenParser.Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"] ?? ""))))
         {
             user = grant.User;
         }
@@ -146,17 +147,17 @@ public sealed class IdentityProviderHost : IDisposable
 
     private string CreateToken(string audience, string user = null)
     {
-        var header = Base64UrlEncode(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"));
+        var header = TokenParser.Base64UrlEncode(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"));
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var claims = new JsonObject
         {
             ["iss"] = Url, ["sub"] = user ?? User, ["preferred_username"] = user ?? User, ["aud"] = audience,
             ["iat"] = now, ["exp"] = now + 3600
         };
-        var payload = Base64UrlEncode(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+        var payload = TokenParser.Base64UrlEncode(Encoding.UTF8.GetBytes(claims.ToJsonString()));
         var signature = _key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256,
             RSASignaturePadding.Pkcs1);
-        return $"{header}.{payload}.{Base64UrlEncode(signature)}";
+        return $"{header}.{payload}.{TokenParser.Base64UrlEncode(signature)}";
     }
 
     private static bool IsLoopback(string url) =>
@@ -174,11 +175,6 @@ public sealed class IdentityProviderHost : IDisposable
         response.ContentType = "application/json";
         response.OutputStream.Write(bytes);
     }
-
-    private static string Base64UrlEncode(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static byte[] Base64UrlDecode(string text) =>
-        Convert.FromBase64String(text.Replace('-', '+').Replace('_', '/').PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
 
     public void Dispose()
     {
