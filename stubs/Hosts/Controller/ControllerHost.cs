@@ -124,15 +124,12 @@ public sealed partial class ControllerHost : IAsyncDisposable
         })));
         app.MapPost("/logs/{id}", async (string id, HttpRequest request) =>
         {
-            var user = Authenticate(request);
-            if (user == null)
-            {
-                return Error(401, "Not signed in.");
-            }
-
             var form = await request.ReadFormAsync();
-            UploadedLogs.Enqueue((id, request.Query["hostname"], form.Files.Sum(file => file.Length)));
-            return Json(new object());
+            return WithUser(request, _ =>
+            {
+                UploadedLogs.Enqueue((id, request.Query["hostname"], form.Files.Sum(file => file.Length)));
+                return Json(new object());
+            });
         });
         app.MapPost("/authentication/logout/", (HttpRequest request) => WithUser(request, _ =>
         {
