@@ -17,14 +17,14 @@ for (var i = 0; i + 1 < args.Length; i += 2)
     options[args[i].TrimStart('-')] = args[i + 1];
 }
 
-var controllerConfig = options.GetValueOrDefault("controller-config", Path.Combine(AppContext.BaseDirectory, "Controller", "controller.json"));
+var config = ControllerConfig.Load(options.GetValueOrDefault("controller-config", Path.Combine(AppContext.BaseDirectory, "Controller", "controller.json")));
 using var identityProvider = new IdentityProviderHost(options.GetValueOrDefault("idp-user", "alice"), int.Parse(options.GetValueOrDefault("idp-port", "8444")));
 identityProvider.Start();
 Console.WriteLine($"Identity provider: {identityProvider.Url}");
-await using var controller = new ControllerHost(ControllerConfig.Load(controllerConfig)) { IdentityProvider = identityProvider };
+await using var controller = new ControllerHost(config) { IdentityProvider = identityProvider };
 await controller.StartAsync(int.Parse(options.GetValueOrDefault("controller-port", "8443")));
 Console.WriteLine($"Controller: {controller.Url} (CA fingerprint {controller.CaFingerprint})");
-foreach (var provider in ControllerConfig.Load(controllerConfig).IdentityProviders)
+foreach (var provider in config.IdentityProviders)
 {
     Console.WriteLine($"Enrollment URL ({provider.Name}): {controller.EnrollmentUrl(provider.Name)}");
 }
@@ -41,7 +41,7 @@ using var driver = new VpnDriverStandIn(new VpnDriverOptions
 });
 driver.Start();
 Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
-ProxyGateway.StartForSites(ControllerConfig.Load(controllerConfig).Sites, controller.Ca, new GatewayOptions { ReadToken = IssuedTokens.Reader(controller.CaPem) });
+ProxyGateway.StartForSites(config.Sites, controller.Ca, new GatewayOptions { ReadToken = IssuedTokens.Reader(controller.CaPem) });
 
 var stop = new TaskCompletionSource();
 using var onInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
