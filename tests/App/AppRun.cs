@@ -18,16 +18,20 @@ namespace Shared.Tests.App;
 /// </summary>
 public sealed class AppRun : IAsyncDisposable
 {
-    public ControllerHost Controller { get; } = new(new ControllerConfig
+    public ControllerHost Controller { get; } = new(Config());
+
+    /// <summary>alice with password, on one site of one gateway, behind the identity providers "local", "other" and "saml".</summary>
+    public static ControllerConfig Config() => new()
     {
         Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
         IdentityProviders =
         {
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" },
+            new ProviderNameObject { Id = Guid.NewGuid(), Name = "other", Type = "Credentials" },
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "saml", Type = "Saml" },
         },
         Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
-    });
+    };
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("app-test").FullName;
     public int UiPort { get; } = FreePort();

@@ -7,14 +7,12 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.ClientIdle;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.VpnDriver;
-using Shared.Client.Tokens;
 using Shared.Communication;
 using Shared.Cryptography;
 using Shared.Debug;
@@ -27,16 +25,7 @@ namespace Shared.Tests.Sessions;
 /// </summary>
 public sealed class SessionFixture : IAsyncDisposable
 {
-    public ControllerHost Controller { get; } = new(new ControllerConfig
-    {
-        Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
-        IdentityProviders =
-        {
-            new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" },
-            new ProviderNameObject { Id = Guid.NewGuid(), Name = "other", Type = "Credentials" },
-        },
-        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
-    });
+    public ControllerHost Controller { get; } = new(App.AppRun.Config());
 
     public VpnDriverStandIn Driver { get; private set; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("sessions-test").FullName;
