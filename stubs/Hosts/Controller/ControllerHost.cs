@@ -30,7 +30,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
     private readonly ConcurrentDictionary<string, string> _onBoardingCookies = new();
     private WebApplication? _app;
 
-    /// <summary>Each request as "METHOD /path user".</summary>
+    /// <summary>Each request as "METHOD /path".</summary>
     public ConcurrentQueue<string> Requests { get; } = new();
     /// <summary>The payload of the last device claims token each user sent.</summary>
     public ConcurrentDictionary<string, JsonElement> DeviceClaims { get; } = new();
@@ -124,15 +124,12 @@ public sealed partial class ControllerHost : IAsyncDisposable
         })));
         app.MapPost("/logs/{id}", async (string id, HttpRequest request) =>
         {
-            var user = Authenticate(request);
-            if (user == null)
-            {
-                return Error(401, "Not signed in.");
-            }
-
             var form = await request.ReadFormAsync();
-            UploadedLogs.Enqueue((id, request.Query["hostname"], form.Files.Sum(file => file.Length)));
-            return Json(new object());
+            return WithUser(request, _ =>
+            {
+                UploadedLogs.Enqueue((id, request.Query["hostname"], form.Files.Sum(file => file.Length)));
+                return Json(new object());
+            });
         });
         app.MapPost("/authentication/logout/", (HttpRequest request) => WithUser(request, _ =>
         {
