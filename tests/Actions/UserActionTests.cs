@@ -93,6 +93,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         Assert.NotEqual(entitlementId, tokens.AuthorizationData!.Tokens[0].TokenInfo.TokenId);
         Assert.NotEqual(certificate, session.Client.CertificateProvider.VpnCertificate);
         Assert.Contains("GET /certificate-authority/ca/next", _fixture.Host.Requests);
+        Assert.Null(session.Client.Storage.FetchNextCaCertificate(_fixture.Url.Url.Host));
     }
 
     [Fact]

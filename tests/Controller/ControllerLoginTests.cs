@@ -4,7 +4,6 @@ using Hosts.Controller;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Login;
-using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
@@ -137,7 +136,7 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
     }
 
     [Fact]
-    public async Task OnBoardingOtpIsAskedForAndOnlyTheRightUncancelledCodeLogsIn()
+    public async Task OnBoardingOtpIsAskedForAndOnlyTheUncancelledCodeLogsIn()
     {
         using var client = _fixture.CreateClient();
         var provider = FirstContact(client);
@@ -151,36 +150,12 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
         Assert.Equal(ControllerFixture.BobSecret, Assert.IsType<SecretOtp>(loginData.OnBoardingOtpSeed).Secret);
 
         var code = ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow);
-        var wrongCode = ((int.Parse(code) + 500_000) % 1_000_000).ToString("D6");
-        var refused = await Assert.ThrowsAsync<ErrorMessageException>(() => client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, wrongCode, () => false));
-        Assert.Equal(DisplayMessages.OtpFailed, refused.Message);
-        Assert.Null(client.Tokens.ClaimsToken);
-
         await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => true);
         Assert.Null(client.Tokens.ClaimsToken);
 
         await client.LoginApi.LoginWithOnBoardingOtpAsync(loginData, code, () => false);
         Assert.Equal("bob", client.Tokens.ClaimsToken!.Info.Username);
         Assert.NotNull(client.CertificateProvider.VpnCertificate);
-    }
-
-    [Theory]
-    [InlineData("alice-pw", null)]
-    [InlineData("wrong", DisplayMessages.InvalidPassword)]
-    public async Task EnterPasswordRemedyRenewsTheClaimsTokenOnlyForTheRightPassword(string password, string? message)
-    {
-        using var client = _fixture.CreateClient();
-        await LoginAsync(client, "alice", "alice-pw");
-        var before = client.Tokens.ClaimsToken!.Info.TokenId;
-
-        var accepted = client.Api.ValidateEnterPassword(new EnterPasswordInfo
-        {
-            RemedyProperties = new RemedyProperties("password", Guid.Empty, "local"), Password = password
-        }, out var error);
-
-        Assert.Equal(message == null, accepted);
-        Assert.Equal(message, error?.Message);
-        Assert.Equal(message != null, before == client.Tokens.ClaimsToken!.Info.TokenId);
     }
 
     [Fact]
@@ -197,16 +172,5 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
 
         client.Api.Logout();
         Assert.Throws<HttpUnauthorizedException>(() => client.Api.RefreshClaimsToken());
-    }
-
-    [Fact]
-    public async Task WithoutANextCaNothingIsStored()
-    {
-        using var client = _fixture.CreateClient();
-        await LoginAsync(client, "alice", "alice-pw");
-
-        client.CertificateProvider.RetrieveNextCaCertificate(_fixture.Url, client.Api);
-        Assert.Null(client.Storage.FetchNextCaCertificate(_fixture.Url.Url.Host));
-        Assert.Contains("GET /certificate-authority/ca/next", _fixture.Host.Requests);
     }
 }

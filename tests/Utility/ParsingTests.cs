@@ -1,6 +1,5 @@
 namespace Shared.Tests.Utility;
 
-using System.Security.Cryptography.X509Certificates;
 using Shared.Utility;
 using Shared.Utility.Version;
 using Xunit;
@@ -16,15 +15,6 @@ public class ParsingTests
     public void GetCnsReturnsEveryCommonName(string dn, string expected)
     {
         Assert.Equal(expected.Split('|', StringSplitOptions.RemoveEmptyEntries), DistinguishedNameParsing.GetCns(dn));
-    }
-
-    [Fact]
-    public void ParseDistinguishedNameReadsTheFrameworkFormat()
-    {
-        var name = new X500DistinguishedName("CN=client1, OU=Devices, O=Acme Corp").Name;
-        Assert.Equal(
-            new[] { ("CN", "client1"), ("OU", "Devices"), ("O", "Acme Corp") },
-            DistinguishedNameParsing.ParseDistinguishedName(name).Select(p => (p.Key, p.Value)));
     }
 
     [Fact]

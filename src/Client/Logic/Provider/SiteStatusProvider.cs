@@ -11,24 +11,14 @@ namespace Shared.Client.Logic.Provider
     public class SiteStatusProvider : ISiteStatusProvider
     {
         private readonly List<DisconnectedGateway> _disconnectedGateways = new();
-        private Sites _sites = new();
 
         public event SiteConfigUpdatedDelegate? OnSiteConfigUpdated;
-        public event Action? OnSitesUpdated;
 
         public bool Suspended { get; set; }
 
         public SiteConfig? SiteConfig { get; private set; }
 
-        public Sites Sites
-        {
-            get => _sites;
-            set
-            {
-                _sites = value;
-                OnSitesUpdated?.Invoke();
-            }
-        }
+        public Sites Sites { get; set; } = new();
 
         public bool ArePrerequisitesFulfilled() => !Suspended && SiteConfig != null;
 
@@ -86,7 +76,7 @@ namespace Shared.Client.Logic.Provider
             lock (this)
             {
                 var sites = new Sites();
-                foreach (var name in (SiteConfig?.Sites.Select(site => site.Name) ?? []).Union(_sites.Statuses.Keys))
+                foreach (var name in (SiteConfig?.Sites.Select(site => site.Name) ?? []).Union(Sites.Statuses.Keys))
                 {
                     sites.Statuses[name] = new SiteStatus { Status = SiteStatus.Disconnected };
                 }

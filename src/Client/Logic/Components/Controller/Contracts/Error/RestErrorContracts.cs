@@ -22,8 +22,6 @@ public class OnBoardingRestErrorContract : RestErrorContract
 
 public class NotAcceptableRestErrorContract : RestErrorContract
 {
-    public List<int> SupportedVersions { get; set; } = new();
-
     /// <summary>
     /// A body that is not this contract gives an empty one.
     /// </summary>
