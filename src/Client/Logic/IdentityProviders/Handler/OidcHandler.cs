@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Client.Structs;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler;
@@ -46,8 +47,8 @@ public class OidcHandler : ProviderHandler
             return true;
         }
 
-        _codeVerifier = Base64Url(RandomNumberGenerator.GetBytes(32));
-        _state = Base64Url(RandomNumberGenerator.GetBytes(16));
+        _codeVerifier = TokenParser.Base64UrlEncode(RandomNumberGenerator.GetBytes(32));
+        _state = TokenParser.Base64UrlEncode(RandomNumberGenerator.GetBytes(16));
         StartBrowserSignIn(() => CreateLink(switchUser), thread, async result =>
         {
             if (result["state"] != _state || string.IsNullOrEmpty(result["code"]))
@@ -71,7 +72,7 @@ public class OidcHandler : ProviderHandler
 
     private string CreateLink(bool switchUser)
     {
-        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(_codeVerifier)));
+        var challenge = TokenParser.Base64UrlEncode(SHA256.HashData(Encoding.ASCII.GetBytes(_codeVerifier)));
         var query = new Dictionary<string, string>
         {
             ["response_type"] = "code", ["client_id"] = _provider.ClientId, ["redirect_uri"] = RedirectUri,
@@ -141,10 +142,7 @@ public class OidcHandler : ProviderHandler
     {
         try
         {
-            var payload = idToken.Split('.').ElementAtOrDefault(1) ?? "";
-            payload = payload.Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            using var claims = JsonDocument.Parse(Convert.FromBase64String(payload));
+            using var claims = JsonDocument.Parse(TokenParser.Base64UrlDecode(idToken.Split('.').ElementAtOrDefault(1) ?? ""));
             return claims.RootElement.TryGetProperty("preferred_username", out var name) ? name.GetString() : null;
         }
         catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException)
@@ -152,7 +150,4 @@ public class OidcHandler : ProviderHandler
             return null;
         }
     }
-
-    private static string Base64Url(byte[] data) =>
-        Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

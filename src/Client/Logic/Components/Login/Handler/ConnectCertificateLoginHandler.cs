@@ -92,14 +92,18 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         }
         catch (OnBoardingOtpException otpException)
         {
-            LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
-            LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-            Finish(LoginState.OnBoardingOtp);
+            try
+            {
+                StartOnBoardingOtp(otpException);
+            }
+            catch (ErrorMessageException e)
+            {
+                ShowError(action, e);
+            }
         }
         catch (ErrorMessageException e)
         {
-            action.ErrorMessage = e.ErrorMessage;
-            RequestNewInput(action);
+            ShowError(action, e);
         }
     }
 
@@ -112,6 +116,12 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
     protected override void RemoveErrorMessages(CertificateLoginAction action)
     {
+    }
+
+    private void ShowError(CertificateLoginAction action, ErrorMessageException e)
+    {
+        action.ErrorMessage = e.ErrorMessage;
+        RequestNewInput(action);
     }
 
     /// <summary>

@@ -56,9 +56,7 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         {
             try
             {
-                LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                Finish(LoginState.OnBoardingOtp);
+                StartOnBoardingOtp(otpException);
             }
             catch (ErrorMessageException e)
             {

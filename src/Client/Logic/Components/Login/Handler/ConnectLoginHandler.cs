@@ -50,4 +50,14 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     {
         return _controllerLoginApi.InitializeOnBoardingOtpSeed();
     }
+
+    /// <summary>
+    /// The controller asks for a second factor: its seed is fetched and the login goes on with it.
+    /// </summary>
+    protected void StartOnBoardingOtp(OnBoardingOtpException otpException)
+    {
+        LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
+        LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+        Finish(LoginState.OnBoardingOtp);
+    }
 }
