@@ -22,8 +22,6 @@ namespace Shared.Tests.Actions;
 /// </summary>
 public sealed class ActionsFixture : IAsyncLifetime
 {
-    public const string BobSecret = "JBSWY3DPEHPK3PXP";
-
     public IdentityProviderHost IdentityProvider { get; } = new("alice", 0);
 
     public ControllerHost Host { get; } = new(new ControllerConfig
@@ -31,7 +29,7 @@ public sealed class ActionsFixture : IAsyncLifetime
         Users =
         {
             new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice", Sites = { "site-a" } },
-            new() { Username = "bob", Password = "bob-pw", OtpSecret = BobSecret, Sites = { "site-a" } },
+            new() { Username = "bob", Password = "bob-pw", OtpSecret = ControllerFixture.BobSecret, Sites = { "site-a" } },
             new() { Username = "carol", Password = "carol-pw", SecondFactor = "push", Sites = { "site-a" } },
             new() { Username = "dave", Password = "dave-pw", SecondFactor = "fido2", Sites = { "site-a" } },
         },

@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
+using Shared.Tests.Controller;
 using Xunit;
 
 namespace Shared.Tests.Actions;
@@ -126,7 +127,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
             await session.SubmitAsync(action);
             await LoginSession.Until(() => action.ErrorMessage != null);
             Assert.Equal(DisplayMessages.OtpFailed, action.ErrorMessage.Message);
-            action.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
+            action.Otp = ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow);
         }
         else
         {

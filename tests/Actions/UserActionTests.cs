@@ -11,6 +11,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Cryptography;
+using Shared.Tests.Controller;
 using Xunit;
 
 namespace Shared.Tests.Actions;
@@ -116,7 +117,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         await logic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
         var mfa = Assert.IsType<OtpAction>(session.ActionCenter.GetUserActionFromId("renewal-mfa"));
         Assert.Null(session.ActionCenter.GetUserActionFromId("token-renewal"));
-        mfa.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
+        mfa.Otp = ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow);
         session.ActionCenter.ActivateAction(mfa.Id);
         await LoginSession.Until(() => session.ActionCenter.GetUserActionFromId(mfa.Id) == null);
         Assert.NotEqual(claimsId, tokens.ClaimsToken!.Info.TokenId);
@@ -133,7 +134,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
         {
             var otp = session.Start<OnBoardingOtpAction>(new OnBoardingOtpLoginHandler(session.ActionCenter,
                 session.Client.LoginApi, session.LoginData, session.AppSettings));
-            otp.Otp = ControllerHost.Totp(ActionsFixture.BobSecret, DateTime.UtcNow);
+            otp.Otp = ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow);
             Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(otp));
         }
 

@@ -9,7 +9,6 @@ namespace Shared.Client.Logic.Components.Controller;
 
 public interface IControllerFetcher
 {
-    void Connect();
     void ResetConnection();
     IOtpSeed InitializeOtpSeed(ClaimsToken claimsToken, Guid providerId, string password);
     AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken? claimsToken, string onBoardingCookie);
@@ -20,7 +19,6 @@ public interface IControllerFetcher
     ClaimsToken GetOtpAuthenticationClaimsToken(ClaimsToken claimsToken, OtpRequestInformation info);
     ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info);
     string? SignVpnCertificate(ClaimsToken claimsToken, string publicKey);
-    string? GetCaCertificate();
     string? GetNextCaCertificate(ClaimsToken claimsToken);
     ProviderNameObject? GetProviderByName(string name);
     ProviderNameObject? GetProviderById(Guid id);
