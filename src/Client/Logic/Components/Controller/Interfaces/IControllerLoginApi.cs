@@ -16,6 +16,4 @@ public interface IControllerLoginApi : IDisposable
     Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled);
     ProviderNameObject? GetProviderDetails(string providerName);
     IOtpSeed InitializeOnBoardingOtpSeed();
-    Task<bool> IsDnsResponsive();
-    void CleanUp();
 }

@@ -19,10 +19,6 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
 
         void RemoveRequest(IAction action, bool silent = false);
 
-        void SendCurrentState();
-
-        void CleanUp();
-
         /// <summary>
         /// Called by <see cref="IGui"/> if app was triggered.
         /// </summary>
