@@ -13,19 +13,18 @@ namespace Shared.DeviceClaims;
 public class DeviceClaimsHandler : IDeviceClaimsHandler
 {
     private const string RunScript = "runScript";
+    private const int ScriptTimeoutMs = 60000;
     private readonly ISystemInformationProvider _systemInformationProvider;
     private readonly IOnDemandClaimProvider _onDemandClaimProvider;
     private readonly IDeviceScriptHandler _deviceScriptHandler;
-    private readonly int _scriptTimeoutMs;
     private CancellationTokenSource _cancellation = new();
 
     public DeviceClaimsHandler(ISystemInformationProvider systemInformationProvider, IOnDemandClaimProvider onDemandClaimProvider,
-        IDeviceScriptHandler deviceScriptHandler, int scriptTimeoutMs = 60000)
+        IDeviceScriptHandler deviceScriptHandler)
     {
         _systemInformationProvider = systemInformationProvider;
         _onDemandClaimProvider = onDemandClaimProvider;
         _deviceScriptHandler = deviceScriptHandler;
-        _scriptTimeoutMs = scriptTimeoutMs;
     }
 
     public DeviceClaimsToken? DeviceClaimsToken { get; private set; }
@@ -116,7 +115,7 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler
             }
 
             token.Claims[ClaimName(claim)] = await _deviceScriptHandler.RunDeviceScriptAsync(Task.FromResult(path),
-                string.Join(" ", claim.Args.Skip(1)), _scriptTimeoutMs, cancellationToken);
+                string.Join(" ", claim.Args.Skip(1)), ScriptTimeoutMs, cancellationToken);
         }
     }
 

@@ -93,7 +93,7 @@ public class ControllerLoginTests : IClassFixture<ControllerFixture>
             new() { Command = "runScript", Name = "checkResult", Args = { "check" } },
             new() { Command = "runScript", Name = "forgedResult", Args = { "forged" } },
         };
-        using var fetcher = new ControllerFetcher(RestFetcherFactory.Create(_fixture.Host.Url, _fixture.Host.CaPem, null, 5), _fixture.Host.Url.Host);
+        using var fetcher = new ControllerFetcher(RestFetcherFactory.Create(_fixture.Host.Url, _fixture.Host.CaPem, () => null, 5), _fixture.Host.Url.Host);
 
         await client.Api.RunDeviceClaimsUpdateAsync(claims, checksums, names => fetcher.DownloadScripts(client.Tokens.ClaimsToken!, names));
         client.Api.UpdateEntitlementTokens();
