@@ -22,6 +22,5 @@ public interface ISecureStorage
     void StoreOidcRefreshToken(string providerName, string? refreshTokenJson);
     void RemoveOidcRefreshToken(string providerName);
     void SaveFromBlob(string? blob);
-    string ToBlob();
     void Wipe();
 }

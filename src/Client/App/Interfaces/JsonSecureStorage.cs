@@ -115,7 +115,7 @@ public class JsonSecureStorage : ISecureStorage
         OnReload?.Invoke();
     }
 
-    public string ToBlob()
+    private string ToBlob()
     {
         lock (_lock)
         {
