@@ -95,6 +95,7 @@ public class SessionLogic : ISessionLogic
         _deviceNetworkLogic.OnIpAddressChange += HandleIpAddressChange;
         _clientAppSource.OnAppsUpdated += HandleAppsUpdated;
         controller.Api.OnForceProfileSettings += HandleForcedProfileSettings;
+        controller.LoginApi.OnCollectiveFailoverTriggered += MarkUnavailable;
         controller.Tokens.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
         if (environment.AppSettings.NoIntroMessage)
         {
@@ -604,6 +605,7 @@ public class SessionLogic : ISessionLogic
     public void Dispose()
     {
         _controller.Api.OnForceProfileSettings -= HandleForcedProfileSettings;
+        _controller.LoginApi.OnCollectiveFailoverTriggered -= MarkUnavailable;
         _controller.Tokens.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
         if (_loggedIn)
         {
