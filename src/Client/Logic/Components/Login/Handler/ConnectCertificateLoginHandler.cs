@@ -84,27 +84,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         action.CleanPin = true;
         action.Pin = null;
 
-        try
-        {
-            await LoginAsync();
-            _signedIn = certificate;
-            Finish(LoginState.LoggingIn);
-        }
-        catch (OnBoardingOtpException otpException)
-        {
-            try
-            {
-                StartOnBoardingOtp(otpException);
-            }
-            catch (ErrorMessageException e)
-            {
-                ShowError(action, e);
-            }
-        }
-        catch (ErrorMessageException e)
-        {
-            ShowError(action, e);
-        }
+        await LoginAndFinishAsync(() => _signedIn = certificate, e => ShowError(action, e));
     }
 
     protected override void HandleCancel(CertificateLoginAction action)

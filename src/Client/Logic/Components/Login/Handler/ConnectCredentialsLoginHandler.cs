@@ -43,30 +43,13 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
             _provider.Credentials.Password = action.Password?.ToUnsecureString();
         }
 
-        try
+        await LoginAndFinishAsync(() =>
         {
-            await LoginAsync();
             if (!action.RememberMe)
             {
                 action.Password = null;
             }
-            Finish(LoginState.LoggingIn);
-        }
-        catch (OnBoardingOtpException otpException)
-        {
-            try
-            {
-                StartOnBoardingOtp(otpException);
-            }
-            catch (ErrorMessageException e)
-            {
-                ShowError(action, e);
-            }
-        }
-        catch (ErrorMessageException e)
-        {
-            ShowError(action, e);
-        }
+        }, e => ShowError(action, e));
     }
 
     protected override void HandleCancel(CredentialsLoginAction action)

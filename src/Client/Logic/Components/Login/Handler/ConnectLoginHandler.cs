@@ -52,12 +52,33 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     }
 
     /// <summary>
-    /// The controller asks for a second factor: its seed is fetched and the login goes on with it.
+    /// Logs in and, after <paramref name="onLoggedIn"/>, finishes logged in; a controller that asks
+    /// for an on-boarding OTP starts that step instead; an error goes to <paramref name="showError"/>.
     /// </summary>
-    protected void StartOnBoardingOtp(OnBoardingOtpException otpException)
+    protected async Task LoginAndFinishAsync(System.Action onLoggedIn, Action<ErrorMessageException> showError)
     {
-        LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
-        LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-        Finish(LoginState.OnBoardingOtp);
+        try
+        {
+            await LoginAsync();
+            onLoggedIn();
+            Finish(LoginState.LoggingIn);
+        }
+        catch (OnBoardingOtpException otpException)
+        {
+            try
+            {
+                LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
+                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+                Finish(LoginState.OnBoardingOtp);
+            }
+            catch (ErrorMessageException e)
+            {
+                showError(e);
+            }
+        }
+        catch (ErrorMessageException e)
+        {
+            showError(e);
+        }
     }
 }
