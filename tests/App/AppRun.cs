@@ -8,6 +8,7 @@ using Shared.Client.Tokens;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
+using Shared.Tests.Controller;
 using Xunit;
 
 namespace Shared.Tests.App;
@@ -20,10 +21,14 @@ public sealed class AppRun : IAsyncDisposable
 {
     public ControllerHost Controller { get; } = new(Config());
 
-    /// <summary>alice with password, on one site of one gateway, behind the identity providers "local", "other" and "saml".</summary>
+    /// <summary>alice with password and bob with an on-boarding code, on one site of one gateway, behind the identity providers "local", "other" and "saml".</summary>
     public static ControllerConfig Config() => new()
     {
-        Users = { new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } } },
+        Users =
+        {
+            new() { Username = "alice", Password = "alice-pw", DistinguishedName = "CN=alice,O=Test", Sites = { "site-a" } },
+            new() { Username = "bob", Password = "bob-pw", OtpSecret = ControllerFixture.BobSecret, Sites = { "site-a" } },
+        },
         IdentityProviders =
         {
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" },

@@ -39,7 +39,7 @@ namespace Shared.Client.Logic.Factory
             _secureStorage = new JsonSecureStorage(isWeb ? null : options.DataFolder);
             _systemInformationProvider = isWeb
                 ? new WebSystemInformationProvider(Log.LogFolder ?? options.DataFolder)
-                : new NullSystemInformationProvider();
+                : new DesktopSystemInformationProvider(options.DataFolder);
         }
 
         public Os OsInformation => _systemInformationProvider.OsInformation;
