@@ -3,8 +3,9 @@
 // addresses of controller.json).
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
 // --idp-user NAME (the user the identity provider signs in), --driver-port N,
-// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs,app-update),
-// --gateway-apps LIST (the apps that app-update publishes, e.g. wiki=https://127.0.0.1:8080/wiki).
+// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs,app-update,reason),
+// --gateway-apps LIST (the apps that app-update publishes, e.g. wiki=https://127.0.0.1:8080/wiki),
+// --certificate-folder PATH (where each user's certificate is written at start, as USERNAME.p12).
 using Hosts.Controller;
 using Hosts.Driver;
 using Hosts.Gateway;
@@ -24,24 +25,28 @@ Console.WriteLine($"Identity provider: {identityProvider.Url}");
 await using var controller = new ControllerHost(config) { IdentityProvider = identityProvider };
 await controller.StartAsync(int.Parse(options.GetValueOrDefault("controller-port", "8443")));
 Console.WriteLine($"Controller: {controller.Url} (CA fingerprint {controller.CaFingerprint})");
+if (options.TryGetValue("certificate-folder", out var certificateFolder))
+{
+    Directory.CreateDirectory(certificateFolder);
+    config.Users.ForEach(user => controller.WriteUserCertificate(user.Username, Path.Combine(certificateFolder, $"{user.Username}.p12"), config.CertificatePin));
+    Console.WriteLine($"User certificates: {Path.GetFullPath(certificateFolder)}/<username>.p12");
+}
 foreach (var provider in config.IdentityProviders)
 {
     Console.WriteLine($"Enrollment URL ({provider.Name}): {controller.EnrollmentUrl(provider.Name)}");
 }
 
-using var driver = new VpnDriverStandIn(new VpnDriverOptions
+var gateway = new GatewayOptions
 {
-    Port = int.Parse(options.GetValueOrDefault("driver-port", "9200")),
-    Gateway = new GatewayOptions
-    {
-        ReadToken = IssuedTokens.Reader(controller.CaPem),
-        PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList(),
-        Apps = options.GetValueOrDefault("gateway-apps", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(app => app.Split('=', 2)).ToDictionary(app => app[0], app => app[1])
-    }
-});
+    ReadToken = IssuedTokens.Reader(controller.CaPem),
+    PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList(),
+    Apps = options.GetValueOrDefault("gateway-apps", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(app => app.Split('=', 2)).ToDictionary(app => app[0], app => app[1]),
+    RemedyProviderId = config.IdentityProviders[0].Id.ToString()
+};
+using var driver = new VpnDriverStandIn(new VpnDriverOptions { Port = int.Parse(options.GetValueOrDefault("driver-port", "9200")), Gateway = gateway });
 driver.Start();
 Console.WriteLine($"VPN driver: 127.0.0.1:{driver.Port}");
-ProxyGateway.StartForSites(config.Sites, controller.Ca, new GatewayOptions { ReadToken = IssuedTokens.Reader(controller.CaPem) });
+ProxyGateway.StartForSites(config.Sites, controller.Ca, gateway);
 
 var stop = new TaskCompletionSource();
 using var onInterrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);

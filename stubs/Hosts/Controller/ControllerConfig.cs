@@ -1,5 +1,5 @@
-// Stand-in for the controller's administration data: users, identity providers, sites and
-// device scripts, read from a small JSON file.
+// Stand-in for the controller's administration data: users, identity providers, sites, device
+// scripts and what the controller tells the client at login, read from a small JSON file.
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 using Shared.Utility.Json;
@@ -18,6 +18,8 @@ public class ControllerConfig
         public string? SecondFactor { get; set; }
         public string? DistinguishedName { get; set; }
         public List<string> Sites { get; set; } = new();
+        /// <summary>With a value, each login warns that the password expires in that many days.</summary>
+        public int? PasswordExpiresInDays { get; set; }
     }
 
     public class Script
@@ -35,6 +37,17 @@ public class ControllerConfig
     public int TokenLifetimeSeconds { get; set; } = 3600;
     /// <summary>Whether a next CA exists (served by /certificate-authority/ca/next).</summary>
     public bool NextCa { get; set; }
+    /// <summary>Shown to each user once signed in (the message of the day).</summary>
+    public string? MessageOfTheDay { get; set; }
+    /// <summary>
+    /// The profiles the collective configures; each Url is the query of this controller's
+    /// enrollment URL (e.g. "idp=local&amp;group=office&amp;weight=0").
+    /// </summary>
+    public ProfileSettingsContract? ProfileSettings { get; set; }
+    /// <summary>The DNS suffix of a network where the client suspends.</summary>
+    public string? TrustedNetworkCheckDnsSuffix { get; set; }
+    /// <summary>The PIN of the user certificates written at start; none without one.</summary>
+    public string? CertificatePin { get; set; }
 
     public static ControllerConfig Load(string path) => Serializer.ToObject<ControllerConfig>(File.ReadAllText(path));
 }

@@ -1,5 +1,6 @@
 // Part of the controller stand-in: sign-in through the identity provider stand-in (SAML and OIDC),
-// with a user certificate that the controller's CA issued, and the push and FIDO2 second factors.
+// with a user certificate that the controller's CA issued (and the users' certificate files it
+// writes), the push and FIDO2 second factors, and the answers to a gateway's remedies.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -21,6 +22,16 @@ public sealed partial class ControllerHost
     /// <summary>A user certificate for certificate login: the request (PEM) signed for the user.</summary>
     public string IssueUserCertificate(string requestPem, string username) =>
         _ca.SignRequest(requestPem, _config.Users.Find(user => user.Username == username)?.DistinguishedName ?? $"CN={username}");
+
+    /// <summary>A user certificate with its new key, as a PKCS#12 file protected by the PIN (none when null).</summary>
+    public void WriteUserCertificate(string username, string path, string? pin)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={username}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = X509Certificate2.CreateFromPem(IssueUserCertificate(request.CreateSigningRequestPem(), username));
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        File.WriteAllBytes(path, withKey.Export(X509ContentType.Pkcs12, pin));
+    }
 
     /// <summary>The provider as the client sees it: the sign-in addresses are the identity provider's.</summary>
     private ProviderNameObject WithSignInUrls(ProviderNameObject provider)
@@ -75,6 +86,20 @@ public sealed partial class ControllerHost
         return _config.Users.Find(user => user.DistinguishedName == certificate.Subject ||
                                           certificate.GetNameInfo(X509NameType.SimpleName, false) == user.Username)?.Username;
     }
+
+    /// <summary>
+    /// The user that the answer to a remedy proves, checked as the login of its kind is: a sign-in
+    /// at the identity provider, a signature with a user certificate, the password. A reason (a
+    /// claim whose suffix starts with "reason") is any text.
+    /// </summary>
+    private string? AnsweredBy(EnterPasswordContract answer, ControllerConfig.User user) => answer switch
+    {
+        { SamlResponse: { } saml } => IdentityProvider?.SignedInUser(saml, "saml"),
+        { IdToken: { } idToken } => IdentityProvider?.SignedInUser(idToken, IdentityProviderHost.ClientId),
+        { SignedData: { } signed } => CertificateUsername(signed),
+        { Password.Length: > 0 } when answer.ClaimSuffix?.StartsWith("reason") == true => user.Username,
+        _ => answer.Password == user.Password ? user.Username : null
+    };
 
     private static bool HasSecondFactor(ControllerConfig.User user) => user.OtpSecret != null || user.SecondFactor != null;
 

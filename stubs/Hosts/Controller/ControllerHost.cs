@@ -1,7 +1,8 @@
 // Stand-in for the controller, a server that commands other machines (it signs users in, grants
 // their entitlements and issues their certificates): HTTPS on 127.0.0.1 with a CA it makes at
 // start, the REST calls the client makes, every answer computed from the request and the
-// configuration (users, identity providers, sites, device scripts).
+// configuration (users, identity providers, sites, device scripts, what it tells a signed-in
+// client). The console shows each request with its user, and the device claims it parsed.
 // Enrollment URL it prints: evsatix://127.0.0.1:<port>/?caFingerprint=<SHA-256 of the CA, lowercase hex>&idp=<identity provider name>
 using System.Collections.Concurrent;
 using System.Net;
@@ -81,18 +82,19 @@ public sealed partial class ControllerHost : IAsyncDisposable
 
     private void Map(WebApplication app)
     {
-        app.Use((context, next) =>
+        app.Use(async (context, next) =>
         {
             Requests.Enqueue($"{context.Request.Method} {context.Request.Path}");
-            return next(context);
+            await next(context);
+            Console.WriteLine($"Controller: {context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode}, user {context.Items["user"] ?? "unknown"}");
         });
         app.MapGet("/certificate-authority/ca/", () => Json(new CertificateContract { Certificate = _ca.Pem }));
         app.MapGet("/identity-providers/{name}", (string name) => Provider(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)));
         app.MapGet("/identity-providers/by-id/{id:guid}", (Guid id) => Provider(p => p.Id == id));
-        app.MapPost("/authentication/", async (HttpRequest request) => Login(await Read<LoginContract>(request), false));
-        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => Login(await Read<LoginContract>(request), true));
+        app.MapPost("/authentication/", async (HttpRequest request) => Login(request, await Read<LoginContract>(request), false));
+        app.MapPost("/authentication/on-boarding/otp/", async (HttpRequest request) => Login(request, await Read<LoginContract>(request), true));
         app.MapPost("/authentication/on-boarding/otp/initialize/", async (HttpRequest request) =>
-            FindUser(await Read<LoginContract>(request)) is { } user ? Json(Seed(user)) : Error(401, "Invalid username or password."));
+            Seen(request, FindUser(await Read<LoginContract>(request))) is { } user ? Json(Seed(user)) : Error(401, "Invalid username or password."));
         app.MapGet("/authentication/refresh-token", (HttpRequest request) => WithUser(request, user => Json(Authenticated(user))));
         app.MapGet("/authorization/", (HttpRequest request) => WithUser(request, user => Authorize(request, user)));
         app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => WithUser(request, user => Json(Seed(user))));
@@ -104,8 +106,8 @@ public sealed partial class ControllerHost : IAsyncDisposable
         });
         app.MapPost("/authentication/enter-password", async (HttpRequest request) =>
         {
-            var password = await Read<EnterPasswordContract>(request);
-            return WithUser(request, user => password.Password == user.Password ? Json(Authenticated(user)) : Error(422, "The password is wrong."));
+            var answer = await Read<EnterPasswordContract>(request);
+            return WithUser(request, user => AnsweredBy(answer, user) == user.Username ? Json(Authenticated(user)) : Error(422, "The answer is wrong."));
         });
         app.MapPost("/certificate-authority/csr/client/", async (HttpRequest request) =>
         {
@@ -156,9 +158,9 @@ public sealed partial class ControllerHost : IAsyncDisposable
     /// <summary>
     /// A user with an OTP secret signs in on a new device (no on-boarding cookie) only with a code.
     /// </summary>
-    private IResult Login(LoginContract login, bool withOtp)
+    private IResult Login(HttpRequest request, LoginContract login, bool withOtp)
     {
-        var user = FindUser(login);
+        var user = Seen(request, FindUser(login));
         if (user == null)
         {
             // A SAML login without a response is sent to the identity provider first.
@@ -213,6 +215,9 @@ public sealed partial class ControllerHost : IAsyncDisposable
             }).ToList(),
             // Signed with this stand-in's own key: a client that trusts only its published keys drops the scripts.
             VerifiedDnsNamesJwts = scripts.Count == 0 ? new() : new() { _ca.CreateJwt(new Dictionary<string, object> { ["exp"] = Expiry(), ["Names"] = new[] { Url.Host } }) },
+            PasswordWarning = user.PasswordExpiresInDays is { } days
+                ? new PasswordWarningContract { Message = $"The password of {user.Username} expires in {days} days.", Expires = DateTime.UtcNow.AddDays(days) }
+                : null,
         };
     }
 
@@ -221,6 +226,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
         if (BearerOf(request)?.UntrustedClaimsToken is { } deviceClaims)
         {
             DeviceClaims[user.Username] = JsonDocument.Parse(TokenParser.Base64UrlDecode(deviceClaims.Split('.')[1])).RootElement.Clone();
+            Console.WriteLine($"Controller: device claims of {user.Username}: {DeviceClaims[user.Username]}");
         }
 
         var sites = _config.Sites.Where(site => user.Sites.Contains(site.Name)).ToList();
@@ -234,6 +240,16 @@ public sealed partial class ControllerHost : IAsyncDisposable
             {
                 SiteName = site.Name, Entitlements = new() { new Entitlement { Name = $"{site.Name} access", PolicyNames = new() { $"{user.Username} on {site.Name}" } } }
             }).ToList(),
+            MessageOfTheDay = _config.MessageOfTheDay,
+            TrustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
+            ProfileSettings = _config.ProfileSettings is { } settings ? new ProfileSettingsContract
+            {
+                ControlledByAdmin = settings.ControlledByAdmin, Force = settings.Force, Silent = settings.Silent,
+                Profiles = settings.Profiles.Select(profile => new ProfileContract
+                {
+                    Url = $"evsatix://{Url.Authority}/?caFingerprint={CaFingerprint}&{profile.Url}", Name = profile.Name
+                }).ToList()
+            } : null,
         });
     }
 
@@ -276,7 +292,14 @@ public sealed partial class ControllerHost : IAsyncDisposable
     }
 
     private IResult WithUser(HttpRequest request, Func<ControllerConfig.User, IResult> handle) =>
-        Authenticate(request) is { } user ? handle(user) : Error(401, "Not signed in.");
+        Seen(request, Authenticate(request)) is { } user ? handle(user) : Error(401, "Not signed in.");
+
+    /// <summary>Notes the user a request acts for, for the console.</summary>
+    private static ControllerConfig.User? Seen(HttpRequest request, ControllerConfig.User? user)
+    {
+        request.HttpContext.Items["user"] = user?.Username;
+        return user;
+    }
 
     private static bool IsOtp(ControllerConfig.User user, string? code) =>
         user.OtpSecret != null && code != null &&

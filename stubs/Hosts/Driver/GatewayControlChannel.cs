@@ -1,5 +1,6 @@
 // Stand-in for a gateway's control channel: the JSON-RPC session that a gateway keeps with each
-// client (login, update-tokens, unreachable-sites, and the prompts, notices and apps a gateway pushes).
+// client (login, update-tokens, unreachable-sites, and the prompts, remedies, notices and apps a
+// gateway pushes once a session is up).
 // The VPN driver stand-in carries it; the proxy-mode gateway endpoint can carry it too.
 using System.Text.Json.Nodes;
 
@@ -26,10 +27,16 @@ public class GatewayOptions
     public Func<string, IssuedToken?> ReadToken { get; set; } = _ => null;
 
     /// <summary>
-    /// What the gateway pushes after the first login of a session: "display-message",
-    /// "token-renewal-notification", "session-removed", "send-logs", "app-update".
+    /// What the gateway pushes a moment after the first login of a session: "display-message",
+    /// "token-renewal-notification", "session-removed", "send-logs", "app-update", and the remedies
+    /// "otp-authentication", "password-authentication", "reason", "remedy-actions-one-of".
     /// </summary>
     public List<string> PushAfterLogin { get; set; } = new();
+
+    /// <summary>
+    /// The identity provider whose claims the OTP and password remedies ask for.
+    /// </summary>
+    public string RemedyProviderId { get; set; } = Guid.NewGuid().ToString();
 
     /// <summary>
     /// The apps that "app-update" publishes: id and launch URL.
@@ -50,14 +57,17 @@ public class GatewayControlChannel
 
     private readonly string _siteName;
     private readonly GatewayOptions _options;
+    private readonly Func<JsonNode, Task> _send;
     private string? _claimsTokenId;
     private bool _pushed;
     private int _pushId;
 
-    public GatewayControlChannel(string siteName, GatewayOptions options)
+    /// <param name="send">sends what the gateway pushes on its own</param>
+    public GatewayControlChannel(string siteName, GatewayOptions options, Func<JsonNode, Task> send)
     {
         _siteName = siteName;
         _options = options;
+        _send = send;
     }
 
     public bool LoggedIn { get; private set; }
@@ -104,10 +114,19 @@ public class GatewayControlChannel
             if (method == "login" && error == null && !_pushed)
             {
                 _pushed = true;
-                output.AddRange(_options.PushAfterLogin.Select(CreatePush));
+                _ = PushAfterLoginAsync();
             }
         }
         return output;
+    }
+
+    private async Task PushAfterLoginAsync()
+    {
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        foreach (var method in _options.PushAfterLogin)
+        {
+            await _send(CreatePush(method));
+        }
     }
 
     /// <summary>
@@ -122,17 +141,36 @@ public class GatewayControlChannel
             "session-removed" => new JsonObject { ["reason"] = "Session removed by the gateway" },
             "send-logs" => new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["hostname"] = _siteName },
             "app-update" => new JsonObject { ["apps"] = new JsonObject(_options.Apps.Select(app => KeyValuePair.Create(app.Key, (JsonNode?)new JsonObject { ["url"] = app.Value }))) },
+            "otp-authentication" or "password-authentication" or "reason" => Remedy(method),
+            "remedy-actions-one-of" => new JsonObject
+            {
+                ["groupId"] = Guid.NewGuid().ToString(), ["displayName"] = $"Access to {_siteName}",
+                ["actions"] = new JsonArray(Remedy("reason"), Remedy("password-authentication"))
+            },
             _ => throw new ArgumentException($"Unknown push '{method}'")
         };
-        // A removed session is gone: tokens are only taken again after a new login.
-        LoggedIn &= method != "session-removed";
         var push = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters };
-        if (method is "display-message" or "send-logs")
+        lock (this)
         {
-            push["id"] = $"gw-{++_pushId}";
+            // A removed session is gone: tokens are only taken again after a new login.
+            LoggedIn &= method != "session-removed";
+            if (method is not ("token-renewal-notification" or "session-removed" or "app-update"))
+            {
+                push["id"] = $"gw-{++_pushId}";
+            }
         }
         return push;
     }
+
+    /// <summary>
+    /// A remedy: the claim that the user's answer gives at the controller; a reason names no
+    /// identity provider.
+    /// </summary>
+    private JsonObject Remedy(string type) => new()
+    {
+        ["type"] = type, ["message"] = $"The gateway of {_siteName} asks for {type}", ["actionIdentifier"] = Guid.NewGuid().ToString(),
+        ["claimSuffix"] = $"{type}-{_siteName}", ["providerId"] = type == "reason" ? null : _options.RemedyProviderId, ["name"] = _siteName
+    };
 
     private (int?, string?) CheckTokens(JsonObject parameters, bool login)
     {

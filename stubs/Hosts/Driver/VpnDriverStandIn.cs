@@ -148,7 +148,7 @@ public class DriverSession : IDisposable
                 _sites[name] = site.DeepClone();
                 if (!_channels.ContainsKey(name))
                 {
-                    _channels[name] = new GatewayControlChannel(name, _options.Gateway);
+                    _channels[name] = new GatewayControlChannel(name, _options.Gateway, push => NotifyAsync("send-to", "staticid", name, push));
                 }
             }
         }

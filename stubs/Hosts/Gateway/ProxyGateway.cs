@@ -151,7 +151,7 @@ public sealed class ProxyGateway : IDisposable
             return;
         }
 
-        var session = new Session(client, stream, new GatewayControlChannel(_options.SiteName, _options.Gateway), _options.Compress);
+        var session = new Session(client, stream, _options.SiteName, _options.Gateway, _options.Compress);
         lock (_sessions)
         {
             _sessions.Add(session);
@@ -186,12 +186,12 @@ public sealed class ProxyGateway : IDisposable
         private readonly bool _compress;
         private readonly MemoryStream _fragments = new();
 
-        public Session(TcpClient client, SslStream stream, GatewayControlChannel channel, bool compress)
+        public Session(TcpClient client, SslStream stream, string siteName, GatewayOptions gateway, bool compress)
         {
             _client = client;
             _stream = stream;
             _compress = compress;
-            Channel = channel;
+            Channel = new GatewayControlChannel(siteName, gateway, message => Task.Run(() => Send(message)));
         }
 
         public GatewayControlChannel Channel { get; }
