@@ -365,15 +365,11 @@ public class ProxyVpnDevice : IVpnDevice
         var success = false;
         // Same lock object Logout takes, so a send does not overlap a site being torn down.
         // _vpnProxySites is keyed by site name, so SiteId must be a registered site name.
-        // A site that is not connected yet, or no deployment at all, counts as a failed send.
-        var deployment = _vpnDeployment;
-        lock ((object)deployment?.Sites ?? _vpnProxySites)
+        lock (_vpnDeployment.Sites)
         {
-            if (deployment != null && _vpnProxySites.TryGetValue(contract.SiteId, out var site))
-            {
-                Log.Debug("SendToServer / " + site.Name + " : " + jsonedMsg);
-                success = site.SendTo(Serializer.ToJson(contract.Message));
-            }
+            var site = _vpnProxySites[contract.SiteId];
+            Log.Debug("SendToServer / " + site.Name + " : " + jsonedMsg);
+            success = site.SendTo(Serializer.ToJson(contract.Message));
         }
 
         // A failed send is reported to subscribers by site id and is not retried.

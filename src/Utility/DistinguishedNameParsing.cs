@@ -18,8 +18,7 @@ public static class DistinguishedNameParsing
 	/// <summary>
 	/// Splits on unescaped '=' and ','. For example, "CN=a,O=b" gives (CN,a),(O,b). A backslash
 	/// skips the next character, so "\," does not split, but the backslash stays in the value.
-	/// Spaces around a key are dropped, so "CN=a, O=b" gives the key "O". Empty input gives an
-	/// empty list.
+	/// Empty input gives an empty list.
 	/// </summary>
 	public static List<KeyValuePair<string, string>> ParseDistinguishedName(string input)
 	{
@@ -43,7 +42,7 @@ public static class DistinguishedNameParsing
 				case '=':
 					{
 						var length = current - mark - 1;
-						key = input.Substring(mark, length).Trim();
+						key = input.Substring(mark, length);
 						mark = current;
 						break;
 					}

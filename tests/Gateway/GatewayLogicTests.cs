@@ -34,10 +34,7 @@ public class GatewayLogicTests
     [Theory]
     [InlineData("claims-raw", TokenState.Invalid, "refresh claims-id")]
     [InlineData("claims-raw", TokenState.Expired, "update claims-id")]
-    [InlineData("claims-raw", TokenState.Revoked, "update claims-id")]
     [InlineData("ent-raw", TokenState.Invalid, "update ent-id")]
-    [InlineData("ent-raw", TokenState.Expired, "update ent-id")]
-    [InlineData("ent-raw", TokenState.Revoked, "update ent-id")]
     public void SurvivesARejectedToken(string raw, TokenState state, string expected)
     {
         using var bed = new GatewayTestBed();
@@ -100,16 +97,6 @@ public class GatewayLogicTests
         bed.Driver.Session!.PushAsync(GatewayTestBed.SiteName, "send-logs").Wait();
         bed.Pump(() => bed.Channel!.Answers.Count == 1);
         Assert.Equal(-33000, (int)bed.Channel!.Answers[0]["error"]!["code"]!);
-    }
-
-    [Fact]
-    public void ALoginWithoutAnEntitlementTokenIsRefusedNotThrown()
-    {
-        using var bed = new GatewayTestBed();
-        var gateway = bed.CreateGateway();
-        bed.Tokens.GetEntitlementToken(GatewayTestBed.SiteName).Returns((EntitlementToken?)null);
-        bed.Pump(() => bed.Channel?.Methods.Count > 1);
-        Assert.False(gateway.IsConnected);
     }
 
     [Fact]

@@ -38,7 +38,6 @@ public sealed class ProxyTestBed : IDisposable
     public readonly ProxyVpnDriver Driver;
     public readonly VpnDriverLogic DriverLogic;
     public readonly List<(string Site, string Message)> Received = new();
-    public readonly List<string> SendErrors = new();
     public readonly string DataFolder = Directory.CreateTempSubdirectory().FullName;
     private IGatewayLogic? _gatewayLogic;
 
@@ -50,7 +49,6 @@ public sealed class ProxyTestBed : IDisposable
         ProxySettings.SetOsProxyConfig(UserProxySettings);
         Driver = new ProxyVpnDriver(Certificates, new ProxyVpnDevice(ProxySettings, "localhost", (ushort)AppRun.FreePort(), (ushort)AppRun.FreePort(), 1));
         Driver.OnControlChannelMessageReceived += (site, message) => Received.Add((site, message!.ToString()!));
-        Driver.OnControlChannelErrorReceived += SendErrors.Add;
 
         var entitlement = new EntitlementToken("ent-raw", new EntitlementTokenInfo { TokenId = "ent", AllocatedIpv4 = "10.8.0.2" },
             new SiteInfo

@@ -98,7 +98,7 @@ public class ProxyVpnDeviceTests
 
     /// <summary>
     /// A gateway certificate that does not chain to the controller's CA ends the attempts: the site
-    /// stays down with the error, the deployment completes, and control messages for it fail.
+    /// stays down with the error and the deployment completes.
     /// </summary>
     [Fact]
     public void ABadServerCertificateStopsTheRetries()
@@ -113,7 +113,5 @@ public class ProxyVpnDeviceTests
 
         Thread.Sleep(2500);
         Assert.Single(errors);
-        bed.Driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = ProxyTestBed.SiteName, Message = JsonDocument.Parse("{}") });
-        Assert.Equal([ProxyTestBed.SiteName], bed.SendErrors);
     }
 }

@@ -14,7 +14,7 @@ public class AuthorizationData
     public string? ProxyAutoConfigUrl { get; set; }
     public bool ProxyAutoConfigPersist { get; set; }
     public string? TrustedNetworkCheckDnsSuffix { get; set; }
-    public ClientSettingsContract? ClientSettings { get; set; }
+    public ControllerDefinedClientSettings? ClientSettings { get; set; }
     public ProfileSettingsContract? ProfileSettings { get; set; }
     public string? HelpUrl { get; set; }
     public string? MessageOfTheDay { get; set; }

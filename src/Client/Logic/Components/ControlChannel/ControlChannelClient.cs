@@ -73,11 +73,11 @@ namespace Shared.Client.Logic.Components.ControlChannel {
             // The ids are recorded before the request goes out, because the error mapping reads
             // them when the reply arrives.
             _claimsTokenId = claimsToken.Info.TokenId;
-            _entitlementTokenId = entitlementToken?.TokenInfo.TokenId;
+            _entitlementTokenId = entitlementToken.TokenInfo.TokenId;
             var authToken = new AuthTokenContract() {
                 ClaimsToken = claimsToken.Token,
                 UntrustedClaimsToken = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
-                EntitlementToken = entitlementToken?.Raw
+                EntitlementToken = entitlementToken.Raw
             };
             return BeginRequest<bool>("login", authToken);
         }

@@ -3,13 +3,13 @@ namespace Shared.Client.Logic.Components.DeviceNetwork;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
-using Shared.Base.Types;
+using Base.Types;
 
 using Client.DeviceClaims.Interfaces;
 using Client.Logic.Provider;
 using Client.Logic.Provider.Interfaces;
 using Debug;
-using Shared.Extensions;
+using Extensions;
 
 /// <summary>
 /// Feature to Suspend and Resume all operations. 

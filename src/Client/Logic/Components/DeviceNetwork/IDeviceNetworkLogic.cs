@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.DeviceNetwork;
 
-using Shared.Base.Types;
+using Base.Types;
 
 using Client.Logic.Provider;
 

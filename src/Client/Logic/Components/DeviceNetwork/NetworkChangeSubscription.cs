@@ -3,7 +3,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork;
 using System.Net.NetworkInformation;
 
 using Debug;
-using Shared.Extensions;
+using Extensions;
 
 /// <summary>
 /// Holds one NetworkAddressChanged registration. The handler delegate is kept so that Dispose

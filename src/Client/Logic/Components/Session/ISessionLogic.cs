@@ -18,7 +18,7 @@ public interface ISessionLogic : IDisposable
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }
     IActionCenter ActionCenter { get; }
-    ClientSettingsContract ClientSettings { get; }
+    ControllerDefinedClientSettings ClientSettings { get; }
     string HelpUrl { get; }
     SessionDetailsHandler SessionDetailsHandler { get; }
     uint NetworkIdleSeconds { get; }

@@ -107,7 +107,7 @@ public class SessionLogic : ISessionLogic
     public DateTimeOffset UnavailableAt { get; set; } = DateTimeOffset.MinValue;
     public bool IsSuspended { get; private set; }
     public IActionCenter ActionCenter => _actionCenter;
-    public ClientSettingsContract ClientSettings => _controller.Tokens.AuthorizationData?.ClientSettings;
+    public ControllerDefinedClientSettings ClientSettings => _controller.Tokens.AuthorizationData?.ClientSettings;
     public string HelpUrl => _controller.Tokens.AuthorizationData?.HelpUrl;
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
     public uint NetworkIdleSeconds { get; private set; }

@@ -104,9 +104,9 @@ public class StatusProvider : IActionCenterConsumer
 
     public AppShortcutStore AppShortcutStore => ActionCenter?.AppShortcutStore ?? _defaultShortcutStore;
 
-    private readonly ClientSettingsContract _clientSettingsDefault = new ClientSettingsContract();
+    private readonly ControllerDefinedClientSettings _clientSettingsDefault = new ControllerDefinedClientSettings();
 
-    public ClientSettingsContract ClientSettings => CurrentSessionLogic?.ClientSettings ?? _clientSettingsDefault;
+    public ControllerDefinedClientSettings ClientSettings => CurrentSessionLogic?.ClientSettings ?? _clientSettingsDefault;
 
     public string HelpUrl => CurrentSessionLogic?.HelpUrl;
 

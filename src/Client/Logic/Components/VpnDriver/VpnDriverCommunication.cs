@@ -136,7 +136,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             var result = SendRequest<int>("setloglevel", stringLogLevel);
             if (result != 0)
             {
-                throw new Shared.Base.Exceptions.OperationFailedException("Couldn't set loglevel");
+                throw new Base.Exceptions.OperationFailedException("Couldn't set loglevel");
             }
         }
 

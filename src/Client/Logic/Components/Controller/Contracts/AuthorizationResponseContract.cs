@@ -11,7 +11,7 @@ public class AuthorizationResponseContract
     public string? ProxyAutoConfigUrl { get; set; }
     public bool ProxyAutoConfigPersist { get; set; }
     public string? TrustedNetworkCheckDnsSuffix { get; set; }
-    public ClientSettingsContract? ClientSettings { get; set; }
+    public ControllerDefinedClientSettings? ClientSettings { get; set; }
     public ProfileSettingsContract? ProfileSettings { get; set; }
     public string? HelpUrl { get; set; }
     public string? MessageOfTheDay { get; set; }
@@ -32,7 +32,7 @@ public class Entitlement
     public List<string> PolicyNames { get; set; } = new();
 }
 
-public class ClientSettingsContract
+public class ControllerDefinedClientSettings
 {
     public bool? KeepMeSignedIn { get; set; }
 

@@ -1,5 +1,3 @@
-using Shared.Client.Logic.Components.UserAction.Types.Otp;
-
 namespace Shared.Client.Logic.Components.Controller.Contracts;
 
 public class OtpInitializeRequestContract
@@ -21,15 +19,6 @@ public class OtpInitializationResponseContract
     public bool SendPassword { get; set; }
     public string? Challenge { get; set; }
     public bool IsRegistrationFlow { get; set; }
-
-    public IOtpSeed ToSeed() => Type switch
-    {
-        "Secret" => new SecretOtp(Secret, Barcode, OtpAuthUrl, InputType),
-        "RadiusChallenge" => new RadiusChallenge(ResponseMessage, State, Timeout, InputType),
-        "Push" => new PushOtp(SendPassword, Timeout),
-        "Fido2" => new FIDO2Otp(Challenge, IsRegistrationFlow),
-        _ => new NoSeed(InputType)
-    };
 }
 
 public class OtpContract

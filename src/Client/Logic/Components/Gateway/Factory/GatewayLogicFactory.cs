@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.Gateway.Factory;
 
-using Shared.Base.Types;
+using Base.Types;
 
 using Client.Tokens;
 using Shared.Base.Stream.Interfaces;

@@ -21,7 +21,7 @@ public class SetProfileContractLogic(SetProfileContract contract) : ContractLogi
 }
 
 /// <summary>
-/// Removes a stored profile, unless an administrator's collective configures it.
+/// Removes a stored profile.
 /// </summary>
 public class RemoveProfileContractLogic(SetProfileContract contract) : ContractLogicBase<SetProfileContract>(contract)
 {
@@ -31,12 +31,6 @@ public class RemoveProfileContractLogic(SetProfileContract contract) : ContractL
         if (profile == null)
         {
             Contract.Error = $"No profile '{Contract.Profile}'";
-            return;
-        }
-        if (!string.IsNullOrEmpty(profile.ConfiguringCollective) &&
-            statusProvider.ProfilesControlledByAdminCollectives?.Contains(profile.ConfiguringCollective) == true)
-        {
-            Contract.Error = "The profile is controlled by an administrator";
             return;
         }
         statusProvider.SetupLogic.RemoveProfileAsync(profile);
