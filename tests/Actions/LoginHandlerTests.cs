@@ -141,18 +141,26 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     [Fact]
     public async Task Fido2KeyRegistersOnTheFirstDeviceAndSignsTheChallengeOnTheNext()
     {
+        var pin = Environment.GetEnvironmentVariable("FIDO2_PIN");
         Environment.SetEnvironmentVariable("FIDO2_PIN", "4321");
-        foreach (var registration in new[] { true, false })
+        try
         {
-            using var session = new LoginSession(_fixture, "local");
-            var action = await SecondFactorPromptAsync(session, "dave");
-            Assert.True(action.FIDO2);
-            Assert.Equal(registration, Assert.IsType<FIDO2Otp>(session.LoginData.OnBoardingOtpSeed).IsRegistrationFlow);
-            await session.SubmitAsync(action);
-            Assert.True(action.FIDO2PinRequired);
-            action.Fido2Pin = "4321";
-            Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
-            Assert.Equal("dave", session.Username);
+            foreach (var registration in new[] { true, false })
+            {
+                using var session = new LoginSession(_fixture, "local");
+                var action = await SecondFactorPromptAsync(session, "dave");
+                Assert.True(action.FIDO2);
+                Assert.Equal(registration, Assert.IsType<FIDO2Otp>(session.LoginData.OnBoardingOtpSeed).IsRegistrationFlow);
+                await session.SubmitAsync(action);
+                Assert.True(action.FIDO2PinRequired);
+                action.Fido2Pin = "4321";
+                Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+                Assert.Equal("dave", session.Username);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FIDO2_PIN", pin);
         }
     }
 

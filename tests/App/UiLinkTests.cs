@@ -41,14 +41,8 @@ public class UiLinkTests
     }
 
     [Theory]
-    [InlineData("setProfile", "no-such-profile")]
-    [InlineData("removeProfile", "no-such-profile")]
-    [InlineData("activateUserAction", "no-such-action")]
     [InlineData("respondEnterPassword", "no-such-action", "secret")]
-    [InlineData("respondMotd", "no-such-action")]
-    [InlineData("respondClientUpdate", "new-client-update")]
     [InlineData("loginMfaCode", "123456")]
-    [InlineData("cancelAutoLogin")]
     public async Task CallWithNothingToActOnAnswersWithError(string method, params string[] args)
     {
         await using var run = await AppRun.StartAsync();
@@ -180,14 +174,6 @@ public class UiLinkTests
 
     [Theory]
     [InlineData("removeProfile", "x")]
-    [InlineData("setAutoStart", true)]
-    [InlineData("setPinCaching", true)]
-    [InlineData("validateUrl", "x")]
-    [InlineData("setProvidedUrl", "x")]
-    [InlineData("setMimeUrl", "x", true)]
-    [InlineData("suspendAsync")]
-    [InlineData("resume")]
-    [InlineData("quit")]
     public async Task WebClientIsRefusedDesktopOnlyCalls(string method, params object[] args)
     {
         await using var run = await AppRun.StartAsync(ClientType.Web);

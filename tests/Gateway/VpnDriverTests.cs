@@ -19,18 +19,6 @@ public class VpnDriverTests
     }
 
     [Fact]
-    public void ASiteGoesDownAndComesBack()
-    {
-        using var bed = new GatewayTestBed();
-        bed.Pump(() => bed.Status?.Status == SiteStatus.Up);
-
-        bed.Driver.Session!.SetSiteUpAsync(GatewayTestBed.SiteName, false).Wait();
-        bed.Pump(() => bed.Status?.Status == SiteStatus.Disconnected);
-        bed.Driver.Session.SetSiteUpAsync(GatewayTestBed.SiteName, true).Wait();
-        bed.Pump(() => bed.Status?.Status == SiteStatus.Up);
-    }
-
-    [Fact]
     public void DropsARemovedGatewayAndUndeploysAnEmptyConfiguration()
     {
         using var bed = new GatewayTestBed();

@@ -227,19 +227,6 @@ public class DriverSession : IDisposable
     }
 
     /// <summary>
-    /// Takes a site down or brings it back, and reports it.
-    /// </summary>
-    [JsonRpcIgnore]
-    public Task SetSiteUpAsync(string siteName, bool up)
-    {
-        lock (this)
-        {
-            _sites[siteName]["down"] = !up;
-        }
-        return SendStatusAsync();
-    }
-
-    /// <summary>
     /// Sends what the gateway of a site pushes, as it arrives through the tunnel.
     /// </summary>
     [JsonRpcIgnore]
