@@ -35,6 +35,9 @@ public class ControllerConfig
     public int TokenLifetimeSeconds { get; set; } = 3600;
     /// <summary>Whether a next CA exists (served by /certificate-authority/ca/next).</summary>
     public bool NextCa { get; set; }
+    /// <summary>The inactivity limit that each authentication answer carries; off unless enabled.</summary>
+    public int? InactivityTimeoutMinutes { get; set; }
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
 
     public static ControllerConfig Load(string path) => Serializer.ToObject<ControllerConfig>(File.ReadAllText(path));
 }

@@ -40,6 +40,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
     public string CaPem => _ca.Pem;
     public string CaFingerprint => _ca.Fingerprint;
     public CertificateAuthority Ca => _ca;
+    public ControllerConfig Config => _config;
 
     public ControllerHost(ControllerConfig config)
     {
@@ -213,6 +214,8 @@ public sealed partial class ControllerHost : IAsyncDisposable
             }).ToList(),
             // Signed with this stand-in's own key: a client that trusts only its published keys drops the scripts.
             VerifiedDnsNamesJwts = scripts.Count == 0 ? new() : new() { _ca.CreateJwt(new Dictionary<string, object> { ["exp"] = Expiry(), ["Names"] = new[] { Url.Host } }) },
+            InactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
         };
     }
 

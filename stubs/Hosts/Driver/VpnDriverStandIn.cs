@@ -1,6 +1,7 @@
 // Stand-in for the VPN driver (a device): the local service that the client's driver link talks to
 // over TCP on 127.0.0.1, one JSON-RPC message per line. It deploys the sites it is given, reports
-// their status, and answers each site's gateway control channel behind "send-to".
+// their status and how long the network has been idle, and answers each site's gateway control
+// channel behind "send-to".
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -98,6 +99,7 @@ public class DriverSession : IDisposable
     private readonly JsonRpc _rpc;
     private readonly Dictionary<string, JsonNode> _sites = new();
     private readonly Dictionary<string, GatewayControlChannel> _channels = new();
+    private DateTime _lastUp;
 
     public DriverSession(TcpClient client, VpnDriverOptions options)
     {
@@ -106,6 +108,7 @@ public class DriverSession : IDisposable
         var stream = client.GetStream();
         _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()), this);
         _rpc.StartListening();
+        _ = ReportIdleAsync();
     }
 
     public List<string> Calls { get; } = new();
@@ -149,6 +152,7 @@ public class DriverSession : IDisposable
                 if (!_channels.ContainsKey(name))
                 {
                     _channels[name] = new GatewayControlChannel(name, _options.Gateway);
+                    _lastUp = DateTime.UtcNow;
                 }
             }
         }
@@ -235,8 +239,30 @@ public class DriverSession : IDisposable
         lock (this)
         {
             _sites[siteName]["down"] = !up;
+            _lastUp = up ? DateTime.UtcNow : _lastUp;
         }
         return SendStatusAsync();
+    }
+
+    /// <summary>
+    /// Every second while a site is up, the seconds since the last traffic: none passes here, so
+    /// since a site last came up.
+    /// </summary>
+    private async Task ReportIdleAsync()
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        while (!_rpc.Completion.IsCompleted && await timer.WaitForNextTickAsync())
+        {
+            uint? idle;
+            lock (this)
+            {
+                idle = _sites.Values.Any(site => site["down"]?.GetValue<bool>() != true) ? (uint)(DateTime.UtcNow - _lastUp).TotalSeconds : null;
+            }
+            if (idle != null)
+            {
+                await NotifyAsync("network-idle", idle);
+            }
+        }
     }
 
     /// <summary>
