@@ -77,9 +77,9 @@ public sealed class AppRun : IAsyncDisposable
         return run;
     }
 
-    public async Task<UiClient> ReadyAsync(string blob = null, bool answerPings = true)
+    public async Task<UiClient> ReadyAsync(string blob = null)
     {
-        var ui = await UiClient.ConnectAsync(UiPort, answerPings);
+        var ui = await UiClient.ConnectAsync(UiPort);
         await ui.CallAsync("ready", true, blob);
         return ui;
     }

@@ -14,7 +14,7 @@ public sealed class UiClient : IDisposable
 
     public JsonRpc Rpc { get; }
 
-    private UiClient(TcpClient tcp, bool answerPings)
+    private UiClient(TcpClient tcp)
     {
         _tcp = tcp;
         var formatter = new SystemTextJsonFormatter();
@@ -28,14 +28,11 @@ public sealed class UiClient : IDisposable
             Rpc.AddLocalRpcMethod(name, new Action<JsonElement, JsonElement>((a, b) => Record(name, [a, b])));
         }
         Rpc.AddLocalRpcMethod("shutdown", new Action(() => Record("shutdown", [])));
-        if (answerPings)
-        {
-            Rpc.AddLocalRpcMethod("ping", new Func<bool>(() => true));
-        }
+        Rpc.AddLocalRpcMethod("ping", new Func<bool>(() => true));
         Rpc.StartListening();
     }
 
-    public static async Task<UiClient> ConnectAsync(int port, bool answerPings = true)
+    public static async Task<UiClient> ConnectAsync(int port)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (true)
@@ -44,7 +41,7 @@ public sealed class UiClient : IDisposable
             try
             {
                 await tcp.ConnectAsync("127.0.0.1", port);
-                return new UiClient(tcp, answerPings);
+                return new UiClient(tcp);
             }
             catch (SocketException) when (DateTime.UtcNow < deadline)
             {

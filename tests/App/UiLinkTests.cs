@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using System.Text.Json;
 using Shared.Client.DeviceClaims;
 using StreamJsonRpc;
@@ -16,6 +17,16 @@ public class UiLinkTests
     private static bool HasProfile(JsonElement state, string id) =>
         state.GetProperty("selectedProfile").GetString() == id &&
         state.GetProperty("profiles").EnumerateArray().Any(p => p.GetProperty("id").GetString() == id);
+
+    private static bool Connected(JsonElement state) => state.GetProperty("connectionStatus").GetString() == "connected";
+
+    private static async Task LogInAsync(AppRun run, UiClient ui)
+    {
+        await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw", true);
+        await ui.WaitForStateAsync(Connected);
+    }
 
     private static JsonElement? Prompt(JsonElement state) => state.GetProperty("actions").EnumerateArray()
         .Where(a => a.GetProperty("type").GetString() == "displayMessage").Select(a => (JsonElement?)a).FirstOrDefault();
@@ -108,7 +119,10 @@ public class UiLinkTests
         Assert.Equal("https://127.0.0.1:1/intranet", App(state));
         var pushed = ui.Count("sendCurrentState");
         Assert.Null(Error(await ui.CallAsync("getEntitlements")));
-        await ui.WaitForStateAsync(s => ui.Count("sendCurrentState") > pushed && App(s) != null);
+        static bool Entitled(JsonElement s) => s.GetProperty("siteEntitlements") is { ValueKind: JsonValueKind.Array } sites &&
+            sites[0].GetProperty("siteName").GetString() == "site-a" &&
+            sites[0].GetProperty("entitlements")[0].GetProperty("policyNames")[0].GetString() == "alice on site-a";
+        await ui.WaitForStateAsync(s => ui.Count("sendCurrentState") > pushed && App(s) != null && Entitled(s));
 
         Assert.Null(Error(await ui.CallAsync("appTriggered", "intranet")));
         Assert.Null(Error(await ui.CallAsync("appCancelled", "intranet")));
@@ -117,6 +131,35 @@ public class UiLinkTests
         Assert.NotNull(Error(await ui.CallAsync("respondUnsupportedShortcut", "intranet")));
         Assert.Null(Error(await ui.CallAsync("triggerUserActionBack", Prompt(state).Value.GetProperty("id").GetString())));
         await ui.WaitForStateAsync(s => App(s) != null && Prompt(s) != null, s => App(s) != null && Prompt(s) == null);
+    }
+
+    [Fact]
+    public async Task KeptCredentialsLogInAgainWhenTheUiIsReadyAfterALogout()
+    {
+        await using var run = await AppRun.StartAsync();
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setKeepCredentials", true);
+        await LogInAsync(run, ui);
+
+        await ui.CallAsync("logout");
+        await ui.WaitForStateAsync(Connected, s => !Connected(s) && s.GetProperty("actions").GetArrayLength() == 1);
+        await ui.CallAsync("ready", true, null);
+
+        await ui.WaitForStateAsync(Connected, s => !Connected(s), Connected);
+    }
+
+    [Fact]
+    public async Task IdleNetworkLogsOutPastTheControllersLimit()
+    {
+        await using var run = await AppRun.StartAsync();
+        run.Controller.Config.NetworkInactivityTimeoutEnabled = true;
+        run.Controller.Config.InactivityTimeoutMinutes = 0;
+        using var ui = await run.ReadyAsync();
+
+        await LogInAsync(run, ui);
+
+        await ui.WaitForStateAsync(Connected, s => s.GetProperty("actions").EnumerateArray().Any(a =>
+            a.GetProperty("fields").GetProperty("logoutErrorMessage").ToString().Contains("idle")));
     }
 
     [Fact]
@@ -169,13 +212,20 @@ public class UiLinkTests
     public async Task UnansweredPingsRestartTheListener()
     {
         await using var run = await AppRun.StartAsync();
-        using var silent = await run.ReadyAsync(answerPings: false);
-
-        await run.App.RestartServiceListenerIfNeededAsync();
-
-        await silent.Rpc.Completion.WaitAsync(TimeSpan.FromSeconds(10));
         using var ui = await run.ReadyAsync();
-        await ui.WaitForStateAsync(_ => true);
+        using var silent = new TcpClient();
+        await silent.ConnectAsync("127.0.0.1", run.UiPort);
+        var link = silent.GetStream();
+        await link.WriteAsync("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ready\",\"params\":[true,null]}\n"u8.ToArray());
+        await link.ReadExactlyAsync(new byte[1]);
+
+        await run.App.RestartServiceListenerIfNeededAsync().WaitAsync(TimeSpan.FromSeconds(20));
+
+        while (await link.ReadAsync(new byte[4096]) > 0)
+        {
+        }
+        using var next = await run.ReadyAsync();
+        await next.WaitForStateAsync(_ => true);
     }
 
     [Theory]

@@ -59,7 +59,7 @@ public sealed class SessionFixture : IAsyncDisposable
         var factory = new SessionLogicFactory(Setup, Settings, storage, systemInformation, appSettings, LogPackageHandler, Folder,
             _ => new VpnDriverConnection("vpnd", new TcpTextCommunicationFactory(Driver.Port)));
         SetupLogic = new SetupLogic(Setup, Settings, factory.CreateControllerLoginApi);
-        SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic(0));
+        SessionCollectionLogic = new SessionCollectionLogic(factory, Sessions, new ClientIdleLogic());
         StatusProvider = new StatusProvider(SetupLogic, LogPackageHandler, Settings, storage, systemInformation, appSettings, Sessions)
         {
             SessionCollectionLogic = SessionCollectionLogic

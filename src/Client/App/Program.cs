@@ -12,7 +12,7 @@ namespace Shared.Client.App
     /// <summary>
     /// Starts the service: --data &lt;folder&gt; --ui-port &lt;port&gt; --driver-port &lt;port&gt;
     /// --client-type Desktop|Web --vpn-mode driver|proxy --proxy-port &lt;port&gt; --pac-port &lt;port&gt;
-    /// --check-interval &lt;seconds&gt; --idle-timeout &lt;seconds&gt;.
+    /// --check-interval &lt;seconds&gt;.
     /// </summary>
     public static class Program
     {
@@ -35,8 +35,7 @@ namespace Shared.Client.App
                 Option("vpn-mode", "driver").Equals("proxy", StringComparison.OrdinalIgnoreCase),
                 int.Parse(Option("driver-port", "9200")),
                 ushort.Parse(Option("proxy-port", "3128")),
-                ushort.Parse(Option("pac-port", "3198")),
-                uint.Parse(Option("idle-timeout", "0"))));
+                ushort.Parse(Option("pac-port", "3198"))));
             using var app = new App(logicFactory, new ServiceListenerFactory(logicFactory, int.Parse(Option("ui-port", "47000"))));
 
             var checkInterval = TimeSpan.FromSeconds(double.Parse(Option("check-interval", "30")));

@@ -62,15 +62,15 @@ public class SessionCollectionLogic : IDisposable
     public bool IsFallbackSession() => CurrentSessionLogic?.Profile?.Grouping?.Weight == 0;
 
     /// <summary>
-    /// Requires a current session. Returns MinValue when the collection holds no sessions for the
-    /// current profile.
+    /// Requires a current session. Returns MinValue when no session of the current profile's group
+    /// is unavailable.
     /// </summary>
     public DateTimeOffset GetFirstUnavailableAtAtInGroup()
     {
         var profile = CurrentSessionLogic!.Profile;
         if (!_sessionCollection.TryGetSessionLogics(profile, out var sessions))
             return DateTimeOffset.MinValue;
-        return sessions.Min(s => s.UnavailableAt);
+        return sessions.Select(s => s.UnavailableAt).Where(at => at != DateTimeOffset.MinValue).DefaultIfEmpty(DateTimeOffset.MinValue).Min();
     }
     /// <summary>
     /// Removals run before selections so that the replacement selection queued by RemoveSession is

@@ -201,7 +201,7 @@ namespace Shared.Client.Service
                 using var timeout = new CancellationTokenSource(timeoutMs);
                 try
                 {
-                    await _rpc.InvokeWithCancellationAsync("ping", null, timeout.Token);
+                    await _rpc.InvokeWithCancellationAsync("ping", null, timeout.Token).WaitAsync(timeout.Token);
                     return true;
                 }
                 catch (Exception e)

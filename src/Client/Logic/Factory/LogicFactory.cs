@@ -67,7 +67,7 @@ namespace Shared.Client.Logic.Factory
             var sessionLogicFactory = new SessionLogicFactory(setup, _settingsManager, _secureStorage, _systemInformationProvider,
                 appSettings, logPackageHandler, _options.DataFolder, CreateVpnDriver);
             var setupLogic = new SetupLogic(setup, _settingsManager, sessionLogicFactory.CreateControllerLoginApi);
-            var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic(_options.IdleTimeoutSeconds));
+            var sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, _sessionCollection, new ClientIdleLogic());
             StatusProvider = new StatusProvider(setupLogic, logPackageHandler, _settingsManager, _secureStorage,
                 _systemInformationProvider, appSettings, _sessionCollection)
             {

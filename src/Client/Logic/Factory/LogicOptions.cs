@@ -4,9 +4,7 @@ namespace Shared.Client.Logic.Factory
 {
     /// <summary>
     /// The program's options: its data folder, the UI it serves and its VPN device (the driver at
-    /// the driver port, or the proxy device listening at the proxy and PAC ports), and the seconds
-    /// without network traffic after which a connected session is logged out (0: never).
+    /// the driver port, or the proxy device listening at the proxy and PAC ports).
     /// </summary>
-    public record LogicOptions(string DataFolder, ClientType ClientType, bool ProxyMode, int DriverPort, ushort ProxyPort, ushort PacPort,
-        uint IdleTimeoutSeconds = 0);
+    public record LogicOptions(string DataFolder, ClientType ClientType, bool ProxyMode, int DriverPort, ushort ProxyPort, ushort PacPort);
 }

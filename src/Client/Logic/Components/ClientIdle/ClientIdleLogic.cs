@@ -9,26 +9,16 @@ using Shared.Extensions;
 namespace Shared.Client.Logic.Components.ClientIdle;
 
 /// <summary>
-/// Logs out every connected session whose network has been idle for longer than the limit; a
-/// limit of zero turns this off.
+/// Logs out every connected session whose network has been idle for longer than the inactivity
+/// limit that its controller set at authentication, where the controller turned that limit on.
 /// </summary>
 public class ClientIdleLogic : IClientIdleLogic
 {
-    private readonly uint _idleTimeoutSeconds;
-
-    public ClientIdleLogic(uint idleTimeoutSeconds)
-    {
-        _idleTimeoutSeconds = idleTimeoutSeconds;
-    }
-
     public Task ProcessAsync(Time currentTime, List<ISessionLogic> sessions)
     {
-        if (_idleTimeoutSeconds == 0)
-        {
-            return Task.CompletedTask;
-        }
-
-        foreach (ISessionLogic session in sessions.Where(s => s.ConnectionStatus.IsConnected() && s.NetworkIdleSeconds >= _idleTimeoutSeconds))
+        foreach (ISessionLogic session in sessions.Where(s => s.ConnectionStatus.IsConnected() &&
+                     s.AuthenticationData is { NetworkInactivityTimeoutEnabled: true, InactivityTimeoutMinutes: { } minutes } &&
+                     s.NetworkIdleSeconds > minutes * 60))
         {
             Log.Info($"Logging out {session.Profile.ToLogString()} after {session.NetworkIdleSeconds} seconds without traffic.");
             session.Logout(false, new ErrorMessage(DisplayMessages.IdleTimeout));

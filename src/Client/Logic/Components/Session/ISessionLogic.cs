@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -20,6 +21,8 @@ public interface ISessionLogic : IDisposable
     IActionCenter ActionCenter { get; }
     ClientSettingsContract ClientSettings { get; }
     string HelpUrl { get; }
+    IEnumerable<SiteEntitlement> SiteEntitlements { get; }
+    AuthenticationData AuthenticationData { get; }
     SessionDetailsHandler SessionDetailsHandler { get; }
     uint NetworkIdleSeconds { get; }
 
@@ -27,6 +30,7 @@ public interface ISessionLogic : IDisposable
     Task SuspendAsync(bool resumeWhenConnectionAvailable);
     void Resume();
     void Logout(bool removeCredentials, ErrorMessage errorMessage);
+    void AutoLogin();
     bool IsLicenseExpiredErrorMessage();
     void ClearLoginErrorMessage();
     void ResetAllSitesDownTimeStamp();

@@ -97,6 +97,7 @@ public class SessionLogic : ISessionLogic
         controller.Api.OnForceProfileSettings += HandleForcedProfileSettings;
         controller.LoginApi.OnCollectiveFailoverTriggered += MarkUnavailable;
         controller.Tokens.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
+        _actionCenter.OnAutoLoginCancelled += () => _allowAutoLogin = false;
         if (environment.AppSettings.NoIntroMessage)
         {
             SessionDetailsHandler.SessionDetails.PortalBannerShown = true;
@@ -109,6 +110,8 @@ public class SessionLogic : ISessionLogic
     public IActionCenter ActionCenter => _actionCenter;
     public ClientSettingsContract ClientSettings => _controller.Tokens.AuthorizationData?.ClientSettings;
     public string HelpUrl => _controller.Tokens.AuthorizationData?.HelpUrl;
+    public IEnumerable<SiteEntitlement> SiteEntitlements => _controller.Tokens.AuthorizationData?.SiteEntitlements;
+    public AuthenticationData AuthenticationData => _controller.Tokens.AuthenticationData;
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
     public uint NetworkIdleSeconds { get; private set; }
 
@@ -200,6 +203,11 @@ public class SessionLogic : ISessionLogic
             _controllerRetryTimer.RestartTimer(currentTime);
             _controller.LoginApi.InitializeController(Profile.ControllerUrl, Profile.CaFingerprint, Profile.IdentityProvider.Name, null,
                 out IdentityProvider identityProvider, out _, out _);
+            if (_identityProvider is CredentialProvider kept && identityProvider is CredentialProvider fresh)
+            {
+                (fresh.Credentials.Username, fresh.Credentials.Password) = (kept.Credentials.Username, kept.Credentials.Password);
+            }
+
             _identityProvider = identityProvider;
             _controllerRetryTimer.Reset();
             _deviceNetworkLogic.Initialize();
@@ -309,6 +317,7 @@ public class SessionLogic : ISessionLogic
     private async Task StartSessionAsync(ConnectCertificateLoginHandler? certificateLogin)
     {
         _loggedIn = true;
+        NetworkIdleSeconds = 0;
         _loginErrorMessage = null;
         _logoutErrorMessage = null;
         UnavailableAt = DateTimeOffset.MinValue;
@@ -491,13 +500,14 @@ public class SessionLogic : ISessionLogic
     public void Logout(bool removeCredentials, ErrorMessage errorMessage)
     {
         Log.Info($"Logging out of {Profile.ToLogString()}.");
+        _actionCenter.CleanUp();
+        _loginHandler?.Dispose();
+        _loginHandler = null;
         if (_loggedIn)
         {
             StopSession();
         }
 
-        _loginHandler?.Dispose();
-        _loginHandler = null;
         _controller.Tokens.ClaimsToken = null;
         _controller.Tokens.AuthorizationData = null;
         _controller.Certificates.CleanLoginTokens();
@@ -509,7 +519,19 @@ public class SessionLogic : ISessionLogic
         }
 
         _logoutErrorMessage = errorMessage;
-        _actionCenter.CleanUp();
+    }
+
+    /// <summary>
+    /// A login that waits for the user starts over, and logs in by itself where it can (kept
+    /// credentials, automatic sign-in).
+    /// </summary>
+    public void AutoLogin()
+    {
+        if (ConnectionStatus == ConnectionStatus.Idle)
+        {
+            _allowAutoLogin = true;
+            _loginHandler?.Dispose();
+        }
     }
 
     /// <summary>

@@ -110,6 +110,8 @@ public class StatusProvider : IActionCenterConsumer
 
     public string HelpUrl => CurrentSessionLogic?.HelpUrl;
 
+    public IEnumerable<SiteEntitlement> SiteEntitlements => CurrentSessionLogic?.SiteEntitlements;
+
     public bool ShouldAutoLogin { get; set; } = false;
     public bool IsProfileGroup => CurrentSessionLogic?.Profile.Grouping != null;
 
@@ -370,6 +372,10 @@ public class StatusProvider : IActionCenterConsumer
         SendCurrentState();
 
         ShouldAutoLogin = readyParams.AutoLogin;
+        if (ShouldAutoLogin)
+        {
+            CurrentSessionLogic?.AutoLogin();
+        }
     }
 
     /// <summary>

@@ -13,6 +13,9 @@ public class StateView
     public bool IsProfileGroup { get; init; }
     public string CurrentCollective { get; init; }
     public string HelpUrl { get; init; }
+    public object SiteEntitlements { get; init; }
+    public bool IsSessionFallback { get; init; }
+    public DateTimeOffset? FirstUnavailableAtInGroup { get; init; }
     public bool ShouldAutoLogin { get; init; }
     public string SelectedProfile { get; init; }
     public List<ProfileView> Profiles { get; init; }
@@ -33,6 +36,9 @@ public class StateView
             IsProfileGroup = statusProvider.IsProfileGroup,
             CurrentCollective = statusProvider.CurrentCollective,
             HelpUrl = statusProvider.HelpUrl,
+            SiteEntitlements = statusProvider.SiteEntitlements,
+            IsSessionFallback = statusProvider.IsSessionFallback(),
+            FirstUnavailableAtInGroup = statusProvider.IsSessionFallback() ? statusProvider.GetFirstUnavailableAtAtInGroup() : null,
             ShouldAutoLogin = statusProvider.ShouldAutoLogin,
             SelectedProfile = selectedProfile,
             Profiles = statusProvider.SetupLogic.ListProfiles().Select(ProfileView.From).ToList(),
