@@ -48,6 +48,9 @@ public class ControllerConfig
     public string? TrustedNetworkCheckDnsSuffix { get; set; }
     /// <summary>The PIN of the user certificates written at start; none without one.</summary>
     public string? CertificatePin { get; set; }
+    /// <summary>The inactivity limit that each authentication answer carries; off unless enabled.</summary>
+    public int? InactivityTimeoutMinutes { get; set; }
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
 
     public static ControllerConfig Load(string path) => Serializer.ToObject<ControllerConfig>(File.ReadAllText(path));
 }

@@ -41,6 +41,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
     public string CaPem => _ca.Pem;
     public string CaFingerprint => _ca.Fingerprint;
     public CertificateAuthority Ca => _ca;
+    public ControllerConfig Config => _config;
 
     public ControllerHost(ControllerConfig config)
     {
@@ -218,6 +219,8 @@ public sealed partial class ControllerHost : IAsyncDisposable
             PasswordWarning = user.PasswordExpiresInDays is { } days
                 ? new PasswordWarningContract { Message = $"The password of {user.Username} expires in {days} days.", Expires = DateTime.UtcNow.AddDays(days) }
                 : null,
+            InactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            NetworkInactivityTimeoutEnabled = _config.NetworkInactivityTimeoutEnabled,
         };
     }
 
