@@ -8,14 +8,12 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
 
-namespace Shared.Client.Logic.Components.ControlChannel
-{
+namespace Shared.Client.Logic.Components.ControlChannel {
     /// <summary>
     /// Hands what a gateway asks to the parts of the session: prompts to the user, token notices
     /// to the token provider, gateway lists to the sites, apps to the app source.
     /// </summary>
-    public class ControlChannelRemedyReceiver : IControlChannelRemedyEvents
-    {
+    public class ControlChannelRemedyReceiver : IControlChannelRemedyEvents {
         private readonly string _siteId;
         private readonly string _gatewayName;
         private readonly IGatewayLogic _owner;
@@ -26,8 +24,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         private readonly LogPackageHandler _logPackageHandler;
 
         public ControlChannelRemedyReceiver(string siteId, string gatewayName, IGatewayLogic owner, IRemedyConsumer remedyConsumer,
-            ISiteStatusProvider siteStatusProvider, ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
-        {
+            ISiteStatusProvider siteStatusProvider, ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler) {
             _siteId = siteId;
             _gatewayName = gatewayName;
             _owner = owner;
@@ -50,8 +47,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         public void HandleTokenRenewal(TokenRenewal tokenRenewal) => _tokenProvider.UpdateTokenId(tokenRenewal.Id, tokenRenewal.TimeLeft);
 
-        public void HandleTokenRevocation(TokenRevocation tokenRevocation)
-        {
+        public void HandleTokenRevocation(TokenRevocation tokenRevocation) {
             Log.Warn($"{_gatewayName}: token '{tokenRevocation.Id}' revoked: {tokenRevocation.Reason}.");
             _tokenProvider.UpdateTokenId(tokenRevocation.Id, tokenRevocation.TimeLeft);
         }
@@ -59,16 +55,14 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// <summary>
         /// The gateway no longer knows the session, so the next pass logs in again.
         /// </summary>
-        public void HandleSessionRemoved(SessionRemoved sessionRemoved)
-        {
+        public void HandleSessionRemoved(SessionRemoved sessionRemoved) {
             Log.Info($"{_gatewayName}: session removed: {sessionRemoved.Reason}.");
             _owner.ForceReconnect();
         }
 
         public void HandleAppUpdate(AppsContract apps) => _clientAppSource.Update(_gatewayName, apps);
 
-        public void HandleSendLogs(string id, string hostname)
-        {
+        public void HandleSendLogs(string id, string hostname) {
             Log.Info($"{_gatewayName}: sending logs '{id}' for '{hostname}'.");
             _logPackageHandler.SendLogs(id, hostname);
         }

@@ -6,70 +6,71 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 
-namespace Shared.Client.Logic.Components.Login.Handler;
-
-/// <summary>
-/// Username and password login. The password stays with the provider after a login when the user
-/// asked to be remembered, so the next login can use it without asking.
-/// </summary>
-public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
+namespace Shared.Client.Logic.Components.Login.Handler
 {
-    private readonly CredentialProvider _provider;
-
-    public ConnectCredentialsLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
-        LoginData loginData, AppSettings appSettings)
-        : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.InvalidPassword)
+    /// <summary>
+    /// Username and password login. The password stays with the provider after a login when the user
+    /// asked to be remembered, so the next login can use it without asking.
+    /// </summary>
+    public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
     {
-        _provider = (CredentialProvider)loginData.IdentityProvider;
-    }
+        private readonly CredentialProvider _provider;
 
-    protected override bool CanAutoLogin(bool allowAutoLogin)
-    {
-        return allowAutoLogin && AppSettings.KeepCredentials && HasStoredCredentials();
-    }
-
-    protected override void DefaultActionData(CredentialsLoginAction action)
-    {
-        action.Username = _provider.Credentials.Username;
-        action.RememberMe = AppSettings.KeepCredentials;
-        action.UseStoredCredentials = HasStoredCredentials();
-    }
-
-    protected override async Task HandleInputAsync(CredentialsLoginAction action)
-    {
-        if (!action.UseStoredCredentials)
+        public ConnectCredentialsLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.InvalidPassword)
         {
-            _provider.Credentials.Username = action.Username;
-            _provider.Credentials.Password = action.Password?.ToUnsecureString();
+            _provider = (CredentialProvider)loginData.IdentityProvider;
         }
 
-        await LoginAndFinishAsync(() =>
+        protected override bool CanAutoLogin(bool allowAutoLogin)
         {
-            if (!action.RememberMe)
+            return allowAutoLogin && AppSettings.KeepCredentials && HasStoredCredentials();
+        }
+
+        protected override void DefaultActionData(CredentialsLoginAction action)
+        {
+            action.Username = _provider.Credentials.Username;
+            action.RememberMe = AppSettings.KeepCredentials;
+            action.UseStoredCredentials = HasStoredCredentials();
+        }
+
+        protected override async Task HandleInputAsync(CredentialsLoginAction action)
+        {
+            if (!action.UseStoredCredentials)
             {
-                action.Password = null;
+                _provider.Credentials.Username = action.Username;
+                _provider.Credentials.Password = action.Password?.ToUnsecureString();
             }
-        }, e => ShowError(action, e));
-    }
 
-    protected override void HandleCancel(CredentialsLoginAction action)
-    {
-        RequestNewInput(action);
-    }
+            await LoginAndFinishAsync(() =>
+            {
+                if (!action.RememberMe)
+                {
+                    action.Password = null;
+                }
+            }, e => ShowError(action, e));
+        }
 
-    protected override void RemoveErrorMessages(CredentialsLoginAction action)
-    {
-    }
+        protected override void HandleCancel(CredentialsLoginAction action)
+        {
+            RequestNewInput(action);
+        }
 
-    private bool HasStoredCredentials() =>
-        !string.IsNullOrEmpty(_provider.Credentials.Username) && !string.IsNullOrEmpty(_provider.Credentials.Password);
+        protected override void RemoveErrorMessages(CredentialsLoginAction action)
+        {
+        }
 
-    private void ShowError(CredentialsLoginAction action, ErrorMessageException e)
-    {
-        // A refused password is not kept for the next attempt.
-        _provider.Credentials.Password = null;
-        action.UseStoredCredentials = false;
-        action.ErrorMessage = e.ErrorMessage;
-        RequestNewInput(action);
+        private bool HasStoredCredentials() =>
+            !string.IsNullOrEmpty(_provider.Credentials.Username) && !string.IsNullOrEmpty(_provider.Credentials.Password);
+
+        private void ShowError(CredentialsLoginAction action, ErrorMessageException e)
+        {
+            // A refused password is not kept for the next attempt.
+            _provider.Credentials.Password = null;
+            action.UseStoredCredentials = false;
+            action.ErrorMessage = e.ErrorMessage;
+            RequestNewInput(action);
+        }
     }
 }

@@ -7,78 +7,79 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 
-namespace Shared.Client.Logic.Components.Login.Handler;
-
-/// <summary>
-/// A login handler that signs in at the controller of its profile.
-/// </summary>
-public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
+namespace Shared.Client.Logic.Components.Login.Handler
 {
-    private readonly IControllerLoginApi _controllerLoginApi;
-    private readonly AuthenticationDisplayMessages _displayMessages;
-
-    protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
-        LoginData loginData, AppSettings appSettings, string authenticationFailedMessage) : base(actionCenter)
-    {
-        _controllerLoginApi = controllerLoginApi;
-        _displayMessages = new AuthenticationDisplayMessages(authenticationFailedMessage);
-        LoginData = loginData;
-        AppSettings = appSettings;
-    }
-
-    protected LoginData LoginData { get; }
-
-    protected AppSettings AppSettings { get; }
-
-    protected ProviderNameObject FetchProviderDetails()
-    {
-        return _controllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name) ??
-               throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
-    }
-
-    protected Task LoginAsync()
-    {
-        return _controllerLoginApi.LoginAsync(LoginData, _displayMessages);
-    }
-
-    protected Task LoginWithOnBoardingOtpAsync(string otp, Func<bool> isCanceled)
-    {
-        return _controllerLoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, isCanceled);
-    }
-
-    protected IOtpSeed InitializeOnBoardingOtpSeed()
-    {
-        return _controllerLoginApi.InitializeOnBoardingOtpSeed();
-    }
-
     /// <summary>
-    /// Logs in and, after <paramref name="onLoggedIn"/>, finishes logged in; a controller that asks
-    /// for an on-boarding OTP starts that step instead; an error goes to <paramref name="showError"/>.
+    /// A login handler that signs in at the controller of its profile.
     /// </summary>
-    protected async Task LoginAndFinishAsync(System.Action onLoggedIn, Action<ErrorMessageException> showError)
+    public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, ILoginAction, new()
     {
-        try
+        private readonly IControllerLoginApi _controllerLoginApi;
+        private readonly AuthenticationDisplayMessages _displayMessages;
+
+        protected ConnectLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings, string authenticationFailedMessage) : base(actionCenter)
         {
-            await LoginAsync();
-            onLoggedIn();
-            Finish(LoginState.LoggingIn);
+            _controllerLoginApi = controllerLoginApi;
+            _displayMessages = new AuthenticationDisplayMessages(authenticationFailedMessage);
+            LoginData = loginData;
+            AppSettings = appSettings;
         }
-        catch (OnBoardingOtpException otpException)
+
+        protected LoginData LoginData { get; }
+
+        protected AppSettings AppSettings { get; }
+
+        protected ProviderNameObject FetchProviderDetails()
+        {
+            return _controllerLoginApi.GetProviderDetails(LoginData.IdentityProvider.Name) ??
+                   throw new ErrorMessageException(DisplayMessages.InvalidIdentityProvider);
+        }
+
+        protected Task LoginAsync()
+        {
+            return _controllerLoginApi.LoginAsync(LoginData, _displayMessages);
+        }
+
+        protected Task LoginWithOnBoardingOtpAsync(string otp, Func<bool> isCanceled)
+        {
+            return _controllerLoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, isCanceled);
+        }
+
+        protected IOtpSeed InitializeOnBoardingOtpSeed()
+        {
+            return _controllerLoginApi.InitializeOnBoardingOtpSeed();
+        }
+
+        /// <summary>
+        /// Logs in and, after <paramref name="onLoggedIn"/>, finishes logged in; a controller that asks
+        /// for an on-boarding OTP starts that step instead; an error goes to <paramref name="showError"/>.
+        /// </summary>
+        protected async Task LoginAndFinishAsync(System.Action onLoggedIn, Action<ErrorMessageException> showError)
         {
             try
             {
-                LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                Finish(LoginState.OnBoardingOtp);
+                await LoginAsync();
+                onLoggedIn();
+                Finish(LoginState.LoggingIn);
+            }
+            catch (OnBoardingOtpException otpException)
+            {
+                try
+                {
+                    LoginData.OnBoardingOtpMessage = otpException.OtpMessage;
+                    LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+                    Finish(LoginState.OnBoardingOtp);
+                }
+                catch (ErrorMessageException e)
+                {
+                    showError(e);
+                }
             }
             catch (ErrorMessageException e)
             {
                 showError(e);
             }
-        }
-        catch (ErrorMessageException e)
-        {
-            showError(e);
         }
     }
 }

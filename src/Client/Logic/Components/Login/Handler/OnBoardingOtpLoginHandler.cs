@@ -9,94 +9,95 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 
-namespace Shared.Client.Logic.Components.Login.Handler;
-
-/// <summary>
-/// The second factor the controller asked for at login: a code, a push or a FIDO2 security key,
-/// answered with the seed that the first login step received.
-/// </summary>
-public class OnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction>
+namespace Shared.Client.Logic.Components.Login.Handler
 {
-    private bool _canceled;
-
-    public OnBoardingOtpLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
-        LoginData loginData, AppSettings appSettings)
-        : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.OnBoardingFailedError)
+    /// <summary>
+    /// The second factor the controller asked for at login: a code, a push or a FIDO2 security key,
+    /// answered with the seed that the first login step received.
+    /// </summary>
+    public class OnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction>
     {
-    }
+        private bool _canceled;
 
-    protected override bool CanAutoLogin(bool allowAutoLogin) => false;
-
-    protected override void DefaultActionData(OnBoardingOtpAction action)
-    {
-        var seed = LoginData.OnBoardingOtpSeed;
-        action.Message = (seed as RadiusChallenge)?.Message ?? LoginData.OnBoardingOtpMessage;
-        action.Fill(seed);
-    }
-
-    protected override async Task HandleInputAsync(OnBoardingOtpAction action)
-    {
-        _canceled = false;
-        try
+        public OnBoardingOtpLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
+            LoginData loginData, AppSettings appSettings)
+            : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.OnBoardingFailedError)
         {
-            var otp = action.Answer(LoginData.OnBoardingOtpSeed, LoginData.ControllerUrl.Url.Host);
-            if (otp == null)
-            {
-                RequestNewInput(action);
-                return;
-            }
-
-            await LoginWithOnBoardingOtpAsync(otp, () => _canceled);
-            if (!_canceled)
-            {
-                Finish(LoginState.LoggingIn);
-            }
         }
-        catch (OnBoardingLoginException)
+
+        protected override bool CanAutoLogin(bool allowAutoLogin) => false;
+
+        protected override void DefaultActionData(OnBoardingOtpAction action)
         {
-            // The first login step expired: the user logs in again.
-            Finish(LoginState.Login);
+            var seed = LoginData.OnBoardingOtpSeed;
+            action.Message = (seed as RadiusChallenge)?.Message ?? LoginData.OnBoardingOtpMessage;
+            action.Fill(seed);
         }
-        catch (RadiusReinitializeException e)
+
+        protected override async Task HandleInputAsync(OnBoardingOtpAction action)
         {
+            _canceled = false;
             try
             {
-                LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                DefaultActionData(action);
-                ShowError(action, new ErrorMessage(e.ResponseMessage ?? DisplayMessages.OnBoardingFailedError));
+                var otp = action.Answer(LoginData.OnBoardingOtpSeed, LoginData.ControllerUrl.Url.Host);
+                if (otp == null)
+                {
+                    RequestNewInput(action);
+                    return;
+                }
+
+                await LoginWithOnBoardingOtpAsync(otp, () => _canceled);
+                if (!_canceled)
+                {
+                    Finish(LoginState.LoggingIn);
+                }
             }
-            catch (ErrorMessageException initializeException)
+            catch (OnBoardingLoginException)
             {
-                ShowError(action, initializeException.ErrorMessage);
+                // The first login step expired: the user logs in again.
+                Finish(LoginState.Login);
+            }
+            catch (RadiusReinitializeException e)
+            {
+                try
+                {
+                    LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
+                    DefaultActionData(action);
+                    ShowError(action, new ErrorMessage(e.ResponseMessage ?? DisplayMessages.OnBoardingFailedError));
+                }
+                catch (ErrorMessageException initializeException)
+                {
+                    ShowError(action, initializeException.ErrorMessage);
+                }
+            }
+            catch (ErrorMessageException e)
+            {
+                ShowError(action, e.ErrorMessage);
+            }
+            finally
+            {
+                action.WaitingPush = false;
             }
         }
-        catch (ErrorMessageException e)
+
+        protected override void HandleCancel(OnBoardingOtpAction action)
         {
-            ShowError(action, e.ErrorMessage);
+            _canceled = true;
+            Finish(LoginState.Login);
         }
-        finally
+
+        protected override void RemoveErrorMessages(OnBoardingOtpAction action)
         {
-            action.WaitingPush = false;
+            action.RemoveErrorMessage();
         }
-    }
 
-    protected override void HandleCancel(OnBoardingOtpAction action)
-    {
-        _canceled = true;
-        Finish(LoginState.Login);
-    }
-
-    protected override void RemoveErrorMessages(OnBoardingOtpAction action)
-    {
-        action.RemoveErrorMessage();
-    }
-
-    private void ShowError(OnBoardingOtpAction action, ErrorMessage errorMessage)
-    {
-        if (!_canceled)
+        private void ShowError(OnBoardingOtpAction action, ErrorMessage errorMessage)
         {
-            action.ErrorMessage = errorMessage;
-            RequestNewInput(action);
+            if (!_canceled)
+            {
+                action.ErrorMessage = errorMessage;
+                RequestNewInput(action);
+            }
         }
     }
 }
