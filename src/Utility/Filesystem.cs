@@ -271,7 +271,7 @@ public static class Filesystem
 
         foreach (var directory in dirInfo.GetDirectories())
         {
-            success = RemoveFilesInFolder(directory, logFileErrors) && success;
+            success = success && RemoveFilesInFolder(directory, logFileErrors);
 
             try
             {

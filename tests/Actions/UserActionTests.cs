@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Cryptography;
 using Shared.Tests.Controller;

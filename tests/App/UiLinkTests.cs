@@ -215,7 +215,8 @@ public class UiLinkTests
 
         await run.App.RestartServiceListenerIfNeededAsync().WaitAsync(TimeSpan.FromSeconds(20));
 
-        while (await link.ReadAsync(new byte[4096]) > 0)
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        while (await link.ReadAsync(new byte[4096], deadline.Token) > 0)
         {
         }
         using var next = await run.ReadyAsync();

@@ -15,12 +15,11 @@ public class GatewayLogicTests
     {
         using var bed = new GatewayTestBed();
         var gateway = bed.CreateGateway();
-        bed.Pump(() => gateway.IsConnected && !gateway.NeedsUpdate);
+        bed.Pump(() => gateway.IsConnected);
         Assert.True(bed.Channel!.LoggedIn);
 
         bed.Tokens.OnEntitlementTokensUpdated += Raise.Event<EntitlementTokensUpdated>(bed.Tokens.AuthorizationData);
-        Assert.True(gateway.NeedsUpdate);
-        bed.Pump(() => !gateway.NeedsUpdate);
+        bed.Pump(() => bed.Channel.Methods.Count == 2);
         Assert.Equal(new[] { "login", "update-tokens" }, bed.Channel.Methods);
 
         gateway.NotifySitesUnreachableUpdated(new[] { "site-b" });
@@ -52,7 +51,7 @@ public class GatewayLogicTests
             bed.Tokens.OnClaimsTokenUpdated += Raise.Event<ClaimsTokenUpdated>(new AuthenticationData(bed.Tokens.ClaimsToken!, new(), new(), null, null, null, false, false, null, null, false));
         else
             bed.Tokens.OnEntitlementTokensUpdated += Raise.Event<EntitlementTokensUpdated>(bed.Tokens.AuthorizationData);
-        bed.Pump(() => gateway.IsConnected && !gateway.NeedsUpdate);
+        bed.Pump(() => gateway.IsConnected);
     }
 
     [Fact]

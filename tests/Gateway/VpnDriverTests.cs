@@ -1,5 +1,5 @@
 using Xunit;
-using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Sites.Types;
 
 namespace Shared.Tests.Gateway;

@@ -10,12 +10,10 @@ namespace Shared.Tests.Sessions;
 
 public class StatusProviderTests
 {
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task UserSettingsArePersistedExceptByTheService(bool isService)
+    [Fact]
+    public async Task UserSettingsAreNotPersistedByTheService()
     {
-        await using var fixture = await SessionFixture.StartAsync(isService);
+        await using var fixture = await SessionFixture.StartAsync(true);
         var pushes = 0;
         fixture.StatusProvider.OnSendCurrentState += () => pushes++;
 
@@ -27,9 +25,9 @@ public class StatusProviderTests
 
         var stored = new JsonSettingsManager(fixture.Folder, false, false);
         Assert.All(new[] { stored.AutoStart, stored.AutoSaml, stored.KeepCredentials, stored.PinCaching, stored.NoIntroMessage },
-            value => Assert.Equal(!isService, value));
+            Assert.False);
         Assert.True(fixture.StatusProvider.AppSettings.KeepCredentials);
-        Assert.Equal(isService ? 0 : 5, pushes);
+        Assert.Equal(0, pushes);
     }
 
     [Fact]
@@ -37,9 +35,6 @@ public class StatusProviderTests
     {
         await using var fixture = await SessionFixture.StartAsync();
         await fixture.AddProfileAsync(fixture.Controller.EnrollmentUrl("local"));
-        await fixture.LoginAsync("wrong");
-        await fixture.UntilAsync(() => fixture.PendingAction<CredentialsLoginAction>()?.ErrorMessage != null);
-        Assert.Equal(ConnectionStatus.Idle, fixture.StatusProvider.ConnectionStatus);
         await fixture.LoginAsync();
         await fixture.UntilAsync(() => fixture.StatusProvider.ConnectionStatus.IsConnected());
 

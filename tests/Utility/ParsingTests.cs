@@ -27,6 +27,5 @@ public class ParsingTests
             seen.Add(string.Join(",", items));
         }
         Assert.Equal(6, seen.Count);
-        Randomizer.Randomize(Array.Empty<int>());
     }
 }

@@ -68,11 +68,6 @@ namespace Shared.Client.DeviceClaims.Implementations
             return false;
         }
 
-        public ComparableList GetMacAddresses()
-        {
-            return ToMacAddresses(NetworkInterface.GetAllNetworkInterfaces());
-        }
-
         public ComparableList GetFilteredMacAddresses()
         {
             return ToMacAddresses(GetFilteredNetworkInterfaces());

@@ -12,7 +12,6 @@ namespace Shared.Client.DeviceClaims.Interfaces
         string GetClientVersion();
         string GetLocale();
         ComparableDictionary GetCustomClaims();
-        ComparableList GetMacAddresses();
         ComparableList GetFilteredMacAddresses();
         IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces();
         IEnumerable<string> GetFilteredDnsSuffixes();

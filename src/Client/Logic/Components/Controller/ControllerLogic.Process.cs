@@ -3,6 +3,7 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Http.Exceptions;

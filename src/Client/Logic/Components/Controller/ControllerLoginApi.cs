@@ -454,7 +454,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             // errors.
             throw;
         }
-        catch (Exceptions.ControllerApiVersionIncompatibleException e)
+        catch (HttpNotAcceptableException e)
         {
             // A 406 is treated as an API version mismatch. LoginAsync maps it to
             // ApiIncompatibleError after clearing tokens.

@@ -85,7 +85,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 ValueTask<string> readValueTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
                 // Blocks the calling thread until a message arrives or the channel is cancelled or
                 // completed.
-                return readValueTask.AsTask().GetAwaiter().GetResult();
+                return readValueTask.Result;
             }
             catch (OperationCanceledException)
             {
@@ -153,9 +153,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public void Dispose()
         {
-            _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
-            _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
-            _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             try
             {
                 // Cancelling first makes waiting readers report a lost connection instead of a

@@ -7,7 +7,6 @@ using Shared.Client.Logic.Components.Sites.Enum;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Exceptions;
-using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Debug;
@@ -76,7 +75,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
             _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
-            Log.OnLogLevelChanged -= HandleLogLevelChanged;
             Log.Info(_debugName.CreateCallerLog("Closing connection."));
             _vpnDriver.Close();
         }

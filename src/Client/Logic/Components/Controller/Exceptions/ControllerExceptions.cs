@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
-using Shared.Client.Logic.Exceptions;
 using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller.Exceptions;
@@ -7,12 +6,12 @@ namespace Shared.Client.Logic.Components.Controller.Exceptions;
 /// <summary>
 /// The controller refused the API version (HTTP 406); the body tells which versions it takes.
 /// </summary>
-public class ControllerApiVersionIncompatibleException : ApiVersionIncompatibleException
+public class ControllerApiVersionIncompatibleException : HttpNotAcceptableException
 {
     public NotAcceptableRestErrorContract ErrorContract { get; }
 
     public ControllerApiVersionIncompatibleException(string message, Exception innerException, NotAcceptableRestErrorContract errorContract)
-        : base(message, innerException)
+        : base((innerException as HttpException)?.Body, message)
     {
         ErrorContract = errorContract;
     }

@@ -6,10 +6,3 @@ public class PostAuthenticationResponse
 {
     public PasswordWarningContract? PasswordWarning { get; set; }
 }
-
-public enum CertificationForceUpdate
-{
-    NoUpdate,
-    VpnCert,
-    NextCaCert
-}

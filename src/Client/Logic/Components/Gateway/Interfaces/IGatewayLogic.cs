@@ -10,10 +10,6 @@ namespace Shared.Client.Logic.Components.Gateway.Interfaces
     {
         bool IsConnected { get; }
 
-        bool NeedsUpdate { get; }
-
-        string GatewayName { get; }
-
         void ForceReconnect();
 
         void NotifySitesUnreachableUpdated(IEnumerable<string> siteNames);

@@ -52,11 +52,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
             RequestNewInput(_consumerLoginAction, true);
             await HandleInputAsync(_consumerLoginAction);
-            if (_consumerLoginAction is IAuthenticationsAction { AutoLoginOngoing: false })
-            {
-                // Cancelled from the UI meanwhile: whatever the round gave, the user is asked.
-                _taskSource = new TaskCompletionSource<LoginHandlerResult>();
-            }
             AutoLoginOngoing = false;
             _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
 

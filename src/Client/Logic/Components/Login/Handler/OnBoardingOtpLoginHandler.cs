@@ -31,7 +31,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             var seed = LoginData.OnBoardingOtpSeed;
             action.Message = (seed as RadiusChallenge)?.Message ?? LoginData.OnBoardingOtpMessage;
-            action.Fill(seed);
+            action.InputType = seed?.InputType;
+            action.Push = seed is PushOtp;
+            action.FIDO2 = seed is FIDO2Otp;
+            if (seed is SecretOtp secret)
+            {
+                action.Secret = secret.Secret;
+                action.Barcode = secret.Barcode;
+                action.OtpAuthUrl = secret.OtpAuthUrl;
+            }
         }
 
         protected override async Task HandleInputAsync(OnBoardingOtpAction action)
@@ -39,7 +47,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _canceled = false;
             try
             {
-                var otp = action.Answer(LoginData.OnBoardingOtpSeed, LoginData.ControllerUrl.Url.Host);
+                var otp = Answer(action);
                 if (otp == null)
                 {
                     RequestNewInput(action);
@@ -97,6 +105,26 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 action.ErrorMessage = errorMessage;
                 RequestNewInput(action);
+            }
+        }
+
+        /// <summary>
+        /// The OTP to send: the typed code, "push", or the security key's answer for the
+        /// controller. Null when the security key asks for a PIN first (FIDO2PinRequired is set).
+        /// </summary>
+        private string Answer(OnBoardingOtpAction action)
+        {
+            switch (LoginData.OnBoardingOtpSeed)
+            {
+                case PushOtp:
+                    action.WaitingPush = true;
+                    return "push";
+                case FIDO2Otp fido2Otp:
+                    var answer = Fido2Authenticator.Respond(fido2Otp, LoginData.ControllerUrl.Url.Host, action.Fido2Pin, out var pinRequired);
+                    action.FIDO2PinRequired = pinRequired;
+                    return answer;
+                default:
+                    return action.Otp;
             }
         }
     }

@@ -11,7 +11,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
     /// </summary>
     public interface IActionCenter : IActionCenterSession, IActionCenterConsumer
     {
-        AppShortcutStore AppShortcutStore { get; set; }
+        AppShortcutStore AppShortcutStore { get; }
 
         List<IAction> GetPendingConsumerActions();
 

@@ -2,7 +2,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
-public class OnBoardingOtpAction : OnboardingLoginAction, IOtpPrompt
+public class OnBoardingOtpAction : OnboardingLoginAction
 {
     public string Message { get; set; }
     public string Secret { get; set; }
