@@ -466,7 +466,7 @@ public class StatusProvider : IActionCenterConsumer
         if (!settings.PinCaching &&
             _sessionCollection.SelectedProfile?.IdentityProvider is CertificateProvider certificateProvider)
         {
-            certificateProvider.SecureCertificate.RemoveCertificatePin();
+            certificateProvider.SecureCertificate?.RemoveCertificatePin();
         }
 
         SendCurrentState();
