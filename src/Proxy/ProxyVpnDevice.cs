@@ -587,6 +587,12 @@ public class ProxyVpnDevice : IVpnDevice
             Thread.Sleep(500);
         } while (waitSites);
 
+        if (_vpnDeployment == null)
+        {
+            _proxyPacUpdateDisabled = false;
+            return;
+        }
+
         var haveSpecialDnsDomains = false;
         var dnsServers = new List<string>();
         var searchDomains = new List<string>();
