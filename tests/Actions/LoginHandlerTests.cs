@@ -29,7 +29,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     {
         using var session = new LoginSession(_fixture, "local");
         var action = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+            session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage));
         action.Username = "alice";
         action.Password = new SecureBytes("wrong");
 
@@ -182,7 +182,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         provider.Credentials.Username = "alice";
         provider.Credentials.Password = "changed";
         session.AppSettings.KeepCredentials = true;
-        var handler = new ConnectCredentialsLoginHandler(session.ActionCenter, session.Client.LoginApi, session.LoginData, session.AppSettings);
+        var handler = new ConnectCredentialsLoginHandler(session.ActionCenter, session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage);
 
         var (success, result) = await handler.AutoLoginAsync(true);
         Assert.False(success);
@@ -202,7 +202,7 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     private static async Task<OnBoardingOtpAction> SecondFactorPromptAsync(LoginSession session, string username)
     {
         var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+            session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage));
         login.Username = username;
         login.Password = new SecureBytes($"{username}-pw");
         Assert.Equal(LoginState.OnBoardingOtp, await session.SubmitAndWaitAsync(login));

@@ -127,7 +127,7 @@ public class UserActionTests : IClassFixture<ActionsFixture>
     {
         var session = new LoginSession(_fixture, "local");
         var login = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
-            session.Client.LoginApi, session.LoginData, session.AppSettings));
+            session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage));
         login.Username = username;
         login.Password = new SecureBytes($"{username}-pw");
         if (await session.SubmitAndWaitAsync(login) == LoginState.OnBoardingOtp)

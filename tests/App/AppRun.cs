@@ -45,6 +45,7 @@ public sealed class AppRun : IAsyncDisposable
     public LogicFactory Logic { get; private set; }
     public Client.App.App App { get; private set; }
     private Task _run;
+    private ClientType _clientType;
 
     public string EnrollmentUrl => Controller.EnrollmentUrl("local");
     public string SamlEnrollmentUrl => Controller.EnrollmentUrl("saml");
@@ -76,10 +77,27 @@ public sealed class AppRun : IAsyncDisposable
         });
         run.Driver.Start();
         beforeStart?.Invoke(run);
-        run.Logic = new LogicFactory(new LogicOptions(run.Folder, clientType, false, run.Driver.Port, 0, 0));
-        run.App = new Client.App.App(run.Logic, new ServiceListenerFactory(run.Logic, run.UiPort));
-        run._run = Task.Run(run.App.RunUntilExit);
+        run._clientType = clientType;
+        run.StartProgram();
         return run;
+    }
+
+    private void StartProgram()
+    {
+        Logic = new LogicFactory(new LogicOptions(Folder, _clientType, false, Driver.Port, 0, 0));
+        App = new Client.App.App(Logic, new ServiceListenerFactory(Logic, UiPort));
+        _run = Task.Run(App.RunUntilExit);
+    }
+
+    /// <summary>
+    /// Stops the program and starts it again on the same data folder and ports.
+    /// </summary>
+    public async Task RestartAsync()
+    {
+        Logic.StatusProvider.Shutdown();
+        await _run.WaitAsync(TimeSpan.FromSeconds(20));
+        App.Dispose();
+        StartProgram();
     }
 
     public async Task<UiClient> ReadyAsync(string blob = null)

@@ -20,11 +20,11 @@ public class UiLinkTests
 
     private static bool Connected(JsonElement state) => state.GetProperty("connectionStatus").GetString() == "connected";
 
-    private static async Task LogInAsync(AppRun run, UiClient ui)
+    private static async Task LogInAsync(AppRun run, UiClient ui, bool rememberMe = true)
     {
         await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
         await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
-        await ui.CallAsync("loginCredentials", "alice", "alice-pw", true);
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw", rememberMe);
         await ui.WaitForStateAsync(Connected);
     }
 
@@ -127,19 +127,27 @@ public class UiLinkTests
         await ui.WaitForStateAsync(s => App(s) != null && Prompt(s) != null, s => App(s) != null && Prompt(s) == null);
     }
 
-    [Fact]
-    public async Task KeptCredentialsLogInAgainWhenTheUiIsReadyAfterALogout()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task OnlyRememberedCredentialsLogInWhenTheUiIsReadyAfterALogoutAndARestart(bool rememberMe)
     {
         await using var run = await AppRun.StartAsync();
-        using var ui = await run.ReadyAsync();
-        await ui.CallAsync("setKeepCredentials", true);
-        await LogInAsync(run, ui);
+        static bool Stored(JsonElement s) => s.GetProperty("actions").EnumerateArray()
+            .Any(a => a.GetProperty("fields").GetProperty("useStoredCredentials").GetBoolean());
+        using (var ui = await run.ReadyAsync())
+        {
+            await ui.CallAsync("setKeepCredentials", true);
+            await LogInAsync(run, ui, rememberMe);
+            await ui.CallAsync("logout");
+            var prompt = await ui.WaitForStateAsync(Connected, s => !Connected(s) && s.GetProperty("actions").GetArrayLength() == 1);
+            Assert.Equal(rememberMe, Stored(prompt));
+        }
 
-        await ui.CallAsync("logout");
-        await ui.WaitForStateAsync(Connected, s => !Connected(s) && s.GetProperty("actions").GetArrayLength() == 1);
-        await ui.CallAsync("ready", true, null);
+        await run.RestartAsync();
+        using var next = await run.ReadyAsync();
 
-        await ui.WaitForStateAsync(Connected, s => !Connected(s), Connected);
+        await next.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe, s => Connected(s) == rememberMe);
     }
 
     [Fact]

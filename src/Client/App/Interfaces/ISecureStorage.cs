@@ -2,7 +2,7 @@ namespace Shared.Client.App.Interfaces;
 
 /// <summary>
 /// Secrets kept per controller and user: CA certificates, VPN credentials, on-boarding cookies,
-/// OIDC refresh tokens.
+/// OIDC refresh tokens, kept login credentials.
 /// </summary>
 public interface ISecureStorage
 {
@@ -21,6 +21,8 @@ public interface ISecureStorage
     string? FetchOidcRefreshToken(string providerName);
     void StoreOidcRefreshToken(string providerName, string? refreshTokenJson);
     void RemoveOidcRefreshToken(string providerName);
+    string? FetchCredentials(string host, string providerName);
+    void StoreCredentials(string host, string providerName, string? credentialsJson);
     void SaveFromBlob(string? blob);
     void Wipe();
 }

@@ -66,7 +66,7 @@ public class SessionLogic : ISessionLogic
     private ILoginHandler _loginHandler;
     private LoginData _loginData;
     private Task<LoginHandlerResult> _loginTask;
-    private bool _allowAutoLogin = true;
+    private bool _allowAutoLogin;
     private bool _loggedIn;
     private bool _resumeWhenConnectionAvailable;
     private ErrorMessage _loginErrorMessage;
@@ -205,7 +205,7 @@ public class SessionLogic : ISessionLogic
                 out IdentityProvider identityProvider, out _, out _);
             if (_identityProvider is CredentialProvider kept && identityProvider is CredentialProvider fresh)
             {
-                (fresh.Credentials.Username, fresh.Credentials.Password) = (kept.Credentials.Username, kept.Credentials.Password);
+                fresh.Credentials.Username = kept.Credentials.Username;
             }
 
             _identityProvider = identityProvider;
@@ -306,7 +306,7 @@ public class SessionLogic : ISessionLogic
                 _environment.SecureStorage, _providerHandlerFactory),
             IdentityProviders.CertificateProvider => new ConnectCertificateLoginHandler(_actionCenter, _controller.LoginApi, _loginData,
                 _environment.AppSettings, _environment.CertificateFolder),
-            _ => new ConnectCredentialsLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings),
+            _ => new ConnectCredentialsLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings, _environment.SecureStorage),
         };
     }
 
@@ -516,6 +516,7 @@ public class SessionLogic : ISessionLogic
         {
             (_identityProvider as CredentialProvider)?.Credentials.Password = null;
             _environment.SecureStorage.RemoveOidcRefreshToken(_identityProvider.Name);
+            _environment.SecureStorage.StoreCredentials(Profile.ControllerUrl.Url.Host, _identityProvider.Name, null);
         }
 
         _logoutErrorMessage = errorMessage;

@@ -112,6 +112,7 @@ public class Setup
         UpdateStoredProfiles(profiles => profiles.RemoveAll(p => p.Id == profile.ExtractedId));
         Profiles.RemoveAll(p => p.ExtractedId == profile.ExtractedId);
         _secureStorage.RemoveOidcRefreshToken(profile.IdentityProvider.Name);
+        _secureStorage.StoreCredentials(profile.ControllerUrl.Url.Host, profile.IdentityProvider.Name, null);
         if (Profiles.All(p => p.ControllerUrl.Url.Host != profile.ControllerUrl.Url.Host))
         {
             _secureStorage.StoreCaCertificate(profile.ControllerUrl.Url.Host, null);

@@ -197,7 +197,7 @@ public class StatusProvider : IActionCenterConsumer
 
     /// <summary>
     /// Unsubscribes from the session that is current now, then subscribes to the given one, so each
-    /// event is forwarded only once.
+    /// event is forwarded only once; the given one logs in by itself where it can once the UI asked for it.
     /// </summary>
     private void HandleSessionChanging(ISessionLogic sessionLogic)
     {
@@ -242,6 +242,10 @@ public class StatusProvider : IActionCenterConsumer
         sessionLogic.ActionCenter.OnAppCancelled += NotifyOnAppCancelled;
         sessionLogic.ActionCenter.OnAutoLoginCancelled += NotifyOnAutoLoginCancelled;
         sessionLogic.ActionCenter.OnMessageOfTheDayConfirmed += NotifyOnMessageOfTheDayConfirmed;
+        if (ShouldAutoLogin)
+        {
+            sessionLogic.AutoLogin();
+        }
     }
 
     private void RaiseWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
@@ -397,6 +401,14 @@ public class StatusProvider : IActionCenterConsumer
     public void SetKeepCredentials(bool value)
     {
         AppSettings.KeepCredentials = value;
+        if (!value)
+        {
+            foreach (var profile in _sessionCollection.Profiles)
+            {
+                _secureStorage.StoreCredentials(profile.ControllerUrl.Url.Host, profile.IdentityProvider.Name, null);
+            }
+        }
+
         UpdateSettings(AppSettings);
     }
 

@@ -1,26 +1,35 @@
 using Shared.Client.App;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
-    /// Username and password login. The password stays with the provider after a login when the user
-    /// asked to be remembered, so the next login can use it without asking.
+    /// Username and password login. When the user asked to be remembered and keeps credentials, a
+    /// login keeps them in the secure storage, from which the next login starts without asking.
     /// </summary>
     public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
     {
         private readonly CredentialProvider _provider;
+        private readonly ISecureStorage _secureStorage;
 
         public ConnectCredentialsLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi,
-            LoginData loginData, AppSettings appSettings)
+            LoginData loginData, AppSettings appSettings, ISecureStorage secureStorage)
             : base(actionCenter, controllerLoginApi, loginData, appSettings, DisplayMessages.InvalidPassword)
         {
             _provider = (CredentialProvider)loginData.IdentityProvider;
+            _secureStorage = secureStorage;
+            if (secureStorage.FetchCredentials(loginData.ControllerUrl.Url.Host, _provider.Name) is { } kept)
+            {
+                Credentials stored = Serializer.ToObject<Credentials>(kept);
+                (_provider.Credentials.Username, _provider.Credentials.Password) = (stored.Username, stored.Password);
+            }
         }
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
@@ -49,6 +58,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     action.Password = null;
                 }
+
+                StoreCredentials(action.RememberMe && AppSettings.KeepCredentials ? Serializer.ToJson(_provider.Credentials) : null);
             }, e => ShowError(action, e));
         }
 
@@ -61,6 +72,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
         }
 
+        private void StoreCredentials(string? credentialsJson) =>
+            _secureStorage.StoreCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name, credentialsJson);
+
         private bool HasStoredCredentials() =>
             !string.IsNullOrEmpty(_provider.Credentials.Username) && !string.IsNullOrEmpty(_provider.Credentials.Password);
 
@@ -68,6 +82,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             // A refused password is not kept for the next attempt.
             _provider.Credentials.Password = null;
+            StoreCredentials(null);
             action.UseStoredCredentials = false;
             action.ErrorMessage = e.ErrorMessage;
             RequestNewInput(action);
