@@ -3,7 +3,7 @@
 // addresses of controller.json).
 // Options: --controller-port N (0 picks a free port), --controller-config PATH, --idp-port N,
 // --idp-user NAME (the user the identity provider signs in), --driver-port N,
-// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs,app-update,reason),
+// --gateway-push LIST (what the gateways push after a login, e.g. display-message,send-logs,app-update,reason,gateway-config-relay),
 // --gateway-apps LIST (the apps that app-update publishes, e.g. wiki=https://127.0.0.1:8080/wiki),
 // --certificate-folder PATH (where each user's certificate is written at start, as USERNAME.p12).
 using Hosts.Controller;
@@ -41,7 +41,8 @@ var gateway = new GatewayOptions
     ReadToken = IssuedTokens.Reader(controller.CaPem),
     PushAfterLogin = options.GetValueOrDefault("gateway-push", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList(),
     Apps = options.GetValueOrDefault("gateway-apps", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(app => app.Split('=', 2)).ToDictionary(app => app[0], app => app[1]),
-    RemedyProviderId = config.IdentityProviders[0].Id.ToString()
+    RemedyProviderId = config.IdentityProviders[0].Id.ToString(),
+    RelayedGateways = config.Sites.ToDictionary(site => site.Name, site => site.RelayedGateways ?? site.Gateways)
 };
 using var driver = new VpnDriverStandIn(new VpnDriverOptions { Port = int.Parse(options.GetValueOrDefault("driver-port", "9200")), Gateway = gateway });
 driver.Start();

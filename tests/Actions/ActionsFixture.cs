@@ -40,7 +40,7 @@ public sealed class ActionsFixture : IAsyncLifetime
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "oidc", Type = "Oidc" },
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "certificate", Type = "Certificate" },
         },
-        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
+        Sites = { new ControllerConfig.Site { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
     });
 
     public ControllerUrl Url => new(Host.Url, null);

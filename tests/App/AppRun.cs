@@ -35,7 +35,7 @@ public sealed class AppRun : IAsyncDisposable
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "other", Type = "Credentials" },
             new ProviderNameObject { Id = Guid.NewGuid(), Name = "saml", Type = "Saml" },
         },
-        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
+        Sites = { new ControllerConfig.Site { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
     };
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("app-test").FullName;

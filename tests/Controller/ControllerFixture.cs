@@ -29,7 +29,7 @@ public sealed class ControllerFixture : IAsyncLifetime
             new() { Username = "carol", Password = "carol-pw" },
         },
         IdentityProviders = { new ProviderNameObject { Id = Guid.NewGuid(), Name = "local", Type = "Credentials" } },
-        Sites = { new SiteInfo { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
+        Sites = { new ControllerConfig.Site { Id = "s1", Name = "site-a", Gateways = { new GatewayInfo { Name = "gw-1", Host = "127.0.0.1:1" } } } },
         OnDemandClaims =
         {
             new OnDemandClaimContract { Command = "fileExists", Name = "fixtureFile", Args = { typeof(ControllerFixture).Assembly.Location } },

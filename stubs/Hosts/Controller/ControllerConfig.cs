@@ -29,9 +29,16 @@ public class ControllerConfig
         public string Content { get; set; }
     }
 
+    /// <summary>A site as the entitlement tokens name it, with the gateways that its gateways relay.</summary>
+    public class Site : SiteInfo
+    {
+        /// <summary>Relayed by "gateway-config-relay" instead of the site's Gateways.</summary>
+        public List<GatewayInfo>? RelayedGateways { get; set; }
+    }
+
     public List<User> Users { get; set; } = new();
     public List<ProviderNameObject> IdentityProviders { get; set; } = new();
-    public List<SiteInfo> Sites { get; set; } = new();
+    public List<Site> Sites { get; set; } = new();
     public List<OnDemandClaimContract> OnDemandClaims { get; set; } = new();
     public List<Script> DeviceScripts { get; set; } = new();
     public int TokenLifetimeSeconds { get; set; } = 3600;

@@ -237,7 +237,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
         {
             EntitlementTokens = sites.Select((site, index) => _ca.CreateJwt(new Dictionary<string, object>
             {
-                ["jti"] = Guid.NewGuid().ToString(), ["exp"] = Expiry(), ["allocatedIpv4"] = $"10.255.0.{index + 2}", ["site"] = site,
+                ["jti"] = Guid.NewGuid().ToString(), ["exp"] = Expiry(), ["allocatedIpv4"] = $"10.255.0.{index + 2}", ["site"] = JsonSerializer.SerializeToElement<SiteInfo>(site, Serializer.Options),
             })).ToList(),
             SiteEntitlements = sites.Select(site => new SiteEntitlement
             {

@@ -1,8 +1,9 @@
 // Stand-in for a gateway's control channel: the JSON-RPC session that a gateway keeps with each
 // client (login, update-tokens, unreachable-sites, and the prompts, remedies, notices and apps a
-// gateway pushes once a session is up).
+// gateway pushes once a session is up, the site's gateways relayed among them).
 // The VPN driver stand-in carries it; the proxy-mode gateway endpoint can carry it too.
 using System.Text.Json.Nodes;
+using Shared.Client.Tokens;
 
 namespace Hosts.Driver;
 
@@ -28,8 +29,8 @@ public class GatewayOptions
 
     /// <summary>
     /// What the gateway pushes a moment after the first login of a session: "display-message",
-    /// "token-renewal-notification", "session-removed", "send-logs", "app-update", and the remedies
-    /// "otp-authentication", "password-authentication", "reason", "remedy-actions-one-of".
+    /// "token-renewal-notification", "session-removed", "send-logs", "app-update", "gateway-config-relay",
+    /// and the remedies "otp-authentication", "password-authentication", "reason", "remedy-actions-one-of".
     /// </summary>
     public List<string> PushAfterLogin { get; set; } = new();
 
@@ -42,6 +43,11 @@ public class GatewayOptions
     /// The apps that "app-update" publishes: id and launch URL.
     /// </summary>
     public Dictionary<string, string> Apps { get; set; } = new();
+
+    /// <summary>
+    /// The gateways that "gateway-config-relay" relays, by site name.
+    /// </summary>
+    public Dictionary<string, List<GatewayInfo>> RelayedGateways { get; set; } = new();
 }
 
 /// <summary>
@@ -141,6 +147,10 @@ public class GatewayControlChannel
             "session-removed" => new JsonObject { ["reason"] = "Session removed by the gateway" },
             "send-logs" => new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["hostname"] = _siteName },
             "app-update" => new JsonObject { ["apps"] = new JsonObject(_options.Apps.Select(app => KeyValuePair.Create(app.Key, (JsonNode?)new JsonObject { ["url"] = app.Value }))) },
+            "gateway-config-relay" => new JsonObject { ["gateways"] = new JsonArray(_options.RelayedGateways.GetValueOrDefault(_siteName, []).Select(gateway => (JsonNode)new JsonObject
+            {
+                ["id"] = gateway.Name, ["address"] = gateway.Host, ["protocol"] = gateway.VpnProtocol.ToString().ToLower(), ["weight"] = gateway.Weight
+            }).ToArray()) },
             "otp-authentication" or "password-authentication" or "reason" => Remedy(method),
             "remedy-actions-one-of" => new JsonObject
             {
@@ -154,7 +164,7 @@ public class GatewayControlChannel
         {
             // A removed session is gone: tokens are only taken again after a new login.
             LoggedIn &= method != "session-removed";
-            if (method is not ("token-renewal-notification" or "session-removed" or "app-update"))
+            if (method is not ("token-renewal-notification" or "session-removed" or "app-update" or "gateway-config-relay"))
             {
                 push["id"] = $"gw-{++_pushId}";
             }

@@ -140,6 +140,7 @@ public class DriverSession : IDisposable
         lock (this)
         {
             var sites = JsonNode.Parse(siteConfig.GetRawText())!["sites"]!.AsArray();
+            Console.WriteLine($"VPN driver: deploy {string.Join("; ", sites.Select(site => $"{site!["name"]}: {string.Join(", ", site["gateways"]!.AsArray().Select(gw => $"{gw!["id"]} at {gw["address"]}"))}"))}");
             foreach (var gone in _sites.Keys.Except(sites.Select(site => (string)site!["name"]!)).ToList())
             {
                 _sites.Remove(gone);
@@ -187,6 +188,7 @@ public class DriverSession : IDisposable
     {
         Record("disconnect");
         var node = JsonNode.Parse(gateway.GetRawText())!;
+        Console.WriteLine($"VPN driver: disconnect {node["site-id"]}/{node["gw-id"]}");
         lock (this)
         {
             DisconnectedGateways.Add(node);

@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Hosts.Controller;
 using Hosts.Driver;
-using Shared.Client.Tokens;
 
 namespace Hosts.Gateway;
 
@@ -65,15 +64,15 @@ public sealed class ProxyGateway : IDisposable
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>
-    /// Starts an endpoint at the address of each gateway of the sites, with a server certificate
-    /// from the controller's CA.
+    /// Starts an endpoint at the address of each gateway of the sites, relayed ones included, with a
+    /// server certificate from the controller's CA.
     /// </summary>
-    public static List<ProxyGateway> StartForSites(IEnumerable<SiteInfo> sites, CertificateAuthority ca, GatewayOptions gateway)
+    public static List<ProxyGateway> StartForSites(IEnumerable<ControllerConfig.Site> sites, CertificateAuthority ca, GatewayOptions gateway)
     {
         var started = new List<ProxyGateway>();
         foreach (var site in sites)
         {
-            foreach (var address in site.Gateways.Select(g => new Uri("tls://" + g.Host)))
+            foreach (var address in site.Gateways.Concat(site.RelayedGateways ?? []).Select(g => g.Host).Distinct().Select(host => new Uri("tls://" + host)))
             {
                 var endpoint = new ProxyGateway(new ProxyGatewayOptions
                 {
