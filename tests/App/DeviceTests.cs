@@ -1,5 +1,8 @@
 using System.Text.Json;
 using Hosts.Controller;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Tests.Actions;
 using Shared.Tests.Controller;
 using Xunit;
 
@@ -35,5 +38,32 @@ public class DeviceTests
         await ui.CallAsync("loginCredentials", "bob", "bob-pw");
         // Without the code, only the device remembered from the first login connects.
         await ui.WaitForStateAsync(onBoarding, Connected, login, Connected);
+    }
+
+    [Fact]
+    public async Task CertificateLoginWithTheOnBoardingCodeRenewsWithTheCertificate()
+    {
+        await using var run = await AppRun.StartAsync(ClientType.Desktop, r => WithCertificates(r, "bob"), "token-renewal-notification");
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.Controller.EnrollmentUrl("certificate"), false);
+        await ui.WaitForStateAsync(s => Asks(s, "certificateLoginAction"));
+
+        await ui.CallAsync("loginCertificate", "bob");
+        await ui.WaitForStateAsync(s => Asks(s, "onBoardingOtpAction"));
+        await ui.CallAsync("loginMfaCode", ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow));
+        await ui.WaitForStateAsync(s => Asks(s, "renewCertificate"));
+        await ui.CallAsync("respondRenewCertificate", "token-renewal");
+        // Signed with bob's certificate and sent with the cookie of his code, the renewal gets new tokens without the code.
+        await LoginSession.Until(() => run.Controller.Requests.Count(r => r == "GET /authorization/") == 2);
+    }
+
+    /// <summary>The controller's certificate login, with a certificate without PIN for each user in the program's data folder.</summary>
+    private static void WithCertificates(AppRun run, params string[] users)
+    {
+        run.Controller.Config.IdentityProviders.Add(new ProviderNameObject { Id = Guid.NewGuid(), Name = "certificate", Type = "Certificate" });
+        foreach (var user in users)
+        {
+            run.Controller.WriteUserCertificate(user, Path.Combine(run.Folder, $"{user}.p12"), null);
+        }
     }
 }

@@ -64,6 +64,7 @@ public class SessionLogic : ISessionLogic
     private ControllerLogic _controllerLogic;
     private GatewayLogicFactory _gatewayLogicFactory;
     private ILoginHandler _loginHandler;
+    private ConnectCertificateLoginHandler? _certificateLogin;
     private LoginData _loginData;
     private Task<LoginHandlerResult> _loginTask;
     private bool _allowAutoLogin = true;
@@ -281,12 +282,14 @@ public class SessionLogic : ISessionLogic
                 break;
             case LoginState.OnBoardingOtp:
                 _loginHandler.Dispose();
+                _certificateLogin = _loginHandler as ConnectCertificateLoginHandler;
                 _loginHandler = new OnBoardingOtpLoginHandler(_actionCenter, _controller.LoginApi, _loginData, _environment.AppSettings);
                 _loginTask = _loginHandler.StartAsync();
                 break;
             case LoginState.LoggingIn:
                 _loginHandler.Dispose();
-                var certificateLogin = _loginHandler as ConnectCertificateLoginHandler;
+                // After an on-boarding code, the certificate login before it.
+                var certificateLogin = _loginHandler as ConnectCertificateLoginHandler ?? _certificateLogin;
                 _loginHandler = null;
                 await StartSessionAsync(certificateLogin);
                 break;

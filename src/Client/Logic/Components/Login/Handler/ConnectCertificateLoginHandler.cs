@@ -62,6 +62,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
             var pin = action.Pin ?? certificate.CachedPin;
             try
             {
+                if (_provider.SecureCertificate?.Id != certificate.Id)
+                {
+                    // Another certificate: its user is not known until the controller names it.
+                    _provider.Username = null;
+                }
                 _provider.SecureCertificate = certificate;
                 _provider.SignedData = Sign(certificate, pin == null ? null : new NetworkCredential("", pin).Password);
             }
@@ -84,7 +89,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
             action.CleanPin = true;
             action.Pin = null;
 
-            await LoginAndFinishAsync(() => _signedIn = certificate, e => ShowError(action, e));
+            // Set before the login: a login that goes on with an on-boarding code signs with it as well.
+            _signedIn = certificate;
+            await LoginAndFinishAsync(() => { }, e => ShowError(action, e));
         }
 
         protected override void HandleCancel(CertificateLoginAction action)

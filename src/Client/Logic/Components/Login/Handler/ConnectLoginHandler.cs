@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.Login.Handler
@@ -62,6 +63,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 await LoginAsync();
                 onLoggedIn();
                 Finish(LoginState.LoggingIn);
+            }
+            catch (OnBoardingOtpException otpException) when (LoginData.IdentityProvider is CertificateProvider provider &&
+                                                               otpException.Username != null && otpException.Username != provider.Username)
+            {
+                // Only the controller names a certificate's user: once named, the login sends that user's on-boarding cookie.
+                provider.Username = otpException.Username;
+                await LoginAndFinishAsync(onLoggedIn, showError);
             }
             catch (OnBoardingOtpException otpException)
             {
