@@ -57,6 +57,30 @@ public class DeviceTests
         await LoginSession.Until(() => run.Controller.Requests.Count(r => r == "GET /authorization/") == 2);
     }
 
+    [Fact]
+    public async Task ALaterCertificateSessionAnswersRemediesWithItsOwnCertificate()
+    {
+        await using var run = await AppRun.StartAsync(ClientType.Desktop, r =>
+        {
+            r.Controller.Config.Users.Add(new() { Username = "frank", Sites = { "site-a" } });
+            WithCertificates(r, "alice", "frank");
+        }, "password-authentication");
+        using var ui = await run.ReadyAsync();
+        await ui.CallAsync("setMimeUrl", run.Controller.EnrollmentUrl("certificate"), false);
+        Func<JsonElement, bool> login = s => Asks(s, "certificateLoginAction"), remedy = s => Connected(s) && Asks(s, "enterPasswordCertificate");
+        await ui.WaitForStateAsync(login);
+        await ui.CallAsync("loginCertificate", "alice");
+        await ui.WaitForStateAsync(login, remedy);
+        await ui.CallAsync("logout");
+        await ui.WaitForStateAsync(login, remedy, login);
+
+        await ui.CallAsync("loginCertificate", "frank");
+        var state = await ui.WaitForStateAsync(login, remedy, login, remedy);
+        await ui.CallAsync("respondEnterPasswordCertificate", state.GetProperty("actions").EnumerateArray()
+            .First(a => a.GetProperty("type").GetString() == "enterPasswordCertificate").GetProperty("id").GetString());
+        await ui.WaitForStateAsync(login, remedy, login, remedy, s => Connected(s) && !Asks(s, "enterPasswordCertificate"));
+    }
+
     /// <summary>The controller's certificate login, with a certificate without PIN for each user in the program's data folder.</summary>
     private static void WithCertificates(AppRun run, params string[] users)
     {

@@ -355,6 +355,12 @@ public class SessionLogic : ISessionLogic
     /// </summary>
     private async Task HandleEntitlementTokensUpdated(AuthorizationData authorizationData)
     {
+        if (!_loggedIn)
+        {
+            // The tokens of a login in progress: StartSessionAsync deploys them with this session's gateway factory.
+            return;
+        }
+
         List<EntitlementToken> tokens = authorizationData.Tokens;
         _sites.UpdateSiteConfig(new SiteConfig(tokens.Select(token =>
         {
