@@ -147,7 +147,8 @@ public class UiLinkTests
         await run.RestartAsync();
         using var next = await run.ReadyAsync();
 
-        await next.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe, s => Connected(s) == rememberMe);
+        Func<JsonElement, bool> prompted = s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe;
+        await next.WaitForStateAsync(rememberMe ? [prompted, Connected] : [prompted]);
     }
 
     [Fact]

@@ -18,9 +18,8 @@ public class ProxyVpnDeviceTests
     public void DeploysASiteLogsInThroughItsTunnelAndRestoresTheProxySettingsAtLogout()
     {
         using var bed = new ProxyTestBed();
-        bed.Pump(() => bed.Status?.Status == SiteStatus.Up);
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.ProxySettings.GetOsProxyConfig().AutoConfigUrl?.Contains("/sdp_proxy_pac_") == true);
         Assert.Equal("127.0.0.1", bed.Status!.Ip);
-        Assert.Contains("/sdp_proxy_pac_", bed.ProxySettings.GetOsProxyConfig().AutoConfigUrl);
 
         var gateway = bed.CreateGatewayLogic();
         bed.Pump(() => gateway.IsConnected && bed.Session!.Channel.LoggedIn);

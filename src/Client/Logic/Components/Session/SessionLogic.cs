@@ -509,6 +509,16 @@ public class SessionLogic : ISessionLogic
     public void Logout(bool removeCredentials, ErrorMessage errorMessage)
     {
         Log.Info($"Logging out of {Profile.ToLogString()}.");
+        // Before the session stops, so that a login prompt made meanwhile finds only what the
+        // secure storage keeps.
+        (_identityProvider as CredentialProvider)?.Credentials.Password = null;
+        if (removeCredentials)
+        {
+            _environment.SecureStorage.RemoveOidcRefreshToken(_identityProvider.Name);
+            _environment.SecureStorage.StoreCredentials(Profile.ControllerUrl.Url.Host, _identityProvider.Name, null);
+        }
+
+        _logoutErrorMessage = errorMessage;
         _actionCenter.CleanUp();
         _loginHandler?.Dispose();
         _loginHandler = null;
@@ -521,14 +531,6 @@ public class SessionLogic : ISessionLogic
         _controller.Tokens.AuthorizationData = null;
         _controller.Certificates.CleanLoginTokens();
         _identityProvider.DiscardToken();
-        if (removeCredentials)
-        {
-            (_identityProvider as CredentialProvider)?.Credentials.Password = null;
-            _environment.SecureStorage.RemoveOidcRefreshToken(_identityProvider.Name);
-            _environment.SecureStorage.StoreCredentials(Profile.ControllerUrl.Url.Host, _identityProvider.Name, null);
-        }
-
-        _logoutErrorMessage = errorMessage;
     }
 
     /// <summary>
