@@ -11,6 +11,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Cryptography;
 using Shared.Tests.Controller;
+using Shared.Utility.Json;
 using Xunit;
 
 namespace Shared.Tests.Actions;
@@ -178,9 +179,8 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
     public async Task AutoLoginWithARefusedStoredPasswordFallsBackToThePrompt()
     {
         using var session = new LoginSession(_fixture, "local");
-        var provider = (CredentialProvider)session.LoginData.IdentityProvider;
-        provider.Credentials.Username = "alice";
-        provider.Credentials.Password = "changed";
+        session.Client.Storage.StoreCredentials(session.LoginData.ControllerUrl.Url.Host, "local",
+            Serializer.ToJson(new Credentials { Username = "alice", Password = "changed" }));
         session.AppSettings.KeepCredentials = true;
         var handler = new ConnectCredentialsLoginHandler(session.ActionCenter, session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage);
 

@@ -133,6 +133,8 @@ public class UiLinkTests
     public async Task OnlyRememberedCredentialsLogInWhenTheUiIsReadyAfterALogoutAndARestart(bool rememberMe)
     {
         await using var run = await AppRun.StartAsync();
+        var port = run.Controller.Url.Port;
+        static JsonElement Fields(JsonElement s) => s.GetProperty("actions")[0].GetProperty("fields");
         static bool Stored(JsonElement s) => s.GetProperty("actions").EnumerateArray()
             .Any(a => a.GetProperty("fields").GetProperty("useStoredCredentials").GetBoolean());
         using (var ui = await run.ReadyAsync())
@@ -142,12 +144,26 @@ public class UiLinkTests
             await ui.CallAsync("logout");
             var prompt = await ui.WaitForStateAsync(Connected, s => !Connected(s) && s.GetProperty("actions").GetArrayLength() == 1);
             Assert.Equal(rememberMe, Stored(prompt));
+
+            // An automatic login that cannot reach the controller keeps the credentials.
+            await run.Controller.StopAsync();
+            await ui.CallAsync("ready", true, null);
+            if (rememberMe)
+            {
+                await ui.WaitForStateAsync(s => Stored(s) && Fields(s).GetProperty("errorMessage").ValueKind == JsonValueKind.Object);
+            }
         }
 
+        // After the restart, the automatic login is cancelled before the controller is back.
         await run.RestartAsync();
         using var next = await run.ReadyAsync();
+        await next.CallAsync("cancelAutoLogin");
+        await run.Controller.StartAsync(port);
 
-        Func<JsonElement, bool> prompted = s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe;
+        Func<JsonElement, bool> prompted = s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe &&
+                                                !Fields(s).GetProperty("authenticating").GetBoolean();
+        await next.WaitForStateAsync(prompted);
+        await next.CallAsync("ready", true, null);
         await next.WaitForStateAsync(rememberMe ? [prompted, Connected] : [prompted]);
     }
 

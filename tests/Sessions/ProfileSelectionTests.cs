@@ -26,6 +26,12 @@ public class ProfileSelectionTests
         Assert.Equal(ProfileSwitching.Done, fixture.StatusProvider.AppSettings.LastProfileSwitch.SwitchingStatus);
         Assert.Equal(2, fixture.Sessions.SessionLogics.Count);
 
+        // Reloading the profiles selects the selected one again, and only that.
+        fixture.StatusProvider.ReloadWebProfiles();
+        await fixture.TickAsync();
+        Assert.Equal(first.ExtractedId, fixture.Sessions.CurrentSessionLogic?.Profile.ExtractedId);
+        Assert.Equal(first.ExtractedId, fixture.Settings.Profile);
+
         fixture.SetupLogic.RemoveProfileAsync(first);
         await fixture.UntilAsync(() => fixture.Sessions.CurrentSessionLogic?.Profile.ExtractedId == second.ExtractedId);
         Assert.Equal(second.ExtractedId, Assert.Single(fixture.SetupLogic.ListProfiles()).ExtractedId);

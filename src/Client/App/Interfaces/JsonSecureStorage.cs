@@ -8,7 +8,7 @@ namespace Shared.Client.App.Interfaces;
 /// </summary>
 public class JsonSecureStorage : ISecureStorage
 {
-    private const string Ca = "ca/", NextCa = "next-ca/", Cookie = "cookie/", ClientCertificate = "client-certificate/", Oidc = "oidc/", Credential = "credentials/";
+    private const string Ca = "ca/", NextCa = "next-ca/", Cookie = "cookie/", ClientCertificate = "client-certificate/", Oidc = "oidc/", Credentials = "credentials/";
     private readonly string? _filePath;
     private Dictionary<string, string> _entries = new();
     private readonly object _lock = new();
@@ -99,8 +99,8 @@ public class JsonSecureStorage : ISecureStorage
     public string? FetchOidcRefreshToken(string providerName) => Fetch(Oidc + providerName);
     public void StoreOidcRefreshToken(string providerName, string? refreshTokenJson) => Store(Oidc + providerName, refreshTokenJson);
     public void RemoveOidcRefreshToken(string providerName) => Store(Oidc + providerName, null);
-    public string? FetchCredentials(string host, string providerName) => Fetch(Credential + host + "/" + providerName);
-    public void StoreCredentials(string host, string providerName, string? credentialsJson) => Store(Credential + host + "/" + providerName, credentialsJson);
+    public string? FetchCredentials(string host, string providerName) => Fetch(Credentials + host + "/" + providerName);
+    public void StoreCredentials(string host, string providerName, string? credentialsJson) => Store(Credentials + host + "/" + providerName, credentialsJson);
 
     /// <summary>Replaces everything with what the blob holds and tells the listeners.</summary>
     public void SaveFromBlob(string? blob)

@@ -535,11 +535,11 @@ public class SessionLogic : ISessionLogic
 
     /// <summary>
     /// A login that waits for the user starts over, and logs in by itself where it can (kept
-    /// credentials, automatic sign-in).
+    /// credentials, automatic sign-in); an on-boarding code already asked for stays asked for.
     /// </summary>
     public void AutoLogin()
     {
-        if (ConnectionStatus == ConnectionStatus.Idle)
+        if (ConnectionStatus == ConnectionStatus.Idle && _loginHandler is not OnBoardingOtpLoginHandler)
         {
             _allowAutoLogin = true;
             _loginHandler?.Dispose();

@@ -205,7 +205,8 @@ public class Setup
     }
 
     /// <summary>
-    /// Forgets what was loaded, so that the next retrieval reads the profiles again.
+    /// Forgets what was loaded, so that the next retrieval reads the profiles again. With no current
+    /// session, removing the sessions selects nothing, and the retrieval's selection stands.
     /// </summary>
     public void ReloadProfilesForWeb()
     {
@@ -213,6 +214,7 @@ public class Setup
         Profiles = new List<Profile>();
         SelectedProfile = null;
         _sessionCollection.SelectedProfile = null;
+        _sessionCollection.CurrentSessionLogic = null;
         _sessionCollection.UpdateProfiles(Profiles);
     }
 

@@ -197,7 +197,8 @@ public class StatusProvider : IActionCenterConsumer
 
     /// <summary>
     /// Unsubscribes from the session that is current now, then subscribes to the given one, so each
-    /// event is forwarded only once; the given one logs in by itself where it can once the UI asked for it.
+    /// event is forwarded only once.
+    /// The given one logs in by itself where it can once the UI asked for it.
     /// </summary>
     private void HandleSessionChanging(ISessionLogic sessionLogic)
     {

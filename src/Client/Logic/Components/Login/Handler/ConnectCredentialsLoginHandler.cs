@@ -76,14 +76,18 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _secureStorage.StoreCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name, credentialsJson);
 
         private bool HasStoredCredentials() =>
-            !string.IsNullOrEmpty(_provider.Credentials.Username) && !string.IsNullOrEmpty(_provider.Credentials.Password);
+            _secureStorage.FetchCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name) != null;
 
         private void ShowError(CredentialsLoginAction action, ErrorMessageException e)
         {
             // A refused password is not kept for the next attempt.
-            _provider.Credentials.Password = null;
-            StoreCredentials(null);
-            action.UseStoredCredentials = false;
+            if (e.ErrorMessage.Message == DisplayMessages.InvalidPassword)
+            {
+                _provider.Credentials.Password = null;
+                StoreCredentials(null);
+                action.UseStoredCredentials = false;
+            }
+
             action.ErrorMessage = e.ErrorMessage;
             RequestNewInput(action);
         }

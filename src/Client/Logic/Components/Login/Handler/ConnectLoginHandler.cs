@@ -54,7 +54,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         /// <summary>
         /// Logs in and, after <paramref name="onLoggedIn"/>, finishes logged in; a controller that asks
-        /// for an on-boarding OTP starts that step instead; an error goes to <paramref name="showError"/>.
+        /// for an on-boarding OTP starts that step instead, also after <paramref name="onLoggedIn"/>;
+        /// an error goes to <paramref name="showError"/>.
         /// </summary>
         protected async Task LoginAndFinishAsync(System.Action onLoggedIn, Action<ErrorMessageException> showError)
         {
@@ -73,6 +74,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
             catch (OnBoardingOtpException otpException)
             {
+                onLoggedIn();
                 try
                 {
                     LoginData.OnBoardingOtpMessage = otpException.OtpMessage;

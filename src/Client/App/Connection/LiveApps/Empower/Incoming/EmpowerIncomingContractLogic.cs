@@ -27,10 +27,12 @@ public class EmpowerIncomingContractLogic(StatusProvider statusProvider)
     }
 
     /// <summary>
-    /// Stored credentials are dropped unless the user chose to keep them.
+    /// Stored credentials are dropped unless the user chose to keep them; the user stays logged out
+    /// until a UI asks for the automatic login again.
     /// </summary>
     public void Logout()
     {
+        statusProvider.ShouldAutoLogin = false;
         statusProvider.Logout(!statusProvider.AppSettings.KeepCredentials);
     }
 
