@@ -30,6 +30,11 @@ public class DeviceTests
         Func<JsonElement, bool> onBoarding = s => Asks(s, "onBoardingOtpAction"), login = s => Asks(s, "credentialsLoginAction");
         await ui.CallAsync("loginCredentials", "bob", "bob-pw");
         await ui.WaitForStateAsync(onBoarding);
+        // Cancelling the code goes back to the login.
+        await ui.CallAsync("cancelLogin");
+        await ui.WaitForStateAsync(onBoarding, login);
+        await ui.CallAsync("loginCredentials", "bob", "bob-pw");
+        await ui.WaitForStateAsync(onBoarding, login, onBoarding);
         await ui.CallAsync("loginMfaCode", ControllerHost.Totp(ControllerFixture.BobSecret, DateTime.UtcNow));
         await ui.WaitForStateAsync(onBoarding, Connected);
         await ui.CallAsync("logout");

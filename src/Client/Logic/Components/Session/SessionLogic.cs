@@ -277,7 +277,7 @@ public class SessionLogic : ISessionLogic
             case LoginState.NeedsProcessing:
                 _loginTask = _loginHandler.ProcessAsync();
                 break;
-            case LoginState.Login:
+            case LoginState.Login when _loginHandler is not OnBoardingOtpLoginHandler:
                 _loginTask = _loginHandler.StartAsync(loginResult.ErrorMessage);
                 break;
             case LoginState.OnBoardingOtp:
@@ -294,6 +294,7 @@ public class SessionLogic : ISessionLogic
                 await StartSessionAsync(certificateLogin);
                 break;
             default:
+                // Also a canceled or expired on-boarding step: the next processing starts the first login again.
                 _loginHandler.Dispose();
                 _loginHandler = null;
                 break;
