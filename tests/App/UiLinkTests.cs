@@ -157,7 +157,8 @@ public class UiLinkTests
         // After the restart, the automatic login is cancelled before the controller is back.
         await run.RestartAsync();
         using var next = await run.ReadyAsync();
-        await next.CallAsync("cancelAutoLogin");
+        await next.WaitForStateAsync(s => s.GetProperty("currentCollective").ValueKind == JsonValueKind.String);
+        Assert.Null(Error(await next.CallAsync("cancelAutoLogin")));
         await run.Controller.StartAsync(port);
 
         Func<JsonElement, bool> prompted = s => s.GetProperty("actions").GetArrayLength() == 1 && Stored(s) == rememberMe &&
