@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text.Json;
 using Shared.Client.DeviceClaims;
+using Shared.Tests.Actions;
 using StreamJsonRpc;
 using Xunit;
 
@@ -145,7 +146,10 @@ public class UiLinkTests
             var prompt = await ui.WaitForStateAsync(Connected, s => !Connected(s) && s.GetProperty("actions").GetArrayLength() == 1);
             Assert.Equal(rememberMe, Stored(prompt));
 
-            // An automatic login that cannot reach the controller keeps the credentials.
+            // An automatic login that cannot reach the controller keeps the credentials. The controller
+            // stops once the session has made its link to it anew after the logout.
+            await LoginSession.Until(() => run.Controller.Requests.SkipWhile(r => r != "POST /authentication/logout/")
+                .Contains("GET /identity-providers/local"));
             await run.Controller.StopAsync();
             await ui.CallAsync("ready", true, null);
             if (rememberMe)
