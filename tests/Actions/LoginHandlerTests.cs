@@ -189,6 +189,21 @@ public class LoginHandlerTests : IClassFixture<ActionsFixture>
         Assert.Equal((LoginState.Login, DisplayMessages.InvalidPassword), (result.LoginState, result.ErrorMessage?.Message));
         Assert.NotNull(session.Pending<CredentialsLoginAction>());
         handler.Dispose();
+
+        // The stored credentials, not those of a typed login that could not reach the controller, log in.
+        session.Client.Storage.StoreCredentials(session.LoginData.ControllerUrl.Url.Host, "local",
+            Serializer.ToJson(new Credentials { Username = "alice", Password = "alice-pw" }));
+        var action = session.Start<CredentialsLoginAction>(new ConnectCredentialsLoginHandler(session.ActionCenter,
+            session.Client.LoginApi, session.LoginData, session.AppSettings, session.Client.Storage));
+        (action.Username, action.Password, action.UseStoredCredentials) = ("bob", new SecureBytes("bob-pw"), false);
+        var port = _fixture.Host.Url.Port;
+        await _fixture.Host.StopAsync();
+        await session.SubmitAsync(action);
+        await LoginSession.Until(() => action.ErrorMessage != null);
+        await _fixture.Host.StartAsync(port);
+        action.UseStoredCredentials = true;
+        Assert.Equal(LoginState.LoggingIn, await session.SubmitAndWaitAsync(action));
+        Assert.Equal("alice", session.Username);
     }
 
     private static async Task<OnBoardingOtpAction> SecondFactorPromptAsync(LoginSession session, string username)

@@ -276,10 +276,18 @@ public class UiLinkTests
         static string Switch(JsonElement s) => s.GetProperty("settings").GetProperty("lastProfileSwitch").GetProperty("switchingStatus").GetString();
         await ui.WaitForStateAsync(s => Switch(s) == "switching", s => Switch(s) == "done" && s.GetProperty("actions").GetArrayLength() == 1);
 
-        await ui.CallAsync("loginCredentials", "alice", "alice-pw");
+        await ui.CallAsync("setKeepCredentials", true);
+        await ui.CallAsync("loginCredentials", "alice", "alice-pw", true);
 
-        var blob = await ui.WaitForAsync("sendStoredSettings", b => b.GetString().Contains("client-certificate/"));
+        var blob = await ui.WaitForAsync("sendStoredSettings", b => b.GetString().Contains("client-certificate/") && b.GetString().Contains("credentials/"));
         Assert.Contains("cookie/kept", blob.GetString());
         Assert.False(File.Exists(Path.Combine(run.Folder, "secure-storage.json")));
+
+        // After a restart, the credentials kept in the blob log in once, through the reloaded profile's session.
+        await run.RestartAsync();
+        var before = run.Controller.Requests.Count;
+        using var next = await run.ReadyAsync(blob.GetString());
+        await next.WaitForStateAsync(s => Switch(s) == "switching", Connected);
+        Assert.Single(run.Controller.Requests.Skip(before), r => r == "POST /authentication/");
     }
 }

@@ -43,7 +43,6 @@ namespace Shared.Client.Logic.Provider
 
         public void UpdateGateways(string siteId, List<Gateway> gateways)
         {
-            SiteConfig newConfig;
             lock (this)
             {
                 var site = SiteConfig?.Sites.FirstOrDefault(s => s.Name == siteId);
@@ -56,9 +55,8 @@ namespace Shared.Client.Logic.Provider
                     .Select(gateway => new DisconnectedGateway(siteId, gateway.Id)));
                 var updated = new Site(site.Name, site.AllocatedIpv4, site.AllocatedIpv6, gateways, site.ConnectionBrokers,
                     site.EntitlementBasedRouting, site.Routes, site.ExcludedRoutes, site.SpaConfigWithMode);
-                newConfig = new SiteConfig(SiteConfig.Sites.Select(s => s == site ? updated : s).ToList());
+                UpdateSiteConfig(new SiteConfig(SiteConfig.Sites.Select(s => s == site ? updated : s).ToList()));
             }
-            UpdateSiteConfig(newConfig);
         }
 
         public List<DisconnectedGateway> PopDisconnectedSites()

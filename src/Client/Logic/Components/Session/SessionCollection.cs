@@ -4,8 +4,8 @@ using Shared.Client.Logic.Components.Profiles;
 namespace Shared.Client.Logic.Components.Session;
 
 /// <summary>
-/// The sessions and the known profiles, shared by Setup, which queues what changed, and
-/// SessionCollectionLogic, which applies it on its own thread.
+/// The sessions and the known profiles, shared by Setup, which queues what changed (and clears the
+/// current session for a web reload), and SessionCollectionLogic, which applies it on its own thread.
 /// </summary>
 public class SessionCollection
 {

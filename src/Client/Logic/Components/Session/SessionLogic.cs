@@ -510,8 +510,7 @@ public class SessionLogic : ISessionLogic
     public void Logout(bool removeCredentials, ErrorMessage errorMessage)
     {
         Log.Info($"Logging out of {Profile.ToLogString()}.");
-        // Before the session stops, so that a login prompt made meanwhile finds only what the
-        // secure storage keeps.
+        // The password is not held past the logout; a kept one is read from the secure storage.
         (_identityProvider as CredentialProvider)?.Credentials.Password = null;
         if (removeCredentials)
         {

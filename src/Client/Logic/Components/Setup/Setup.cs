@@ -12,7 +12,8 @@ namespace Shared.Client.Logic.Components.Setup;
 
 /// <summary>
 /// The stored profiles, the selection and the pending collective configurations, kept as JSON files
-/// in the data folder. Every change is handed on to the SessionCollection's queues.
+/// in the data folder. Changes are handed on to the SessionCollection's queues; a web reload also
+/// clears its current session at once.
 /// </summary>
 public class Setup
 {

@@ -359,8 +359,10 @@ public class StatusProvider : IActionCenterConsumer
         }
 
         Log.Trace("Received ready");
+        ISessionLogic replaced = null;
         if (!String.IsNullOrEmpty(readyParams.StoredSettingsBlob))
         {
+            replaced = CurrentSessionLogic;
             Log.Info("Received storage blob from the UI.");
             _secureStorage.SaveFromBlob(readyParams.StoredSettingsBlob);
             // The blob replaces the stored settings, so these in-memory copies are refreshed from
@@ -377,9 +379,10 @@ public class StatusProvider : IActionCenterConsumer
         SendCurrentState();
 
         ShouldAutoLogin = readyParams.AutoLogin;
-        if (ShouldAutoLogin)
+        // A blob reloads the profiles: the session that the reload replaces does not log in, the one it selects does.
+        if (ShouldAutoLogin && CurrentSessionLogic is { } current && current != replaced)
         {
-            CurrentSessionLogic?.AutoLogin();
+            current.AutoLogin();
         }
     }
 

@@ -25,11 +25,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             _provider = (CredentialProvider)loginData.IdentityProvider;
             _secureStorage = secureStorage;
-            if (secureStorage.FetchCredentials(loginData.ControllerUrl.Url.Host, _provider.Name) is { } kept)
-            {
-                Credentials stored = Serializer.ToObject<Credentials>(kept);
-                (_provider.Credentials.Username, _provider.Credentials.Password) = (stored.Username, stored.Password);
-            }
+            LoadStoredCredentials();
         }
 
         protected override bool CanAutoLogin(bool allowAutoLogin)
@@ -50,6 +46,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 _provider.Credentials.Username = action.Username;
                 _provider.Credentials.Password = action.Password?.ToUnsecureString();
+            }
+            else
+            {
+                LoadStoredCredentials();
             }
 
             await LoginAndFinishAsync(() =>
@@ -74,6 +74,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         private void StoreCredentials(string? credentialsJson) =>
             _secureStorage.StoreCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name, credentialsJson);
+
+        private void LoadStoredCredentials()
+        {
+            if (_secureStorage.FetchCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name) is { } kept)
+            {
+                Credentials stored = Serializer.ToObject<Credentials>(kept);
+                (_provider.Credentials.Username, _provider.Credentials.Password) = (stored.Username, stored.Password);
+            }
+        }
 
         private bool HasStoredCredentials() =>
             _secureStorage.FetchCredentials(LoginData.ControllerUrl.Url.Host, _provider.Name) != null;
