@@ -105,8 +105,11 @@ public class GatewayLogicTests
         var gateway = bed.CreateGateway();
         bed.Pump(() => gateway.IsConnected && bed.Status?.Status == SiteStatus.Up);
 
+        // The loss is seen through the link's event: a single pass can lose the link and make it anew.
+        var lost = false;
+        bed.DriverConnection.OnConnectionChanged += connected => lost |= !connected;
         bed.Driver.Session!.Dispose();
-        bed.Pump(() => !gateway.IsConnected || bed.Status?.Status == SiteStatus.Disconnected);
+        bed.Pump(() => lost);
         bed.Pump(() => gateway.IsConnected && bed.Driver.Session!.Channel(GatewayTestBed.SiteName)?.LoggedIn == true, 20);
     }
 }
