@@ -41,7 +41,7 @@ public class UiLinkTests
 
         Assert.NotNull(Error(await ui.CallAsync("validateUrl", "https://example.invalid/not-enrollment")));
         Assert.Null(Error(await ui.CallAsync("validateUrl", run.EnrollmentUrl)));
-        var added = await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        var added = await ui.CallAsync("setMimeUrl", run.EnrollmentUrl);
 
         Assert.Null(Error(added));
         var id = added.GetProperty("profile").GetString();

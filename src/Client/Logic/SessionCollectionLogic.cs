@@ -121,19 +121,20 @@ public class SessionCollectionLogic : IDisposable
         OnSendCurrentState?.Invoke();
         var lastProfileId = CurrentSessionLogic?.Profile?.ExtractedId;
 
-        // The previous session is suspended without auto-resume and processed once, so the
-        // suspension takes effect before another session is chosen.
-        if (CurrentSessionLogic?.ConnectionStatus.IsLoggedIn() == true)
-        {
-            Log.Info($"Suspending the previous {CurrentSessionLogic.Profile.ToLogString()}");
-            await CurrentSessionLogic.SuspendAsync(resumeWhenConnectionAvailable: false);
-            await CurrentSessionLogic.ProcessAsync(currentTime);
-        }
-
-        // A profile can map to several session logics; one is created when none exist yet.
-        var sessionLogics = await FindOrCreateSessionLogicsAsync(profile);
+        List<ISessionLogic> sessionLogics = null;
         try
         {
+            // The previous session is suspended without auto-resume and processed once, so the
+            // suspension takes effect before another session is chosen.
+            if (CurrentSessionLogic?.ConnectionStatus.IsLoggedIn() == true)
+            {
+                Log.Info($"Suspending the previous {CurrentSessionLogic.Profile.ToLogString()}");
+                await CurrentSessionLogic.SuspendAsync(resumeWhenConnectionAvailable: false);
+                await CurrentSessionLogic.ProcessAsync(currentTime);
+            }
+
+            // A profile can map to several session logics; one is created when none exist yet.
+            sessionLogics = await FindOrCreateSessionLogicsAsync(profile);
             CurrentSessionLogic = await sessionLogics.SelectSessionLogicAsync(currentTime.ToDateTimeOffset(),
                                                                               _profileSelectionCts.Token);
         }

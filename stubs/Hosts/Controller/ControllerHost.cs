@@ -164,11 +164,7 @@ public sealed partial class ControllerHost : IAsyncDisposable
         var user = Seen(request, FindUser(login));
         if (user == null)
         {
-            // A SAML login without a response is sent to the identity provider first.
-            return login.SamlResponse == null && _config.IdentityProviders.Exists(p =>
-                string.Equals(p.Name, login.ProviderName, StringComparison.OrdinalIgnoreCase) && string.Equals(p.Type, "saml", StringComparison.OrdinalIgnoreCase))
-                ? Error(303, "Sign in at the identity provider.")
-                : Error(401, "Invalid username or password.");
+            return Error(401, "Invalid username or password.");
         }
 
         string? cookie = null;

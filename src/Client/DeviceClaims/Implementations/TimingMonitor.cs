@@ -99,10 +99,10 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public void Stop()
         {
-            // A thread that has already ended leaves _monitoringThread set, so Start still throws
-            // afterwards.
+            // A thread that has already ended is only cleared, so Start can monitor again.
             if (_monitoringThread == null || !_monitoringThread.IsAlive)
             {
+                _monitoringThread = null;
                 return;
             }
             _stopRequested = true;

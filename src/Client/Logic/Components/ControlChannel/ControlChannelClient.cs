@@ -116,9 +116,10 @@ namespace Shared.Client.Logic.Components.ControlChannel {
         private ControlChannelRequestHandler BeginRequest<T>(string method, IGatewayContract data) {
             data.Version = _apiVersion;
             var handler = new ControlChannelRequestHandler(_debugName);
-            using var cancellation = CommunicationHelper.GetTimeoutTokenSource();
+            var cancellation = CommunicationHelper.GetTimeoutTokenSource();
             _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancellation.Token)
                 .ContinueWith(task => {
+                        cancellation.Dispose();
                         Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
                         if (task.IsFaulted) {
                             // Unwraps the AggregateException to the first inner exception so the

@@ -557,13 +557,16 @@ namespace Shared.Client.Logic.Components.Controller
                 // However, the user might have canceled the in-progress OTP request while the controller was still
                 // processing the response of the request in the background. If that happens, and the cancelation has
                 // already taken place once we're here, then at this point we must discard this new incoming response.
-                if (isCanceled() && onBoardingKey != null)
+                if (isCanceled())
                 {
                     Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the " +
                              "authentication response but storing the on-boarding cookie.");
 
                     // We still store the on-boarding cookie in case the response had a new cookie.
-                    _secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    if (onBoardingKey != null)
+                    {
+                        _secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    }
 
                     return null;
                 }

@@ -338,6 +338,7 @@ namespace Shared.Client.Logic.Components.Gateway
             {
                 Log.Warn(this.CreateCallerLog(_debugName,"Gateway connection is lost. Will reconnect."));
                 DisposeControlChannel();
+                IsConnected = false;
             }
 
             if (_controlChannelClient != null)

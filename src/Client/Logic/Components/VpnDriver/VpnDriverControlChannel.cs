@@ -85,7 +85,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 ValueTask<string> readValueTask = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
                 // Blocks the calling thread until a message arrives or the channel is cancelled or
                 // completed.
-                return readValueTask.Result;
+                return readValueTask.AsTask().GetAwaiter().GetResult();
             }
             catch (OperationCanceledException)
             {
@@ -159,6 +159,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 // closed one.
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             }
             catch (ThreadAbortException)
             {

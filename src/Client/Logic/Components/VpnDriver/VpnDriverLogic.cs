@@ -75,6 +75,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
             _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+            Log.OnLogLevelChanged -= HandleLogLevelChanged;
             Log.Info(_debugName.CreateCallerLog("Closing connection."));
             _vpnDriver.Close();
         }

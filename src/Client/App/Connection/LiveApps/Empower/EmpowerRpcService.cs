@@ -208,10 +208,10 @@ public class EmpowerRpcService(
     /// This should only be used by the UI.
     /// </summary>
     /// <returns><see cref="UrlContract"/></returns>
-    public object setMimeUrl(string url, bool autoLogin)
+    public object setMimeUrl(string url, bool autoLogin = false)
     {
-        // `autoLogin` has no default, so a call must send both values. It is carried into the
-        // contract so the handler can log in right away instead of going back to the login screen.
+        // `autoLogin` is carried into the contract so the handler can log in right away instead of
+        // going back to the login screen.
         Log.Debug($"SetMimeUrl with '{url}', autoLogin: {autoLogin}");
         NotAllowedOnWeb();
         return _incomingContractLogic.ContractResponse<UrlContract>(

@@ -214,10 +214,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         }
 
         /// <summary>
-        /// Always calls LoginAsync, with no token precheck. Returns true only after Finish.
+        /// Calls LoginAsync only once the provider holds a token. Returns true only after Finish.
         /// </summary>
         private async Task<bool> ValidateLoginAsync(ExternalLoginAction action)
         {
+            if (string.IsNullOrEmpty(_provider.Token))
+            {
+                Log.Debug("SAML token missing, don't try logging in yet.");
+                return false;
+            }
             ErrorMessage errorMessage = null;
             OnBoardingOtpException onBoardingOtpException = null;
             try

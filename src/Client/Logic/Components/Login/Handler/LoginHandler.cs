@@ -67,7 +67,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 loginResult = await _taskSource.Task;
-                Log.Debug($"Task completed on autologin with next state '{loginResult}'");
+                Log.Debug($"Task completed on autologin with next state '{loginResult.LoginState}'");
                 return (loginResult.LoginState != LoginState.NeedsProcessing, loginResult);
             }
             catch (TaskCanceledException)
