@@ -70,7 +70,7 @@ using System.Threading;
         /// <param name="args">The process arguments</param>
         /// <param name="timeout">Timeout in milliseconds for the command to execute.</param>
         /// <param name="onlyLogError">Will not log any stdout output captured from the process if set to true.</param>
-        /// <returns>stdout output or null if nothing was returned.</returns>
+        /// <returns>stdout output, or null if the process or its output did not end in time.</returns>
         public static string? RunProcessAndGetOutput(string path, string args, ProcessStartInfo? processInfo = null, int timeout = 5_000, bool onlyLogError = false)
         {
             var stopWatch = new Stopwatch();
@@ -120,13 +120,18 @@ using System.Threading;
                     // The timeout for stdout reading matched the one for execution
                     // Once the program exited we only want to wait for half of the timeout
                     // in case the data is not fully there yet
-                    countdownEvent.Wait(timeout / 2);
+                    if (!countdownEvent.Wait(timeout / 2))
+                    {
+                        Log.Warn($"Output of '{path} {args}' did not end within {timeout / 2} milliseconds after the process exited.");
+                        return null;
+                    }
 
                     stopWatch.Stop();
 
                     string output = stdout.ToString().Trim();
                     var outputOneLine = output.Replace(Environment.NewLine, "\\n").Trim();
-                    Log.Debug("Full stdout: " + outputOneLine);
+                    if (!onlyLogError)
+                        Log.Debug("Full stdout: " + outputOneLine);
 
                     // Only the log line is shortened: 250 characters become the first 100 followed
                     // by "...[250]". The returned output is the full text.
