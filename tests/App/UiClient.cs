@@ -19,7 +19,7 @@ public sealed class UiClient : IDisposable
         _tcp = tcp;
         var formatter = new SystemTextJsonFormatter();
         Rpc = new JsonRpc(new NewLineDelimitedMessageHandler(tcp.GetStream(), tcp.GetStream(), formatter));
-        foreach (var name in new[] { "sendCurrentState", "sendWeblink", "sendStoredSettings", "appTriggered", "appCancelled" })
+        foreach (var name in new[] { "sendCurrentState", "sendWeblink", "sendStoredSettings", "appTriggered", "appCancelled", "webStatusUpdated" })
         {
             Rpc.AddLocalRpcMethod(name, new Action<JsonElement>(arg => Record(name, [arg])));
         }

@@ -230,6 +230,12 @@ public class UiLinkTests
         var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Folder, "settings.json"))).RootElement;
         Assert.True(stored.GetProperty("AutoSaml").GetBoolean());
         Assert.True(stored.GetProperty("KeepCredentials").GetBoolean());
+
+        await ui.CallAsync("setMimeUrl", run.EnrollmentUrl, false);
+        await ui.WaitForStateAsync(s => s.GetProperty("actions").GetArrayLength() == 1);
+        using var later = await run.ReadyAsync();
+        await later.CallAsync("portalBannerShown");
+        await later.WaitForAsync("webStatusUpdated", details => details.GetProperty("portalBannerShown").GetBoolean());
     }
 
     [Fact]
