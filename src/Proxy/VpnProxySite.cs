@@ -682,8 +682,8 @@ public class VpnProxySite
 
             case VpnSubTypeFragment:
                 {
-                    // If we have 11 bytes or less we cannot proceed
-                    if (packetLen <= CTRL_FRAGMENT_HDR_SIZE + 5)
+                    // Without data after the fragment header we cannot proceed
+                    if (packetLen <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                         fragmentPacketPos = 0;

@@ -33,15 +33,17 @@ public class ProxyVpnDeviceTests
 
     /// <summary>
     /// Messages above one packet go in fragments both ways; the gateway sends them compressed or plain.
+    /// In hex and sent plain, 65 496 random bytes make a message whose last fragment carries 2 bytes.
     /// </summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void ALargeControlMessageArrivesWhole(bool compress)
+    [InlineData(true, 100_000)]
+    [InlineData(false, 100_000)]
+    [InlineData(false, 65_496)]
+    public void ALargeControlMessageArrivesWhole(bool compress, int randomBytes)
     {
         using var bed = new ProxyTestBed(compress);
         bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
-        var text = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(150_000));
+        var text = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(randomBytes));
 
         bed.Session!.Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "display-message", ["params"] = new JsonObject { ["message"] = text } });
         bed.Pump(() => bed.Received.Count == 1);
