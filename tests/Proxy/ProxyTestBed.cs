@@ -35,6 +35,7 @@ public sealed class ProxyTestBed : IDisposable
     public readonly SiteStatusProvider Sites = new();
     public readonly ICertificateProvider Certificates = Substitute.For<ICertificateProvider>();
     public readonly ITokenProvider Tokens = Substitute.For<ITokenProvider>();
+    public readonly ProxyVpnDevice Device;
     public readonly ProxyVpnDriver Driver;
     public readonly VpnDriverLogic DriverLogic;
     public readonly List<(string Site, string Message)> Received = new();
@@ -47,7 +48,7 @@ public sealed class ProxyTestBed : IDisposable
         Certificates.VpnCertificate.Returns(NewVpnCertificate());
         Certificates.CaCertificate.Returns(Ca.Pem);
         ProxySettings.SetOsProxyConfig(UserProxySettings);
-        Driver = new ProxyVpnDriver(Certificates, new ProxyVpnDevice(ProxySettings, "localhost", (ushort)AppRun.FreePort(), (ushort)AppRun.FreePort(), 1));
+        Driver = new ProxyVpnDriver(Certificates, Device = new ProxyVpnDevice(ProxySettings, "localhost", (ushort)AppRun.FreePort(), (ushort)AppRun.FreePort(), 1));
         Driver.OnControlChannelMessageReceived += (site, message) => Received.Add((site, message!.ToString()!));
 
         var entitlement = new EntitlementToken("ent-raw", new EntitlementTokenInfo { TokenId = "ent", AllocatedIpv4 = "10.8.0.2" },

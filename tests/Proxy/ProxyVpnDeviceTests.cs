@@ -85,6 +85,17 @@ public class ProxyVpnDeviceTests
     }
 
     [Fact]
+    public void ARestartClosesTheTunnelsItReplaces()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var first = bed.Session!;
+
+        bed.Device.Restart();
+        bed.Pump(() => first.Closed && bed.Session != first && bed.Status?.Status == SiteStatus.Up);
+    }
+
+    [Fact]
     public void ADroppedGatewayIsLeftForOneOfTheNewList()
     {
         using var bed = new ProxyTestBed();
@@ -114,5 +125,22 @@ public class ProxyVpnDeviceTests
 
         Thread.Sleep(2500);
         Assert.Single(errors);
+    }
+
+    /// <summary>
+    /// A deployment that no site joins ends: at a logout while its site still retries an absent
+    /// gateway, and at once when it holds no site.
+    /// </summary>
+    [Fact]
+    public void ADeploymentWithoutAConnectedSiteEnds()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Gateway.Dispose();
+        bed.Pump(() => bed.Driver.OutOfSync);
+        bed.Sites.UpdateSiteConfig(null);
+        bed.Pump(() => !bed.Driver.Connected && !bed.Driver.OutOfSync);
+
+        var empty = Shared.Utility.Json.Serializer.ToJson(SiteConfigToDeploy.ToDeployment(new SiteConfig([])));
+        Assert.True(Task.Run(() => bed.Device.Deploy(empty, ProxyTestBed.NewVpnCertificate(), ProxyTestBed.Ca.Pem)).Wait(TimeSpan.FromSeconds(10)));
     }
 }
