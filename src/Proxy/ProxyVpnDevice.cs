@@ -465,7 +465,10 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             // A persisted policy PAC URL stays in force after logout. Otherwise the OS config
