@@ -304,7 +304,7 @@ public class ProxyVpnDevice : IVpnDevice
 
     /// <summary>
     /// Any null argument rejects the whole deployment. Identical strings are skipped first, and
-    /// then a parsed deployment equal to the current one is skipped as well.
+    /// then a parsed deployment equal to the current one, when p12 and CA are unchanged too.
     /// </summary>
     public void Deploy(string deploymentJson, string p12, string ca)
     {

@@ -12,8 +12,8 @@ namespace Shared.Proxy;
 /// <summary>
 /// The in-process proxy device as the client's VPN driver: it deploys the site configuration with
 /// the current VPN credential and CA, reports the sites' status and carries their control channels.
-/// A deployment runs on its own thread, because the device returns only once a site is connected;
-/// OutOfSync holds until it has.
+/// A deployment runs on its own thread, because the device returns only once a site is connected
+/// or none is still trying; OutOfSync holds until then.
 /// </summary>
 public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication
 {
