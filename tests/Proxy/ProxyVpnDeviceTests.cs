@@ -33,15 +33,17 @@ public class ProxyVpnDeviceTests
 
     /// <summary>
     /// Messages above one packet go in fragments both ways; the gateway sends them compressed or plain.
+    /// In hex and sent plain, 65 496 random bytes make a message whose last fragment carries 2 bytes.
     /// </summary>
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void ALargeControlMessageArrivesWhole(bool compress)
+    [InlineData(true, 100_000)]
+    [InlineData(false, 100_000)]
+    [InlineData(false, 65_496)]
+    public void ALargeControlMessageArrivesWhole(bool compress, int randomBytes)
     {
         using var bed = new ProxyTestBed(compress);
         bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
-        var text = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(150_000));
+        var text = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(randomBytes));
 
         bed.Session!.Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "display-message", ["params"] = new JsonObject { ["message"] = text } });
         bed.Pump(() => bed.Received.Count == 1);
@@ -83,6 +85,17 @@ public class ProxyVpnDeviceTests
     }
 
     [Fact]
+    public void ARestartClosesTheTunnelsItReplaces()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Pump(() => bed.Status?.Status == SiteStatus.Up && bed.Driver.OutOfSync == false);
+        var first = bed.Session!;
+
+        bed.Device.Restart();
+        bed.Pump(() => first.Closed && bed.Session != first && bed.Status?.Status == SiteStatus.Up);
+    }
+
+    [Fact]
     public void ADroppedGatewayIsLeftForOneOfTheNewList()
     {
         using var bed = new ProxyTestBed();
@@ -112,5 +125,22 @@ public class ProxyVpnDeviceTests
 
         Thread.Sleep(2500);
         Assert.Single(errors);
+    }
+
+    /// <summary>
+    /// A deployment that no site joins ends: at a logout while its site still retries an absent
+    /// gateway, and at once when it holds no site.
+    /// </summary>
+    [Fact]
+    public void ADeploymentWithoutAConnectedSiteEnds()
+    {
+        using var bed = new ProxyTestBed();
+        bed.Gateway.Dispose();
+        bed.Pump(() => bed.Driver.OutOfSync);
+        bed.Sites.UpdateSiteConfig(null);
+        bed.Pump(() => !bed.Driver.Connected && !bed.Driver.OutOfSync);
+
+        var empty = Shared.Utility.Json.Serializer.ToJson(SiteConfigToDeploy.ToDeployment(new SiteConfig([])));
+        Assert.True(Task.Run(() => bed.Device.Deploy(empty, ProxyTestBed.NewVpnCertificate(), ProxyTestBed.Ca.Pem)).Wait(TimeSpan.FromSeconds(10)));
     }
 }
