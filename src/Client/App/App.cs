@@ -19,8 +19,8 @@ namespace Shared.Client.App
         
         private IServiceListener _serviceListener;
         
-        public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) 
-            : base(logicConfig, waitForReady: true)
+        public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) 
+            : base(logicFactory, waitForReady: true)
         {
             _serviceListenerFactory = serviceListenerFactory;
         }

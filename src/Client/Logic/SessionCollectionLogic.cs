@@ -65,7 +65,7 @@ public class SessionCollectionLogic : IDisposable
     /// Requires a current session. Returns MinValue when no session of the current profile's group
     /// is unavailable.
     /// </summary>
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         var profile = CurrentSessionLogic!.Profile;
         if (!_sessionCollection.TryGetSessionLogics(profile, out var sessions))

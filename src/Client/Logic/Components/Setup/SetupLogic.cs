@@ -28,7 +28,7 @@ public class SetupLogic
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public event Action OnSetupWillBeUpdated;
     public event SetupUpdated OnSetupUpdated;
@@ -50,7 +50,7 @@ public class SetupLogic
         _currentSetup = setup;
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(
+        _headlessRetryTimer = new RetryTimerIncreasing(
             minRetryDelay: 1,
             maxRetryDelay: 30,
             initialBehavior: RetryTimer.Behavior.Inactive
@@ -68,7 +68,7 @@ public class SetupLogic
             // retrieval while the queue is idle. A successful CreateProfile resets it.
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             // Pending collective configurations are applied before Preload, so the profiles they
@@ -249,7 +249,7 @@ public class SetupLogic
             // controller takes precedence over the one in the address.
             Profiles.Profile profile = new(urlConfigContract.ProfileName ?? $"{controllerUrl.Host}-{identityProvider.Name}", controller, claimedCaFingerprint ?? urlConfigContract.CaFingerprint, identityProvider);
             _currentSetup.StoreProfile(profile, identityProviderUrl);
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
             return profile;
         }
         catch (UrlException e)
@@ -515,7 +515,7 @@ public class SetupLogic
         {
             // The headless retry is checked only when the queue was empty on entry. Until the
             // timer expires this returns early, which also skips clearing Loading.
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }

@@ -83,9 +83,9 @@ public class StatusProvider : IActionCenterConsumer
         return _sessionCollectionLogic.IsFallbackSession();
     }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
-        return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public class StatusProvider : IActionCenterConsumer
         sessionLogic.ActionCenter.OnPendingConsumerActionsUpdated += NotifyOnPendingConsumerActionsUpdated;
         sessionLogic.ActionCenter.OnSendWeblink += NotifyOnSendWeblink;
         sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
-        sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;;
+        sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
         sessionLogic.ActionCenter.OnAppShortcutLaunched += NotifyOnAppShortcutLaunched;
         sessionLogic.ActionCenter.OnAppTriggered += NotifyOnAppTriggered;
         sessionLogic.ActionCenter.OnAppCancelled += NotifyOnAppCancelled;

@@ -80,8 +80,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             DefaultActionData(_consumerLoginAction);
             // Finish removes these handlers again.
-            _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput += HandleInputLoginAction;
+            _consumerLoginAction.OnCancel += HandleCancelLoginAction;
             RequestNewInput(_consumerLoginAction, false);
             _consumerLoginAction.LogoutErrorMessage = null;
             return _taskSource.Task;
@@ -107,7 +107,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             return await _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction()
+        private void HandleInputLoginAction()
         {
             // GoToLogin ends the handler; any other input completes the round so that ProcessAsync
             // can run.
@@ -127,7 +127,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private void HandleCancelLoginLoginAction()
+        private void HandleCancelLoginAction()
         {
             Log.Debug("Process cancel for action");
             RequestNewInput(_consumerLoginAction, true);
@@ -163,8 +163,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         protected void Finish(LoginHandlerResult result)
         {
             Log.Debug($"Finish handler with new state '{result.LoginState}'");
-            _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput -= HandleInputLoginAction;
+            _consumerLoginAction.OnCancel -= HandleCancelLoginAction;
             CleanUp(_consumerLoginAction);
             ActionCenter.RemoveRequest(_consumerLoginAction);
             _taskSource.TrySetResult(result);

@@ -38,7 +38,7 @@ public class StateView
             HelpUrl = statusProvider.HelpUrl,
             SiteEntitlements = statusProvider.SiteEntitlements,
             IsSessionFallback = statusProvider.IsSessionFallback(),
-            FirstUnavailableAtInGroup = statusProvider.IsSessionFallback() ? statusProvider.GetFirstUnavailableAtAtInGroup() : null,
+            FirstUnavailableAtInGroup = statusProvider.IsSessionFallback() ? statusProvider.GetFirstUnavailableAtInGroup() : null,
             ShouldAutoLogin = statusProvider.ShouldAutoLogin,
             SelectedProfile = selectedProfile,
             Profiles = statusProvider.SetupLogic.ListProfiles().Select(ProfileView.From).ToList(),
