@@ -90,12 +90,12 @@ using System.Threading;
             var stdout = new StringBuilder();
             var stderr = new StringBuilder();
 
-            using (Process piping = new Process { StartInfo = processInfo })
+            using (Process process = new Process { StartInfo = processInfo })
             {
                 // There is one count per stream. A null Data line marks that stream's end, so zero
                 // means both streams were fully read.
                 CountdownEvent countdownEvent = new CountdownEvent(2);
-                piping.OutputDataReceived += (_, e) =>
+                process.OutputDataReceived += (_, e) =>
                 {
                     if (e.Data != null)
                         stdout.AppendLine(e.Data);
@@ -103,7 +103,7 @@ using System.Threading;
                         countdownEvent.Signal();
                 };
 
-                piping.ErrorDataReceived += (_, e) =>
+                process.ErrorDataReceived += (_, e) =>
                 {
                     if (e.Data != null)
                         stderr.AppendLine(e.Data);
@@ -111,11 +111,11 @@ using System.Threading;
                         countdownEvent.Signal();
                 };
 
-                piping.Start();
-                piping.BeginOutputReadLine();
-                piping.BeginErrorReadLine();
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
-                if (piping.WaitForExit(timeout))
+                if (process.WaitForExit(timeout))
                 {
                     // The timeout for stdout reading matched the one for execution
                     // Once the program exited we only want to wait for half of the timeout
@@ -143,14 +143,14 @@ using System.Threading;
 
                     if (!onlyLogError)
                     {
-                        Log.Info($"'{path} {args}' finished with return code {piping.ExitCode}. " +
+                        Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
                                  $"stdout: \"{outputOneLine}\", " +
                                  $"stderr: \"{stderr.ToString().Trim()}\", " +
                                  $"elapsed: {stopWatch.Elapsed.TotalMilliseconds}ms");
                     }
                     else
                     {
-                        Log.Info($"'{path} {args}' finished with return code {piping.ExitCode}. " +
+                        Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
                                  $"stderr: \"{stderr.ToString().Trim()}\", " +
                                  $"elapsed: {stopWatch.Elapsed.TotalMilliseconds}ms");
                     }
@@ -162,7 +162,7 @@ using System.Threading;
                 try
                 {
                     // Kills only this process, not its children. The method then returns null.
-                    piping.Kill();
+                    process.Kill();
                 }
                 catch (Exception e)
                 {

@@ -18,25 +18,25 @@ public static class UrlLookup
         ips = null;
         try
         {
-            var results = url.Host;
-            Log.Info("Resolving hostname '" + results + "'");
-            if (IPAddress.TryParse(results, out var parsedIp))
+            var host = url.Host;
+            Log.Info("Resolving hostname '" + host + "'");
+            if (IPAddress.TryParse(host, out var parsedIp))
             {
                 ips = new[] { parsedIp };
             }
             else
             {
-                DNSLookup.Resolve(results, 10, out var entry);
+                DNSLookup.Resolve(host, 10, out var entry);
                 // The host is replaced by the first resolved address, while ips keeps all of them.
                 // An empty address list throws here and is caught below.
-                results = entry.AddressList[0].ToString();
+                host = entry.AddressList[0].ToString();
                 ips = entry.AddressList;
                 Log.Info("Resolved IPs: " + ips.ToArrayString());
             }
 
             var uriBuilder = new UriBuilder(url)
             {
-                Host = results
+                Host = host
             };
             return uriBuilder.Uri;
         }

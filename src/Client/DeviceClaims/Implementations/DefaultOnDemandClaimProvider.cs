@@ -34,8 +34,8 @@ namespace Shared.Client.DeviceClaims.Implementations
                 path = userPath + path.Substring(1);
             }
 
-            var regex1 = new Regex(@"(%[a-zA-Z0-9_ ]+%)");
-            return regex1.Replace(path, ResolveEnvironmentVariable);
+            var regex = new Regex(@"(%[a-zA-Z0-9_ ]+%)");
+            return regex.Replace(path, ResolveEnvironmentVariable);
         }
 
         private FileInfo ResolvedFileInfo(string filePath)

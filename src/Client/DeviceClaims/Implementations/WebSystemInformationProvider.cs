@@ -145,12 +145,11 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public IEnumerable<(string Path, string FileNamePrefix)> GetLogPaths()
         {
-            var logDir = _logDirectory;
             // Two fixed subfolders of the log directory, each paired with its file name prefix.
             return new[]
             {
-                (Path.Combine(logDir, "application"), "application"),
-                ( Path.Combine(logDir, "driver"), "driver")
+                (Path.Combine(_logDirectory, "application"), "application"),
+                ( Path.Combine(_logDirectory, "driver"), "driver")
             };
         }
     }
