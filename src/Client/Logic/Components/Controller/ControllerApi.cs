@@ -255,15 +255,13 @@ namespace Shared.Client.Logic.Components.Controller
             // With no claims token, or one without a distinguished name, the token is marked
             // expired and no request is made. RetrieveVpnCertificate relies on this check for its
             // null-forgiving dereferences.
-            bool error = string.IsNullOrEmpty(_tokenProvider.ClaimsToken?.Info.DistinguishedName);
-            if (error)
+            if (string.IsNullOrEmpty(_tokenProvider.ClaimsToken?.Info.DistinguishedName))
             {
                 _tokenProvider.ClaimsTokenValidity = TokenValidity.Expired;
                 return false;
             }
 
-            bool retrieved = RetrieveVpnCertificate();
-            if (!retrieved)
+            if (!RetrieveVpnCertificate())
             {
                 Log.Warn($"RetrieveVpnCertificate failed"); 
                 return false;
@@ -429,9 +427,9 @@ namespace Shared.Client.Logic.Components.Controller
             try
             {
                 var credentialProvider = identityProvider as CredentialProvider;
-                var onBoardingSeed = credentialProvider?.Credentials.Password;
+                var password = credentialProvider?.Credentials.Password;
 
-                otpSeed = _coreApi.InitializeOtpSeed(_tokenProvider.ClaimsToken, providerId, onBoardingSeed);
+                otpSeed = _coreApi.InitializeOtpSeed(_tokenProvider.ClaimsToken, providerId, password);
 
                 if (otpSeed != null)
                 {
@@ -627,13 +625,13 @@ namespace Shared.Client.Logic.Components.Controller
                 // which could mean an incorrect OTP or a missing text input.
                 // Therefore a message on the UI is shown with this reasoning.
                 bool isPush = seed is PushOtp;
-                bool isU2F = seed is FIDO2Otp;
+                bool isFido2 = seed is FIDO2Otp;
 
                 // Here the controller message is always preferred. ValidateOtpAsync instead
                 // decides this from the status code.
                 bool hasControllerMessage = true;
                 throw new ErrorMessageException(
-                    ControllerOtp.GetOtpErrorMessage(isPush, isU2F, hasControllerMessage),
+                    ControllerOtp.GetOtpErrorMessage(isPush, isFido2, hasControllerMessage),
                     responseMessage);
             }
         }
