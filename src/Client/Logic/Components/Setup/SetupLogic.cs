@@ -139,8 +139,7 @@ public class SetupLogic
         {
             try
             {
-                Profiles.Profile profileInstance = CreateProfile(profile);
-                createdProfiles.Add(profileInstance);
+                createdProfiles.Add(CreateProfile(profile));
             }
             catch (ErrorMessageException e)
             {
@@ -359,15 +358,15 @@ public class SetupLogic
         // Marks this collective as controlling profiles before anything is applied.
         _settingsManager.ProfilesControlledByAdminCollectives = _settingsManager.ProfilesControlledByAdminCollectives.AddIfNotPresent(configuringCollectiveIdentifier.CaFingerprint);
 
-        List<Profiles.Profile> storedProfileConfigurations = _currentSetup.FetchAllProfiles().ToList();
+        List<Profiles.Profile> storedProfiles = _currentSetup.FetchAllProfiles().ToList();
 
         List<Profiles.Profile> profilesToBeUpdated = new();
         List<ProfileConfiguration> newProfiles = new();
 
-        IEnumerable<ProfileConfiguration> newProfilesConfigured = configuredProfiles.SelectNewProfiles(storedProfileConfigurations);
-        IEnumerable<Profiles.Profile> profileConfigurationsToBeUpdated = configuredProfiles.SelectProfilesToBeUpdated(storedProfileConfigurations, configuringCollectiveIdentifier.CaFingerprint);
-        IEnumerable<Profiles.Profile> addedByUser = storedProfileConfigurations.SelectProfilesAddedByUser(configuringCollectiveIdentifier);
-        List<Profiles.Profile> removedProfiles = storedProfileConfigurations.SelectRemovedProfiles(configuredProfiles, configuringCollectiveIdentifier.CaFingerprint).ToList();
+        IEnumerable<ProfileConfiguration> newProfilesConfigured = configuredProfiles.SelectNewProfiles(storedProfiles);
+        IEnumerable<Profiles.Profile> profileConfigurationsToBeUpdated = configuredProfiles.SelectProfilesToBeUpdated(storedProfiles, configuringCollectiveIdentifier.CaFingerprint);
+        IEnumerable<Profiles.Profile> addedByUser = storedProfiles.SelectProfilesAddedByUser(configuringCollectiveIdentifier);
+        List<Profiles.Profile> removedProfiles = storedProfiles.SelectRemovedProfiles(configuredProfiles, configuringCollectiveIdentifier.CaFingerprint).ToList();
 
         newProfiles.AddRange(newProfilesConfigured);
         profilesToBeUpdated.AddRange(profileConfigurationsToBeUpdated);
@@ -419,14 +418,14 @@ public class SetupLogic
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveCaFingerprint)
     {
         string nextCaFingerprint = null;
         using IControllerLoginApi controllerLoginApi = _controllerLoginApiFactory.Invoke();
         // nextCaFingerprint is always null here, and the fingerprint claimed by the controller is
         // discarded, so the profile keeps the configured CaFingerprint.
         controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName, nextCaFingerprint, out IdentityProvider identityProvider, out string identityProviderUrl, out _);
-        _currentSetup.StoreProfile(new Profiles.Profile(profile, identityProvider, configuringCollectiveIdentifier), identityProviderUrl);
+        _currentSetup.StoreProfile(new Profiles.Profile(profile, identityProvider, configuringCollectiveCaFingerprint), identityProviderUrl);
     }
 
     /// <summary>

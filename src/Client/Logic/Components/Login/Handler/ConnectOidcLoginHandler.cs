@@ -122,8 +122,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 // Provider details are downloaded only while no tokens are held.
                 if (!_provider.HasTokens)
                 {
-                    var provideNameObject = FetchProviderDetails();
-                    _provider.UpdateDetails(provideNameObject);
+                    var providerNameObject = FetchProviderDetails();
+                    _provider.UpdateDetails(providerNameObject);
                 }
             }
             catch (IOErrorMessageException messageException)
@@ -174,10 +174,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     ((OidcHandler)_providerHandler).Retry(_switchUser, action.LiveAppInstance);
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    Log.Warn($"OIDC retry failed '{testedException.Message}'");
-                    action.ErrorMessage = testedException.ErrorMessage;
+                    Log.Warn($"OIDC retry failed '{messageException.Message}'");
+                    action.ErrorMessage = messageException.ErrorMessage;
                     RequestNewInput(action);
                 }
                 return;
@@ -240,10 +240,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     action.Username = null;
                     CleanProviderHandler();
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    Log.Warn($"OIDC login failed '{testedException.Message}'");
-                    action.ErrorMessage = testedException.ErrorMessage;
+                    Log.Warn($"OIDC login failed '{messageException.Message}'");
+                    action.ErrorMessage = messageException.ErrorMessage;
                     action.LoginInProgress = false;
                     action.Username = null;
                     CleanProviderHandler();
@@ -324,9 +324,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 return false;
             }
-            catch (ErrorMessageException testedException)
+            catch (ErrorMessageException messageException)
             {
-                errorMessage = testedException.ErrorMessage;
+                errorMessage = messageException.ErrorMessage;
             }
             if (onBoardingOtpException != null)
             {
@@ -348,9 +348,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                     return true;
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    errorMessage = testedException.ErrorMessage;
+                    errorMessage = messageException.ErrorMessage;
                 }
             }
 

@@ -89,8 +89,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 // taken from them.
                 if (string.IsNullOrEmpty(_provider.Token))
                 {
-                    var provideNameObject = FetchProviderDetails();
-                    _provider.RedirectUrl = provideNameObject.RedirectUrl;
+                    var providerNameObject = FetchProviderDetails();
+                    _provider.RedirectUrl = providerNameObject.RedirectUrl;
                 }
             }
             catch (IOErrorMessageException messageException)
@@ -125,10 +125,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     ((SamlHandler)_providerHandler).Retry(_provider, action.LiveAppInstance);
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    Log.Warn($"SAML retry failed '{testedException.Message}'");
-                    action.ErrorMessage = testedException.ErrorMessage;
+                    Log.Warn($"SAML retry failed '{messageException.Message}'");
+                    action.ErrorMessage = messageException.ErrorMessage;
                     RequestNewInput(action);
                 }
                 return;
@@ -169,10 +169,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     action.LoginInProgress = false;
                     CleanProviderHandler();
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    Log.Warn($"SAML login failed '{testedException.Message}'");
-                    action.ErrorMessage = testedException.ErrorMessage;
+                    Log.Warn($"SAML login failed '{messageException.Message}'");
+                    action.ErrorMessage = messageException.ErrorMessage;
                     action.LoginInProgress = false;
                     CleanProviderHandler();
                 }
@@ -258,9 +258,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
                 errorMessage = messageException.ErrorMessage;
             }
-            catch (ErrorMessageException testedException)
+            catch (ErrorMessageException messageException)
             {
-                errorMessage = testedException.ErrorMessage;
+                errorMessage = messageException.ErrorMessage;
             }
             if (onBoardingOtpException != null)
             {
@@ -281,9 +281,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                     return true;
                 }
-                catch (ErrorMessageException testedException)
+                catch (ErrorMessageException messageException)
                 {
-                    errorMessage = testedException.ErrorMessage;
+                    errorMessage = messageException.ErrorMessage;
                 }
             }
 
