@@ -147,13 +147,12 @@ namespace Shared.Client.Logic.Components.ControlChannel {
         /// A numeric code outside the enum's range still casts and falls to the default branch.
         /// </summary>
         private Exception ConvertFromErrorCode(Exception e) {
-            Exception exception = e switch {
+            return e switch {
                Communication.Rpc.RpcException rpc  => ConvertFromErrorCode((ControlChannelErrorCodes) rpc.RpcError.Code, rpc),
                RemoteInvocationException invocation => ConvertFromErrorCode((ControlChannelErrorCodes) invocation.ErrorCode, invocation),
                ConnectionLostException  => new IOException(),
                _ => null
            };
-            return exception;
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Debug;
 using Shared.Utility.Json;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.Logic.Components.ControlChannel {
     /// <summary>
@@ -150,7 +151,7 @@ namespace Shared.Client.Logic.Components.ControlChannel {
             catch (Exception e)
             {
                 Log.Error("Failed to collect logs. " + e);
-                throw new LocalRpcException("Failed to collect logs. " + e.Message) { ErrorCode = -32000 };
+                throw new LocalRpcException("Failed to collect logs. " + e.Message) { ErrorCode = (int)JsonRpcErrorCode.InvocationError };
             }
         }
         
@@ -170,7 +171,7 @@ namespace Shared.Client.Logic.Components.ControlChannel {
             if (contract != null)
                 return contract;
             Log.Warn("Failed to convert control channel contract.");
-            throw new LocalRpcException("Invalid request") { ErrorCode = -32600 };
+            throw new LocalRpcException("Invalid request") { ErrorCode = (int)JsonRpcErrorCode.InvalidRequest };
         }
     }
 }

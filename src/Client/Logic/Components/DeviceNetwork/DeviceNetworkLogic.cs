@@ -76,7 +76,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic {
                 Log.Debug($"Checking adapter {networkInterface.Name}.");
                 // The lowercased description is stored as the first tuple element, so a change in
                 // description case alone is not seen as a change.
-                var address = networkInterface.Description.ToLower();
+                var description = networkInterface.Description.ToLower();
                 
                 if (networkInterface.OperationalStatus != OperationalStatus.Up) {
                     Log.Debug($"Adapter {networkInterface.Name} is ignored.");
@@ -127,7 +127,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic {
 
                     // Duplicate pairs collapse, and SetEquals ignores order, so only a real
                     // difference in membership counts as a change.
-                    hashSet.Add((address, addressAsString));
+                    hashSet.Add((description, addressAsString));
                 }
             }
             return hashSet;

@@ -69,7 +69,7 @@ namespace Shared.Client.Logic.Components.Gateway
                             IControlChannelFactory controlChannelFactory,
                             ITokenProvider tokenProvider,
                             IDeviceClaimsTokenConsumer deviceTokenConsumer,
-                            RetryTimer increasingRetryTimer,
+                            RetryTimer reconnectRetryTimer,
                             RetryTimer unreachableSiteTimer)
         {
             _siteId = siteId;
@@ -80,7 +80,7 @@ namespace Shared.Client.Logic.Components.Gateway
 
             _controlChannelFactory = controlChannelFactory;
 
-            _reconnectRetryTimer = increasingRetryTimer;
+            _reconnectRetryTimer = reconnectRetryTimer;
             _unreachableSiteTimer = unreachableSiteTimer;
             
             _tokenProvider.OnClaimsTokenUpdated += HandleClaimsTokenUpdated;
@@ -108,7 +108,7 @@ namespace Shared.Client.Logic.Components.Gateway
             // The buffer is added only while the timer is in Normal behavior.
             if (_unreachableSiteTimer.TimeoutBehavior == RetryTimer.Behavior.Normal)
             {
-                _unreachableSiteTimer.AddTimeoutBuffer((TimePassed)3.0);
+                _unreachableSiteTimer.AddTimeoutBuffer(3.0);
             }
         }
 

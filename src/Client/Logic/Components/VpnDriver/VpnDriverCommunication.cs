@@ -220,8 +220,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
-                var response = _rpc.Request<T>(method, parameters);
-                return response;
+                return _rpc.Request<T>(method, parameters);
             }
             catch (StreamJsonRpc.RemoteInvocationException rpcException)
             {

@@ -49,10 +49,10 @@ public class GatewayLogicFactory : IGatewayLogicFactory {
         // Both timers are created with Inactive behavior; GatewayLogic receives them as built
         // here.
         var reconnectTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
-        var idleTimer = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
+        var unreachableSiteTimer = new RetryTimerIncreasing(3, 10, RetryTimer.Behavior.Inactive);
 
         Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
-        return new GatewayLogic(siteId, gatewayName, debugName, factory, _tokenProvider, _deviceTokenConsumer, reconnectTimer, idleTimer);
+        return new GatewayLogic(siteId, gatewayName, debugName, factory, _tokenProvider, _deviceTokenConsumer, reconnectTimer, unreachableSiteTimer);
 
     }
 
