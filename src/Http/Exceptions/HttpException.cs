@@ -19,14 +19,14 @@ namespace Shared.Http.Exceptions
 
     public class HttpSeeOtherException : HttpException
     {
-        public HttpSeeOtherException(string? body, string? message = null) : base(303, body, message)
+        public HttpSeeOtherException(string? body, string? message = null) : base(HttpResponseCode.SeeOther, body, message)
         {
         }
     }
 
     public class HttpUnauthorizedException : HttpException
     {
-        public HttpUnauthorizedException(string? body, string? message = null) : base(401, body, message)
+        public HttpUnauthorizedException(string? body, string? message = null) : base(HttpResponseCode.Unauthorized, body, message)
         {
         }
     }
@@ -40,35 +40,35 @@ namespace Shared.Http.Exceptions
 
     public class HttpNotFoundException : HttpException
     {
-        public HttpNotFoundException(string? body, string? message = null) : base(404, body, message)
+        public HttpNotFoundException(string? body, string? message = null) : base(HttpResponseCode.NotFound, body, message)
         {
         }
     }
 
     public class HttpNotAllowedException : HttpException
     {
-        public HttpNotAllowedException(string? body, string? message = null) : base(405, body, message)
+        public HttpNotAllowedException(string? body, string? message = null) : base(HttpResponseCode.NotAllowed, body, message)
         {
         }
     }
 
     public class HttpNotAcceptableException : HttpException
     {
-        public HttpNotAcceptableException(string? body, string? message = null) : base(406, body, message)
+        public HttpNotAcceptableException(string? body, string? message = null) : base(HttpResponseCode.NotAcceptable, body, message)
         {
         }
     }
 
     public class HttpPreconditionFailedException : HttpException
     {
-        public HttpPreconditionFailedException(string? body, string? message = null) : base(412, body, message)
+        public HttpPreconditionFailedException(string? body, string? message = null) : base(HttpResponseCode.PreconditionFailed, body, message)
         {
         }
     }
 
     public class HttpInternalServerError : HttpException
     {
-        public HttpInternalServerError(string? body, string? message = null) : base(500, body, message)
+        public HttpInternalServerError(string? body, string? message = null) : base(HttpResponseCode.InternalServerError, body, message)
         {
         }
     }
