@@ -293,9 +293,7 @@ public class ProxyVpnDevice : IVpnDevice
         {
             foreach (var sitePair in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode))
             {
-                var key = sitePair.Key;
-                var siteValue = sitePair.Value;
-                _sites.Statuses[key] = siteValue;
+                _sites.Statuses[sitePair.Key] = sitePair.Value;
             }
 
             OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -864,52 +862,52 @@ public class ProxyVpnDevice : IVpnDevice
     }
 
     /// <summary>
-    /// routeIp4 must contain '/'. Without it, reading the second part throws
+    /// route must contain '/'. Without it, reading the second part throws
     /// IndexOutOfRangeException.
     /// </summary>
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var rasp = routeIp4.Split('/');
-            Log.Debug($"Adding route {routeIp4} through site {siteId}");
-            SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, rasp[0], rasp[1],
+            var parts = route.Split('/');
+            Log.Debug($"Adding route {route} through site {siteId}");
+            SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, parts[0], parts[1],
                 siteId);
         }
     }
 
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var rasp = routeIp4.Split('/');
+            var parts = route.Split('/');
             Log.Debug(
-                $"Adding Excluded route {routeIp4} through site {siteId}");
-            SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, rasp[0],
-                rasp[1], siteId);
+                $"Adding Excluded route {route} through site {siteId}");
+            SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, parts[0],
+                parts[1], siteId);
         }
     }
 
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var rasp = routeIp4.Split('/');
-            Log.Debug($"Removing route {routeIp4} from site {siteId}");
-            SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, rasp[0], rasp[1],
+            var parts = route.Split('/');
+            Log.Debug($"Removing route {route} from site {siteId}");
+            SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, parts[0], parts[1],
                 siteId);
         }
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string route)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var rasp = routeIp4.Split('/');
+            var parts = route.Split('/');
             Log.Debug(
-                $"Removing Excluded route {routeIp4} from site {siteId}");
-            SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, rasp[0],
-                rasp[1], siteId);
+                $"Removing Excluded route {route} from site {siteId}");
+            SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, parts[0],
+                parts[1], siteId);
         }
     }
 

@@ -17,7 +17,7 @@ public class VpnProxySite
     /// <summary>
     /// Reference to the proxy VPN device, used to report status events.
     /// </summary>
-    private ProxyVpnDevice oc;
+    private ProxyVpnDevice _device;
 
     /// <summary>
     /// Debug name.
@@ -196,7 +196,7 @@ public class VpnProxySite
 
     public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
     {
-        oc = vpn;
+        _device = vpn;
         _dynamicRoutes = new List<string>();
         _dynamicExcludedRoutes = new List<string>();
 
@@ -362,7 +362,7 @@ public class VpnProxySite
         if (_tunnel == 0 || err.VpnErrorCode != VpnErrorCode.None)
         {
             _currentVpnGateway.DeadAt = DateTime.Now;
-            oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, err.VpnErrorCode);
             Log.Info(_debugName.CreateCallerLog($"Connection to {_currentHost} ({_currentIP}) failed: {err.ToLogString()}"));
             if (_tunnel != 0)
             {
@@ -372,7 +372,7 @@ public class VpnProxySite
         }
         else
         {
-            oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected,
+            _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected,
                 VpnErrorCode.None);
             Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
         }
@@ -398,7 +398,7 @@ public class VpnProxySite
     {
         if (sendStatus)
         {
-            oc.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
         }
 
         _tunnelRulesReady = false;
@@ -499,7 +499,7 @@ public class VpnProxySite
         {
             case VpnSubTypeReady:
                 Log.Debug(_debugName.CreateCallerLog($"READY"));
-                oc.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up,
+                _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up,
                     VpnErrorCode.None);
                 break;
 
@@ -565,7 +565,7 @@ public class VpnProxySite
                         return;
                 }
 
-                oc.SendTo(Name, System.Text.Encoding.UTF8.GetString(data, offs, packetLen));
+                _device.SendTo(Name, System.Text.Encoding.UTF8.GetString(data, offs, packetLen));
                 break;
 
             case VpnSubTypeExcludedRoutes:
@@ -761,7 +761,7 @@ public class VpnProxySite
                         // Reconnect when a healthier gateway is available.
                         if (!CheckAppHealth())
                         {
-                            oc.ReconnectSite(this);
+                            _device.ReconnectSite(this);
                             return;
                         }
                     }
@@ -826,9 +826,9 @@ public class VpnProxySite
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                 if (excluded)
-                    oc.RemoveSiteExcludedRoute(ProxySiteId, route);
+                    _device.RemoveSiteExcludedRoute(ProxySiteId, route);
                 else
-                    oc.RemoveSiteRoute(ProxySiteId, route);
+                    _device.RemoveSiteRoute(ProxySiteId, route);
             }
         }
 
@@ -840,9 +840,9 @@ public class VpnProxySite
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                 if (excluded)
-                    oc.AddSiteExcludedRoute(ProxySiteId, route);
+                    _device.AddSiteExcludedRoute(ProxySiteId, route);
                 else
-                    oc.AddSiteRoute(ProxySiteId, route);
+                    _device.AddSiteRoute(ProxySiteId, route);
             }
         }
 
